@@ -1,0 +1,11 @@
+namespace MqMailCheck
+{
+    /// <summary>
+    /// Holds no state or behaviour.
+    /// </summary>
+    class MailManager
+    {
+        public MailManager()
+        { }
+    }
+}

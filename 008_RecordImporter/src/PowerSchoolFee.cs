@@ -1,0 +1,23 @@
+namespace RecordImporter
+{
+    class PowerSchoolFee
+    {
+
+
+        public int ID;
+
+        public int SchoolID;
+
+        public int StudentID;
+
+       
+        /// <summary>
+        /// Always returns 1 and does nothing else.
+        /// </summary>
+        public int CreateInPS()
+        {
+            return 1;
+        }
+        
+    }
+}
