@@ -160,8 +160,7 @@ namespace CyneZo
         }
 
         /// <summary>
-        /// Returns the result of the last statement run, not of all of them; an earlier failure can
-        /// be hidden by a later success.
+        /// Returns false when any statement failed.
         /// </summary>
         private bool ExecuteSQLFiles(string sFolder, CMqSQLServer oSQLSvr, bool bRunSingleLine)
         {
@@ -181,7 +180,7 @@ namespace CyneZo
                     {
                         if (bRunSingleLine == false)
                         {
-                            bRet = ExecuteSQL(sSQL, oSQLSvr);
+                            bRet = ExecuteSQL(sSQL, oSQLSvr) && bRet;
                         }
                         else
                         {
@@ -204,7 +203,7 @@ namespace CyneZo
                                 {
                                     sSQLNoCR = sSQL.Substring(CurPos - 1);
                                 }
-                                bRet = ExecuteSQL(sSQLNoCR, oSQLSvr);
+                                bRet = ExecuteSQL(sSQLNoCR, oSQLSvr) && bRet;
                                 CurPos = IncPos;
                             }
                         }

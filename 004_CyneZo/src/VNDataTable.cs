@@ -431,13 +431,13 @@ namespace CyneZo
                     }
 
                     parentRow.Add(childRow);
+                    rowCount++;
 
                     if (rowCount >= maxRows)
                     {
                         break;
 
                     }
-                    rowCount++;
 
                 }
 

@@ -71,8 +71,7 @@ namespace CyneZo
 
 
         /// <summary>
-        /// Always returns false, even when the value was written, so the return value cannot signal
-        /// success.
+        /// Returns true when the value was written.
         /// </summary>
         public bool SetItem(string sFieldGID, DataRow oRow, object value)
         {
@@ -88,7 +87,7 @@ namespace CyneZo
                     if (cName != null)
                     {
                         oRow[cName] = value;
-
+                        bRet = true;
                     }
                 }
                 return bRet;

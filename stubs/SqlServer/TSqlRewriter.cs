@@ -1,0 +1,47 @@
+// Stand-in for SQL Server's dialect on MariaDB: rewrites, just before a statement runs, the T-SQL
+// forms that the program's SQL uses and MariaDB (in sql_mode MSSQL) does not take. It knows only
+// those forms; everything else passes unchanged.
+using System.Text.RegularExpressions;
+
+namespace SqlServer
+{
+    public static class TSqlRewriter
+    {
+        private const RegexOptions Opt = RegexOptions.IgnoreCase | RegexOptions.CultureInvariant;
+
+        private static readonly Regex SysDatabases = new Regex(@"\bFROM\s+sys\.databases\s+WHERE\s+Name\s*=", Opt);
+        private static readonly Regex AutoClose = new Regex(@"^\s*ALTER\s+DATABASE\s+.*\bSET\s+AUTO_CLOSE\s+(ON|OFF)\s*;?\s*$", Opt | RegexOptions.Singleline);
+        private static readonly Regex Dbo = new Regex(@"\[dbo\]\.|\bdbo\.", Opt);
+        private static readonly Regex InsertNoInto = new Regex(@"^(\s*)INSERT\s+(?!INTO\b)", Opt);
+        private static readonly Regex Clustered = new Regex(@"\b(PRIMARY\s+KEY|UNIQUE)\s+(NON)?CLUSTERED\b", Opt);
+        private static readonly Regex BracketType = new Regex(@"\[(int|bigint|smallint|tinyint|bit|varchar|nvarchar|char|nchar|text|ntext|datetime|date|float|real|money|decimal|numeric)\]", Opt);
+        private static readonly Regex Top = new Regex(@"^(\s*SELECT\s+(DISTINCT\s+)?)TOP\s*\(?\s*(\d+)\s*\)?\s+", Opt);
+
+        public static string Rewrite(string sql)
+        {
+            if (string.IsNullOrEmpty(sql))
+                return sql;
+
+            // The database catalog and an option MariaDB does not have.
+            sql = SysDatabases.Replace(sql, "FROM information_schema.SCHEMATA WHERE SCHEMA_NAME =");
+            if (AutoClose.IsMatch(sql))
+                return "DO 0";
+
+            // Object names of the dbo schema, INSERT without INTO, and table options.
+            sql = Dbo.Replace(sql, "");
+            sql = InsertNoInto.Replace(sql, "$1INSERT INTO ");
+            sql = Clustered.Replace(sql, "$1");
+
+            // Type names written in brackets are identifiers in MariaDB.
+            if (Regex.IsMatch(sql, @"^\s*(CREATE|ALTER)\s+TABLE\b", Opt))
+                sql = BracketType.Replace(sql, "$1");
+
+            // SELECT TOP n ... becomes SELECT ... LIMIT n.
+            Match top = Top.Match(sql);
+            if (top.Success)
+                sql = top.Groups[1].Value + sql.Substring(top.Length).TrimEnd().TrimEnd(';') + " LIMIT " + top.Groups[3].Value;
+
+            return sql;
+        }
+    }
+}
