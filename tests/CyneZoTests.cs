@@ -15,7 +15,7 @@ namespace Tests
     /// </summary>
     public sealed class ChoiceStores : IDisposable
     {
-        public readonly TestDatabase Def = new TestDatabase("MqCenDef", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "tblDtsFields.sql"));
+        public readonly TestDatabase Def = new TestDatabase("MqCenDef", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "TestFields.sql"));
         public readonly TestDatabase Users = new TestDatabase();
         public readonly VNDataStoreCollection Stores = new VNDataStoreCollection();
 
@@ -32,7 +32,7 @@ namespace Tests
 
         public FieldCollection Fields()
         {
-            return new FieldCollection(Def.Store, Stores);
+            return new FieldCollection(Def.Store, Stores, 1);
         }
 
         public void Dispose()
@@ -118,7 +118,7 @@ namespace Tests
             Assert.Equal(-1, _db.Def.Store.ExecuteNonQuery("DELETE FROM tblMissing"));
             Assert.Null(_db.Def.Store.GetRow("SELECT * FROM tblDtsFields WHERE nID = 999"));
             Assert.Equal(ChoiceTable.ID_NotFound, _db.Def.Store.Execute_GetID("SELECT nID FROM tblDtsFields WHERE nID = 999"));
-            Assert.Equal(new[] { 101, 102 }, _db.Def.Store.Execute_GetIDs("SELECT nID FROM tblDtsFields ORDER BY nID"));
+            Assert.Equal(new[] { 101, 102 }, _db.Def.Store.Execute_GetIDs("SELECT nID FROM tblDtsFields WHERE nProjectID = 1 ORDER BY nID"));
             Assert.False(new VNDataStore(MqDBTools404.SQLServerManager.ConnectionString(""), "no_such_db").TestConnection());
         }
     }
@@ -128,10 +128,10 @@ namespace Tests
         [Fact]
         public void CreatesDatabaseFromScriptsFolder_AndRefusesAnExistingOne()
         {
-            using (TestDatabase db = new TestDatabase("MqCenDef", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "tblDtsFields.sql")))
+            using (TestDatabase db = new TestDatabase("MqCenDef", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "TestFields.sql")))
             {
                 Assert.True(db.Created);
-                Assert.Equal(new[] { 101, 102 }, db.Store.Execute_GetIDs("SELECT nID FROM tblDtsFields ORDER BY nID"));
+                Assert.Equal(new[] { 101, 102 }, db.Store.Execute_GetIDs("SELECT nID FROM tblDtsFields WHERE nProjectID = 1 ORDER BY nID"));
                 Assert.True(db.Store.GetTable("tblDtsFieldValueTables").FieldExists("tDependentTable"));
 
                 string root = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));

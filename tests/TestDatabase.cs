@@ -3,6 +3,9 @@ using System.IO;
 using CyneZo;
 using MqDBTools404;
 
+// The tests share the program's databases on the test server, so they run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Tests
 {
     /// <summary>
@@ -42,5 +45,24 @@ namespace Tests
         {
             new CMqDataStore(SQLServerManager.ConnectionString("")).ExecuteNonQuery("DROP DATABASE IF EXISTS [" + Name + "]");
         }
+    }
+
+    /// <summary>
+    /// The program's own databases, made afresh on the test server from the scripts shipped with
+    /// the code.
+    /// </summary>
+    public sealed class ProgramDatabases
+    {
+        public static readonly string[] Names = { "MqCenDef", "MqCenUsers", "MqCenAssets", "MqCenConfig" };
+
+        public ProgramDatabases()
+        {
+            CMqDataStore server = new CMqDataStore(SQLServerManager.ConnectionString(""));
+            foreach (string name in Names)
+                server.ExecuteNonQuery("DROP DATABASE IF EXISTS [" + name + "]");
+            Created = new VNDBScripter().CreateDBsFromFolder(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Databases"), "127.0.0.1");
+        }
+
+        public bool Created { get; }
     }
 }

@@ -69,15 +69,18 @@ namespace CyneZo
     }
 
     /// <summary>
-    /// The fields of a project, read from tblDtsFields of its definition store.
+    /// The fields of a project, read from tblDtsFields (nProjectID) of the definitions store.
     /// </summary>
-    public class FieldCollection : IEnumerable<Field>
+    public class FieldCollection
     {
         private readonly List<Field> _fields = new List<Field>();
 
-        public FieldCollection(VNDataStore defStore, VNDataStoreCollection dsColl)
+        public FieldCollection(VNDataStore defStore, VNDataStoreCollection dsColl, int projectID)
         {
-            DataSet ds = defStore.ExecuteQuery("SELECT * FROM [" + CyneZo.Field.TBL_DTS_FIELDS + "]");
+            SQLStatementBuilder st = new SQLStatementBuilder();
+            st.SelectAll(CyneZo.Field.TBL_DTS_FIELDS);
+            st.AddEqualCondition("nProjectID", projectID);
+            DataSet ds = defStore.ExecuteQuery(st);
             if (ds != null)
             {
                 foreach (DataRow row in ds.Tables[0].Rows)
@@ -94,6 +97,11 @@ namespace CyneZo
             return _fields.Find(f => f.ID == id);
         }
 
+        public Field GetField(MqCenCore.DeclaredDtsField field)
+        {
+            return GetField(field.ID);
+        }
+
         /// <summary>
         /// The field with this GID; with searchByName, also the field of this name (any case).
         /// </summary>
@@ -108,16 +116,6 @@ namespace CyneZo
         public bool Exists(int id)
         {
             return GetField(id) != null;
-        }
-
-        public IEnumerator<Field> GetEnumerator()
-        {
-            return _fields.GetEnumerator();
-        }
-
-        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
-        {
-            return GetEnumerator();
         }
     }
 }

@@ -248,7 +248,7 @@ namespace CyneZo
             _table = table;
         }
 
-        private void AddField(string field, object value)
+        internal void AddField(string field, object value)
         {
             _fields.Add(new KeyValuePair<string, Part>(field, new Part("{0}", value)));
         }

@@ -27,7 +27,15 @@ namespace MqDBTools404
         /// </summary>
         public static string ConnectionString(string database)
         {
-            VNIniMgr ini = new VNIniMgr(SettingsFile);
+            return ConnectionString(database, SettingsFile);
+        }
+
+        /// <summary>
+        /// The same, with the server taken from another settings file.
+        /// </summary>
+        public static string ConnectionString(string database, string settingsFile)
+        {
+            VNIniMgr ini = new VNIniMgr(String.IsNullOrEmpty(settingsFile) ? SettingsFile : settingsFile);
             string conn = "Server=" + ini.Read("Host", "Server") + ";Port=" + ini.Read("Port", "Server") +
                 ";User Id=" + ini.Read("User", "Server") + ";Password=" + ini.Read("Password", "Server");
             if (!String.IsNullOrEmpty(database))

@@ -1,5 +1,6 @@
 CREATE TABLE [dbo].[tblDtsFields](
 	[nID] [int] NOT NULL,
+	[nProjectID] [int] NOT NULL,
 	[tGID] [varchar](64) NULL,
 	[tName] [varchar](255) NULL,
 	[tCaption] [varchar](255) NULL,

@@ -1,0 +1,5 @@
+INSERT [dbo].[tblDataStores] ([nProjectID], [nDSType], [tDatabase]) VALUES (0, 1, 'MqCenConfig')
+INSERT [dbo].[tblDataStores] ([nProjectID], [nDSType], [tDatabase]) VALUES (0, 2, 'MqCenUsers')
+INSERT [dbo].[tblDataStores] ([nProjectID], [nDSType], [tDatabase]) VALUES (0, 4, 'MqCenAssets')
+INSERT [dbo].[tblDataStores] ([nProjectID], [nDSType], [tDatabase]) VALUES (0, 6, 'MqCenDef')
+INSERT [dbo].[tblDataStores] ([nProjectID], [nDSType], [tDatabase]) VALUES (0, 7, 'MqCenUsers')

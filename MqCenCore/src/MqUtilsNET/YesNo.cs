@@ -1,0 +1,12 @@
+namespace MqUtilsNET
+{
+    public static class YesNo
+    {
+        public enum Values
+        {
+            no = 0,
+            yes = 1,
+            Yes = yes
+        }
+    }
+}

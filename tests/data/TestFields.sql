@@ -1,0 +1,2 @@
+INSERT [dbo].[tblDtsFields] ([nID], [nProjectID], [tGID], [tName], [tCaption], [nDataType], [tTable], [nTableDSType], [tChoiceTable], [nChoiceTableDSType]) VALUES (101, 1, 'GID-STATUS', 'Status', 'Status', 6, 'tblDts', 6, 'tblStatus', 6)
+INSERT [dbo].[tblDtsFields] ([nID], [nProjectID], [tGID], [tName], [tCaption], [nDataType], [tTable], [nTableDSType]) VALUES (102, 1, 'GID-TITLE', 'Title', 'Title', 1, 'tblDts', 6)
