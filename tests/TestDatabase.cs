@@ -29,7 +29,7 @@ namespace Tests
 
         public bool Created { get; }
 
-        private static void CopyFolder(string from, string to)
+        internal static void CopyFolder(string from, string to)
         {
             Directory.CreateDirectory(to);
             foreach (string dir in Directory.GetDirectories(from))

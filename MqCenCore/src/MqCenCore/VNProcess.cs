@@ -1,0 +1,55 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Reflection;
+using MqUtilsNET;
+
+namespace MqCenCore
+{
+    /// <summary>
+    /// The processes of this machine, their command lines read from the operating system (/proc).
+    /// </summary>
+    public static class VNProcess
+    {
+        /// <summary>
+        /// Another running copy of this program: a process whose command line names an exe of the
+        /// same file name. Null when there is none.
+        /// </summary>
+        public static Process FindSameProcessRunningInstance()
+        {
+            int currentId = Process.GetCurrentProcess().Id;
+            string exe = Path.GetFileName(Assembly.GetEntryAssembly().Location);
+            foreach (Process process in Process.GetProcesses())
+            {
+                if (process.Id != currentId &&
+                    Array.Exists(CommandLineArgs(process.Id), arg => String.Equals(Path.GetFileName(arg), exe, StringComparison.OrdinalIgnoreCase)))
+                {
+                    return process;
+                }
+            }
+            return null;
+        }
+
+        /// <summary>
+        /// The command line the process was started with, its arguments joined by spaces.
+        /// </summary>
+        public static string GetRunningProcessCommandLine(int processId)
+        {
+            return String.Join(" ", CommandLineArgs(processId));
+        }
+
+        private static string[] CommandLineArgs(int processId)
+        {
+            try
+            {
+                return File.ReadAllText("/proc/" + processId + "/cmdline").Split(new[] { '\0' }, StringSplitOptions.RemoveEmptyEntries);
+            }
+            catch (Exception ex)
+            {
+                // A process that has ended meanwhile has no command line.
+                MqEventLog.LogError(ex);
+                return new string[0];
+            }
+        }
+    }
+}
