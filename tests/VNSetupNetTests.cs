@@ -43,7 +43,7 @@ namespace Tests
             ProcessStartInfo psi = new ProcessStartInfo("mono", "\"" + Path.Combine(Folder, "VNSetupNet.exe") + "\" " + args) { UseShellExecute = false };
             psi.EnvironmentVariables["MQCEN_DATA"] = Path.Combine(Folder, name);
             psi.EnvironmentVariables["MQCEN_LOG"] = Path.Combine(Folder, name + ".log");
-            psi.EnvironmentVariables["MQCEN_SERVER_INI"] = serverIni ?? Path.Combine(Folder, "MqCenServer.ini");
+            psi.EnvironmentVariables["MQCEN_SERVER_INI"] = serverIni ?? SQLServerManager.SettingsFile;
             psi.EnvironmentVariables["MQCEN_SERVICES_INI"] = Path.Combine(Folder, "none.ini");
             return Process.Start(psi);
         }
