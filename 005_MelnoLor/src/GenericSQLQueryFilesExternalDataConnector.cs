@@ -35,8 +35,7 @@ namespace MelnoLor
                 // on this run, even if new settings get saved.
                 if (!Source.TestConnection())
                 {
-                    SourceDSForm form = new SourceDSForm();
-                    form.ShowDialog();
+                    ShowSettingsDialog();
                 }
                 else
                 {
@@ -56,6 +55,17 @@ namespace MelnoLor
                 MqEventLog.LogError(e);
             }
             return queryNow;
+        }
+
+        /// <summary>
+        /// Shows the settings dialog. It is a method of its own so that the methods that call it
+        /// compile where WPF is missing (the tests on Mono).
+        /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        void ShowSettingsDialog()
+        {
+            SourceDSForm form = new SourceDSForm();
+            form.ShowDialog();
         }
 
         /// <summary>

@@ -15,7 +15,12 @@ namespace SqlServer
         private static readonly Regex InsertNoInto = new Regex(@"^(\s*)INSERT\s+(?!INTO\b)", Opt);
         private static readonly Regex Clustered = new Regex(@"\b(PRIMARY\s+KEY|UNIQUE)\s+(NON)?CLUSTERED\b", Opt);
         private static readonly Regex BracketType = new Regex(@"\[(int|bigint|smallint|tinyint|bit|varchar|nvarchar|char|nchar|text|ntext|datetime|date|float|real|money|decimal|numeric)\]", Opt);
+        private static readonly Regex UpdateFrom = new Regex(@"^\s*UPDATE\s+(\S+)\s+SET\s+(.*?)\s+FROM\s+\1\s+AS\s+(\w+)\s+(.*?)\s*\bWHERE\b(.*)$", Opt | RegexOptions.Singleline);
+        private static readonly Regex Functions = new Regex(@"\b(IIF|CHARINDEX|LEN)\s*\(", Opt);
         private static readonly Regex Top = new Regex(@"^(\s*SELECT\s+(DISTINCT\s+)?)TOP\s*\(?\s*(\d+)\s*\)?\s+", Opt);
+
+        private static readonly System.Collections.Generic.Dictionary<string, string> FunctionNames =
+            new System.Collections.Generic.Dictionary<string, string> { { "IIF", "IF" }, { "CHARINDEX", "LOCATE" }, { "LEN", "CHAR_LENGTH" } };
 
         public static string Rewrite(string sql)
         {
@@ -35,6 +40,13 @@ namespace SqlServer
             // Type names written in brackets are identifiers in MariaDB.
             if (Regex.IsMatch(sql, @"^\s*(CREATE|ALTER)\s+TABLE\b", Opt))
                 sql = BracketType.Replace(sql, "$1");
+
+            // UPDATE t SET ... FROM t AS a JOIN ... WHERE ... updates t through its alias: MariaDB
+            // writes the joins before SET.
+            sql = UpdateFrom.Replace(sql, "UPDATE $1 AS $3 $4 SET $2 WHERE$5");
+
+            // IIF, CHARINDEX (same arguments as LOCATE) and LEN under MariaDB's names.
+            sql = Functions.Replace(sql, m => FunctionNames[m.Groups[1].Value.ToUpperInvariant()] + "(");
 
             // SELECT TOP n ... becomes SELECT ... LIMIT n.
             Match top = Top.Match(sql);
