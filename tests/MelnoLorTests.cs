@@ -56,12 +56,13 @@ namespace Tests
         }
 
         /// <summary>
-        /// A rules file: each rule is output file, select, from, upload folder.
+        /// A rules file: each rule is output file, select, from, upload folder and maybe a filter field.
         /// </summary>
         private static DataTable Rules(string file, params string[][] rules)
         {
             new XElement("VNExportRules", rules.Select(r => new XElement("Rule", new XElement("tOutputBaseFile", r[0]),
-                new XElement("tSQLSelect", r[1]), new XElement("tSQLFrom", r[2]), new XElement("tUploadServerFolder", r[3])))).Save(file);
+                new XElement("tSQLSelect", r[1]), new XElement("tSQLFrom", r[2]), new XElement("tUploadServerFolder", r[3]),
+                r.Length > 4 ? new XElement("tFilterField", r[4]) : null))).Save(file);
             return ExtSystemQueryRule.LoadQueryRules(Path.GetDirectoryName(file));
         }
 
@@ -101,12 +102,15 @@ namespace Tests
         {
             string upload = Path.Combine(_dir, "upload");
             var connector = Generic("ORG", "", new[] { "Computers.csv", "Name0", "v_R_System", upload },
-                new[] { "Computers", "ResourceID AS tSID, Name0", "v_R_System", upload });
+                new[] { "Computers", "ResourceID AS tSID, Name0", "v_R_System", upload },
+                new[] { "Software.csv", "ProductName0", "v_GS_INSTALLED_SOFTWARE", upload, "ProductName0" });
             ExtSystemFileTx fileTx = new ExtSystemFileTx(connector.Configuration.Settings, connector.Configuration.OutputPath);
             Assert.True(connector.OnBeforeQueryData(fileTx));
             Export(connector, fileTx);
 
             Assert.Equal("\"Name0\",\"Organization\"\r\n\"PC-1\",\"ORG\"\r\n\"PC-2\",\"ORG\"\r\n\"PC-3\",\"ORG\"\r\n", File.ReadAllText(Upload("Computers.csv")));
+            Assert.DoesNotContain("Runtime", File.ReadAllText(Upload("Software.csv")));
+            Assert.Contains("Office", File.ReadAllText(Upload("Software.csv")));
             DataTable sent = MqUtilsNET.XML.XMLADOFileToDataSet(Upload("Computers_1-500.diff.xml")).Tables[0];
             Assert.Equal(new[] { "1_ORG", "2_ORG", "3_ORG" }, sent.Rows.Cast<DataRow>().Select(r => (string)r["tSID"]));
             Assert.Equal(new[] { "Computers_1-500.range.xml" }, Directory.GetFiles(connector.Configuration.OutputPath).Select(Path.GetFileName));
