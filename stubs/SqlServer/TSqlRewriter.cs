@@ -15,6 +15,7 @@ namespace SqlServer
         private static readonly Regex InsertNoInto = new Regex(@"^(\s*)INSERT\s+(?!INTO\b)", Opt);
         private static readonly Regex Clustered = new Regex(@"\b(PRIMARY\s+KEY|UNIQUE)\s+(NON)?CLUSTERED\b", Opt);
         private static readonly Regex BracketType = new Regex(@"\[(int|bigint|smallint|tinyint|bit|varchar|nvarchar|char|nchar|text|ntext|datetime|date|float|real|money|decimal|numeric)\]", Opt);
+        private static readonly Regex BitType = new Regex(@"\[bit\]", Opt);
         private static readonly Regex Top = new Regex(@"^(\s*SELECT\s+(DISTINCT\s+)?)TOP\s*\(?\s*(\d+)\s*\)?\s+", Opt);
 
         public static string Rewrite(string sql)
@@ -33,8 +34,9 @@ namespace SqlServer
             sql = Clustered.Replace(sql, "$1");
 
             // Type names written in brackets are identifiers in MariaDB.
+            // bit becomes tinyint(1), which reads back as bool as SQL Server's bit does.
             if (Regex.IsMatch(sql, @"^\s*(CREATE|ALTER)\s+TABLE\b", Opt))
-                sql = BracketType.Replace(sql, "$1");
+                sql = BracketType.Replace(BitType.Replace(sql, "tinyint(1)"), "$1");
 
             // SELECT TOP n ... becomes SELECT ... LIMIT n.
             Match top = Top.Match(sql);

@@ -40,6 +40,23 @@ namespace MqCenCore
         public ConfigurationItemManager Settings { get; }
 
         /// <summary>
+        /// The project of the template, or null when the program has none.
+        /// </summary>
+        public VNProject OpenProject(VNProject.ProjTemplate template)
+        {
+            return Projects.Get(template);
+        }
+
+        /// <summary>
+        /// The project of this name (any case), or null; projects are read once per session, so
+        /// the second argument changes nothing.
+        /// </summary>
+        public VNProject OpenProject(string projectName, bool reload)
+        {
+            return Projects.Get(projectName);
+        }
+
+        /// <summary>
         /// The record ID of the session's user in the users project; 0 when nobody logged on.
         /// </summary>
         public int GetUserID()

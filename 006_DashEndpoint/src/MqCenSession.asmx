@@ -1,0 +1,1 @@
+<%@ WebService Language="C#" CodeBehind="MqCenSession.asmx.cs" Class="DashEndpoint.MqCenSession" %>

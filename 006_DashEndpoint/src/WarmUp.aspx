@@ -1,0 +1,1 @@
+<%@ Page Language="C#" AutoEventWireup="true" CodeBehind="WarmUp.aspx.cs" Inherits="DashEndpoint.WarmUp" %>

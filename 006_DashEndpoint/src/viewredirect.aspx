@@ -1,0 +1,1 @@
+<%@ Page Language="C#" AutoEventWireup="true" CodeBehind="viewredirect.aspx.cs" Inherits="DashEndpoint.viewredirect" %>

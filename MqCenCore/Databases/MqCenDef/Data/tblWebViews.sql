@@ -1,0 +1,1 @@
+INSERT [dbo].[tblWebViews] ([nID], [nProjectID], [tName], [tURL]) VALUES (1, 15, 'Assets', '/views/assets.aspx')
