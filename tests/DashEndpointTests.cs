@@ -143,9 +143,9 @@ namespace Tests
         {
             Layout = "column1=1&column2=15&column3=";
             string html = Get("WidgetLibrary.aspx").Content.ReadAsStringAsync().Result;
-            Assert.Contains("id='ControlWidget1' class='libWidgetButtonDisabled'\n                        value='Required'", html);
-            Assert.Contains("id='ControlWidget15' class='libWidgetButtonUninstall'\n                        value='Remove'", html);
-            Assert.Contains("id='ControlWidget17' class='libWidgetButtonInstall'\n                        value='Add'", html);
+            Assert.Contains("id='ControlWidget1' class='libWidgetButtonDisabled' value='Required'", html);
+            Assert.Contains("id='ControlWidget15' class='libWidgetButtonUninstall' value='Remove'", html);
+            Assert.Contains("id='ControlWidget17' class='libWidgetButtonInstall' value='Add'", html);
             Assert.True(html.IndexOf("Assets by Location") < html.IndexOf("Lost Assets"));
         }
 

@@ -15,8 +15,8 @@
                     <img src='<%# Eval("LibraryImage") %>' alt="" />
                     <h3><%# Eval("Title") %></h3>
                     <p><%# Eval("Description") %></p>
-                    <input type="button" id='<%# Eval("buttonID") %>' class='<%# Eval("buttonClass") %>'
-                        value='<%# Eval("buttonTitle") %>' data-status='<%# Eval("Status") %>' onclick="dash.toggleWidget(this)" />
+                    <input type="button" id='<%# Eval("buttonID") %>' class='<%# Eval("buttonClass") %>' value='<%# Eval("buttonTitle") %>' data-status='<%# Eval("Status") %>'
+                        onclick="dash.toggleWidget(this)" />
                 </div>
             </ItemTemplate>
         </asp:Repeater>
