@@ -6,6 +6,7 @@ using MqRulesNET;
 using MqCenCore;
 using PROJECT = MqCenCore.VNProject.ProjTemplate;
 using IMAP = Chilkat.Imap;
+using Email = Chilkat.Email;
 
 namespace MqMailCheck
 {

@@ -5,6 +5,7 @@ using MqUtilsNET;
 using MqRulesNET;
 using MqCenCore;
 using IMAP = Chilkat.Imap;
+using Email = Chilkat.Email;
 using PROJECT = MqCenCore.VNProject.ProjTemplate;
 
 namespace MqMailCheck

@@ -23,8 +23,33 @@ namespace MqCenCore
             MailServicePollInterval,
             ProcessEmailAttachment,
             SendmailUsesSmtpDotNet,
+            SMTPEnableSsl,
+            SMTPEnableTLS,
+            SMTPHost,
+            SMTPLoginDomain,
+            SMTPOAuth2ConfigurationItem,
+            SMTPPassword,
+            SMTPPort,
+            SMTPUsername,
             SU_VNLOCALE,
             UseGoogleForAuthentication
+        }
+
+        /// <summary>
+        /// Settings of one project, rows of tblProjectProperties in the definitions database.
+        /// </summary>
+        public enum Property
+        {
+            MailIntegrationConnect,
+            MailIntegrationRead
+        }
+
+        /// <summary>
+        /// Kinds of configuration item, kept in the record's Type field.
+        /// </summary>
+        public enum ConfigurationItemType
+        {
+            HTTPProxy = 12
         }
 
         private readonly MqCensusSessionCore _session;
@@ -42,6 +67,28 @@ namespace MqCenCore
         public DtsRecord GetRecord(ConfigurationItem.RecordIDs id)
         {
             return GetRecord((int)id);
+        }
+
+        /// <summary>
+        /// The configuration item, or null when there is none with this ID of this type.
+        /// </summary>
+        public DtsRecord GetRecord(ConfigurationItemType type, int id)
+        {
+            DtsRecord record = GetRecord(id);
+            return record != null && record.GetFieldValueL(ConfigurationItem.DtsFields.Type) == (int)type ? record : null;
+        }
+
+        /// <summary>
+        /// The project's value of the property, or null when it has none.
+        /// </summary>
+        public object GetPropertyValue(Property property, VNProject project)
+        {
+            CyneZo.SQLStatementBuilder st = new CyneZo.SQLStatementBuilder();
+            st.Select("tValue", "tblProjectProperties");
+            st.AddEqualCondition("nProjectID", project.ID);
+            st.AddEqualCondition("tName", property.ToString());
+            System.Data.DataSet ds = _session.DataStore(CyneZo.VNDataStore.DataStoreType.cenDef).ExecuteQuery(st);
+            return ds != null && ds.Tables[0].Rows.Count > 0 ? ds.Tables[0].Rows[0][0] : null;
         }
 
         /// <summary>

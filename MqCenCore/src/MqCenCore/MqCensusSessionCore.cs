@@ -82,6 +82,14 @@ namespace MqCenCore
             }
         }
 
+        /// <summary>
+        /// Loads the project into the session.
+        /// </summary>
+        public void OpenProject(int id, bool reload)
+        {
+            Projects.Get(id);
+        }
+
         public void CloseSession()
         {
             _userID = 0;
@@ -139,7 +147,7 @@ namespace MqCenCore
     /// <summary>
     /// The session's projects, read from tblProjects and kept once opened.
     /// </summary>
-    public class ProjectCollection
+    public class ProjectCollection : IEnumerable<VNProject>
     {
         private readonly MqCensusSessionCore _session;
         private readonly Dictionary<int, VNProject> _projects = new Dictionary<int, VNProject>();
@@ -199,6 +207,44 @@ namespace MqCenCore
         public VNProject GetUsersProject()
         {
             return Get(VNProject.ProjTemplate.Users);
+        }
+
+        /// <summary>
+        /// The IDs of the projects that have the feature or service (tblProjectFeatures).
+        /// </summary>
+        public IEnumerable<int> GetProjectsToService(string serviceType)
+        {
+            SQLStatementBuilder st = new SQLStatementBuilder();
+            st.Select("nProjectID", "tblProjectFeatures");
+            st.AddEqualCondition("tFeature", serviceType);
+            st.Sort("nProjectID");
+            return IDs(st);
+        }
+
+        /// <summary>
+        /// Every project of tblProjects, in ID order.
+        /// </summary>
+        public IEnumerator<VNProject> GetEnumerator()
+        {
+            SQLStatementBuilder st = new SQLStatementBuilder();
+            st.Select("nID", "tblProjects");
+            st.Sort("nID");
+            foreach (int id in IDs(st))
+                yield return Get(id);
+        }
+
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
+        }
+
+        private List<int> IDs(SQLStatementBuilder st)
+        {
+            DataSet ds = _session.GetDatabase(MqCensusSessionCore.DEFINITIONS_DATABASE).ExecuteQuery(st);
+            List<int> ids = new List<int>();
+            foreach (DataRow row in ds.Tables[0].Rows)
+                ids.Add(MqCenUtils.IfNullL(row[0]));
+            return ids;
         }
 
         private VNDataRow Rows(SQLStatementBuilder st)

@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Linq;
 
 using CyneZo;
 
@@ -17,6 +18,8 @@ namespace MqCenCore
         /// </summary>
         public enum ProjTemplate
         {
+            HDTicket = 2,
+            HelpDesk = HDTicket,
             Action = 3,
             Users = 8,
             UserAccounts = Users,
@@ -57,6 +60,14 @@ namespace MqCenCore
             MainTable = MqUtilsNET.MqCenUtils.IfNull(row["tTable"]);
             _database = MqUtilsNET.MqCenUtils.IfNull(row["tDatabase"]);
             Records = new DtsRecordCollection(this);
+        }
+
+        /// <summary>
+        /// What a project can do, rows of tblProjectFeatures in the definitions database.
+        /// </summary>
+        public enum ProjectFeature
+        {
+            Email
         }
 
         public MqCensusSessionCore Session { get; }
@@ -131,6 +142,19 @@ namespace MqCenCore
         public int ExecuteNonQuery(SQLStatementBuilder st)
         {
             return DataStore().ExecuteNonQuery(st);
+        }
+
+        public bool SupportsFeature(ProjectFeature feature)
+        {
+            return Session.Projects.GetProjectsToService(feature.ToString()).Contains(ID);
+        }
+
+        /// <summary>
+        /// A folder of the temp folder for the project's passing files, such as mail attachments.
+        /// </summary>
+        public string DataFilesTempLocation
+        {
+            get { return System.IO.Path.Combine(System.IO.Path.GetTempPath(), "MqCenCore", "Project" + ID); }
         }
     }
 }

@@ -102,6 +102,27 @@ namespace MqUtilsNET
             return date.Date + time.TimeOfDay;
         }
 
+        /// <summary>
+        /// A secret stored protected for this machine (the base64 of its data-protection blob) as
+        /// plain text; "" when it cannot be read.
+        /// </summary>
+        public static string Decrypt(string value)
+        {
+            if (IsNullOrEmpty(value))
+                return "";
+            try
+            {
+                byte[] plain = System.Security.Cryptography.ProtectedData.Unprotect(Convert.FromBase64String(value), null,
+                    System.Security.Cryptography.DataProtectionScope.LocalMachine);
+                return System.Text.Encoding.UTF8.GetString(plain);
+            }
+            catch (Exception ex)
+            {
+                MqEventLog.LogError(ex);
+                return "";
+            }
+        }
+
         public static bool FieldExistsInRec(ADODB.Recordset recordset, string fieldName)
         {
             foreach (ADODB.Field field in recordset.Fields)

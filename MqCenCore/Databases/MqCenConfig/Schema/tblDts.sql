@@ -49,5 +49,13 @@ CREATE TABLE [dbo].[tblDts](
 	[SendmailUsesSmtpDotNet] [varchar](255) NULL,
 	[SU_VNLOCALE] [varchar](255) NULL,
 	[UseGoogleForAuthentication] [varchar](255) NULL,
+	[SMTPHost] [varchar](255) NULL,
+	[SMTPPort] [varchar](255) NULL,
+	[SMTPUsername] [varchar](255) NULL,
+	[SMTPPassword] [varchar](255) NULL,
+	[SMTPLoginDomain] [varchar](255) NULL,
+	[SMTPEnableSsl] [varchar](255) NULL,
+	[SMTPEnableTLS] [varchar](255) NULL,
+	[SMTPOAuth2ConfigurationItem] [varchar](255) NULL,
  CONSTRAINT [PK_tblDts] PRIMARY KEY CLUSTERED ([nID] ASC)
 )
