@@ -42,9 +42,10 @@ namespace MqMailCheck
             {
                 if (messageUIDList != null)
                 {
-                    // A new MailMan is created on every call, replacing any earlier one.
-                    // FetchAEmail falls back to it when imap is null.
-                    InitializeChilkatManager();
+                    // A MailMan is created when there is none yet (POP3 passes in the one it set
+                    // up). FetchAEmail falls back to it when imap is null.
+                    if (_chilkatMailManager == null)
+                        InitializeChilkatManager();
 
                     #region Get emails
                     // Counts from 1 so the log reads "message 1 of N".

@@ -216,10 +216,14 @@ namespace MqMailCheck
             var glob = new Chilkat.Global();
             if (glob.UnlockStatus != 2)
             {
-                // _keepSending takes its value from the unlock result here, and later branches can
-                // only set it to false, so a failed unlock stops every loop that checks
-                // KeepSending.
+                // _keepSending takes its value from the unlock result here (or is true when the
+                // process is already unlocked), and later branches can only set it to false, so a
+                // failed unlock stops every loop that checks KeepSending.
                 _keepSending = glob.UnlockBundle(MqChilkat.UNLOCK_CODE);
+            }
+            else
+            {
+                _keepSending = true;
             }
 
             MailMan newMail = new MailMan();
