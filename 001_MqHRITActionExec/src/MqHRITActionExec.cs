@@ -47,9 +47,9 @@ namespace MqHRITActionExec
                 // Termination handling runs first so that de-provisioning actions queued for newly
                 // terminated employees are part of the action list loaded further down in this
                 // same run.
-                CheckForNewlyTerminatedEmployees(actionProject.DataStore(CyneZo.VNDataStore.DataStoreType.Users),
+                CheckForNewlyTerminatedEmployees(actionProject.DataStore(CyneZo.VNDataStore.DataStoreType.Resources),
                     actionProject.DataStore(CyneZo.VNDataStore.DataStoreType.Actions),
-                    session.DataStore(CyneZo.VNDataStore.DataStoreType.Resources),
+                    session.DataStore(CyneZo.VNDataStore.DataStoreType.Users),
                     session); //#658
 
                 ExpiredAssets eav = new ExpiredAssets();
@@ -88,12 +88,12 @@ namespace MqHRITActionExec
                 MqEventLog.LogInformation("Call Set Assets Provisioned Status");
                 // An employee ID of 0 leaves out the per-employee filter, so every matching
                 // resource is checked, not just one employee's.
-                SetResourceProvisionedStatus(session, actionProject.DataStore(CyneZo.VNDataStore.DataStoreType.Users),
+                SetResourceProvisionedStatus(session, actionProject.DataStore(CyneZo.VNDataStore.DataStoreType.Resources),
                     actionProject.DataStore(CyneZo.VNDataStore.DataStoreType.Actions),
                     actionEventType.provisioning, 0);
 
                 MqEventLog.LogInformation("Call Set Assets De-provisioned Status");
-                SetResourceProvisionedStatus(session, actionProject.DataStore(CyneZo.VNDataStore.DataStoreType.Users),
+                SetResourceProvisionedStatus(session, actionProject.DataStore(CyneZo.VNDataStore.DataStoreType.Resources),
                     actionProject.DataStore(CyneZo.VNDataStore.DataStoreType.Actions),
                     actionEventType.deprovisioning, 0);
 
@@ -168,11 +168,6 @@ namespace MqHRITActionExec
         }
 
         
-        /// <summary>
-        /// Note the parameter order: the caller passes the Users store as resourcesDat, the Actions
-        /// store as actionsDat and the session Resources store as usersDB, and the queries below
-        /// run against those stores.
-        /// </summary>
         private void CheckForNewlyTerminatedEmployees(CyneZo.VNDataStore resourcesDat, CyneZo.VNDataStore actionsDat, CyneZo.VNDataStore usersDB,  MqCensusSessionCore session)
         {
             try
@@ -271,6 +266,12 @@ namespace MqHRITActionExec
                     MqEventLog.LogInformation("sql=" + sql);
 
                     int[] termEmpIDs = usersDB.Execute_GetIDs(sql);
+                    // The ended jobs are marked too: the steps below read the job table's Employment_Status.
+                    CyneZo.SQLStatementBuilder markJobs = new CyneZo.SQLStatementBuilder();
+                    markJobs.Start_Update(userJobTable);
+                    markJobs.AddUpdateSet("Employment_Status", (int)VNUser.UserStatus.Terminating);
+                    markJobs.AndToAllWhere(sql.Substring(sql.IndexOf("WHERE ") + 6));
+                    usersDB.ExecuteNonQuery(markJobs);
                     
                     // Enhancement #13 - MSiRLI-39899
                     FieldValueCollection htUpdate = new FieldValueCollection( session.Projects.GetUsersProject() );

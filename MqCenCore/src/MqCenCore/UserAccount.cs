@@ -3,7 +3,7 @@ namespace MqCenCore
     /// <summary>
     /// A person or an organization: a record of the users project.
     /// </summary>
-    public class UserAccount
+    public partial class UserAccount
     {
         public enum CategoryEnum
         {

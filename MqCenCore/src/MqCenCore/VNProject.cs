@@ -70,6 +70,14 @@ namespace MqCenCore
         }
 
         /// <summary>
+        /// The project as the host application's project object.
+        /// </summary>
+        public MqCenX20.CMqProject MqProject
+        {
+            get { return new MqCenX20.CMqProject(ID, Name); }
+        }
+
+        /// <summary>
         /// The table that holds the project's records.
         /// </summary>
         internal string MainTable { get; }

@@ -45,5 +45,8 @@ CREATE TABLE [dbo].[tblDts](
 	[UIDAcceptAsset] [varchar](255) NULL,
 	[UpdatedDate] [datetime] NULL,
 	[User_Confirmation] [datetime] NULL,
+	[nUsageType] [int] NULL,
+	[tShowInSummary] [int] NULL,
+	[Expiration_Date] [datetime] NULL,
  CONSTRAINT [PK_tblDts] PRIMARY KEY CLUSTERED ([nID] ASC)
 )
