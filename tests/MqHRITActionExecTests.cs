@@ -51,10 +51,10 @@ namespace Tests
             return t.Rows.Count == 0 ? null : t.Rows[0][0];
         }
 
-        private static void Job(int position, int title, DateTime end)
+        private static void Job(int position, int title, DateTime end, string status = "NULL")
         {
-            Sql("MqCenUsers", "INSERT INTO tblUser_Employment (nID, Job_Position, Job_Title, Department, Unit, End_Date, End_Time) VALUES (" +
-                EMP + ", " + position + ", " + title + ", 3, 4, '" + end.ToString("yyyy-MM-dd") + "', '1900-01-01 " + end.ToString("HH:mm:ss") + "')");
+            Sql("MqCenUsers", "INSERT INTO tblUser_Employment (nID, Job_Position, Job_Title, Department, Unit, End_Date, End_Time, Employment_Status) VALUES (" +
+                EMP + ", " + position + ", " + title + ", 3, 4, '" + end.ToString("yyyy-MM-dd") + "', '1900-01-01 " + end.ToString("HH:mm:ss") + "', " + status + ")");
         }
 
         private static void Action(int id, VNAction.ActionTypeEnum type, int eventType, string command = "", int prev = 0, int startInDays = 0)
@@ -64,16 +64,21 @@ namespace Tests
                 DateTime.Now.AddDays(startInDays).ToString("yyyy-MM-dd HH:mm:ss") + "', '" + command + "', 'Account %UserName%')");
         }
 
-        private static void Resource(int id, int actionID, int status, int role)
+        private static void Resource(int id, int actionID, int status, int role, int resStatus = 22)
         {
-            Sql("MqCenAssets", "INSERT INTO tblDts (nID, Name, Status, nUsageType, tShowInSummary) VALUES (" + id + ", 'Res " + id + "', 22, 1, -1)");
+            Sql("MqCenAssets", "INSERT INTO tblDts (nID, Name, Status, nUsageType, tShowInSummary) VALUES (" + id + ", 'Res " + id + "', " + resStatus + ", 1, -1)");
             Sql("MqCenAssets", "INSERT INTO tblActRes (nActID, nResID, nStatus) VALUES (" + actionID + ", " + id + ", " + status + ")");
             Sql("MqCenAssets", "INSERT INTO tblEmpRes (nEmpID, nResID, nRoleID) VALUES (" + EMP + ", " + id + ", " + role + ")");
         }
 
-        private static object ExecStatus(int actionID)
+        private static VNAction.ExecutionStatus ExecStatus(int actionID)
         {
-            return Value("MqCenActions", "SELECT nStatus FROM tblActionExec WHERE nActionID = " + actionID);
+            return (VNAction.ExecutionStatus)Convert.ToInt32(Value("MqCenActions", "SELECT nStatus FROM tblActionExec WHERE nActionID = " + actionID) ?? 0);
+        }
+
+        private CMqDataStore ActionsStore
+        {
+            get { return _session.Projects.Get(VNProject.ProjTemplate.Action).DataStore(VNDataStore.DataStoreType.Actions).MQDataStore; }
         }
 
         private static int ResourceStatus(int id)
@@ -92,9 +97,108 @@ namespace Tests
 
             Assert.Equal((int)VNUser.UserStatus.Terminating, Convert.ToInt32(Value("MqCenUsers", "SELECT Employment_Status FROM tblUser_Employment")));
             Assert.Equal((int)VNUser.UserStatus.Terminated, Convert.ToInt32(Value("MqCenUsers", "SELECT Status FROM tblUser WHERE nID = " + EMP)));
-            Assert.Equal((int)VNAction.ExecutionStatus.Terminated, Convert.ToInt32(ExecStatus(10)));
+            Assert.Equal(VNAction.ExecutionStatus.Terminated, ExecStatus(10));
             Assert.Equal("Exit code 0: off emp", Value("MqCenActions", "SELECT tResult FROM tblActionExec"));
             Assert.Equal((int)VNAsset.AssetProvisionStatus.Deprovisioned, ResourceStatus(500));
+        }
+
+        [Fact]
+        public void AddActionsToBeExecuted_QueuesTheEmployeesActionsOfTheEventOnce()
+        {
+            Action(11, VNAction.ActionTypeEnum.Manual, (int)actionEventType.provisioning);
+            Action(12, VNAction.ActionTypeEnum.Manual, (int)actionEventType.deprovisioning);
+            for (int i = 0; i < 2; i++)
+                _engine.AddActionsToBeExecuted(ActionsStore, ActionsStore, EMP, actionEventType.provisioning, this);
+            Assert.Equal(VNAction.ExecutionStatus.Pending, ExecStatus(11));
+            Assert.Equal(VNAction.ExecutionStatus.NotQueued, ExecStatus(12));
+            Assert.Equal(1L, Value("MqCenActions", "SELECT COUNT(*) FROM tblActionExec"));
+        }
+
+        [Fact]
+        public void AddActionsToBeExecutedByResource_QueuesTheResourcesActionsForTheStatus()
+        {
+            Action(13, VNAction.ActionTypeEnum.Manual, (int)actionEventType.deprovisioning);
+            Action(14, VNAction.ActionTypeEnum.Manual, (int)actionEventType.deprovisioning);
+            Resource(501, 13, (int)VNAsset.AssetProvisionStatus.Deprovisioned, 0);
+            Sql("MqCenAssets", "INSERT INTO tblActRes (nActID, nResID, nStatus) VALUES (14, 501, 22)");
+            _engine.AddActionsToBeExecutedByResource(null, null, 501, (int)VNAsset.AssetProvisionStatus.Deprovisioned, actionEventType.deprovisioning, this);
+            Assert.Equal(VNAction.ExecutionStatus.Pending, ExecStatus(13));
+            Assert.Equal(VNAction.ExecutionStatus.NotQueued, ExecStatus(14));
+            Assert.Equal((int)VNAsset.AssetProvisionStatus.DeprovisionFailed, ResourceStatus(501));
+        }
+
+        [Fact]
+        public void EndedJob_WhileAnotherIsActive_ReleasesOnlyTheEndedJobsOwnResources()
+        {
+            Job(ENDED_JOB, 1, DateTime.Now.AddMinutes(-1));
+            Job(OTHER_JOB, 2, DateTime.Now.AddYears(1), "1");
+            int[] roles = { ENDED_JOB, 1, 3, OTHER_JOB };
+            for (int i = 0; i < roles.Length; i++)
+            {
+                Action(30 + i, VNAction.ActionTypeEnum.Command, (int)VNAction.EventTypeEnum.Status, "true");
+                Resource(502 + i, 30 + i, (int)VNAsset.AssetProvisionStatus.Deprovisioned, roles[i]);
+            }
+            _engine.ExecuteActions(_session);
+            // The ended job's position and its own title go; the department it shares and the other job stay.
+            Assert.Equal(new[] { VNAction.ExecutionStatus.Terminated, VNAction.ExecutionStatus.Terminated, VNAction.ExecutionStatus.NotQueued, VNAction.ExecutionStatus.NotQueued },
+                new[] { ExecStatus(30), ExecStatus(31), ExecStatus(32), ExecStatus(33) });
+            Assert.Equal((int)VNAsset.AssetProvisionStatus.Deprovisioned, ResourceStatus(503));
+            Assert.Equal(22, ResourceStatus(504));
+            Assert.Equal(-1, Convert.ToInt32(Value("MqCenUsers", "SELECT Can_Log_In FROM tblUser WHERE nID = " + EMP)));
+        }
+
+        [Fact]
+        public void PendingActions_StartAfterTheirPrerequisiteAndNotBeforeTheirStartDate()
+        {
+            Sql("MqCenConfig", "UPDATE tblDts SET ExecuteMode = '0' WHERE nID = 1"); // Unknown runs as Bulk
+            Action(20, VNAction.ActionTypeEnum.Manual, 1);
+            Action(21, VNAction.ActionTypeEnum.Command, 1, "true", prev: 20);
+            Action(22, VNAction.ActionTypeEnum.Command, 1, "true", startInDays: 1);
+            new ExecutableActions(_session).AddToBeExecuted(new[] { 20, 21, 22 });
+
+            _engine.ExecuteActions(_session);
+            Assert.Equal(VNAction.ExecutionStatus.Running, ExecStatus(20));
+            Assert.Equal(VNAction.ExecutionStatus.Pending, ExecStatus(21));
+
+            Sql("MqCenActions", "UPDATE tblDts SET Action_Result = 1 WHERE nID = 20");
+            _engine.ExecuteActions(_session);
+            Assert.Equal(VNAction.ExecutionStatus.Terminated, ExecStatus(20));
+            Assert.Equal(VNAction.ExecutionStatus.Terminated, ExecStatus(21));
+            Assert.Equal(VNAction.ExecutionStatus.Pending, ExecStatus(22));
+        }
+
+        [Fact]
+        public void HelpDeskAction_OpensATicket_AndEndsWhenItIsClosed()
+        {
+            Action(40, VNAction.ActionTypeEnum.HelpDesk, 1);
+            new ExecutableActions(_session).AddToBeExecuted(new[] { 40 });
+            _engine.ExecuteActions(_session);
+            _engine.ExecuteActions(_session);
+            Assert.Equal(VNAction.ExecutionStatus.Running, ExecStatus(40));
+            DataTable ticket = Sql("MqCenHelpDesk", "SELECT nID, Description, Status, Action_ID FROM tblDts");
+            Assert.Single(ticket.Rows);
+            Assert.Equal(new object[] { "Account emp", 1, 40 }, new[] { ticket.Rows[0][1], ticket.Rows[0][2], ticket.Rows[0][3] });
+
+            Sql("MqCenHelpDesk", "UPDATE tblDts SET Status = 2");
+            _engine.ExecuteActions(_session);
+            Assert.Equal(VNAction.ExecutionStatus.Terminated, ExecStatus(40));
+        }
+
+        [Fact]
+        public void RequestedResource_IsProvisionedWhenItsActionsAndTheHiringApprovalAreDone()
+        {
+            Action(50, VNAction.ActionTypeEnum.Command, (int)VNAction.EventTypeEnum.Status, "true");
+            Action(51, VNAction.ActionTypeEnum.Approval, (int)actionEventType.provisioning);
+            Resource(510, 50, (int)VNAsset.AssetProvisionStatus.Provisioned, 0, (int)VNAsset.AssetProvisionStatus.Requested);
+            _engine.AddActionsToBeExecuted(ActionsStore, ActionsStore, EMP, actionEventType.provisioning, this);
+
+            _engine.ExecuteActions(_session);
+            Assert.Equal(VNAction.ExecutionStatus.Terminated, ExecStatus(50));
+            Assert.Equal((int)VNAsset.AssetProvisionStatus.Provisioning, ResourceStatus(510));
+
+            Sql("MqCenActions", "UPDATE tblDts SET Action_Result = 1 WHERE nID = 51");
+            _engine.ExecuteActions(_session);
+            Assert.Equal((int)VNAsset.AssetProvisionStatus.Provisioned, ResourceStatus(510));
         }
     }
 }
