@@ -70,7 +70,7 @@ namespace MqHRITActionExec
 
     public class MqHDTicket : MqTicket
     {
-        public const int HELPDESK_PROJECT_ID = 1;
+        public const int HELPDESK_PROJECT_ID = 4;
 
         protected override int TicketProjectID
         {
@@ -90,7 +90,7 @@ namespace MqHRITActionExec
 
     public class MqCMTicket : MqTicket
     {
-        public const int CHANGE_PROJECT_ID = 2;
+        public const int CHANGE_PROJECT_ID = 5;
 
         protected override int TicketProjectID
         {
