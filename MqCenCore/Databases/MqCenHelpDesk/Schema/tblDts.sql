@@ -5,5 +5,8 @@ CREATE TABLE [dbo].[tblDts](
 	[Description] [text] NULL,
 	[Requester_Email] [varchar](255) NULL,
 	[Date_Received] [datetime] NULL,
+	[Status] [int] NULL,
+	[Action_ID] [int] NULL,
+	[Requester] [int] NULL,
  CONSTRAINT [PK_tblDts] PRIMARY KEY CLUSTERED ([nID] ASC)
 )
