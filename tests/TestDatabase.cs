@@ -53,7 +53,7 @@ namespace Tests
     /// </summary>
     public sealed class ProgramDatabases
     {
-        public static readonly string[] Names = { "MqCenDef", "MqCenUsers", "MqCenAssets", "MqCenConfig" };
+        public static readonly string[] Names = { "MqCenDef", "MqCenUsers", "MqCenAssets", "MqCenConfig", "Licenses_mdb" };
 
         public ProgramDatabases()
         {

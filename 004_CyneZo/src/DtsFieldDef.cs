@@ -71,7 +71,7 @@ namespace CyneZo
     /// <summary>
     /// The fields of a project, read from tblDtsFields (nProjectID) of the definitions store.
     /// </summary>
-    public class FieldCollection
+    public partial class FieldCollection
     {
         private readonly List<Field> _fields = new List<Field>();
 

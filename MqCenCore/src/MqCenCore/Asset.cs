@@ -3,7 +3,7 @@ namespace MqCenCore
     /// <summary>
     /// A device or other asset: a record of the assets project.
     /// </summary>
-    public class Asset
+    public partial class Asset
     {
         /// <summary>
         /// The values of the Status field.
@@ -11,6 +11,7 @@ namespace MqCenCore
         public enum StatusLifeCycle
         {
             In_Stock = 1,
+            Deployed = 2,
             ForRepair = 3,
             Lost = 4
         }

@@ -11,7 +11,7 @@ namespace MqCenCore
     /// <summary>
     /// The records of a project: rows of its main table, keyed by nID.
     /// </summary>
-    public class DtsRecordCollection
+    public partial class DtsRecordCollection
     {
         private readonly VNProject _project;
 
@@ -112,7 +112,7 @@ namespace MqCenCore
     /// <summary>
     /// One record of a project, read from its row when first needed.
     /// </summary>
-    public class DtsRecord
+    public partial class DtsRecord
     {
         private DataRow _row;
         private bool _loaded;
@@ -193,7 +193,7 @@ namespace MqCenCore
         {
             FieldValueCollection values = new FieldValueCollection(Project);
             foreach (int id in fieldIDs)
-                values.Add(id, GetFieldValue(id));
+                values.Add(id, GetChoiceFieldValueAsID ? GetFieldValue(id) : ChoiceNameOf(id));
             return values;
         }
 

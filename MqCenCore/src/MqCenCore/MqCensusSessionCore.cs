@@ -13,7 +13,7 @@ namespace MqCenCore
     /// (tblProjects) and which database serves each kind of data store (tblDataStores; project 0
     /// for the program as a whole).
     /// </summary>
-    public class MqCensusSessionCore
+    public partial class MqCensusSessionCore
     {
         public const string DEFINITIONS_DATABASE = "MqCenDef";
 

@@ -10,7 +10,7 @@ namespace MqCenCore
     /// data stores. Its row in tblProjects of the definitions database names its database and its
     /// records table.
     /// </summary>
-    public class VNProject
+    public partial class VNProject
     {
         /// <summary>
         /// Projects by ID; the names callers use for one project share its ID.
@@ -64,9 +64,9 @@ namespace MqCenCore
         public string Name { get; }
         public DtsRecordCollection Records { get; }
 
-        public int TemplateID
+        public ProjTemplate TemplateID
         {
-            get { return ID; }
+            get { return (ProjTemplate)ID; }
         }
 
         /// <summary>

@@ -45,5 +45,6 @@ CREATE TABLE [dbo].[tblDts](
 	[UIDAcceptAsset] [varchar](255) NULL,
 	[UpdatedDate] [datetime] NULL,
 	[User_Confirmation] [datetime] NULL,
+	[Revision] [int] NULL,
  CONSTRAINT [PK_tblDts] PRIMARY KEY CLUSTERED ([nID] ASC)
 )

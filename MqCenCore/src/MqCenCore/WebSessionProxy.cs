@@ -1,0 +1,68 @@
+using System;
+using System.Web;
+using System.Web.SessionState;
+
+using MqUtilsNET;
+
+namespace MqCenCore
+{
+    /// <summary>
+    /// The core sessions of web requests. Each ASP.NET session keeps its own core session, opened
+    /// on first use as the user that the service logon-info file names (VNLogonInfoFile); a
+    /// request without session state gets one for itself alone.
+    /// </summary>
+    public static class WebSessionProxy
+    {
+        private const string KEY = "MqCenCore.WebSessionProxy:";
+
+        /// <summary>
+        /// The request's core session. Throws when the logon user cannot be found.
+        /// </summary>
+        public static MqCensusSessionCore Get(HttpRequestBase request)
+        {
+            HttpContext context = HttpContext.Current;
+            MqCensusSessionCore session = context.Items[KEY] as MqCensusSessionCore;
+            if (session != null)
+                return session;
+            string logonFile = VNLogonInfoFile.GetServiceLogonInfoFile();
+            HttpSessionState state = context.Session;
+            session = state?[KEY + logonFile] as MqCensusSessionCore;
+            if (session == null)
+            {
+                VNLogonInfoFile logon = new VNLogonInfoFile(logonFile);
+                session = new MqCensusSessionCore();
+                if (!session.OpenTrustedSession(logon.User, logon.CenSessionFile))
+                    throw new InvalidOperationException("WebSessionProxy: no session for user " + logon.User);
+                if (state != null)
+                    state[KEY + logonFile] = session;
+            }
+            context.Items[KEY] = session;
+            return session;
+        }
+
+        /// <summary>
+        /// Ends the request's use of its core session: the ASP.NET session keeps it for the next
+        /// request; one opened for this request alone is closed.
+        /// </summary>
+        public static void OnEndRequest(HttpRequestBase request)
+        {
+            HttpContext context = HttpContext.Current;
+            MqCensusSessionCore session = context.Items[KEY] as MqCensusSessionCore;
+            context.Items.Remove(KEY);
+            if (session != null && context.Session == null)
+                session.CloseSession();
+        }
+
+        /// <summary>
+        /// Closes the request's core session after an error and forgets it, so that the next
+        /// request opens a new one.
+        /// </summary>
+        public static void Close(HttpRequestBase request)
+        {
+            HttpContext context = HttpContext.Current;
+            (context.Items[KEY] as MqCensusSessionCore)?.CloseSession();
+            context.Items.Remove(KEY);
+            context.Session?.Remove(KEY + VNLogonInfoFile.GetServiceLogonInfoFile());
+        }
+    }
+}

@@ -1,0 +1,156 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Text;
+using CyneZo;
+using MqCenCore;
+using MqDBTools404;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// The web service (009) served by the README's start command on a free loopback port, working
+    /// as the service user of a logon file of the test's own.
+    /// </summary>
+    public sealed class ServiceCensusCoreHost : IDisposable
+    {
+        private readonly Process _host;
+        private readonly string _logon = Path.GetTempFileName();
+        public readonly string Url;
+
+        public ServiceCensusCoreHost()
+        {
+            Assert.True(new ProgramDatabases().Created);
+            File.WriteAllText(_logon, "[LogonInfo]\nUser=MqService\nCenSessionFile=" + SQLServerManager.SettingsFile + "\n");
+            string root = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(root, "MqCenCore.sln")))
+                root = Path.GetDirectoryName(root.TrimEnd('/'));
+            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            int port = ((IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            Url = "http://127.0.0.1:" + port + "/";
+            ProcessStartInfo start = new ProcessStartInfo("mono", "WebHost.exe \"" + Path.Combine(root, "009_ServiceCensusCore", "src", "ServiceCensusCore") + "\" " + port)
+            {
+                WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory,
+                UseShellExecute = false,
+                RedirectStandardOutput = true
+            };
+            start.EnvironmentVariables["MQCEN_LOGON_INFO"] = _logon;
+            start.EnvironmentVariables["MQCEN_SERVER_INI"] = SQLServerManager.SettingsFile;
+            _host = Process.Start(start);
+            _host.StandardOutput.ReadLine();
+        }
+
+        public void Dispose()
+        {
+            _host.Kill();
+            _host.WaitForExit();
+            File.Delete(_logon);
+        }
+    }
+
+    public class ServiceCensusCoreTests : IClassFixture<ServiceCensusCoreHost>
+    {
+        private readonly ServiceCensusCoreHost _host;
+        private readonly HttpClient _client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { Timeout = TimeSpan.FromMinutes(2) };
+        private readonly MqCensusSessionCore _session = new MqCensusSessionCore();
+        private readonly VNProject _assets;
+        private readonly VNDataStore _licenses = new VNDataStore(SQLServerManager.ConnectionString(""), SecurityToken.LICENSE_STORE);
+
+        public ServiceCensusCoreTests(ServiceCensusCoreHost host)
+        {
+            _host = host;
+            Assert.True(_session.OpenTrustedSession("MqService", ""));
+            _assets = _session.Projects.Get(VNProject.ProjTemplate.Asset);
+        }
+
+        /// <summary>
+        /// The token of a logon of the user (as the views' own logon page makes it), which the
+        /// client then carries.
+        /// </summary>
+        private LogonInfo LogOn(string user, int minutesAgo = 0)
+        {
+            LogonInfo info = new LogonInfo { LogonName = user };
+            Assert.True(new ViewSessionMgr().Logon(_licenses, info));
+            _licenses.ExecuteNonQuery("UPDATE tblLogons SET dtLastAccess = DATE_SUB(NOW(), INTERVAL " + minutesAgo + " MINUTE) WHERE nID = " + info.ID);
+            _client.DefaultRequestHeaders.Remove(SecurityToken.NAME);
+            _client.DefaultRequestHeaders.Add(SecurityToken.NAME, info.Token);
+            return info;
+        }
+
+        private HttpResponseMessage Send(string path, string json = null)
+        {
+            return json == null ? _client.GetAsync(_host.Url + path).Result
+                : _client.PostAsync(_host.Url + path, new StringContent(json, Encoding.UTF8, "application/json")).Result;
+        }
+
+        private string Text(string path, string json = null)
+        {
+            HttpResponseMessage response = Send(path, json);
+            Assert.Equal(HttpStatusCode.OK, response.StatusCode);
+            return response.Content.ReadAsStringAsync().Result;
+        }
+
+        private int NewAsset(string serial, int status = (int)Asset.StatusLifeCycle.In_Stock)
+        {
+            FieldValueCollection values = _assets.FieldValuesToSave();
+            values.Add(Asset.DtsFields.SerialNumber, serial);
+            values.Add(Asset.DtsFields.Status, status);
+            return _assets.Records.Create(values);
+        }
+
+        [Fact]
+        public void Logon_GivesATokenKeepsItAliveAndChecksIt()
+        {
+            LogonInfo caller = LogOn("portal");
+            Assert.Equal("", Text("Logon/Index?s=wrong&UN=ann"));
+            Assert.Equal("True", Text("Logon/UpdateSessionStatus?sessionID=" + caller.ID));
+            Assert.Equal("VNTrue", Text("Logon/ValidateToken?userName=portal"));
+            Assert.Equal("portal", Text("Logon/ValidateToken?userName=bob"));
+        }
+
+        [Fact]
+        public void Records_FindGetAndUpdate()
+        {
+            LogOn("portal");
+            int id = NewAsset("SN-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+            string serial = _assets.Records.GetRecord(id).GetFieldValueS(Asset.DtsFields.SerialNumber);
+            Assert.Contains("\"Data\":" + id, Text("ServiceCore/GetID?project=Assets", "{\"SearchInFields\":[15036],\"MatchKey\":\"" + serial + "\"}"));
+            Assert.Contains(serial, Text("ServiceCore/FindFirst?project=Assets", "{\"MatchKey\":\"" + serial + "\"}"));
+            Assert.Contains("\"Result\":true", Text("ServiceCore/UpdateFields", "{\"ProjectID\":\"Assets\",\"RecordIDs\":[" + id + "],\"FieldValues\":[{\"FieldID\":15024,\"Value\":\"X1\"}]}"));
+            Assert.Equal("X1", _assets.Records.GetRecord(id).GetFieldValueS(Asset.DtsFields.Model));
+            Assert.Contains("NoSuchStatus is not a choice of Status", Text("ServiceCore/UpdateFields", "{\"ProjectID\":\"Assets\",\"RecordIDs\":[" + id + "],\"FieldValues\":[{\"FieldID\":15040,\"Value\":\"NoSuchStatus\"}]}"));
+        }
+
+        [Fact]
+        public void Records_AddCheckInAndDeleteBatch()
+        {
+            LogOn("portal");
+            int user = int.Parse(Text("ServiceCore/Add?project=Users", "{\"FieldValues\":[{\"FieldID\":8041,\"Value\":\"web-user\"}]}"));
+            Assert.True(user > 0);
+            string serial = "SN-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            int asset = NewAsset(serial, (int)Asset.StatusLifeCycle.Deployed);
+            Assert.Contains("CIO_CHECKED:" + serial, Text("ServiceCore/CIOMultiple", "{\"Project\":\"Assets\",\"CheckOption\":1,\"DoApply\":1,\"Values\":[\"" + serial + "\",\"none\"]}"));
+            Assert.Contains("\"Result\":true", Text("ServiceCore/DeleteBatch", "{\"Project\":\"Assets\",\"RecordIDs\":[" + asset + "]}"));
+            string failed = Text("ServiceCore/DeleteBatch", "{\"Project\":\"Users\",\"RecordIDs\":[" + user + ",999999]}");
+            Assert.Contains("\"Result\":false", failed);
+            Assert.Contains("999999", failed);
+            Assert.Null(_session.Projects.GetUsersProject().Records.GetRecord(user));
+        }
+
+        [Fact]
+        public void Logon_AnExpiredTokenIsRefused()
+        {
+            LogonInfo caller = LogOn("portal", SecurityToken.TimeoutMinutes + 1);
+            Assert.Equal(HttpStatusCode.Unauthorized, Send("Logon/UpdateSessionStatus?sessionID=" + caller.ID).StatusCode);
+            _client.DefaultRequestHeaders.Remove(SecurityToken.NAME);
+            Assert.Equal(HttpStatusCode.Unauthorized, Send("ServiceCore/GetID?project=Assets", "{}").StatusCode);
+            Assert.Equal("7.50", Text("VNMathCalc/APlusB_Curr?V1=2.50&V2=5&L=en-US"));
+        }
+    }
+}
