@@ -11,6 +11,7 @@ namespace MqCenCore
         public enum StatusLifeCycle
         {
             In_Stock = 1,
+            Deployed = 2,
             ForRepair = 3,
             Lost = 4
         }

@@ -13,7 +13,7 @@ namespace MqCenCore
     /// (tblProjects) and which database serves each kind of data store (tblDataStores; project 0
     /// for the program as a whole).
     /// </summary>
-    public class MqCensusSessionCore
+    public partial class MqCensusSessionCore
     {
         public const string DEFINITIONS_DATABASE = "MqCenDef";
 
@@ -38,23 +38,6 @@ namespace MqCenCore
         public MqCenX20.IMqCenApp CenSessionApp { get; }
         public ProjectCollection Projects { get; }
         public ConfigurationItemManager Settings { get; }
-
-        /// <summary>
-        /// The project of the template, or null when the program has none.
-        /// </summary>
-        public VNProject OpenProject(VNProject.ProjTemplate template)
-        {
-            return Projects.Get(template);
-        }
-
-        /// <summary>
-        /// The project of this name (any case), or null; projects are read once per session, so
-        /// the second argument changes nothing.
-        /// </summary>
-        public VNProject OpenProject(string projectName, bool reload)
-        {
-            return Projects.Get(projectName);
-        }
 
         /// <summary>
         /// The record ID of the session's user in the users project; 0 when nobody logged on.
@@ -97,14 +80,6 @@ namespace MqCenCore
                 MqEventLog.LogError(ex);
                 return false;
             }
-        }
-
-        /// <summary>
-        /// Loads the project into the session.
-        /// </summary>
-        public void OpenProject(int id, bool reload)
-        {
-            Projects.Get(id);
         }
 
         public void CloseSession()

@@ -22,11 +22,10 @@ namespace MqCenCore
     }
 
     /// <summary>
-    /// Runs a project's saved queries. A query is a row of tblQueries in the definitions store: its
-    /// project and its condition (tWhere, SQL on the project's records table). Query 0 selects
-    /// every record.
+    /// Runs a project's saved queries (VNQuery: rows of tblSystemCustomQueries in the project's
+    /// store, whose tWhere is SQL on the project's records table). Query 0 selects every record.
     /// </summary>
-    public class MqQueryEngine
+    public partial class MqQueryEngine
     {
         private readonly VNProject _project;
 
@@ -36,18 +35,17 @@ namespace MqCenCore
         }
 
         /// <summary>
-        /// The condition of the project's query; "" for query 0. A query of another project or
-        /// none with this ID throws.
+        /// The condition of the project's query; "" for query 0. A query the project does not
+        /// have throws.
         /// </summary>
         public string GetQueryCondition(int queryID)
         {
             if (queryID == 0)
                 return "";
             SQLStatementBuilder st = new SQLStatementBuilder();
-            st.Select("tWhere", "tblQueries");
+            st.Select("tWhere", VNQueryCollection.TABLE);
             st.AddEqualCondition("nID", queryID);
-            st.AddEqualCondition("nProjectID", _project.ID);
-            DataSet ds = _project.DataStore(VNDataStore.DataStoreType.cenDef).ExecuteQuery(st);
+            DataSet ds = _project.DataStore().ExecuteQuery(st);
             if (ds.Tables[0].Rows.Count == 0)
                 throw new ArgumentException("Query " + queryID + " is not a query of project " + _project.Name);
             return MqCenUtils.IfNull(ds.Tables[0].Rows[0][0]);

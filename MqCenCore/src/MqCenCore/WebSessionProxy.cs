@@ -16,9 +16,15 @@ namespace MqCenCore
         private const string KEY = "MqCenCore.WebSessionProxy:";
 
         /// <summary>
-        /// The request's core session. A request without session state gets one for itself
+        /// The request's core session (the request itself is not read: the session comes from the
+        /// current context). A request without session state gets one for itself
         /// alone, which OnEndRequest closes. Throws when the logon user cannot be found.
         /// </summary>
+        public static MqCensusSessionCore Get(HttpRequestBase request)
+        {
+            return Get((HttpRequest)null);
+        }
+
         public static MqCensusSessionCore Get(HttpRequest request)
         {
             HttpContext context = HttpContext.Current;
@@ -46,6 +52,11 @@ namespace MqCenCore
         /// Ends the request's use of its core session: the ASP.NET session keeps it for the next
         /// request; one opened for this request alone is closed.
         /// </summary>
+        public static void OnEndRequest(HttpRequestBase request)
+        {
+            OnEndRequest((HttpRequest)null);
+        }
+
         public static void OnEndRequest(HttpRequest request)
         {
             HttpContext context = HttpContext.Current;
@@ -53,6 +64,18 @@ namespace MqCenCore
             context.Items.Remove(KEY);
             if (session != null && context.Session == null)
                 session.CloseSession();
+        }
+
+        /// <summary>
+        /// Closes the request's core session after an error and forgets it, so that the next
+        /// request opens a new one.
+        /// </summary>
+        public static void Close(HttpRequestBase request)
+        {
+            HttpContext context = HttpContext.Current;
+            (context.Items[KEY] as MqCensusSessionCore)?.CloseSession();
+            context.Items.Remove(KEY);
+            context.Session?.Remove(KEY + VNLogonInfoFile.GetServiceLogonInfoFile());
         }
 
         /// <summary>

@@ -8,23 +8,6 @@ using MqUtilsNET;
 namespace MqCenCore
 {
     /// <summary>
-    /// A web view: a page of the web application that shows a project's records.
-    /// </summary>
-    public class WebView
-    {
-        public WebView(VNProject project, int id)
-        {
-            Project = project;
-            ID = id;
-        }
-
-        public VNProject Project { get; }
-        public int ID { get; }
-        public string Name { get; internal set; } = "";
-        public string URL { get; internal set; } = "";
-    }
-
-    /// <summary>
     /// The web views the session's user may open: rows of tblWebViews in the definitions store
     /// (nID, nProjectID, tName, tURL), subject to MqSecurityManager's view security.
     /// </summary>
@@ -57,11 +40,7 @@ namespace MqCenCore
             DataRow row = GetAvailableViews().Rows.Cast<DataRow>().FirstOrDefault(r => MqCenUtils.IfNullL(r["nID"]) == viewID);
             if (row == null)
                 return null;
-            return new WebView(_session.Projects.Get(MqCenUtils.IfNullL(row["nProjectID"])), viewID)
-            {
-                Name = MqCenUtils.IfNull(row["tName"]),
-                URL = MqCenUtils.IfNull(row["tURL"])
-            };
+            return new WebView(_session.Projects.Get(MqCenUtils.IfNullL(row["nProjectID"])), viewID);
         }
 
         /// <summary>

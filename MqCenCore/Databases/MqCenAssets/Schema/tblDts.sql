@@ -48,5 +48,6 @@ CREATE TABLE [dbo].[tblDts](
 	[nUsageType] [int] NULL,
 	[tShowInSummary] [int] NULL,
 	[Expiration_Date] [datetime] NULL,
+	[Revision] [int] NULL,
  CONSTRAINT [PK_tblDts] PRIMARY KEY CLUSTERED ([nID] ASC)
 )
