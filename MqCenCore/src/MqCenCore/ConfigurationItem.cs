@@ -4,7 +4,7 @@ namespace MqCenCore
     /// A configuration item: a record of the configuration-item project, such as the program's
     /// global settings or an import rule.
     /// </summary>
-    public class ConfigurationItem
+    public partial class ConfigurationItem
     {
         public enum RecordIDs
         {

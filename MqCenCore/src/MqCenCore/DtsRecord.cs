@@ -11,7 +11,7 @@ namespace MqCenCore
     /// <summary>
     /// The records of a project: rows of its main table, keyed by nID.
     /// </summary>
-    public class DtsRecordCollection
+    public partial class DtsRecordCollection
     {
         private readonly VNProject _project;
 
@@ -112,7 +112,7 @@ namespace MqCenCore
     /// <summary>
     /// One record of a project, read from its row when first needed.
     /// </summary>
-    public class DtsRecord
+    public partial class DtsRecord
     {
         private DataRow _row;
         private bool _loaded;
@@ -216,7 +216,11 @@ namespace MqCenCore
                 st.AddField(column.Key, column.Value);
             st.AddEqualCondition("nID", ID);
             _loaded = false;
-            return Project.DataStore().ExecuteNonQuery(st) >= 0;
+            bool ok = Project.DataStore().ExecuteNonQuery(st) >= 0;
+            // Only configuration items keep the time their fields were written (DtsRecHistory).
+            if (ok && Project.ID == (int)VNProject.ProjTemplate.ConfigurationItem)
+                WriteHistory(values.List.Select(v => v.FieldID));
+            return ok;
         }
 
         public bool UpdateField(DeclaredDtsField field, object value)

@@ -53,7 +53,7 @@ namespace MqCenCore
     /// <summary>
     /// Field values of one project's record, to read or to save.
     /// </summary>
-    public class FieldValueCollection
+    public partial class FieldValueCollection
     {
         private readonly VNProject _project;
 

@@ -13,7 +13,7 @@ namespace MqCenCore
     /// (tblProjects) and which database serves each kind of data store (tblDataStores; project 0
     /// for the program as a whole).
     /// </summary>
-    public class MqCensusSessionCore
+    public partial class MqCensusSessionCore
     {
         public const string DEFINITIONS_DATABASE = "MqCenDef";
 
@@ -139,7 +139,7 @@ namespace MqCenCore
     /// <summary>
     /// The session's projects, read from tblProjects and kept once opened.
     /// </summary>
-    public class ProjectCollection
+    public partial class ProjectCollection
     {
         private readonly MqCensusSessionCore _session;
         private readonly Dictionary<int, VNProject> _projects = new Dictionary<int, VNProject>();

@@ -3,7 +3,7 @@ namespace MqCenCore
     /// <summary>
     /// A person or an organization: a record of the users project.
     /// </summary>
-    public class UserAccount
+    public partial class UserAccount
     {
         public enum CategoryEnum
         {
@@ -12,7 +12,8 @@ namespace MqCenCore
             Staff = 3,
             Teacher = 4,
             Teacher_Staff = 5,
-            Administrator = 6
+            Administrator = 6,
+            Organization = 7
         }
 
         public static class DtsFields

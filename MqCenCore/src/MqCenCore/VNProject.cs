@@ -10,7 +10,7 @@ namespace MqCenCore
     /// data stores. Its row in tblProjects of the definitions database names its database and its
     /// records table.
     /// </summary>
-    public class VNProject
+    public partial class VNProject
     {
         /// <summary>
         /// Projects by ID; the names callers use for one project share its ID.
@@ -39,7 +39,7 @@ namespace MqCenCore
             _28_Config_Import_Export = ConfigurationItem,
             ImportSource = ConfigurationItem,
             Accounts = 30,
-            AssetPlanCycleAndDisposal = 31,
+            AssetPlanCycleAndDisposal = Asset,
             Property = 32,
             RecordProfile = 33,
             Widgets = 40
@@ -64,9 +64,9 @@ namespace MqCenCore
         public string Name { get; }
         public DtsRecordCollection Records { get; }
 
-        public int TemplateID
+        public ProjTemplate TemplateID
         {
-            get { return ID; }
+            get { return (ProjTemplate)ID; }
         }
 
         /// <summary>

@@ -6,7 +6,7 @@ namespace MqUtilsNET
     /// <summary>
     /// Null-tolerant conversions of database values, used wherever rows are read.
     /// </summary>
-    public static class MqCenUtils
+    public static partial class MqCenUtils
     {
         public static bool IsNullOrEmpty(object value)
         {

@@ -1,6 +1,6 @@
 namespace MqUtilsNET
 {
-    public static class VNString
+    public static partial class VNString
     {
         /// <summary>
         /// A SQL string literal: the text in single quotes, with inner quotes doubled.
