@@ -85,22 +85,22 @@ namespace MqCenCore
         /// </summary>
         public static class RuleFields
         {
-            public static readonly DeclaredDtsField Name = new DeclaredDtsField(28101, "RuleName");
-            public static readonly DeclaredDtsField Enabled = new DeclaredDtsField(28102, "Enabled");
-            public static readonly DeclaredDtsField ImportEntity = new DeclaredDtsField(28103, "ImportEntity");
-            public static readonly DeclaredDtsField ServiceURL = new DeclaredDtsField(28104, "ServiceURL");
-            public static readonly DeclaredDtsField ImportNewItemsAndSync = new DeclaredDtsField(28105, "ImportNewItemsAndSync");
-            public static readonly DeclaredDtsField ImportAuthType = new DeclaredDtsField(28106, "ImportAuthType");
-            public static readonly DeclaredDtsField MaxToProcess = new DeclaredDtsField(28107, "MaxToProcess");
-            public static readonly DeclaredDtsField UniqueFields = new DeclaredDtsField(28108, "UniqueFields");
-            public static readonly DeclaredDtsField OnlySyncFields = new DeclaredDtsField(28109, "OnlySyncFields");
-            public static readonly DeclaredDtsField UpdateGroupsFromSource = new DeclaredDtsField(28110, "UpdateGroupsFromSource");
-            public static readonly DeclaredDtsField IntervalInMinutes = new DeclaredDtsField(28111, "IntervalInMinutes");
-            public static readonly DeclaredDtsField AutoRun = new DeclaredDtsField(28112, "AutoRun");
-            public static readonly DeclaredDtsField Total_Added = new DeclaredDtsField(28113, "Total_Added");
-            public static readonly DeclaredDtsField Total_Synchronized = new DeclaredDtsField(28114, "Total_Synchronized");
-            public static readonly DeclaredDtsField Total_Errors = new DeclaredDtsField(28115, "Total_Errors");
-            public static readonly DeclaredDtsField LastRunStatus = new DeclaredDtsField(28116, "LastRunStatus");
+            public static readonly DeclaredDtsField Name = new DeclaredDtsField(28301, "RuleName");
+            public static readonly DeclaredDtsField Enabled = new DeclaredDtsField(28302, "Enabled");
+            public static readonly DeclaredDtsField ImportEntity = new DeclaredDtsField(28303, "ImportEntity");
+            public static readonly DeclaredDtsField ServiceURL = new DeclaredDtsField(28304, "ServiceURL");
+            public static readonly DeclaredDtsField ImportNewItemsAndSync = new DeclaredDtsField(28305, "ImportNewItemsAndSync");
+            public static readonly DeclaredDtsField ImportAuthType = new DeclaredDtsField(28306, "ImportAuthType");
+            public static readonly DeclaredDtsField MaxToProcess = new DeclaredDtsField(28307, "MaxToProcess");
+            public static readonly DeclaredDtsField UniqueFields = new DeclaredDtsField(28308, "UniqueFields");
+            public static readonly DeclaredDtsField OnlySyncFields = new DeclaredDtsField(28309, "OnlySyncFields");
+            public static readonly DeclaredDtsField UpdateGroupsFromSource = new DeclaredDtsField(28310, "UpdateGroupsFromSource");
+            public static readonly DeclaredDtsField IntervalInMinutes = new DeclaredDtsField(28311, "IntervalInMinutes");
+            public static readonly DeclaredDtsField AutoRun = new DeclaredDtsField(28312, "AutoRun");
+            public static readonly DeclaredDtsField Total_Added = new DeclaredDtsField(28313, "Total_Added");
+            public static readonly DeclaredDtsField Total_Synchronized = new DeclaredDtsField(28314, "Total_Synchronized");
+            public static readonly DeclaredDtsField Total_Errors = new DeclaredDtsField(28315, "Total_Errors");
+            public static readonly DeclaredDtsField LastRunStatus = new DeclaredDtsField(28316, "LastRunStatus");
         }
 
         public const string TBL_MAPPED_FIELDS = "tblImportMappedFields";

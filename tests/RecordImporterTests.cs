@@ -1,0 +1,120 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using CyneZo;
+using MqCenCore;
+using RecordImporter;
+using Xunit;
+
+namespace Tests
+{
+    public class RecordImporterTests : IClassFixture<ProgramDatabases>, IDisposable
+    {
+        private readonly MqCensusSessionCore _session = new MqCensusSessionCore();
+        private readonly string _data = Path.Combine(Path.GetTempPath(), "mqcen-data-" + Guid.NewGuid().ToString("N"));
+
+        public RecordImporterTests(ProgramDatabases databases)
+        {
+            Assert.True(databases.Created);
+            Environment.SetEnvironmentVariable("MQCEN_DATA", _data);
+        }
+
+        public void Dispose()
+        {
+            Environment.SetEnvironmentVariable("MQCEN_DATA", null);
+            if (Directory.Exists(_data))
+                Directory.Delete(_data, true);
+        }
+
+        /// <summary>
+        /// An import rule record with its mappings ("column=fieldID", a leading * to create missing
+        /// choices) and default values.
+        /// </summary>
+        internal static int AddRule(MqCensusSessionCore session, ImportRule.ImportEntityType entity, ImportRule.SourceSystemType source,
+            string[] mappings, Action<FieldValueCollection> more = null, Dictionary<int, string> defaults = null)
+        {
+            VNProject config = session.Projects.Get(VNProject.ProjTemplate.ConfigurationItem);
+            FieldValueCollection values = config.FieldValuesToSave();
+            values.Add(ImportRule.RuleFields.Name, source + " rule");
+            values.Add(ImportRule.RuleFields.Enabled, 1);
+            values.Add(ImportRule.RuleFields.AutoRun, 1);
+            values.Add(ImportRule.RuleFields.ImportEntity, (int)entity);
+            values.Add(ConfigurationItem.DtsFields.SourceType, (int)source);
+            more?.Invoke(values);
+            int id = config.Records.Create(values);
+            VNDataStore ds = session.DataStore(VNDataStore.DataStoreType.Config);
+            foreach (string mapping in mappings)
+            {
+                string[] parts = mapping.TrimStart('*').Split('=');
+                ds.ExecuteNonQuery("INSERT INTO tblImportMappedFields (nID, nImportRuleID, tExternalFieldName, nFieldID, fCreateChoiceValIfMissing, fDisabled) VALUES ("
+                    + (ds.GetTable("tblImportMappedFields").GetMax("nID") + 1) + ", " + id + ", '" + parts[0] + "', " + parts[1] + ", " + (mapping.StartsWith("*") ? 1 : 0) + ", 0)");
+            }
+            foreach (KeyValuePair<int, string> df in defaults ?? new Dictionary<int, string>())
+                ds.ExecuteNonQuery("INSERT INTO tblImportDefaultValues (nID, nImportRuleID, nFieldID, tDefaultValue) VALUES ("
+                    + (ds.GetTable("tblImportDefaultValues").GetMax("nID") + 1) + ", " + id + ", " + df.Key + ", '" + df.Value + "')");
+            return id;
+        }
+
+        internal static void DeleteRule(MqCensusSessionCore session, int id)
+        {
+            VNDataStore ds = session.DataStore(VNDataStore.DataStoreType.Config);
+            ds.ExecuteNonQuery("DELETE FROM tblImportMappedFields WHERE nImportRuleID = " + id);
+            ds.ExecuteNonQuery("DELETE FROM tblImportDefaultValues WHERE nImportRuleID = " + id);
+            ds.ExecuteNonQuery("DELETE FROM tblDts WHERE nID = " + id);
+        }
+
+        internal static void DeleteWhere(MqCensusSessionCore session, VNProject.ProjTemplate project, string where)
+        {
+            VNProject p = session.Projects.Get(project);
+            List<string> errors = null;
+            p.Records.Delete(p.Records.GetIDs(where), ref errors);
+        }
+
+        private string DropFile(int ruleID, string name, string text)
+        {
+            string folder = Path.Combine(VIZORInstallationPaths.ExternalImportsFolder(), ruleID.ToString());
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, name), text);
+            return folder;
+        }
+
+        private static string F(DeclaredDtsField field)
+        {
+            return field.ID.ToString();
+        }
+
+        [Fact]
+        public void ExcelImporter_ImportUsers_CreatesUsersFromTheRuleFolderFile_ConvertsLocationAndOrganization_AndBacksUp()
+        {
+            int loc = new VNLocation(_session, 0) { ShortName = "North School", Level = VNLocation.LevelEnum.School }.Add();
+            int rule = AddRule(_session, ImportRule.ImportEntityType.Users, ImportRule.SourceSystemType.Excel,
+                new[] { "Login=" + F(UserAccount.DtsFields.UserName), "Emp=" + F(UserAccount.DtsFields.ExternalID_Excel),
+                    "*Company=" + F(UserAccount.DtsFields.Organization), "Site=" + F(UserAccount.DtsFields.Location) });
+            // Last_Name and Email_1 are mapped by their column names.
+            string folder = DropFile(rule, "staff.csv", "Login,Emp,Last_Name,Email_1,Company,Site\nxl.kim,E1,Kim,kim@school.org,Acme Ltd,North School\nxl.lee,E2,Lee,lee@school.org,,\n");
+            try
+            {
+                new ExcelImporter(_session).ImportUsers(false);
+
+                UserAccount kim = _session.UserAccounts.FirstWithExternalID_Excel("E1");
+                Assert.Equal("xl.kim", kim.DtsRecUser.GetFieldValueS(UserAccount.DtsFields.UserName));
+                Assert.Equal("kim@school.org", kim.DtsRecUser.GetFieldValueS(UserAccount.DtsFields.Email_1));
+                Assert.Equal(loc, kim.DtsRecUser.GetFieldValueL(UserAccount.DtsFields.Location));
+                Assert.Equal(_session.Organizations.Get("Acme Ltd").ID, kim.DtsRecUser.GetFieldValueL(UserAccount.DtsFields.Organization));
+                Assert.Equal(new[] { "Users" }, kim.GetGroups());
+                Assert.Equal("Lee", _session.UserAccounts.FirstWithExternalID_Excel("E2").DtsRecUser.GetFieldValueS(UserAccount.DtsFields.Last_Name));
+                Assert.False(File.Exists(Path.Combine(folder, "staff.csv")));
+                Assert.Single(Directory.GetFiles(folder, "staff_*.csv.bak"));
+                ImportRule done = new ImportRule(_session, rule);
+                Assert.Equal(2, done.DtsRecord.GetFieldValueL(ImportRule.RuleFields.Total_Added));
+                Assert.Contains("was imported", done.DtsRecord.GetFieldValueS(ConfigurationItem.DtsFields.Log));
+            }
+            finally
+            {
+                DeleteRule(_session, rule);
+                DeleteWhere(_session, VNProject.ProjTemplate.Users, "ExternalID_Excel IN ('E1','E2') OR Full_Name = 'Acme Ltd'");
+            }
+        }
+    }
+}
