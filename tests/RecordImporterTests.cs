@@ -9,13 +9,47 @@ using Xunit;
 
 namespace Tests
 {
-    public class RecordImporterTests : IClassFixture<ProgramDatabases>, IDisposable
+    /// <summary>
+    /// The services' stand-in (stubs/Servers) on a free loopback port, serving tests/data/servers.json.
+    /// </summary>
+    public sealed class StandInServers : IDisposable
+    {
+        private readonly System.Diagnostics.Process _process;
+
+        public StandInServers()
+        {
+            System.Net.Sockets.TcpListener probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            string dir = AppDomain.CurrentDomain.BaseDirectory;
+            _process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono",
+                "\"" + Path.Combine(dir, "Servers.exe") + "\" \"" + Path.Combine(dir, "data", "servers.json") + "\" " + port)
+            { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true });
+            _process.StandardOutput.ReadLine();
+            Url = "http://127.0.0.1:" + port + "/";
+        }
+
+        public string Url { get; }
+
+        public void Dispose()
+        {
+            _process.StandardInput.Close();
+            if (!_process.WaitForExit(5000))
+                _process.Kill();
+        }
+    }
+
+    public class RecordImporterTests : IClassFixture<ProgramDatabases>, IClassFixture<StandInServers>, IDisposable
     {
         private readonly MqCensusSessionCore _session = new MqCensusSessionCore();
         private readonly string _data = Path.Combine(Path.GetTempPath(), "mqcen-data-" + Guid.NewGuid().ToString("N"));
 
-        public RecordImporterTests(ProgramDatabases databases)
+        private readonly StandInServers _servers;
+
+        public RecordImporterTests(ProgramDatabases databases, StandInServers servers)
         {
+            _servers = servers;
             Assert.True(databases.Created);
             Environment.SetEnvironmentVariable("MQCEN_DATA", _data);
         }
@@ -115,6 +149,56 @@ namespace Tests
                 DeleteRule(_session, rule);
                 DeleteWhere(_session, VNProject.ProjTemplate.Users, "ExternalID_Excel IN ('E1','E2') OR Full_Name = 'Acme Ltd'");
             }
+        }
+    
+        [Fact]
+        public void JAMFImporter_SyncAll_ImportsComputersAsAssets_AndReusesTheSavedToken()
+        {
+            int user = _session.Projects.GetUsersProject().Records.Create(UserValues("j.doe"));
+            int rule = AddRule(_session, ImportRule.ImportEntityType.Assets, ImportRule.SourceSystemType.JAMF, new string[0], v =>
+            {
+                v.Add(ImportRule.RuleFields.ServiceURL, _servers.Url);
+                v.Add(ConfigurationItem.DtsFields.Username, "api");
+                v.Add(ConfigurationItem.DtsFields.Password, Convert.ToBase64String(System.Security.Cryptography.ProtectedData.Protect(
+                    System.Text.Encoding.UTF8.GetBytes("jamf-pass"), null, System.Security.Cryptography.DataProtectionScope.CurrentUser)));
+                v.Add(ConfigurationItem.DtsFields.EntitiesToSynchronize, "Computers;Mobile Devices");
+            });
+            try
+            {
+                new JAMFImporter(_session).SyncAll(true);
+
+                VNProject assets = _session.Projects.Get(VNProject.ProjTemplate.Asset);
+                DtsRecord lab = assets.Records.GetRecordWithAnyKey("U-1", Asset.DtsFields.ExternalID.ID);
+                Assert.Equal("C02AAA", lab.GetFieldValueS(Asset.DtsFields.SerialNumber));
+                Assert.Equal((int)MqUtilsNET.Basic.AssetTypes.Computer, lab.GetFieldValueL(Asset.DtsFields.AssetType));
+                Assert.Equal(user, lab.GetFieldValueL(Asset.DtsFields.Allocated_To_Person));
+                Assert.Equal(rule, lab.GetFieldValueL(Asset.DtsFields.IntegrationSource));
+                Assert.Equal((int)MqUtilsNET.Basic.AssetTypes.Laptop, assets.Records.GetRecordWithAnyKey("U-2", Asset.DtsFields.ExternalID.ID).GetFieldValueL(Asset.DtsFields.AssetType));
+                Assert.Equal(3, assets.Records.GetIDs("IntegrationSource = " + rule).Length);
+
+                // A second run takes the token saved on the rule; one with an expired date gets a new one.
+                ImportRule saved = new ImportRule(_session, rule);
+                string token = saved.DtsRecord.GetFieldValueS(ConfigurationItem.DtsFields.AccessToken);
+                Assert.NotEqual("", token);
+                new JAMFImporter(_session).SyncAll(true);
+                Assert.Equal(token, saved.DtsRecord.GetFieldValueS(ConfigurationItem.DtsFields.AccessToken));
+                saved.DtsRecord.UpdateField(ConfigurationItem.DtsFields.ExpirationDate, DateTime.Today.AddDays(-1));
+                new JAMFImporter(_session).SyncAll(true);
+                Assert.NotEqual(token, saved.DtsRecord.GetFieldValueS(ConfigurationItem.DtsFields.AccessToken));
+            }
+            finally
+            {
+                DeleteRule(_session, rule);
+                DeleteWhere(_session, VNProject.ProjTemplate.Asset, "IntegrationSource = " + rule);
+                DeleteWhere(_session, VNProject.ProjTemplate.Users, "nID = " + user);
+            }
+        }
+
+        private FieldValueCollection UserValues(string userName)
+        {
+            FieldValueCollection values = _session.Projects.GetUsersProject().FieldValuesToSave();
+            values.Add(UserAccount.DtsFields.UserName, userName);
+            return values;
         }
     }
 }

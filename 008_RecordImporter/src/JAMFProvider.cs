@@ -165,7 +165,7 @@ namespace RecordImporter
              MqEventLog.LogInformation("Response success");
              // The expiry string is parsed with a fixed culture so that it does not depend on the
              // server locale.
-             CultureInfo provider = new CultureInfo("EN-EN");
+             CultureInfo provider = CultureInfo.InvariantCulture;
              Expires = DateTime.Parse(o.GetValue("expires").ToString(), provider);
              // The raw expiry string is saved, not the parsed value, and CheckandSetToken later
              // reads it back as a date.

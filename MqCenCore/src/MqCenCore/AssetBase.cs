@@ -5,8 +5,8 @@ using CyneZo;
 namespace MqCenCore
 {
     /// <summary>
-    /// A device to import into the assets project: its key values and the other field values to
-    /// write (AdditionalData).
+    /// A device to import into the assets project: the field values to write (AdditionalData), of
+    /// which the key values are also properties.
     /// </summary>
     public class AssetBase
     {
@@ -16,15 +16,16 @@ namespace MqCenCore
         }
 
         public int ID { get; set; }
-        public string Name { get; set; } = "";
-        public string SerialNumber { get; set; } = "";
-        public string AssetTag { get; set; } = "";
-        public int AssetType { get; set; }
-        public string ExternalID { get; set; } = "";
-        public string PrimaryUser { get; set; } = "";
-        public int AllocatedToPerson { get; set; }
-        public string ToDoActions { get; set; } = "";
         public FieldValueCollection AdditionalData { get; set; }
+
+        public string Name { get { return AdditionalData.GetValueS(Asset.DtsFields.Name); } set { AdditionalData.Add(Asset.DtsFields.Name, value); } }
+        public string SerialNumber { get { return AdditionalData.GetValueS(Asset.DtsFields.SerialNumber); } set { AdditionalData.Add(Asset.DtsFields.SerialNumber, value); } }
+        public string AssetTag { get { return AdditionalData.GetValueS(Asset.DtsFields.AssetTag); } set { AdditionalData.Add(Asset.DtsFields.AssetTag, value); } }
+        public int AssetType { get { return AdditionalData.GetValueL(Asset.DtsFields.AssetType); } set { AdditionalData.Add(Asset.DtsFields.AssetType, value); } }
+        public string ExternalID { get { return AdditionalData.GetValueS(Asset.DtsFields.ExternalID); } set { AdditionalData.Add(Asset.DtsFields.ExternalID, value); } }
+        public string PrimaryUser { get { return AdditionalData.GetValueS(Asset.DtsFields.Primary_User); } set { AdditionalData.Add(Asset.DtsFields.Primary_User, value); } }
+        public int AllocatedToPerson { get { return AdditionalData.GetValueL(Asset.DtsFields.Allocated_To_Person); } set { AdditionalData.Add(Asset.DtsFields.Allocated_To_Person, value); } }
+        public string ToDoActions { get { return AdditionalData.GetValueS(Asset.DtsFields.ToDoActions); } set { AdditionalData.Add(Asset.DtsFields.ToDoActions, value); } }
     }
 
     /// <summary>

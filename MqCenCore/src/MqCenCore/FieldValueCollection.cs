@@ -150,6 +150,9 @@ namespace MqCenCore
                         MqEventLog.LogWarning("FieldValueCollection, " + dbValue + " is not a choice of " + field.Name);
                     dbValue = id == ChoiceTable.ID_NotFound ? null : (object)id;
                 }
+                // SQL Server reads date text (ISO 8601 too) into a date column itself; MariaDB does not.
+                if (field.DataType == DataType.DateTime && dbValue is string && (string)dbValue != "")
+                    dbValue = DateTime.Parse((string)dbValue, System.Globalization.CultureInfo.InvariantCulture);
                 if (dbValue is string && (string)dbValue == "" && field.DataType != DataType.Text)
                     dbValue = null;
                 columns.Add(new KeyValuePair<string, object>(field.Name, dbValue));

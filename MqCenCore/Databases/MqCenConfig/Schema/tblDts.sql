@@ -20,7 +20,7 @@ CREATE TABLE [dbo].[tblDts](
 	[MaximumItems] [int] NULL,
 	[Method] [varchar](255) NULL,
 	[Organization] [int] NULL,
-	[Password] [varchar](255) NULL,
+	[Password] [varchar](1000) NULL,
 	[Planned_End_Date] [datetime] NULL,
 	[Port] [int] NULL,
 	[RefreshToken] [text] NULL,
