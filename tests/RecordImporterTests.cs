@@ -194,6 +194,76 @@ namespace Tests
             }
         }
 
+        [Fact]
+        public void OneRosterConnector_ImportUsers_ImportsStudentsAndStaffPerSchool_WithLocationsAndGroups()
+        {
+            DtsRecord global = _session.Settings.GetRecord(ConfigurationItem.RecordIDs.Global);
+            global.UpdateField(ConfigurationItem.DtsFields.TypesToImport_OneRoster, "Students;Staff");
+            int rule = AddRule(_session, ImportRule.ImportEntityType.Users, ImportRule.SourceSystemType.OneRoster,
+                new[] { "sourceId=" + F(UserAccount.DtsFields.ExternalID), "username=" + F(UserAccount.DtsFields.UserName),
+                    "familyName=" + F(UserAccount.DtsFields.Last_Name), "email=" + F(UserAccount.DtsFields.Email_1) }, v =>
+                {
+                    v.Add(ImportRule.RuleFields.ServiceURL, _servers.Url);
+                    v.Add(ConfigurationItem.DtsFields.ClientID, "or-client");
+                    v.Add(ConfigurationItem.DtsFields.SecretKey, "or-secret");
+                });
+            try
+            {
+                new OneRosterConnector().ImportUsers(_session);
+
+                UserAccount ann = _session.UserAccounts.FirstWithExternalID("st1");
+                Assert.Equal("ann.o", ann.DtsRecUser.GetFieldValueS(UserAccount.DtsFields.UserName));
+                Assert.Equal("Student", ann.DtsRecUser.GetFieldValueS(UserAccount.DtsFields.Category));
+                Assert.Contains("Students", ann.GetGroups());
+                Assert.Contains("Teachers", _session.UserAccounts.FirstWithExternalID("t1").GetGroups());
+                Assert.NotNull(_session.UserAccounts.FirstWithExternalID("st4"));
+                Assert.NotNull(_session.Locations.GetByShortName("Elm School"));
+                Assert.Equal((int)ImportRule.ImportStatus.Success, new ImportRule(_session, rule).DtsRecord.GetFieldValueL(ImportRule.RuleFields.LastRunStatus));
+            }
+            finally
+            {
+                global.UpdateField(ConfigurationItem.DtsFields.TypesToImport_OneRoster, "");
+                DeleteRule(_session, rule);
+                DeleteWhere(_session, VNProject.ProjTemplate.Users, "ExternalID IN ('st1','st2','st3','st4','t1')");
+            }
+        }
+
+        [Fact]
+        public void PowerSchoolConnector_ImportUsers_ImportsTheDistrictStaffAndActiveStudents_WithExtensionFields()
+        {
+            DtsRecord settings = _session.Settings.GetRecord(ConfigurationItem.RecordIDs.ImportRule);
+            settings.UpdateField(ConfigurationItem.DtsFields.TypesToImport_PowerSchool, "Students;Staff");
+            int rule = AddRule(_session, ImportRule.ImportEntityType.Users, ImportRule.SourceSystemType.PowerSchool,
+                new[] { "id=" + F(UserAccount.DtsFields.ExternalID_PowerSchool), "name.last_name=" + F(UserAccount.DtsFields.Last_Name),
+                    "contact_info.email=" + F(UserAccount.DtsFields.Email_1), "emails.work_email=" + F(UserAccount.DtsFields.Email_1),
+                    "EXT.u_students_extension.locker=" + F(UserAccount.DtsFields.Lunch_ID) }, v =>
+                {
+                    v.Add(ImportRule.RuleFields.ServiceURL, _servers.Url);
+                    v.Add(ConfigurationItem.DtsFields.ClientID, "ps-client");
+                    v.Add(ConfigurationItem.DtsFields.SecretKey, "ps-secret");
+                });
+            try
+            {
+                new PowerSchoolConnector().ImportUsers(_session);
+
+                OrganizationAccount district = _session.Organizations.FindWithExternalID_Powerschool("D-UUID-1");
+                Assert.Equal("River District", district.Name);
+                UserAccount al = _session.UserAccounts.FirstWithExternalID_PowerSchool("s101");
+                Assert.Equal("Active", al.DtsRecUser.GetFieldValueS(UserAccount.DtsFields.Last_Name));
+                Assert.Equal("L-12", al.DtsRecUser.GetFieldValueS(UserAccount.DtsFields.Lunch_ID));
+                Assert.Equal(district.ID, al.DtsRecUser.GetFieldValueL(UserAccount.DtsFields.Organization));
+                Assert.NotNull(_session.UserAccounts.FirstWithExternalID_PowerSchool("s102"));
+                Assert.Null(_session.UserAccounts.FirstWithExternalID_PowerSchool("s103"));
+                Assert.Contains("Teachers", _session.UserAccounts.FirstWithExternalID_PowerSchool("t91").GetGroups());
+            }
+            finally
+            {
+                settings.UpdateField(ConfigurationItem.DtsFields.TypesToImport_PowerSchool, "");
+                DeleteRule(_session, rule);
+                DeleteWhere(_session, VNProject.ProjTemplate.Users, "ExternalID_PowerSchool IS NOT NULL");
+            }
+        }
+
         private FieldValueCollection UserValues(string userName)
         {
             FieldValueCollection values = _session.Projects.GetUsersProject().FieldValuesToSave();
