@@ -105,10 +105,7 @@ namespace RecordImporter
             MqEventLog.LogInformation("Starting with the Tennant:" + _rule.TenantID + " clientID:" + _rule.ClientID);
             ClientSecretCredential clientSecretCredential = null;
             
-            TokenCredentialOptions options = new TokenCredentialOptions()
-            {
-              AuthorityHost = AzureAuthorityHosts.AzurePublicCloud
-            };
+            TokenCredentialOptions options = MicrosoftCloud.CredentialOptions();
             clientSecretCredential = new ClientSecretCredential(_rule.TenantID, _rule.ClientID, _rule.SecretKey, options);
             MqEventLog.LogInformation("Client Secret Created token credentials, public Cloud", EventLogLevel.Medium);
 

@@ -1,7 +1,7 @@
 // Stands in for the outside services the program calls and that cannot be had here (JAMF,
-// OneRoster, PowerSchool): one loopback HTTP server that answers their endpoints from a JSON data
+// OneRoster, PowerSchool, Microsoft login and Graph): one loopback HTTP server that answers their endpoints from a JSON data
 // file. It issues and checks tokens, checks client credentials and pages lists as the services do.
-// Usage: Servers.exe <data.json> <port>; it prints "listening on <url>" and runs until stdin closes.
+// Usage: Servers.exe <data.json> <port> [<https port>]; it prints "listening on <url>" and runs until stdin closes.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -113,9 +113,14 @@ namespace Servers
             Jamf.Register(data["jamf"] as JObject ?? new JObject());
             OneRoster.Register(data["oneroster"] as JObject ?? new JObject());
             PowerSchool.Register(data["powerschool"] as JObject ?? new JObject());
+            Microsoft.Register(data["microsoft"] as JObject ?? new JObject());
 
             HttpListener listener = new HttpListener();
             listener.Prefixes.Add(prefix);
+            // An HTTPS port as well (Microsoft's login takes only https): its certificate is
+            // <port>.cer and <port>.pvk in .mono/httplistener of the application-data folder.
+            if (args.Length > 2)
+                listener.Prefixes.Add("https://127.0.0.1:" + args[2] + "/");
             listener.Start();
             new Thread(() => Serve(listener)) { IsBackground = true }.Start();
             Console.WriteLine("listening on " + prefix);

@@ -13,7 +13,7 @@ namespace MqUtilsNET
             return value == null || value == DBNull.Value || value.ToString() == "";
         }
 
-        public static string IfNull(object value)
+        public static string IfNull(this object value)
         {
             return (value == null || value == DBNull.Value) ? "" : value.ToString();
         }

@@ -11,6 +11,8 @@ INSERT [dbo].[tblUserAccount_Category] ([nID], [nChoiceID], [tName]) VALUES (7, 
 INSERT [dbo].[tblAsset_AssetType] ([nID], [nChoiceID], [tName]) VALUES (1, 1, 'Computer')
 INSERT [dbo].[tblAsset_AssetType] ([nID], [nChoiceID], [tName]) VALUES (2, 2, 'Laptop')
 INSERT [dbo].[tblConfigurationItem_EntitiesToSynchronize] ([nID], [nChoiceID], [tName]) VALUES (1, 1, 'Computers')
+INSERT [dbo].[tblConfigurationItem_EntitiesToSynchronize] ([nID], [nChoiceID], [tName]) VALUES (2, 2, 'Users')
+INSERT [dbo].[tblConfigurationItem_EntitiesToSynchronize] ([nID], [nChoiceID], [tName]) VALUES (3, 3, 'Entra Devices')
 INSERT [dbo].[tblConfigurationItem_EntitiesToSynchronize] ([nID], [nChoiceID], [tName]) VALUES (10, 10, 'Mobile Devices')
 INSERT [dbo].[tblConfigurationItem_TypesToImport_OneRoster] ([nID], [nChoiceID], [tName]) VALUES (1, 1, 'Students')
 INSERT [dbo].[tblConfigurationItem_TypesToImport_OneRoster] ([nID], [nChoiceID], [tName]) VALUES (2, 2, 'Staff')
