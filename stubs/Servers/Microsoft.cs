@@ -30,7 +30,7 @@ namespace Servers
             Func<string, JObject> user = id => users.OfType<JObject>().FirstOrDefault(u => (string)u["id"] == id);
             Graph("/v1.0/users", data, tokens, r => Typed(users, "user"));
             Graph("/v1.0/devices", data, tokens, r => Typed(data["devices"], "device"));
-            Graph("/v1.0/deviceManagement/managedDevices", data, tokens, r => new JArray(data["managedDevices"] ?? new JArray()));
+            Graph("/v1.0/deviceManagement/managedDevices", data, tokens, r => data["managedDevices"] as JArray ?? new JArray());
             Graph("/v1.0/groups", data, tokens, r =>
             {
                 Match filter = Regex.Match(r.Query("$filter"), "^displayName eq '(.*)'$");
@@ -61,7 +61,7 @@ namespace Servers
 
         /// <summary>
         /// A Graph list: a bearer token of the login is needed; the page starts at $skiptoken and
-        /// holds $top items (default pageSize); a list of null is not found.
+        /// holds $top items, at most pageSize (as the service caps pages); a list of null is not found.
         /// </summary>
         private static void Graph(string path, JObject data, Tokens tokens, Func<Request, JArray> list)
         {
@@ -72,7 +72,7 @@ namespace Servers
                 JArray items = list(r);
                 if (items == null)
                     return Response.Json(new JObject { ["error"] = new JObject { ["code"] = "Request_ResourceNotFound" } }, 404);
-                int skip = r.QueryInt("$skiptoken", 0), top = r.QueryInt("$top", (int?)data["pageSize"] ?? 100);
+                int skip = r.QueryInt("$skiptoken", 0), top = Math.Min(r.QueryInt("$top", 100), (int?)data["pageSize"] ?? 100);
                 JObject answer = new JObject { ["value"] = Program.Page(items, skip, top) };
                 if (skip + top < items.Count)
                 {

@@ -1,0 +1,139 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Security.Cryptography.X509Certificates;
+using CyneZo;
+using MqCenCore;
+using RecordImporter;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// The services' stand-in serving tests/data/microsoft.json, its login on HTTPS with a
+    /// certificate made for it (which this test process trusts), reached through the settings
+    /// MQCEN_MICROSOFT_LOGIN and MQCEN_MICROSOFT_GRAPH.
+    /// </summary>
+    public sealed class MicrosoftStandIn : IDisposable
+    {
+        private readonly Process _process;
+        private readonly string _dir = Path.Combine(Path.GetTempPath(), "mqcen-ms-" + Guid.NewGuid().ToString("N"));
+
+        public MicrosoftStandIn()
+        {
+            int http = FreePort(), https = FreePort();
+            string certs = Path.Combine(_dir, ".mono", "httplistener");
+            Directory.CreateDirectory(certs);
+            Run("req -x509 -newkey rsa:2048 -nodes -keyout key.pem -out cert.pem -days 2 -subj /CN=127.0.0.1");
+            Run("x509 -in cert.pem -outform DER -out .mono/httplistener/" + https + ".cer");
+            Run("rsa -in key.pem -outform PVK -pvk-none -out .mono/httplistener/" + https + ".pvk");
+            string thumbprint = new X509Certificate2(Path.Combine(certs, https + ".cer")).Thumbprint;
+            ServicePointManager.ServerCertificateValidationCallback = (s, cert, chain, errors) => errors == System.Net.Security.SslPolicyErrors.None || new X509Certificate2(cert).Thumbprint == thumbprint;
+            string dir = AppDomain.CurrentDomain.BaseDirectory;
+            ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + Path.Combine(dir, "Servers.exe") + "\" \"" + Path.Combine(dir, "data", "microsoft.json") + "\" " + http + " " + https)
+            { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true };
+            start.EnvironmentVariables["XDG_CONFIG_HOME"] = _dir;
+            _process = Process.Start(start);
+            _process.StandardOutput.ReadLine();
+            Environment.SetEnvironmentVariable("MQCEN_MICROSOFT_LOGIN", "https://127.0.0.1:" + https + "/");
+            Environment.SetEnvironmentVariable("MQCEN_MICROSOFT_GRAPH", "http://127.0.0.1:" + http + "/v1.0");
+        }
+
+        private static int FreePort()
+        {
+            System.Net.Sockets.TcpListener probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
+        }
+
+        private void Run(string openssl)
+        {
+            Process p = Process.Start(new ProcessStartInfo("openssl", openssl) { WorkingDirectory = _dir, UseShellExecute = false, RedirectStandardError = true });
+            p.StandardError.ReadToEnd();
+            p.WaitForExit();
+        }
+
+        public void Dispose()
+        {
+            Environment.SetEnvironmentVariable("MQCEN_MICROSOFT_LOGIN", null);
+            Environment.SetEnvironmentVariable("MQCEN_MICROSOFT_GRAPH", null);
+            ServicePointManager.ServerCertificateValidationCallback = null;
+            _process.StandardInput.Close();
+            if (!_process.WaitForExit(5000))
+                _process.Kill();
+            Directory.Delete(_dir, true);
+        }
+    }
+
+    public class RecordImporterAzureTests : IClassFixture<ProgramDatabases>, IClassFixture<MicrosoftStandIn>
+    {
+        private readonly MqCensusSessionCore _session = new MqCensusSessionCore();
+
+        public RecordImporterAzureTests(ProgramDatabases databases, MicrosoftStandIn standIn)
+        {
+            Assert.True(databases.Created);
+        }
+
+        /// <summary>
+        /// An Entra/Intune rule of the stand-in's tenant that maps the Entra groups to local groups.
+        /// </summary>
+        private int AddAzureRule(string entities, string secret = "app-secret", params string[] groups)
+        {
+            int id = RecordImporterTests.AddRule(_session, ImportRule.ImportEntityType.Asset, ImportRule.SourceSystemType.MicrosoftAzure, new string[0], v =>
+            {
+                v.Add(ConfigurationItem.DtsFields.TenantID, "contoso-tenant");
+                v.Add(ConfigurationItem.DtsFields.ClientID, "importer-app");
+                v.Add(ConfigurationItem.DtsFields.SecretKey, secret);
+                v.Add(ConfigurationItem.DtsFields.EntitiesToSynchronize, entities);
+                v.Add(ImportRule.RuleFields.UpdateGroupsFromSource, 1);
+            });
+            VNDataStore ds = _session.DataStore(VNDataStore.DataStoreType.Config);
+            foreach (string group in groups)
+                ds.ExecuteNonQuery("INSERT INTO tblImportMappedGroups (nID, nImportRuleID, tExternalName, tInternalName) VALUES ("
+                    + (ds.GetTable("tblImportMappedGroups").GetMax("nID") + 1) + ", " + id + ", '" + group.Split('=')[0] + "', '" + group.Split('=')[1] + "')");
+            return id;
+        }
+
+        private void Cleanup(int rule)
+        {
+            _session.DataStore(VNDataStore.DataStoreType.Config).ExecuteNonQuery("DELETE FROM tblImportMappedGroups WHERE nImportRuleID = " + rule);
+            RecordImporterTests.DeleteRule(_session, rule);
+            RecordImporterTests.DeleteWhere(_session, VNProject.ProjTemplate.Asset, "IntegrationSource = " + rule + " OR SerialNumber = 'SN-200'");
+            RecordImporterTests.DeleteWhere(_session, VNProject.ProjTemplate.Users, "ExternalID LIKE 'e-00%' OR UserName = 'bo.lin@contoso.test'");
+        }
+
+        [Fact]
+        public void AzureImporter_SyncAll_ImportsGroupMembersAsUsers_AndIntuneAndEntraDevicesAsAssets_OverPages()
+        {
+            int rule = AddAzureRule("Users;Computers;Entra Devices", "app-secret", "Staff=Users");
+            try
+            {
+                Assert.False(new AzureImporter(_session).SyncAll());
+
+                UserAccount ann = _session.UserAccounts.FirstWithExternalID("e-001");
+                Assert.Equal("Ray", ann.DtsRecUser.GetFieldValueS(UserAccount.DtsFields.Last_Name));
+                Assert.Equal("ann.ray@contoso.test", ann.DtsRecUser.GetFieldValueS(UserAccount.DtsFields.Email_1));
+                Assert.Equal(new[] { "Users" }, ann.GetGroups());
+                // Three members on pages of two.
+                Assert.NotNull(_session.UserAccounts.FirstWithExternalID("e-003"));
+
+                VNProject assets = _session.Projects.Get(VNProject.ProjTemplate.Asset);
+                Assert.Equal(4, assets.Records.GetIDs("IntegrationSource = " + rule).Length);
+                DtsRecord lab = assets.Records.GetRecordWithAnyKey("md-1", Asset.DtsFields.ExternalID.ID);
+                Assert.Equal("SN-100", lab.GetFieldValueS(Asset.DtsFields.SerialNumber));
+                Assert.Equal("Dell", lab.GetFieldValueS(Asset.DtsFields.Manufacturer));
+                Assert.Equal(ann.ID, lab.GetFieldValueL(Asset.DtsFields.Allocated_To_Person));
+                Assert.Equal(_session.UserAccounts.FirstWithExternalID("e-002").ID,
+                    assets.Records.GetRecordWithAnyKey("md-3", Asset.DtsFields.ExternalID.ID).GetFieldValueL(Asset.DtsFields.Allocated_To_Person));
+                Assert.Equal("KIOSK-9", assets.Records.GetRecordWithAnyKey("dev-9", Asset.DtsFields.ExternalID.ID).GetFieldValueS(Asset.DtsFields.Name));
+            }
+            finally
+            {
+                Cleanup(rule);
+            }
+        }
+    }
+}
