@@ -135,5 +135,82 @@ namespace Tests
                 Cleanup(rule);
             }
         }
+
+        private int AddUser(string userName, string externalID, string email, string groups)
+        {
+            FieldValueCollection values = _session.Projects.GetUsersProject().FieldValuesToSave();
+            values.Add(UserAccount.DtsFields.UserName, userName);
+            values.Add(UserAccount.DtsFields.ExternalID, externalID);
+            values.Add(UserAccount.DtsFields.Email_1, email);
+            values.Add(UserAccount.DtsFields.Groups, groups);
+            return _session.Projects.GetUsersProject().Records.Create(values);
+        }
+
+        [Fact]
+        public void AzureImporter_ImportUsers_MatchesByExternalIDThenEmail_AndResyncsTheGroupsFromTheSource()
+        {
+            int byID = AddUser("cy.old", "e-003", "", "Teachers");
+            int byMail = AddUser("bo.lin@contoso.test", "", "bo.lin@contoso.test", "");
+            int rule = AddAzureRule("Users", "app-secret", "Staff=Users");
+            // Accounts not yet linked are matched by the users' field the setting names.
+            DtsRecord global = _session.Settings.GetRecord(ConfigurationItem.RecordIDs.Global);
+            global.UpdateField(_session.Projects.Get(VNProject.ProjTemplate.ConfigurationItem).Fields.GetField("CensusUserImportMatch", false).ID, "[Email_1]");
+            try
+            {
+                new AzureImporter(_session).SyncAll();
+
+                Assert.Equal(byID, _session.UserAccounts.FirstWithExternalID("e-003").ID);
+                Assert.Equal(byMail, _session.UserAccounts.FirstWithExternalID("e-002").ID);
+                Assert.Equal(new[] { "Users" }, new UserAccount(_session, byID).GetGroups());
+                Assert.Equal(1, new ImportRule(_session, rule).DtsRecord.GetFieldValueL(ImportRule.RuleFields.Total_Added));
+            }
+            finally
+            {
+                global.UpdateField(_session.Projects.Get(VNProject.ProjTemplate.ConfigurationItem).Fields.GetField("CensusUserImportMatch", false).ID, "");
+                Cleanup(rule);
+            }
+        }
+
+        [Fact]
+        public void AzureIntuneDevice_MatchesAssetsByExternalIDThenSerialNumber()
+        {
+            VNProject assets = _session.Projects.Get(VNProject.ProjTemplate.Asset);
+            FieldValueCollection values = assets.FieldValuesToSave();
+            values.Add(Asset.DtsFields.SerialNumber, "SN-200");
+            values.Add(Asset.DtsFields.AssetType, (int)MqUtilsNET.Basic.AssetTypes.Computer);
+            int bySerial = assets.Records.Create(values);
+            int rule = AddAzureRule("Computers");
+            try
+            {
+                new AzureImporter(_session).SyncAll();
+                int byID = assets.Records.GetRecordWithAnyKey("md-1", Asset.DtsFields.ExternalID.ID).ID;
+                new AzureImporter(_session).SyncAll();
+
+                Assert.Equal(bySerial, assets.Records.GetRecordWithAnyKey("md-2", Asset.DtsFields.ExternalID.ID).ID);
+                Assert.Equal(byID, assets.Records.GetRecordWithAnyKey("md-1", Asset.DtsFields.ExternalID.ID).ID);
+                Assert.Equal(3, assets.Records.GetIDs("ExternalID LIKE 'md-%'").Length);
+            }
+            finally
+            {
+                Cleanup(rule);
+            }
+        }
+
+        [Fact]
+        public void AzureImporter_SyncAll_WithASecretTheLoginRefuses_ImportsNothing_AndReportsNoError()
+        {
+            int rule = AddAzureRule("Users;Computers", "wrong-secret", "Staff=Users");
+            try
+            {
+                Assert.False(new AzureImporter(_session).SyncAll());
+
+                Assert.Null(_session.UserAccounts.FirstWithExternalID("e-001"));
+                Assert.Empty(_session.Projects.Get(VNProject.ProjTemplate.Asset).Records.GetIDs("IntegrationSource = " + rule));
+            }
+            finally
+            {
+                Cleanup(rule);
+            }
+        }
     }
 }
