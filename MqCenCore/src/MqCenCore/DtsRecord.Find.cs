@@ -18,6 +18,11 @@ namespace MqCenCore
             /// Write only the values that differ from the stored ones.
             /// </summary>
             public bool CheckFieldsChangedBeforeSaving { get; set; }
+
+            /// <summary>
+            /// Write a value only into a field that is empty now.
+            /// </summary>
+            public bool OnlySaveFieldsIfEmptyInTheDB { get; set; }
         }
 
         public class UpdateResults
@@ -185,15 +190,20 @@ namespace MqCenCore
             results = new UpdatableDtsRecord.UpdateResults { Message = values.Validate() };
             if (results.Message != "")
                 return false;
-            FieldValueCollection toSave = values;
-            if (updateParams != null && updateParams.CheckFieldsChangedBeforeSaving)
+            if (Row == null)
             {
-                toSave = new FieldValueCollection(Project);
-                foreach (FieldValue value in values.List)
-                {
-                    if (!values.IsSameAsStored(value, GetFieldValue(value.FieldID)))
-                        toSave.List.Add(value);
-                }
+                results.Message = "Record " + ID + " is not in " + Project.Name;
+                return false;
+            }
+            FieldValueCollection toSave = new FieldValueCollection(Project);
+            foreach (FieldValue value in values.List)
+            {
+                object stored = GetFieldValue(value.FieldID);
+                if (updateParams != null && updateParams.CheckFieldsChangedBeforeSaving && values.IsSameAsStored(value, stored))
+                    continue;
+                if (updateParams != null && updateParams.OnlySaveFieldsIfEmptyInTheDB && MqCenUtils.IfNull(stored) != "")
+                    continue;
+                toSave.List.Add(value);
             }
             results.FieldsChanged = toSave.List.Count;
             return toSave.List.Count == 0 || Update(toSave);

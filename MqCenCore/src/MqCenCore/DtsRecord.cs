@@ -216,7 +216,11 @@ namespace MqCenCore
                 st.AddField(column.Key, column.Value);
             st.AddEqualCondition("nID", ID);
             _loaded = false;
-            return Project.DataStore().ExecuteNonQuery(st) >= 0;
+            bool ok = Project.DataStore().ExecuteNonQuery(st) >= 0;
+            // Only configuration items keep the time their fields were written (DtsRecHistory).
+            if (ok && Project.ID == (int)VNProject.ProjTemplate.ConfigurationItem)
+                WriteHistory(values.List.Select(v => v.FieldID));
+            return ok;
         }
 
         public bool UpdateField(DeclaredDtsField field, object value)

@@ -15,7 +15,7 @@ namespace MqCenCore
         /// </summary>
         public void Add(IEnumerable<FieldValue> values)
         {
-            foreach (FieldValue value in values)
+            foreach (FieldValue value in values.ToList())
                 Add(value.FieldID, value.Value, value.Notes ?? "");
         }
 
@@ -55,7 +55,7 @@ namespace MqCenCore
                 string text = value.ValueS;
                 if (field == null)
                     errors.Add("Field " + value.FieldID + " is not in " + _project.Name + ".");
-                else if (text == "" || value.Value is DateTime || (value.Value != null && value.Value.GetType().IsPrimitive) || value.Value is decimal)
+                else if (text == "" || value.Value is DateTime || value.Value is Enum || (value.Value != null && value.Value.GetType().IsPrimitive) || value.Value is decimal)
                     continue;
                 else if (field.DataType == DataType.SingleChoice && field.ConvertToChoiceIDIfNeeded(text) == ChoiceTable.ID_NotFound)
                     errors.Add(text + " is not a choice of " + field.Name + ".");
@@ -73,7 +73,7 @@ namespace MqCenCore
         internal bool IsSameAsStored(FieldValue value, object stored)
         {
             Field field = _project.Fields.GetField(value.FieldID);
-            string text = value.ValueS;
+            string text = value.Value is Enum ? Convert.ToInt32(value.Value).ToString() : value.ValueS;
             if (field != null && field.DataType == DataType.SingleChoice && text != "")
                 text = field.ConvertToChoiceIDIfNeeded(text).ToString();
             string storedText = stored is decimal ? ((decimal)stored).ToString(CultureInfo.InvariantCulture) : MqCenUtils.IfNull(stored);

@@ -18,19 +18,4 @@ namespace MqCenCore
         public string UserName { get; set; } = "";
         public UserAccountBase UserAccount { get; } = new UserAccountBase();
     }
-
-    /// <summary>
-    /// The values of a user account as they come from outside the program.
-    /// </summary>
-    public class UserAccountBase
-    {
-        public string UserName { get; set; }
-        public string Email { get; set; }
-        public string FirstName { get; set; }
-        public string LastName { get; set; }
-        public string PictureURL { get; set; }
-        public string ExternalID { get; set; }
-        public int Authentication { get; set; }
-        public string[] Groups { get; set; }
-    }
 }

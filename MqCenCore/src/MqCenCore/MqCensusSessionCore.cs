@@ -139,7 +139,7 @@ namespace MqCenCore
     /// <summary>
     /// The session's projects, read from tblProjects and kept once opened.
     /// </summary>
-    public class ProjectCollection : IEnumerable<VNProject>
+    public partial class ProjectCollection : IEnumerable<VNProject>
     {
         private readonly MqCensusSessionCore _session;
         private readonly Dictionary<int, VNProject> _projects = new Dictionary<int, VNProject>();

@@ -15,14 +15,6 @@ namespace MqCenCore
 
         private readonly MqCensusSessionCore _session;
 
-        public UserAccount(MqCensusSessionCore session, int userId)
-        {
-            _session = session;
-            ID = userId;
-        }
-
-        public int ID { get; }
-
         /// <summary>
         /// Ends the account: Status Terminated, no more logging in, and each resource linked to
         /// the user that is not de-provisioned yet is marked DeprovisionFailed, so that it is set

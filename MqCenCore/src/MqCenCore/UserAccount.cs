@@ -12,7 +12,8 @@ namespace MqCenCore
             Staff = 3,
             Teacher = 4,
             Teacher_Staff = 5,
-            Administrator = 6
+            Administrator = 6,
+            Organization = 7
         }
 
         public static class DtsFields

@@ -42,7 +42,7 @@ namespace MqCenCore
             _28_Config_Import_Export = ConfigurationItem,
             ImportSource = ConfigurationItem,
             Accounts = 30,
-            AssetPlanCycleAndDisposal = 31,
+            AssetPlanCycleAndDisposal = Asset,
             Property = 32,
             RecordProfile = 33,
             Widgets = 40

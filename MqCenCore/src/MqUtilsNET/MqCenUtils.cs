@@ -6,14 +6,14 @@ namespace MqUtilsNET
     /// <summary>
     /// Null-tolerant conversions of database values, used wherever rows are read.
     /// </summary>
-    public static class MqCenUtils
+    public static partial class MqCenUtils
     {
         public static bool IsNullOrEmpty(object value)
         {
             return value == null || value == DBNull.Value || value.ToString() == "";
         }
 
-        public static string IfNull(object value)
+        public static string IfNull(this object value)
         {
             return (value == null || value == DBNull.Value) ? "" : value.ToString();
         }
@@ -103,8 +103,8 @@ namespace MqUtilsNET
         }
 
         /// <summary>
-        /// A secret stored protected for this machine (the base64 of its data-protection blob) as
-        /// plain text; "" when it cannot be read.
+        /// A secret stored protected for the service's user account (the base64 of its
+        /// data-protection blob, CurrentUser scope) as plain text; "" when it cannot be read.
         /// </summary>
         public static string Decrypt(string value)
         {
@@ -113,7 +113,7 @@ namespace MqUtilsNET
             try
             {
                 byte[] plain = System.Security.Cryptography.ProtectedData.Unprotect(Convert.FromBase64String(value), null,
-                    System.Security.Cryptography.DataProtectionScope.LocalMachine);
+                    System.Security.Cryptography.DataProtectionScope.CurrentUser);
                 return System.Text.Encoding.UTF8.GetString(plain);
             }
             catch (Exception ex)

@@ -2,3 +2,4 @@ INSERT [dbo].[tblProjects] ([nID], [tName], [tDatabase], [tTable]) VALUES (8, 'U
 INSERT [dbo].[tblProjects] ([nID], [tName], [tDatabase], [tTable]) VALUES (15, 'Assets', 'MqCenAssets', 'tblDts')
 INSERT [dbo].[tblProjects] ([nID], [tName], [tDatabase], [tTable]) VALUES (28, 'Configuration Items', 'MqCenConfig', 'tblDts')
 INSERT [dbo].[tblProjects] ([nID], [tName], [tDatabase], [tTable]) VALUES (40, 'Widgets', 'MqCenDef', 'tblWidgets')
+INSERT [dbo].[tblProjects] ([nID], [tName], [tDatabase], [tTable]) VALUES (9, 'User Groups', 'MqCenUsers', 'tblUserGroup')

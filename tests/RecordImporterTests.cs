@@ -1,0 +1,274 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using CyneZo;
+using MqCenCore;
+using RecordImporter;
+using Xunit;
+
+namespace Tests
+{
+    /// <summary>
+    /// The services' stand-in (stubs/Servers) on a free loopback port, serving tests/data/servers.json.
+    /// </summary>
+    public sealed class StandInServers : IDisposable
+    {
+        private readonly System.Diagnostics.Process _process;
+
+        public StandInServers()
+        {
+            System.Net.Sockets.TcpListener probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            string dir = AppDomain.CurrentDomain.BaseDirectory;
+            _process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono",
+                "\"" + Path.Combine(dir, "Servers.exe") + "\" \"" + Path.Combine(dir, "data", "servers.json") + "\" " + port)
+            { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true });
+            _process.StandardOutput.ReadLine();
+            Url = "http://127.0.0.1:" + port + "/";
+        }
+
+        public string Url { get; }
+
+        public void Dispose()
+        {
+            _process.StandardInput.Close();
+            if (!_process.WaitForExit(5000))
+                _process.Kill();
+        }
+    }
+
+    public class RecordImporterTests : IClassFixture<ProgramDatabases>, IClassFixture<StandInServers>, IDisposable
+    {
+        private readonly MqCensusSessionCore _session = new MqCensusSessionCore();
+        private readonly string _data = Path.Combine(Path.GetTempPath(), "mqcen-data-" + Guid.NewGuid().ToString("N"));
+
+        private readonly StandInServers _servers;
+
+        public RecordImporterTests(ProgramDatabases databases, StandInServers servers)
+        {
+            _servers = servers;
+            Assert.True(databases.Created);
+            Environment.SetEnvironmentVariable("MQCEN_DATA", _data);
+        }
+
+        public void Dispose()
+        {
+            Environment.SetEnvironmentVariable("MQCEN_DATA", null);
+            if (Directory.Exists(_data))
+                Directory.Delete(_data, true);
+        }
+
+        /// <summary>
+        /// An import rule record with its mappings ("column=fieldID", a leading * to create missing
+        /// choices) and default values.
+        /// </summary>
+        internal static int AddRule(MqCensusSessionCore session, ImportRule.ImportEntityType entity, ImportRule.SourceSystemType source,
+            string[] mappings, Action<FieldValueCollection> more = null, Dictionary<int, string> defaults = null)
+        {
+            VNProject config = session.Projects.Get(VNProject.ProjTemplate.ConfigurationItem);
+            FieldValueCollection values = config.FieldValuesToSave();
+            values.Add(ImportRule.RuleFields.Name, source + " rule");
+            values.Add(ImportRule.RuleFields.Enabled, 1);
+            values.Add(ImportRule.RuleFields.AutoRun, 1);
+            values.Add(ImportRule.RuleFields.ImportEntity, (int)entity);
+            values.Add(ConfigurationItem.DtsFields.SourceType, (int)source);
+            more?.Invoke(values);
+            int id = config.Records.Create(values);
+            VNDataStore ds = session.DataStore(VNDataStore.DataStoreType.Config);
+            foreach (string mapping in mappings)
+            {
+                string[] parts = mapping.TrimStart('*').Split('=');
+                ds.ExecuteNonQuery("INSERT INTO tblImportMappedFields (nID, nImportRuleID, tExternalFieldName, nFieldID, fCreateChoiceValIfMissing, fDisabled) VALUES ("
+                    + (ds.GetTable("tblImportMappedFields").GetMax("nID") + 1) + ", " + id + ", '" + parts[0] + "', " + parts[1] + ", " + (mapping.StartsWith("*") ? 1 : 0) + ", 0)");
+            }
+            foreach (KeyValuePair<int, string> df in defaults ?? new Dictionary<int, string>())
+                ds.ExecuteNonQuery("INSERT INTO tblImportDefaultValues (nID, nImportRuleID, nFieldID, tDefaultValue) VALUES ("
+                    + (ds.GetTable("tblImportDefaultValues").GetMax("nID") + 1) + ", " + id + ", " + df.Key + ", '" + df.Value + "')");
+            return id;
+        }
+
+        internal static void DeleteRule(MqCensusSessionCore session, int id)
+        {
+            VNDataStore ds = session.DataStore(VNDataStore.DataStoreType.Config);
+            ds.ExecuteNonQuery("DELETE FROM tblImportMappedFields WHERE nImportRuleID = " + id);
+            ds.ExecuteNonQuery("DELETE FROM tblImportDefaultValues WHERE nImportRuleID = " + id);
+            ds.ExecuteNonQuery("DELETE FROM tblDts WHERE nID = " + id);
+        }
+
+        internal static void DeleteWhere(MqCensusSessionCore session, VNProject.ProjTemplate project, string where)
+        {
+            VNProject p = session.Projects.Get(project);
+            List<string> errors = null;
+            p.Records.Delete(p.Records.GetIDs(where), ref errors);
+        }
+
+        private string DropFile(int ruleID, string name, string text)
+        {
+            string folder = Path.Combine(VIZORInstallationPaths.ExternalImportsFolder(), ruleID.ToString());
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, name), text);
+            return folder;
+        }
+
+        private static string F(DeclaredDtsField field)
+        {
+            return field.ID.ToString();
+        }
+
+        [Fact]
+        public void ExcelImporter_ImportUsers_CreatesUsersFromTheRuleFolderFile_ConvertsLocationAndOrganization_AndBacksUp()
+        {
+            int loc = new VNLocation(_session, 0) { ShortName = "North School", Level = VNLocation.LevelEnum.School }.Add();
+            int rule = AddRule(_session, ImportRule.ImportEntityType.Users, ImportRule.SourceSystemType.Excel,
+                new[] { "Login=" + F(UserAccount.DtsFields.UserName), "Emp=" + F(UserAccount.DtsFields.ExternalID_Excel),
+                    "*Company=" + F(UserAccount.DtsFields.Organization), "Site=" + F(UserAccount.DtsFields.Location) });
+            // Last_Name and Email_1 are mapped by their column names.
+            string folder = DropFile(rule, "staff.csv", "Login,Emp,Last_Name,Email_1,Company,Site\nxl.kim,E1,Kim,kim@school.org,Acme Ltd,North School\nxl.lee,E2,Lee,lee@school.org,,\n");
+            try
+            {
+                new ExcelImporter(_session).ImportUsers(false);
+
+                UserAccount kim = _session.UserAccounts.FirstWithExternalID_Excel("E1");
+                Assert.Equal("xl.kim", kim.DtsRecUser.GetFieldValueS(UserAccount.DtsFields.UserName));
+                Assert.Equal("kim@school.org", kim.DtsRecUser.GetFieldValueS(UserAccount.DtsFields.Email_1));
+                Assert.Equal(loc, kim.DtsRecUser.GetFieldValueL(UserAccount.DtsFields.Location));
+                Assert.Equal(_session.Organizations.Get("Acme Ltd").ID, kim.DtsRecUser.GetFieldValueL(UserAccount.DtsFields.Organization));
+                Assert.Equal(new[] { "Users" }, kim.GetGroups());
+                Assert.Equal("Lee", _session.UserAccounts.FirstWithExternalID_Excel("E2").DtsRecUser.GetFieldValueS(UserAccount.DtsFields.Last_Name));
+                Assert.False(File.Exists(Path.Combine(folder, "staff.csv")));
+                Assert.Single(Directory.GetFiles(folder, "staff_*.csv.bak"));
+                ImportRule done = new ImportRule(_session, rule);
+                Assert.Equal(2, done.DtsRecord.GetFieldValueL(ImportRule.RuleFields.Total_Added));
+                Assert.Contains("was imported", done.DtsRecord.GetFieldValueS(ConfigurationItem.DtsFields.Log));
+            }
+            finally
+            {
+                DeleteRule(_session, rule);
+                DeleteWhere(_session, VNProject.ProjTemplate.Users, "ExternalID_Excel IN ('E1','E2') OR Full_Name = 'Acme Ltd'");
+            }
+        }
+    
+        [Fact]
+        public void JAMFImporter_SyncAll_ImportsComputersAsAssets_AndReusesTheSavedToken()
+        {
+            int user = _session.Projects.GetUsersProject().Records.Create(UserValues("j.doe"));
+            int rule = AddRule(_session, ImportRule.ImportEntityType.Assets, ImportRule.SourceSystemType.JAMF, new string[0], v =>
+            {
+                v.Add(ImportRule.RuleFields.ServiceURL, _servers.Url);
+                v.Add(ConfigurationItem.DtsFields.Username, "api");
+                v.Add(ConfigurationItem.DtsFields.Password, Convert.ToBase64String(System.Security.Cryptography.ProtectedData.Protect(
+                    System.Text.Encoding.UTF8.GetBytes("jamf-pass"), null, System.Security.Cryptography.DataProtectionScope.CurrentUser)));
+                v.Add(ConfigurationItem.DtsFields.EntitiesToSynchronize, "Computers;Mobile Devices");
+            });
+            try
+            {
+                new JAMFImporter(_session).SyncAll(true);
+
+                VNProject assets = _session.Projects.Get(VNProject.ProjTemplate.Asset);
+                DtsRecord lab = assets.Records.GetRecordWithAnyKey("U-1", Asset.DtsFields.ExternalID.ID);
+                Assert.Equal("C02AAA", lab.GetFieldValueS(Asset.DtsFields.SerialNumber));
+                Assert.Equal((int)MqUtilsNET.Basic.AssetTypes.Computer, lab.GetFieldValueL(Asset.DtsFields.AssetType));
+                Assert.Equal(user, lab.GetFieldValueL(Asset.DtsFields.Allocated_To_Person));
+                Assert.Equal(rule, lab.GetFieldValueL(Asset.DtsFields.IntegrationSource));
+                Assert.Equal((int)MqUtilsNET.Basic.AssetTypes.Laptop, assets.Records.GetRecordWithAnyKey("U-2", Asset.DtsFields.ExternalID.ID).GetFieldValueL(Asset.DtsFields.AssetType));
+                Assert.Equal(3, assets.Records.GetIDs("IntegrationSource = " + rule).Length);
+
+                // A second run takes the token saved on the rule; one with an expired date gets a new one.
+                ImportRule saved = new ImportRule(_session, rule);
+                string token = saved.DtsRecord.GetFieldValueS(ConfigurationItem.DtsFields.AccessToken);
+                Assert.NotEqual("", token);
+                new JAMFImporter(_session).SyncAll(true);
+                Assert.Equal(token, saved.DtsRecord.GetFieldValueS(ConfigurationItem.DtsFields.AccessToken));
+                saved.DtsRecord.UpdateField(ConfigurationItem.DtsFields.ExpirationDate, DateTime.Today.AddDays(-1));
+                new JAMFImporter(_session).SyncAll(true);
+                Assert.NotEqual(token, saved.DtsRecord.GetFieldValueS(ConfigurationItem.DtsFields.AccessToken));
+            }
+            finally
+            {
+                DeleteRule(_session, rule);
+                DeleteWhere(_session, VNProject.ProjTemplate.Asset, "IntegrationSource = " + rule);
+                DeleteWhere(_session, VNProject.ProjTemplate.Users, "nID = " + user);
+            }
+        }
+
+        [Fact]
+        public void OneRosterConnector_ImportUsers_ImportsStudentsAndStaffPerSchool_WithLocationsAndGroups()
+        {
+            DtsRecord global = _session.Settings.GetRecord(ConfigurationItem.RecordIDs.Global);
+            global.UpdateField(ConfigurationItem.DtsFields.TypesToImport_OneRoster, "Students;Staff");
+            int rule = AddRule(_session, ImportRule.ImportEntityType.Users, ImportRule.SourceSystemType.OneRoster,
+                new[] { "sourceId=" + F(UserAccount.DtsFields.ExternalID), "username=" + F(UserAccount.DtsFields.UserName),
+                    "familyName=" + F(UserAccount.DtsFields.Last_Name), "email=" + F(UserAccount.DtsFields.Email_1) }, v =>
+                {
+                    v.Add(ImportRule.RuleFields.ServiceURL, _servers.Url);
+                    v.Add(ConfigurationItem.DtsFields.ClientID, "or-client");
+                    v.Add(ConfigurationItem.DtsFields.SecretKey, "or-secret");
+                });
+            try
+            {
+                new OneRosterConnector().ImportUsers(_session);
+
+                UserAccount ann = _session.UserAccounts.FirstWithExternalID("st1");
+                Assert.Equal("ann.o", ann.DtsRecUser.GetFieldValueS(UserAccount.DtsFields.UserName));
+                Assert.Equal("Student", ann.DtsRecUser.GetFieldValueS(UserAccount.DtsFields.Category));
+                Assert.Contains("Students", ann.GetGroups());
+                Assert.Contains("Teachers", _session.UserAccounts.FirstWithExternalID("t1").GetGroups());
+                Assert.NotNull(_session.UserAccounts.FirstWithExternalID("st4"));
+                Assert.NotNull(_session.Locations.GetByShortName("Elm School"));
+                Assert.Equal((int)ImportRule.ImportStatus.Success, new ImportRule(_session, rule).DtsRecord.GetFieldValueL(ImportRule.RuleFields.LastRunStatus));
+            }
+            finally
+            {
+                global.UpdateField(ConfigurationItem.DtsFields.TypesToImport_OneRoster, "");
+                DeleteRule(_session, rule);
+                DeleteWhere(_session, VNProject.ProjTemplate.Users, "ExternalID IN ('st1','st2','st3','st4','t1')");
+            }
+        }
+
+        [Fact]
+        public void PowerSchoolConnector_ImportUsers_ImportsTheDistrictStaffAndActiveStudents_WithExtensionFields()
+        {
+            DtsRecord settings = _session.Settings.GetRecord(ConfigurationItem.RecordIDs.ImportRule);
+            settings.UpdateField(ConfigurationItem.DtsFields.TypesToImport_PowerSchool, "Students;Staff");
+            int rule = AddRule(_session, ImportRule.ImportEntityType.Users, ImportRule.SourceSystemType.PowerSchool,
+                new[] { "id=" + F(UserAccount.DtsFields.ExternalID_PowerSchool), "name.last_name=" + F(UserAccount.DtsFields.Last_Name),
+                    "contact_info.email=" + F(UserAccount.DtsFields.Email_1), "emails.work_email=" + F(UserAccount.DtsFields.Email_1),
+                    "EXT.u_students_extension.locker=" + F(UserAccount.DtsFields.Lunch_ID) }, v =>
+                {
+                    v.Add(ImportRule.RuleFields.ServiceURL, _servers.Url);
+                    v.Add(ConfigurationItem.DtsFields.ClientID, "ps-client");
+                    v.Add(ConfigurationItem.DtsFields.SecretKey, "ps-secret");
+                });
+            try
+            {
+                new PowerSchoolConnector().ImportUsers(_session);
+
+                OrganizationAccount district = _session.Organizations.FindWithExternalID_Powerschool("D-UUID-1");
+                Assert.Equal("River District", district.Name);
+                UserAccount al = _session.UserAccounts.FirstWithExternalID_PowerSchool("s101");
+                Assert.Equal("Active", al.DtsRecUser.GetFieldValueS(UserAccount.DtsFields.Last_Name));
+                Assert.Equal("L-12", al.DtsRecUser.GetFieldValueS(UserAccount.DtsFields.Lunch_ID));
+                Assert.Equal(district.ID, al.DtsRecUser.GetFieldValueL(UserAccount.DtsFields.Organization));
+                Assert.NotNull(_session.UserAccounts.FirstWithExternalID_PowerSchool("s102"));
+                Assert.Null(_session.UserAccounts.FirstWithExternalID_PowerSchool("s103"));
+                Assert.Contains("Teachers", _session.UserAccounts.FirstWithExternalID_PowerSchool("t91").GetGroups());
+            }
+            finally
+            {
+                settings.UpdateField(ConfigurationItem.DtsFields.TypesToImport_PowerSchool, "");
+                DeleteRule(_session, rule);
+                DeleteWhere(_session, VNProject.ProjTemplate.Users, "ExternalID_PowerSchool IS NOT NULL");
+            }
+        }
+
+        private FieldValueCollection UserValues(string userName)
+        {
+            FieldValueCollection values = _session.Projects.GetUsersProject().FieldValuesToSave();
+            values.Add(UserAccount.DtsFields.UserName, userName);
+            return values;
+        }
+    }
+}
