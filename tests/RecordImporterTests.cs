@@ -152,6 +152,38 @@ namespace Tests
         }
     
         [Fact]
+        public void UserImportRule_MatchesByExternalIDFirst_ThenAnUnlinkedAccountByTheMatchSetting()
+        {
+            DtsRecord global = _session.Settings.GetRecord(ConfigurationItem.RecordIDs.Global);
+            global.UpdateField(_session.Projects.Get(VNProject.ProjTemplate.ConfigurationItem).Fields.GetField("CensusUserImportMatch", true).ID, "[Email_1]");
+            VNProject users = _session.Projects.GetUsersProject();
+            FieldValueCollection unlinked = UserValues("old.name");
+            unlinked.Add(UserAccount.DtsFields.Email_1, "pat@school.org");
+            int patID = users.Records.Create(unlinked);
+            int rule = AddRule(_session, ImportRule.ImportEntityType.Users, ImportRule.SourceSystemType.Excel,
+                new[] { "Emp=" + F(UserAccount.DtsFields.ExternalID_Excel), "Mail=" + F(UserAccount.DtsFields.Email_1), "Last=" + F(UserAccount.DtsFields.Last_Name) });
+            try
+            {
+                DropFile(rule, "a.csv", "Emp,Mail,Last\nE7,pat@school.org,Park\n");
+                new ExcelImporter(_session).ImportUsers(false);
+                Assert.Equal(patID, _session.UserAccounts.FirstWithExternalID_Excel("E7").ID);
+                Assert.Equal("Park", new UserAccount(_session, patID).DtsRecUser.GetFieldValueS(UserAccount.DtsFields.Last_Name));
+
+                // Now linked, the account is found by its external ID even with another e-mail.
+                DropFile(rule, "b.csv", "Emp,Mail,Last\nE7,pat.park@school.org,Park-Lee\n");
+                new ExcelImporter(_session).ImportUsers(true);
+                Assert.Equal("Park-Lee", new UserAccount(_session, patID).DtsRecUser.GetFieldValueS(UserAccount.DtsFields.Last_Name));
+                Assert.Single(users.Records.GetIDs("ExternalID_Excel = 'E7'"));
+            }
+            finally
+            {
+                global.UpdateField(_session.Projects.Get(VNProject.ProjTemplate.ConfigurationItem).Fields.GetField("CensusUserImportMatch", true).ID, "");
+                DeleteRule(_session, rule);
+                DeleteWhere(_session, VNProject.ProjTemplate.Users, "nID = " + patID + " OR ExternalID_Excel = 'E7'");
+            }
+        }
+
+        [Fact]
         public void JAMFImporter_SyncAll_ImportsComputersAsAssets_AndReusesTheSavedToken()
         {
             int user = _session.Projects.GetUsersProject().Records.Create(UserValues("j.doe"));
