@@ -1,61 +1,37 @@
 using System;
-using System.IO;
-
-using CyneZo;
-using MqCenCore;
-using MqCenInt;
+using System.Linq;
 
 namespace Examples
 {
     /// <summary>
-    /// Plays the host application that calls the library: opens a session as the service logon
-    /// (ServiceLogonInfo.ini) and runs one job, named by the first argument.
+    /// The README's example: plays the hosts that call library code and are not in this tree (the
+    /// host application of the action engine, the scheduler of the import rules); the first
+    /// argument names the job.
     /// </summary>
-    public class Program : MqCenX20.IMqCenApp
+    public static class Program
     {
-        private const string USAGE =
-            "usage: Examples.exe execute-actions\n" +
-            "       Examples.exe queue-actions <employeeID> provisioning|deprovisioning\n" +
-            "       Examples.exe queue-resource-actions <resourceID> <resourceStatus> provisioning|deprovisioning";
-
-        public string ServerLocation
-        {
-            get { return AppDomain.CurrentDomain.BaseDirectory; }
-        }
-
         public static int Main(string[] args)
         {
-            Program host = new Program();
-            VNLogonInfoFile logon = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
-            MqCensusSessionCore session = new MqCensusSessionCore(host);
-            if (!session.OpenTrustedSession(logon.User, logon.CenSessionFile, "<TRUSTED_SESSION_KEY>"))
+            string command = args.Length > 0 ? args[0] : "";
+            string[] rest = args.Skip(1).ToArray();
+            switch (command)
             {
-                Console.Error.WriteLine("cannot open a session as " + logon.User);
-                return 1;
+                case "execute-actions":
+                case "queue-actions":
+                case "queue-resource-actions":
+                    return Actions.Run(command, rest);
+                case "excel-users":
+                case "excel-assets":
+                case "jamf":
+                case "oneroster":
+                case "powerschool":
+                case "powerschool-count":
+                case "powerschool-test":
+                    return Imports.Run(command, rest);
+                default:
+                    Console.Error.WriteLine("usage: Examples.exe <command> [arguments]\n" + Actions.Usage + Imports.Usage);
+                    return 2;
             }
-            MqHRITActionExec.MqHRITActionExec engine = new MqHRITActionExec.MqHRITActionExec();
-            VNProject actions = session.Projects.Get(VNProject.ProjTemplate.Action);
-            MqDBTools404.CMqDataStore actionsStore = actions.DataStore(VNDataStore.DataStoreType.Actions).MQDataStore;
-            MqDBTools404.CMqDataStore resourcesStore = actions.DataStore(VNDataStore.DataStoreType.Resources).MQDataStore;
-            string job = args.Length > 0 ? args[0] : "";
-            if (job == "execute-actions" && args.Length == 1)
-                engine.ExecuteActions(session);
-            else if (job == "queue-actions" && args.Length == 3)
-                engine.AddActionsToBeExecuted(resourcesStore, actionsStore, int.Parse(args[1]), Event(args[2]), host);
-            else if (job == "queue-resource-actions" && args.Length == 4)
-                engine.AddActionsToBeExecutedByResource(resourcesStore, actionsStore, int.Parse(args[1]), int.Parse(args[2]), Event(args[3]), host);
-            else
-            {
-                Console.Error.WriteLine(USAGE);
-                return 2;
-            }
-            Console.WriteLine(job + " done; see the log (MQCEN_LOG, or MqCenCore.log in " + Path.GetTempPath() + ")");
-            return 0;
-        }
-
-        private static actionEventType Event(string name)
-        {
-            return (actionEventType)Enum.Parse(typeof(actionEventType), name);
         }
     }
 }
