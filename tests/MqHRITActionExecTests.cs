@@ -29,7 +29,7 @@ namespace Tests
         public void Dispose()
         {
             foreach (string table in new[] { "MqCenUsers.tblUser_Employment", "MqCenAssets.tblEmpRes", "MqCenAssets.tblActRes",
-                                             "MqCenActions.tblDts", "MqCenActions.tblActionExec", "MqCenHelpDesk.tblDts" })
+                                             "MqCenActions.tblDts", "MqCenActions.tblActionExec", "MqCenHelpDesk.tblDts", "MqCenHelpDesk.tblMailQueue" })
                 Sql(table.Split('.')[0], "DELETE FROM " + table.Split('.')[1]);
             Sql("MqCenUsers", "DELETE FROM tblUser WHERE nID >= " + EMP);
             Sql("MqCenAssets", "DELETE FROM tblDts WHERE nID >= 500");
@@ -182,6 +182,17 @@ namespace Tests
             Sql("MqCenHelpDesk", "UPDATE tblDts SET Status = 2");
             _engine.ExecuteActions(_session);
             Assert.Equal(VNAction.ExecutionStatus.Terminated, ExecStatus(40));
+        }
+
+        [Fact]
+        public void EmailAction_QueuesItsMailForTheMailService()
+        {
+            Action(60, VNAction.ActionTypeEnum.Email, 1, "%UserName%@mail.test");
+            new ExecutableActions(_session).AddToBeExecuted(new[] { 60 });
+            _engine.ExecuteActions(_session);
+            Assert.Equal(VNAction.ExecutionStatus.Terminated, ExecStatus(60));
+            MqBaseMail mail = Assert.Single(new OutgoingMailQueue(_session.Projects.Get(VNProject.ProjTemplate.HDTicket)).GetAll());
+            Assert.Equal(new[] { "emp@mail.test", "Action 60", "Account emp" }, new[] { mail.Recipients, mail.Subject, mail.BodyText });
         }
 
         [Fact]

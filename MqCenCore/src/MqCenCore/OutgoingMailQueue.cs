@@ -73,6 +73,31 @@ namespace MqCenCore
             return mails;
         }
 
+        /// <summary>
+        /// Queues the mail; its new ID, 0 when it could not be queued.
+        /// </summary>
+        public int Add(MqBaseMail mail)
+        {
+            mail.ID = _store.GetTable(TABLE).GetMax("nID") + 1;
+            SQLStatementBuilder st = new SQLStatementBuilder();
+            st.Start_Insert(TABLE);
+            st.AddInsertField("nID", mail.ID);
+            st.AddInsertField("nMessageID", mail.MessageID);
+            st.AddInsertField("tRecipients", mail.Recipients);
+            st.AddInsertField("tFrom", mail.From);
+            st.AddInsertField("tCC", mail.CC);
+            st.AddInsertField("tBCC", mail.BCC);
+            st.AddInsertField("tSubject", mail.Subject);
+            st.AddInsertField("tBodyText", mail.BodyText);
+            st.AddInsertField("fHTMLBody", mail.HTMLBody);
+            st.AddInsertField("tAttachments", mail.Attachments);
+            st.AddInsertField("tReplyTo", mail.ReplyTo);
+            st.AddInsertField("fRequireReceipt", mail.RequireReceipt);
+            st.AddInsertField("nRetries", 0);
+            st.FinishInsert();
+            return _store.ExecuteNonQuery(st) == 1 ? mail.ID : 0;
+        }
+
         public void Delete(int id)
         {
             SQLStatementBuilder st = new SQLStatementBuilder();
