@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.DirectoryServices;
 using CyneZo;
 using MqCenCore;
 using MqCenInt;
@@ -33,7 +34,7 @@ namespace Tests
                 Sql(table.Split('.')[0], "DELETE FROM " + table.Split('.')[1]);
             Sql("MqCenUsers", "DELETE FROM tblUser WHERE nID >= " + EMP);
             Sql("MqCenAssets", "DELETE FROM tblDts WHERE nID >= 500");
-            Sql("MqCenConfig", "UPDATE tblDts SET ExecuteMode = NULL");
+            Sql("MqCenConfig", "UPDATE tblDts SET ExecuteMode = NULL, ADServer = NULL");
         }
 
         private static DataTable Sql(string db, string sql)
@@ -193,6 +194,51 @@ namespace Tests
             Assert.Equal(VNAction.ExecutionStatus.Terminated, ExecStatus(60));
             MqBaseMail mail = Assert.Single(new OutgoingMailQueue(_session.Projects.Get(VNProject.ProjTemplate.HDTicket)).GetAll());
             Assert.Equal(new[] { "emp@mail.test", "Action 60", "Account emp" }, new[] { mail.Recipients, mail.Subject, mail.BodyText });
+        }
+
+        [Fact]
+        public void DirectoryActions_DisableTheAccountAndAddItToTheGroup()
+        {
+            // The tests' directory server of .ci/ldap on loopback.
+            const string root = "dc=mqcen,dc=test", server = "LDAP://127.0.0.1:3389/", admin = "cn=admin," + root;
+            Sql("MqCenConfig", "UPDATE tblDts SET ADServer = '" + server + root + "', ADUsername = '" + admin + "', ADPassword = 'mqcen' WHERE nID = 1");
+            using (DirectoryEntry staff = new DirectoryEntry(server + "ou=Staff," + root, admin, "mqcen"))
+            {
+                // An enabled account (userAccountControl 512) and a group.
+                DirectoryEntry user = NewEntry(staff, "cn=emp", new[] { "user", "securityPrincipal" }, "sn", "emp", "sAMAccountName", "emp", "userAccountControl", "512");
+                DirectoryEntry group = NewEntry(staff, "cn=Staff", new[] { "group" });
+                try
+                {
+                    Action(70, VNAction.ActionTypeEnum.AD, 1, "Disable %UserName%");
+                    Action(71, VNAction.ActionTypeEnum.AD, 1, "AddToGroup %UserName% Staff");
+                    new ExecutableActions(_session).AddToBeExecuted(new[] { 70, 71 });
+                    _engine.ExecuteActions(_session);
+                    Assert.Equal(new[] { VNAction.ExecutionStatus.Terminated, VNAction.ExecutionStatus.Terminated }, new[] { ExecStatus(70), ExecStatus(71) });
+                    user.RefreshCache();
+                    group.RefreshCache();
+                    Assert.Equal("514", user.Properties["userAccountControl"].Value.ToString());
+                    Assert.Equal("cn=emp,ou=Staff," + root, group.Properties["member"].Value);
+                }
+                finally
+                {
+                    user.DeleteTree();
+                    group.DeleteTree();
+                }
+            }
+        }
+
+        /// <summary>
+        /// Adds the entry of the classes under the parent, with the attributes (name, value, ...).
+        /// </summary>
+        private static DirectoryEntry NewEntry(DirectoryEntry parent, string name, string[] classes, params string[] attributes)
+        {
+            DirectoryEntry entry = parent.Children.Add(name, classes[0]);
+            foreach (string c in classes)
+                entry.Properties["objectClass"].Add(c);
+            for (int i = 0; i < attributes.Length; i += 2)
+                entry.Properties[attributes[i]].Value = attributes[i + 1];
+            entry.CommitChanges();
+            return entry;
         }
 
         [Fact]

@@ -12,6 +12,9 @@ namespace MqCenCore
     {
         public enum Setting
         {
+            ADPassword,
+            ADServer,
+            ADUsername,
             ApplicationMode,
             AzureADAuthenticationEnabled,
             CensusUserImportMatch,

@@ -57,5 +57,8 @@ CREATE TABLE [dbo].[tblDts](
 	[SMTPEnableSsl] [varchar](255) NULL,
 	[SMTPEnableTLS] [varchar](255) NULL,
 	[SMTPOAuth2ConfigurationItem] [varchar](255) NULL,
+	[ADServer] [varchar](255) NULL,
+	[ADUsername] [varchar](255) NULL,
+	[ADPassword] [varchar](255) NULL,
  CONSTRAINT [PK_tblDts] PRIMARY KEY CLUSTERED ([nID] ASC)
 )
