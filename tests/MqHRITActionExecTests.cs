@@ -34,7 +34,7 @@ namespace Tests
                 Sql(table.Split('.')[0], "DELETE FROM " + table.Split('.')[1]);
             Sql("MqCenUsers", "DELETE FROM tblUser WHERE nID >= " + EMP);
             Sql("MqCenAssets", "DELETE FROM tblDts WHERE nID >= 500");
-            Sql("MqCenConfig", "UPDATE tblDts SET ExecuteMode = NULL, ADServer = NULL");
+            Sql("MqCenConfig", "UPDATE tblDts SET ExecuteMode = NULL, ADServer = NULL, ApplicationMode = NULL");
         }
 
         private static DataTable Sql(string db, string sql)
@@ -101,6 +101,18 @@ namespace Tests
             Assert.Equal(VNAction.ExecutionStatus.Terminated, ExecStatus(10));
             Assert.Equal("Exit code 0: off emp", Value("MqCenActions", "SELECT tResult FROM tblActionExec"));
             Assert.Equal((int)VNAsset.AssetProvisionStatus.Deprovisioned, ResourceStatus(500));
+        }
+
+        [Fact]
+        public void ApplicationMode1_TheJobIsTheUsersOwnRecord()
+        {
+            Sql("MqCenConfig", "UPDATE tblDts SET ApplicationMode = '1' WHERE nID = 1");
+            Sql("MqCenUsers", "UPDATE tblUser SET End_Date = '" + DateTime.Now.AddDays(-1).ToString("yyyy-MM-dd") + "', End_Time = '1900-01-01 00:00:00' WHERE nID = " + EMP);
+            Action(15, VNAction.ActionTypeEnum.Command, (int)actionEventType.deprovisioning, "true");
+            _engine.ExecuteActions(_session);
+            Assert.Equal(new object[] { (int)VNUser.UserStatus.Terminating, (int)VNUser.UserStatus.Terminated },
+                Sql("MqCenUsers", "SELECT Employment_Status, Status FROM tblUser WHERE nID = " + EMP).Rows[0].ItemArray);
+            Assert.Equal(VNAction.ExecutionStatus.Terminated, ExecStatus(15));
         }
 
         [Fact]

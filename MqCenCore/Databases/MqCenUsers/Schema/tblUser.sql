@@ -40,5 +40,11 @@ CREATE TABLE [dbo].[tblUser](
 	[StreetAddress_1] [varchar](255) NULL,
 	[Supervisor] [int] NULL,
 	[UserName] [varchar](255) NULL,
+	[Job_Position] [int] NULL,
+	[Job_Title] [int] NULL,
+	[Unit] [int] NULL,
+	[End_Date] [datetime] NULL,
+	[End_Time] [datetime] NULL,
+	[Employment_Status] [int] NULL,
  CONSTRAINT [PK_tblUser] PRIMARY KEY CLUSTERED ([nID] ASC)
 )
