@@ -73,5 +73,8 @@ CREATE TABLE [dbo].[tblDts](
 	[Total_Synchronized] [int] NULL,
 	[Total_Errors] [int] NULL,
 	[LastRunStatus] [int] NULL,
+	[ADServer] [varchar](255) NULL,
+	[ADUsername] [varchar](255) NULL,
+	[ADPassword] [varchar](255) NULL,
  CONSTRAINT [PK_tblDts] PRIMARY KEY CLUSTERED ([nID] ASC)
 )
