@@ -88,7 +88,7 @@ namespace Google.Apis.Admin.Directory.directory_v1
             base.InitParameters();
             foreach (PropertyInfo property in GetType().GetProperties())
             {
-                RequestParameterAttribute attr = property.GetCustomAttribute<RequestParameterAttribute>();
+                RequestParameterAttribute attr = CustomAttributeExtensions.GetCustomAttribute<RequestParameterAttribute>(property);
                 if (attr != null && !RequestParameters.ContainsKey(attr.Name))
                 {
                     bool path = attr.Type == RequestParameterType.Path;

@@ -40,6 +40,23 @@ namespace MqCenCore
         public ConfigurationItemManager Settings { get; }
 
         /// <summary>
+        /// The project of the template, or null when the program has none.
+        /// </summary>
+        public VNProject OpenProject(VNProject.ProjTemplate template)
+        {
+            return Projects.Get(template);
+        }
+
+        /// <summary>
+        /// The project of this name (any case), or null; projects are read once per session, so
+        /// the second argument changes nothing.
+        /// </summary>
+        public VNProject OpenProject(string projectName, bool reload)
+        {
+            return Projects.Get(projectName);
+        }
+
+        /// <summary>
         /// The record ID of the session's user in the users project; 0 when nobody logged on.
         /// </summary>
         public int GetUserID()
@@ -80,6 +97,14 @@ namespace MqCenCore
                 MqEventLog.LogError(ex);
                 return false;
             }
+        }
+
+        /// <summary>
+        /// Loads the project into the session.
+        /// </summary>
+        public void OpenProject(int id, bool reload)
+        {
+            Projects.Get(id);
         }
 
         public void CloseSession()
@@ -139,7 +164,7 @@ namespace MqCenCore
     /// <summary>
     /// The session's projects, read from tblProjects and kept once opened.
     /// </summary>
-    public partial class ProjectCollection
+    public partial class ProjectCollection : IEnumerable<VNProject>
     {
         private readonly MqCensusSessionCore _session;
         private readonly Dictionary<int, VNProject> _projects = new Dictionary<int, VNProject>();
@@ -199,6 +224,44 @@ namespace MqCenCore
         public VNProject GetUsersProject()
         {
             return Get(VNProject.ProjTemplate.Users);
+        }
+
+        /// <summary>
+        /// The IDs of the projects that have the feature or service (tblProjectFeatures).
+        /// </summary>
+        public IEnumerable<int> GetProjectsToService(string serviceType)
+        {
+            SQLStatementBuilder st = new SQLStatementBuilder();
+            st.Select("nProjectID", "tblProjectFeatures");
+            st.AddEqualCondition("tFeature", serviceType);
+            st.Sort("nProjectID");
+            return IDs(st);
+        }
+
+        /// <summary>
+        /// Every project of tblProjects, in ID order.
+        /// </summary>
+        public IEnumerator<VNProject> GetEnumerator()
+        {
+            SQLStatementBuilder st = new SQLStatementBuilder();
+            st.Select("nID", "tblProjects");
+            st.Sort("nID");
+            foreach (int id in IDs(st))
+                yield return Get(id);
+        }
+
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
+        {
+            return GetEnumerator();
+        }
+
+        private List<int> IDs(SQLStatementBuilder st)
+        {
+            DataSet ds = _session.GetDatabase(MqCensusSessionCore.DEFINITIONS_DATABASE).ExecuteQuery(st);
+            List<int> ids = new List<int>();
+            foreach (DataRow row in ds.Tables[0].Rows)
+                ids.Add(MqCenUtils.IfNullL(row[0]));
+            return ids;
         }
 
         private VNDataRow Rows(SQLStatementBuilder st)

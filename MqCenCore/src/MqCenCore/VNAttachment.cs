@@ -10,7 +10,7 @@ namespace MqCenCore
     /// Where the program keeps its files: under the folder named by MQCEN_DATA, or MqCenCore in the
     /// temp folder.
     /// </summary>
-    public static class VIZORInstallationPaths
+    public static partial class VIZORInstallationPaths
     {
         public static string DataFolder()
         {

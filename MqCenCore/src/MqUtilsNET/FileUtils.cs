@@ -7,18 +7,8 @@ using System.Text;
 
 namespace MqUtilsNET
 {
-    public static class MqFileUtils
+    public static partial class MqFileUtils
     {
-        /// <summary>
-        /// Copies the file beside itself as name_yyyyMMddHHmmss.ext.bak.
-        /// </summary>
-        public static void Backup(string filePath)
-        {
-            string backup = Path.Combine(Path.GetDirectoryName(filePath), Path.GetFileNameWithoutExtension(filePath) + "_"
-                + DateTime.Now.ToString("yyyyMMddHHmmss") + Path.GetExtension(filePath) + ".bak");
-            File.Copy(filePath, backup, true);
-        }
-
         /// <summary>
         /// The newest file of the folder whose name starts with the name and ends with the
         /// extension, other than excludeFilePath; null when there is none.
@@ -35,7 +25,7 @@ namespace MqUtilsNET
     /// <summary>
     /// Comma-separated files with a header row; values may be in double quotes (with "" for a quote).
     /// </summary>
-    public static class CSV
+    public static partial class CSV
     {
         /// <summary>
         /// The file as a table: a text column per header name, a row per line.

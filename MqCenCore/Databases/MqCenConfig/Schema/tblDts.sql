@@ -65,5 +65,13 @@ CREATE TABLE [dbo].[tblDts](
 	[Total_Synchronized] [int] NULL,
 	[Total_Errors] [int] NULL,
 	[LastRunStatus] [int] NULL,
+	[SMTPHost] [varchar](255) NULL,
+	[SMTPPort] [varchar](255) NULL,
+	[SMTPUsername] [varchar](255) NULL,
+	[SMTPPassword] [varchar](255) NULL,
+	[SMTPLoginDomain] [varchar](255) NULL,
+	[SMTPEnableSsl] [varchar](255) NULL,
+	[SMTPEnableTLS] [varchar](255) NULL,
+	[SMTPOAuth2ConfigurationItem] [varchar](255) NULL,
  CONSTRAINT [PK_tblDts] PRIMARY KEY CLUSTERED ([nID] ASC)
 )
