@@ -170,7 +170,7 @@ namespace CyneZo
                 AddCondition("(" + where.Replace("{", "{{").Replace("}", "}}") + ")");
         }
 
-        private void AddCondition(string text, params object[] values)
+        internal void AddCondition(string text, params object[] values)
         {
             _where.Add(new Part(text, values));
         }

@@ -3,7 +3,7 @@ namespace MqCenCore
     /// <summary>
     /// A device or other asset: a record of the assets project.
     /// </summary>
-    public class Asset
+    public partial class Asset
     {
         /// <summary>
         /// The values of the Status field.

@@ -8,7 +8,7 @@ namespace MqCenCore
     /// A device to import into the assets project: the field values to write (AdditionalData), of
     /// which the key values are also properties.
     /// </summary>
-    public class AssetBase
+    public partial class AssetBase
     {
         public AssetBase(VNProject project)
         {

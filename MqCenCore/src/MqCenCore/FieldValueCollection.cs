@@ -143,6 +143,9 @@ namespace MqCenCore
                 object dbValue = value.Value;
                 if (dbValue is Enum)
                     dbValue = Convert.ToInt32(dbValue);
+                // "<mqnull>" clears the field.
+                if (dbValue is string && (string)dbValue == "<mqnull>")
+                    dbValue = null;
                 if (field.DataType == DataType.SingleChoice && dbValue is string && (string)dbValue != "")
                 {
                     int id = field.ConvertToChoiceIDIfNeeded((string)dbValue);

@@ -46,7 +46,7 @@ namespace MqCenCore
     /// (tblImportMappedFields), the default values (tblImportDefaultValues), the schedule, and
     /// which keeps the run's counters and log.
     /// </summary>
-    public class ImportRule
+    public partial class ImportRule
     {
         public enum ImportNewItemsAndSyncEnum
         {

@@ -53,6 +53,8 @@ namespace MqCenCore
         public bool OnlySaveFieldsIfEmptyInTheDB { get; set; }
         public DateTime ImportFromTS { get; set; } = DateTime.MaxValue;
         public DateTime ImportUntilTS { get; set; } = DateTime.MaxValue;
+        public string OverWrite_Source_Filter_1 { get; set; } = "";
+        public bool ImportMinimumSourceInfo { get; set; }
     }
 
     /// <summary>

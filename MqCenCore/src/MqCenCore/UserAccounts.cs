@@ -215,7 +215,7 @@ namespace MqCenCore
     /// <summary>
     /// An organization: a record of the users project whose Category is Organization.
     /// </summary>
-    public class OrganizationAccount
+    public partial class OrganizationAccount
     {
         public OrganizationAccount(MqCensusSessionCore session, int id)
         {
@@ -235,7 +235,7 @@ namespace MqCenCore
     /// <summary>
     /// The organizations of the users project.
     /// </summary>
-    public class OrganizationCollection
+    public partial class OrganizationCollection
     {
         private readonly MqCensusSessionCore _session;
 

@@ -98,7 +98,7 @@ namespace MqCenCore
     /// <summary>
     /// The session's locations.
     /// </summary>
-    public class VNLocationCollection
+    public partial class VNLocationCollection
     {
         private readonly MqCensusSessionCore _session;
 

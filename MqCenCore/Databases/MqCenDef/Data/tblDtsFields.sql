@@ -150,3 +150,7 @@ INSERT [dbo].[tblDtsFields] ([nID], [nProjectID], [tGID], [tName], [tCaption], [
 INSERT [dbo].[tblDtsFields] ([nID], [nProjectID], [tGID], [tName], [tCaption], [nDataType], [tTable], [nTableDSType]) VALUES (28314, 28, 'Total_Synchronized', 'Total_Synchronized', 'Total_Synchronized', 2, 'tblDts', 1)
 INSERT [dbo].[tblDtsFields] ([nID], [nProjectID], [tGID], [tName], [tCaption], [nDataType], [tTable], [nTableDSType]) VALUES (28315, 28, 'Total_Errors', 'Total_Errors', 'Total_Errors', 2, 'tblDts', 1)
 INSERT [dbo].[tblDtsFields] ([nID], [nProjectID], [tGID], [tName], [tCaption], [nDataType], [tTable], [nTableDSType]) VALUES (28316, 28, 'LastRunStatus', 'LastRunStatus', 'LastRunStatus', 2, 'tblDts', 1)
+INSERT [dbo].[tblDtsFields] ([nID], [nProjectID], [tGID], [tName], [tCaption], [nDataType], [tTable], [nTableDSType]) VALUES (28330, 28, 'Source_Filter_1', 'Source_Filter_1', 'Source Filter 1', 1, 'tblDts', 1)
+INSERT [dbo].[tblDtsFields] ([nID], [nProjectID], [tGID], [tName], [tCaption], [nDataType], [tTable], [nTableDSType]) VALUES (28331, 28, 'Source_Filter_2', 'Source_Filter_2', 'Source Filter 2', 1, 'tblDts', 1)
+INSERT [dbo].[tblDtsFields] ([nID], [nProjectID], [tGID], [tName], [tCaption], [nDataType], [tTable], [nTableDSType]) VALUES (28332, 28, 'LostOU', 'LostOU', 'Lost OU', 1, 'tblDts', 1)
+INSERT [dbo].[tblDtsFields] ([nID], [nProjectID], [tGID], [tName], [tCaption], [nDataType], [tTable], [nTableDSType]) VALUES (28333, 28, 'SyncUsers', 'SyncUsers', 'Sync Users', 2, 'tblDts', 1)
