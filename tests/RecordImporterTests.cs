@@ -10,13 +10,18 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// The services' stand-in (stubs/Servers) on a free loopback port, serving tests/data/servers.json.
+    /// The services' stand-in (stubs/Servers) on a free loopback port, serving tests/data/servers.json
+    /// (or another data file of tests/data).
     /// </summary>
-    public sealed class StandInServers : IDisposable
+    public class StandInServers : IDisposable
     {
         private readonly System.Diagnostics.Process _process;
 
-        public StandInServers()
+        public StandInServers() : this("servers.json")
+        {
+        }
+
+        protected StandInServers(string dataFile)
         {
             System.Net.Sockets.TcpListener probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
             probe.Start();
@@ -24,7 +29,7 @@ namespace Tests
             probe.Stop();
             string dir = AppDomain.CurrentDomain.BaseDirectory;
             _process = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono",
-                "\"" + Path.Combine(dir, "Servers.exe") + "\" \"" + Path.Combine(dir, "data", "servers.json") + "\" " + port)
+                "\"" + Path.Combine(dir, "Servers.exe") + "\" \"" + Path.Combine(dir, "data", dataFile) + "\" " + port)
             { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true });
             _process.StandardOutput.ReadLine();
             Url = "http://127.0.0.1:" + port + "/";

@@ -46,7 +46,7 @@ namespace RecordImporter
                     Map("GivenName", UserAccount.DtsFields.First_Name);
                     Map("FamilyName", UserAccount.DtsFields.Last_Name);
                     Map("FullName", UserAccount.DtsFields.Full_Name);
-                    Map("OrgUnitPath", UserAccount.DtsFields.Organizational_Unit);
+                    Map("OrgUnitPath", UserAccount.DtsFields.Organizational_Unit, true);
                     Map("City", UserAccount.DtsFields.City);
                     Map("Groups", UserAccount.DtsFields.Groups);
                 }
@@ -54,13 +54,23 @@ namespace RecordImporter
             }
         }
 
-        private void Map(string column, DeclaredDtsField field)
+        private void Map(string column, DeclaredDtsField field, bool createChoice = false)
         {
-            _requiredMappedFields.Add(new MappedField(_session, ImportRule.ID) { ExternalFieldName = column, FieldID = field.ID });
+            _requiredMappedFields.Add(new MappedField(_session, ImportRule.ID) { ExternalFieldName = column, FieldID = field.ID, CreateChoiceValIfMissing = createChoice });
         }
 
+        /// <summary>
+        /// A choice the mapping may create (the OU) is added to the field's list when missing.
+        /// </summary>
         public void ConvertMappedDataRowColumn(DataColumn col, MappedDataRow record, MappedField mappedField)
         {
+            if (mappedField != null && mappedField.CreateChoiceValIfMissing)
+            {
+                CyneZo.Field field = _session.Projects.GetUsersProject().Fields.GetField(mappedField.FieldID);
+                string value = MqCenUtils.IfNull(record.VNDataRow.DataRow[mappedField.ExternalFieldName]);
+                if (field != null && value != "" && !field.ChoiceValues.ValueExists(value))
+                    field.ChoiceValues.AddChoiceToDB(value);
+            }
             _userDataConverter.ConvertMappedDataRowColumn(col, record, mappedField);
         }
 

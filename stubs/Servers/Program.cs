@@ -113,6 +113,7 @@ namespace Servers
             Jamf.Register(data["jamf"] as JObject ?? new JObject());
             OneRoster.Register(data["oneroster"] as JObject ?? new JObject());
             PowerSchool.Register(data["powerschool"] as JObject ?? new JObject());
+            Google.Register(data["google"] as JObject ?? new JObject());
 
             HttpListener listener = new HttpListener();
             listener.Prefixes.Add(prefix);
@@ -147,7 +148,10 @@ namespace Servers
             try
             {
                 Request request = new Request { Http = context.Request };
-                using (StreamReader reader = new StreamReader(context.Request.InputStream))
+                Stream body = context.Request.InputStream;
+                if ((context.Request.Headers["Content-Encoding"] ?? "").Contains("gzip"))
+                    body = new System.IO.Compression.GZipStream(body, System.IO.Compression.CompressionMode.Decompress);
+                using (StreamReader reader = new StreamReader(body))
                     request.Body = reader.ReadToEnd();
                 foreach (Tuple<string, Regex, Handler> route in _routes)
                 {
