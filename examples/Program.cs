@@ -19,8 +19,10 @@ namespace Examples
                 case "powerschool-count":
                 case "powerschool-test":
                     return Imports.Run(command, rest);
+                case "asset-analytics":
+                    return Analytics.Run(rest);
                 default:
-                    Console.Error.WriteLine("usage: Examples.exe <command> [arguments]\n" + Imports.Usage);
+                    Console.Error.WriteLine("usage: Examples.exe <command> [arguments]\n" + Imports.Usage + "\n" + Analytics.Usage);
                     return 2;
             }
         }

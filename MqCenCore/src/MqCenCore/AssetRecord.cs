@@ -23,6 +23,16 @@ namespace MqCenCore
             chr_reboot = 9
         }
 
+        /// <summary>
+        /// The values of the Status field (as StatusLifeCycle).
+        /// </summary>
+        public enum Status
+        {
+            In_Stock = StatusLifeCycle.In_Stock,
+            ForRepair = StatusLifeCycle.ForRepair,
+            Lost = StatusLifeCycle.Lost
+        }
+
         public Asset(DtsRecord record)
         {
             DtsRecAsset = record;

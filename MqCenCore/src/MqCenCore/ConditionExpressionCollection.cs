@@ -21,9 +21,10 @@ namespace MqCenCore
             get { return _conditions.Count; }
         }
 
-        public void AndEquals(Field field, object value)
+        public ConditionExpression AndEquals(Field field, object value)
         {
             Add("[" + field.Name + "] = {0}", value);
+            return new ConditionExpression { FieldID = field.ID, Value = MqCenUtils.IfNull(value) };
         }
 
         public void AndGTE(Field field, DateTime value)
