@@ -28,8 +28,10 @@ namespace Examples
                 case "powerschool-count":
                 case "powerschool-test":
                     return Imports.Run(command, rest);
+                case "asset-analytics":
+                    return Analytics.Run(rest);
                 default:
-                    Console.Error.WriteLine("usage: Examples.exe <command> [arguments]\n" + Actions.Usage + Imports.Usage);
+                    Console.Error.WriteLine("usage: Examples.exe <command> [arguments]\n" + Actions.Usage + Imports.Usage + "\n" + Analytics.Usage);
                     return 2;
             }
         }

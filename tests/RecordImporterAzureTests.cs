@@ -22,7 +22,12 @@ namespace Tests
 
         public MicrosoftStandIn()
         {
-            int http = FreePort(), https = FreePort();
+            System.Net.Sockets.TcpListener probe1 = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0), probe2 = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+            probe1.Start();
+            probe2.Start();
+            int http = ((IPEndPoint)probe1.LocalEndpoint).Port, https = ((IPEndPoint)probe2.LocalEndpoint).Port;
+            probe1.Stop();
+            probe2.Stop();
             string certs = Path.Combine(_dir, ".mono", "httplistener");
             Directory.CreateDirectory(certs);
             Run("req -x509 -newkey rsa:2048 -nodes -keyout key.pem -out cert.pem -days 2 -subj /CN=127.0.0.1");
@@ -38,15 +43,6 @@ namespace Tests
             _process.StandardOutput.ReadLine();
             Environment.SetEnvironmentVariable("MQCEN_MICROSOFT_LOGIN", "https://127.0.0.1:" + https + "/");
             Environment.SetEnvironmentVariable("MQCEN_MICROSOFT_GRAPH", "http://127.0.0.1:" + http + "/v1.0");
-        }
-
-        private static int FreePort()
-        {
-            System.Net.Sockets.TcpListener probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            return port;
         }
 
         private void Run(string openssl)

@@ -15,11 +15,9 @@ namespace MqCenCore
     {
         public const string ACTION_LINK_TABLE = "tblActRes";
 
-        private readonly DtsRecord _record;
-
-        public Asset(VNProject project, int id)
+        private DtsRecord _record
         {
-            _record = new DtsRecord(project, id);
+            get { return DtsRecAsset; }
         }
 
         public int ID

@@ -7,7 +7,7 @@ namespace MqCenCore
     /// Where the program and its data are. The data folders lie under the folder named by the
     /// environment variable MQCEN_DATA, by default the folder that holds the library.
     /// </summary>
-    public static class VIZORInstallationPaths
+    public static partial class VIZORInstallationPaths
     {
         public static string InstallFolder()
         {

@@ -7,7 +7,7 @@ using System.Text;
 
 namespace MqUtilsNET
 {
-    public static class MqFileUtils
+    public static partial class MqFileUtils
     {
         /// <summary>
         /// Copies the file beside itself as name_yyyyMMddHHmmssfff.ext.bak; an older backup of the
@@ -36,7 +36,7 @@ namespace MqUtilsNET
     /// <summary>
     /// Comma-separated files with a header row; values may be in double quotes (with "" for a quote).
     /// </summary>
-    public static class CSV
+    public static partial class CSV
     {
         /// <summary>
         /// Writes the table with a header line, values in double quotes, comma separated, each

@@ -76,5 +76,9 @@ CREATE TABLE [dbo].[tblDts](
 	[ADServer] [varchar](255) NULL,
 	[ADUsername] [varchar](255) NULL,
 	[ADPassword] [varchar](255) NULL,
+	[Source_Filter_1] [text] NULL,
+	[Source_Filter_2] [text] NULL,
+	[LostOU] [varchar](255) NULL,
+	[SyncUsers] [int] NULL,
  CONSTRAINT [PK_tblDts] PRIMARY KEY CLUSTERED ([nID] ASC)
 )
