@@ -36,25 +36,35 @@ namespace Tests
         }
 
         /// <summary>
-        /// Data folder and log of a run are Folder/name and Folder/name.log.
+        /// Data folder and log of a run are Folder/name and Folder/name.log; with mailCheck, 007's
+        /// MqMailCheck is the installed service.
         /// </summary>
-        public Process Start(string args, string name, string serverIni = null)
+        public Process Start(string args, string name, string serverIni = null, bool mailCheck = false)
         {
             ProcessStartInfo psi = new ProcessStartInfo("mono", "\"" + Path.Combine(Folder, "VNSetupNet.exe") + "\" " + args) { UseShellExecute = false };
             psi.EnvironmentVariables["MQCEN_DATA"] = Path.Combine(Folder, name);
             psi.EnvironmentVariables["MQCEN_LOG"] = Path.Combine(Folder, name + ".log");
             psi.EnvironmentVariables["MQCEN_SERVER_INI"] = serverIni ?? SQLServerManager.SettingsFile;
-            psi.EnvironmentVariables["MQCEN_SERVICES_INI"] = Path.Combine(Folder, "none.ini");
+            psi.EnvironmentVariables["MQCEN_SERVICES_INI"] = mailCheck ? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MqCenServices.ini") : Path.Combine(Folder, "none.ini");
             return Process.Start(psi);
         }
 
-        public int Run(string args, string name)
+        public int Run(string args, string name, bool mailCheck = false)
         {
-            using (Process process = Start(args, name))
+            using (Process process = Start(args, name, null, mailCheck))
             {
                 Assert.True(process.WaitForExit(60000));
                 return process.ExitCode;
             }
+        }
+
+        /// <summary>
+        /// Whether mono-service runs the mail service: its lock file names a live process.
+        /// </summary>
+        public static bool MailCheckRuns()
+        {
+            string lockFile = Path.Combine(Path.GetTempPath(), MqMailCheckService.ServiceName + ".lock");
+            return File.Exists(lockFile) && Directory.Exists("/proc/" + File.ReadAllText(lockFile).Trim());
         }
 
         public string Log(string name)
@@ -97,29 +107,47 @@ namespace Tests
         }
 
         [Fact]
-        public void StopSvc_ReportsEachServiceThenKillsTheEditors()
+        public void StopSvc_StopsTheServicesThenKillsTheEditors()
         {
+            Assert.Equal(0, _program.Run("startsvc", "started", true));
+            Assert.True(SetupProgram.MailCheckRuns());
             // A process named webvieweditor; the switch is matched in any case.
             string editor = Path.Combine(_program.Folder, "webvieweditor");
             File.Copy("/bin/sleep", editor);
             using (Process running = Process.Start(editor, "60"))
             {
-                Assert.Equal(0, _program.Run("StopSvc", "stop"));
+                Assert.Equal(0, _program.Run("StopSvc", "stop", true));
                 bool killed = running.WaitForExit(5000);
                 if (!killed)
                     running.Kill();
                 Assert.True(killed);
             }
-            AssertEachServiceReportedNotInstalled(_program.Log("stop"));
+            Assert.False(SetupProgram.MailCheckRuns());
+            AssertTheOthersReportedNotInstalled(_program.Log("stop"));
         }
 
         [Fact]
-        public void StartSvc_ReportsEachServiceAndRunsNoSetup()
+        public void StartSvc_StartsTheMailServiceUnderMonoService_AndRunsNoSetup()
         {
-            Assert.Equal(0, _program.Run("startsvc", "start"));
+            try
+            {
+                Assert.Equal(0, _program.Run("startsvc", "start", true));
+                Assert.True(SetupProgram.MailCheckRuns());
+                AssertTheOthersReportedNotInstalled(_program.Log("start"));
+                Assert.False(Directory.Exists(Path.Combine(_program.Folder, "start")));
+            }
+            finally
+            {
+                _program.Run("stopsvc", "cleanup", true);
+            }
+        }
 
-            AssertEachServiceReportedNotInstalled(_program.Log("start"));
-            Assert.False(Directory.Exists(Path.Combine(_program.Folder, "start")));
+        [Fact]
+        public void ServicesNotInstalled_AreReportedAndSkipped()
+        {
+            Assert.Equal(0, _program.Run("startsvc", "none"));
+            Assert.Contains("Service " + MqMailCheckService.ServiceName + " is not installed.", _program.Log("none"));
+            Assert.False(SetupProgram.MailCheckRuns());
         }
 
         [Fact]
@@ -159,10 +187,11 @@ namespace Tests
             }
         }
 
-        private static void AssertEachServiceReportedNotInstalled(string log)
+        private static void AssertTheOthersReportedNotInstalled(string log)
         {
-            foreach (string service in new[] { "W3SVC", "VNIntegrationsService", MqIssueEngine.ServiceName, MqEvaluatorService.ServiceName, MqMailCheckService.ServiceName })
+            foreach (string service in new[] { "W3SVC", "VNIntegrationsService", MqIssueEngine.ServiceName, MqEvaluatorService.ServiceName })
                 Assert.Contains("Service " + service + " is not installed.", log);
+            Assert.DoesNotContain("Service " + MqMailCheckService.ServiceName + " is not installed.", log);
         }
     }
 }
