@@ -115,6 +115,18 @@ namespace Tests
         }
 
         [Fact]
+        public void URLDispatcher_SendsADeepLinkToTheLogonsViewFolder()
+        {
+            LogOn("portal");
+            HttpResponseMessage first = Send("URLDispatcher/Index?View=assets&RecID=5");
+            Assert.Equal(HttpStatusCode.Redirect, first.StatusCode);
+            Assert.Equal(_host.Url + "connect/views/assets.aspx?RecID=5", first.Headers.Location.ToString());
+            Assert.Equal(first.Headers.Location, Send("URLDispatcher/Index?View=Assets&RecID=5").Headers.Location);
+            Assert.Equal("connect2", Text("URLDispatcher/GetNextVD?username=portal"));
+            Assert.Equal("/connect/logon.asp?UD=1&View=None", Send("URLDispatcher/Index?View=None").Headers.Location.ToString());
+        }
+
+        [Fact]
         public void Records_FindGetAndUpdate()
         {
             LogOn("portal");
