@@ -127,6 +127,18 @@ namespace Tests
         }
 
         [Fact]
+        public void VNChoices_ValuesSQLIDsAndNamesOfAChoiceList()
+        {
+            _client.DefaultRequestHeaders.Remove(SecurityToken.NAME);
+            Assert.Equal("SELECT [nID], [tName] FROM [tblUserAccount_Category] ORDER BY [tName]", Text("VNChoices/GetSQL?Proj=8&FID=8004"));
+            LogOn("portal");
+            Assert.Contains("{\"ID\":2,\"Name\":\"Student\"", Text("VNChoices/GetValues?Proj=8&FID=8004"));
+            Assert.Contains("\"tName\":\"Administrator\"", Text("VNChoices/GetValues_Simple?Proj=15&TBL=tblUserAccount_Category&DS=6"));
+            Assert.Equal("3", Text("VNChoices/GetChoiceID?ProjID=8&FieldID=8004&ChoiceName=Staff"));
+            Assert.Equal("Teacher", Text("VNChoices/GetChoiceName?ProjID=8&FieldID=8004&ChoiceID=4"));
+        }
+
+        [Fact]
         public void Records_FindGetAndUpdate()
         {
             LogOn("portal");

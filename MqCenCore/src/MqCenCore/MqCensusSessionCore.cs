@@ -154,6 +154,14 @@ namespace MqCenCore
             _projects.Clear();
         }
 
+        /// <summary>
+        /// Forgets the opened project, so that the next Get reads it again.
+        /// </summary>
+        internal void Remove(int id)
+        {
+            _projects.Remove(id);
+        }
+
         public VNProject Get(VNProject.ProjTemplate template)
         {
             return Get((int)template);
