@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
@@ -136,6 +137,36 @@ namespace Tests
             Assert.Contains("\"tName\":\"Administrator\"", Text("VNChoices/GetValues_Simple?Proj=15&TBL=tblUserAccount_Category&DS=6"));
             Assert.Equal("3", Text("VNChoices/GetChoiceID?ProjID=8&FieldID=8004&ChoiceName=Staff"));
             Assert.Equal("Teacher", Text("VNChoices/GetChoiceName?ProjID=8&FieldID=8004&ChoiceID=4"));
+        }
+
+        [Fact]
+        public void ViewIcon_RecordPicturesAndViewIcons()
+        {
+            LogOn("portal");
+            string file = Path.GetTempFileName();
+            File.WriteAllText(file, "icon-bytes");
+            VNProject users = _session.Projects.GetUsersProject();
+            FieldValueCollection values = users.FieldValuesToSave();
+            values.Add(UserAccount.DtsFields.UserName, "pic-user");
+            values.Add(UserAccount.DtsFields.DisplayPic, file);
+            int id = users.Records.Create(values);
+            VNDataStore def = _session.DataStore(VNDataStore.DataStoreType.cenDef);
+            def.ExecuteNonQuery("INSERT INTO tblViewIcons (nViewID, nTypeID, tPath) VALUES (1, 0, '/icons/assets.png')");
+            try
+            {
+                Assert.Contains("\"Result\":true", Text("ViewIcon/Update?project=8&id=" + id));
+                Assert.Equal("icon-bytes", Text("ViewIcon/GetImage?project=8&id=" + id));
+                Assert.Contains(id.ToString(), Text("ViewIcon/GetIconRecs?project=8").Split(';'));
+                Assert.Equal("/icons/assets.png", Send("ViewIcon/GetImageNoCache?project=8&id=999999&View=1").Headers.Location.ToString());
+                Assert.Equal("/icons/assets.png", Send("ViewIcon/GetStaticImage?project=15&View=1").Headers.Location.ToString());
+            }
+            finally
+            {
+                def.ExecuteNonQuery("DELETE FROM tblViewIcons WHERE nViewID = 1");
+                List<string> errors = new List<string>();
+                users.Records.Delete(new[] { id }, ref errors);
+                File.Delete(file);
+            }
         }
 
         [Fact]
