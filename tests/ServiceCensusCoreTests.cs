@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
@@ -97,6 +99,14 @@ namespace Tests
             return response.Content.ReadAsStringAsync().Result;
         }
 
+        /// <summary>
+        /// The response with JSON escapes undone (twice, for JSON carried inside JSON).
+        /// </summary>
+        private string Plain(string path, string json = null)
+        {
+            return Regex.Unescape(Regex.Unescape(Text(path, json)));
+        }
+
         private int NewAsset(string serial, int status = (int)Asset.StatusLifeCycle.In_Stock)
         {
             FieldValueCollection values = _assets.FieldValuesToSave();
@@ -167,6 +177,33 @@ namespace Tests
                 users.Records.Delete(new[] { id }, ref errors);
                 File.Delete(file);
             }
+        }
+
+        [Fact]
+        public void Query_SavedQueriesAreListedCreatedChangedAndShared()
+        {
+            LogOn("portal");
+            string added = Text("Query/Add?project=Assets", "{\"Name\":\"Lost ones\",\"IsGlobal\":true,\"ViewID\":1,\"Conditions\":[{\"FieldID\":15040,\"Operator\":\"=\",\"Value\":\"Lost\"}]}");
+            int id = int.Parse(Regex.Match(added, "\"Data\":\"(\\d+)\"").Groups[1].Value);
+            Assert.Contains("[Status] = '4'", Plain("Query/Get?project=Assets&id=" + id));
+            Assert.Equal("[Status] = '4'", new MqQueryEngine(_assets).GetQueryCondition(id));
+            Assert.Contains("Lost ones", Text("Query/GetAll?project=Assets&id=1"));
+            Assert.Contains("\"Result\":true", Text("Query/Update?project=Assets&id=" + id, "{\"Conditions\":[{\"FieldID\":15036,\"Operator\":\"Like\",\"Value\":\"SN-\"}]}"));
+            Assert.Contains("[SerialNumber] LIKE '%SN-%'", Plain("Query/Get?project=Assets&id=" + id));
+            Assert.Contains("\"Result\":true", Text("Query/Rename?project=Assets&id=" + id + "&Name=Serials"));
+            Assert.Contains("\"Data\":\"" + (id + 1), Text("Query/Copy?project=Assets&id=" + id + "&Name=Serials2"));
+            Assert.Contains("Serials2", Text("Query/Get?project=Assets&id=" + (id + 1)));
+            _session.Projects.GetUsersProject().Fields.GetField(UserAccount.DtsFields.Security_Type).ChoiceValues.AddChoiceToDB("Auditors");
+            Assert.Contains("\"Result\":true", Text("Query/GrantAccess?project=Assets&id=" + id, "{\"Group\":\"Auditors\"}"));
+            VNDataStore def = _session.DataStore(VNDataStore.DataStoreType.cenDef);
+            Assert.Equal(1, def.ExecuteQuery("SELECT * FROM tblObjectSecurity WHERE nFeature = 3 AND nObjectID = " + id).Tables[0].Rows.Count);
+            Assert.Contains("\"Result\":true", Text("Query/RevokeAccess?project=Assets&id=" + id, "{\"Group\":\"Auditors\"}"));
+            Assert.Contains("\"Result\":false", Text("Query/GrantAccess?project=Assets&id=" + id, "{\"Group\":\"NoSuchGroup\"}"));
+            Assert.Contains("\"Result\":true", Text("Query/Remove?project=Assets&id=" + id, "{\"ViewID\":1}"));
+            Assert.DoesNotContain("Serials", Text("Query/GetAll?project=Assets&id=1"));
+            Assert.Contains("\"Result\":true", Text("Query/Delete?project=Assets&id=" + id));
+            Assert.Contains("\"Result\":true", Text("Query/Delete?project=Assets&id=" + (id + 1)));
+            Assert.Contains("\"Result\":false", Text("Query/Get?project=Assets&id=" + id));
         }
 
         [Fact]

@@ -128,6 +128,16 @@ namespace CyneZo
             AddCondition(Name(field) + " = {0}", value);
         }
 
+        /// <summary>
+        /// field op value for the comparisons =, &lt;&gt;, &lt;, &gt;, &lt;= and &gt;=; another operator throws.
+        /// </summary>
+        public void AddCompareCondition(string field, string op, string value)
+        {
+            if (Array.IndexOf(new[] { "=", "<>", "<", ">", "<=", ">=" }, op) < 0)
+                throw new ArgumentException("Not a comparison: " + op);
+            AddCondition(Name(field) + " " + op + " {0}", value);
+        }
+
         public void AddLTCondition(string field, int value)
         {
             AddCondition(Name(field) + " < {0}", value);

@@ -71,6 +71,7 @@ namespace MqCenCore
     {
         public const string TABLE = "tblSystemCustomQueries";
         private readonly VNProject _project;
+        private readonly Dictionary<int, VNQuery> _loaded = new Dictionary<int, VNQuery>();
 
         internal VNQueryCollection(VNProject project)
         {
@@ -87,6 +88,9 @@ namespace MqCenCore
         /// </summary>
         public VNQuery Get(int id)
         {
+            VNQuery query;
+            if (_loaded.TryGetValue(id, out query))
+                return query;
             SQLStatementBuilder st = new SQLStatementBuilder();
             st.SelectAll(TABLE);
             st.AddEqualCondition("nID", id);
@@ -94,8 +98,10 @@ namespace MqCenCore
             if (ds == null || ds.Tables[0].Rows.Count == 0)
                 return null;
             VNDataRow row = new VNDataRow(ds.Tables[0].Rows[0]);
-            return new VNQuery
+            return _loaded[id] = new VNQuery
             {
+                Project = _project,
+                ConditionExpressions = ConditionExpressionCollection.Load(_project, row.Get("tConditions"), row.Get("tWhere")),
                 ID = id,
                 Name = row.Get("tName"),
                 Caption = row.Get("tCaption"),
@@ -133,7 +139,13 @@ namespace MqCenCore
             ListLayout layout = project.ListLayouts.Get(layoutID > 0 ? layoutID : Query?.DefaultLayoutID ?? 0);
             FieldIDs = layout == null ? new int[0] : layout.GetFieldIDs();
             SortFieldID = sortID > 0 ? sortID : Query?.DefaultSortID ?? 0;
+            Conditions = Query == null ? new ConditionExpressionCollection { Project = project } : Query.ConditionExpressions.Clone();
         }
+
+        /// <summary>
+        /// The conditions of the list: a copy of the query's.
+        /// </summary>
+        public ConditionExpressionCollection Conditions { get; }
 
         public VNProject Project { get; }
         public VNQuery Query { get; }
@@ -151,8 +163,7 @@ namespace MqCenCore
             List<Field> fields = FieldIDs.Select(id => Project.Fields.GetField(id)).Where(f => f != null && f.Name != "nID").ToList();
             SQLStatementBuilder st = new SQLStatementBuilder();
             st.Select(Project.MainTable, new[] { "nID" }.Concat(fields.Select(f => f.Name)).ToArray());
-            if (Query != null)
-                st.AndToAllWhere(Query.Where);
+            st.AndToAllWhere(Conditions.ToString());
             Field sort = Project.Fields.GetField(SortFieldID);
             st.Sort(sort == null ? "nID" : sort.Name);
             DataSet ds = Project.DataStore().ExecuteQuery(st);
@@ -173,9 +184,11 @@ namespace MqCenCore
             get { return new ListLayoutCollection(this); }
         }
 
+        private VNQueryCollection _queries;
+
         public VNQueryCollection Queries
         {
-            get { return new VNQueryCollection(this); }
+            get { return _queries ?? (_queries = new VNQueryCollection(this)); }
         }
     }
 

@@ -17,7 +17,8 @@ namespace MqCenCore
         public enum SecurityFeature
         {
             Widget = 1,
-            View = 2
+            View = 2,
+            Query = 3
         }
 
         private readonly VNProject _project;

@@ -6,5 +6,6 @@ CREATE TABLE [dbo].[tblSystemCustomQueries](
 	[nDefaultSortID] [int] NULL,
 	[nDefaultLayoutID] [int] NULL,
 	[tWhere] [varchar](4000) NULL,
+	[tConditions] [varchar](4000) NULL,
  CONSTRAINT [PK_tblSystemCustomQueries] PRIMARY KEY CLUSTERED ([nID] ASC)
 )
