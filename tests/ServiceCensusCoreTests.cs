@@ -207,6 +207,35 @@ namespace Tests
         }
 
         [Fact]
+        public void Lists_OfAQueryAndOfARecordListField()
+        {
+            LogOn("portal");
+            string serial = "SN-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            int asset = NewAsset(serial, (int)Asset.StatusLifeCycle.Lost);
+            VNDataStore def = _session.DataStore(VNDataStore.DataStoreType.cenDef);
+            def.ExecuteNonQuery("INSERT INTO tblListLayouts (nID, nProjectID, tFields) VALUES (90, 15, '15036,15040')");
+            VNQuery query = new VNQuery { ID = IDGenerator.GetNextID(VNQueryCollection.TABLE, _assets.DataStore()), Name = "By ID" };
+            query.ConditionExpressions.Append(new ConditionExpression { FieldID = Asset.DtsFields.ID.ID, Value = "%1" });
+            Assert.True(query.AddToDB(_assets));
+            def.ExecuteNonQuery("INSERT INTO tblDtsFieldRecordLists (nFieldID, nSourceProjectID, nQueryID, nLayoutID) VALUES (15036, 15, " + query.ID + ", 90)");
+            try
+            {
+                Assert.Contains("\"SerialNumber\":\"" + serial + "\"", Text("ServiceCore/GetList?project=Assets&QueryID=1&LayoutID=90"));
+                string rec = "<Rec ID=\"" + asset + "\" URL=\"/views/assets.aspx?RecID=" + asset + "\"><F N=\"SerialNumber\">" + serial + "</F>";
+                Assert.Contains(rec, Text("UIList/GetListXML?project=Assets", "{\"QueryID\":" + query.ID + ",\"LayoutID\":90,\"Params\":[{\"Val\":\"" + asset + "\"}]}"));
+                Assert.Contains(rec, Text("UIList/GetListXML?project=Assets&FieldID=15036&DtsRecordID=" + asset));
+            }
+            finally
+            {
+                def.ExecuteNonQuery("DELETE FROM tblListLayouts WHERE nID = 90");
+                def.ExecuteNonQuery("DELETE FROM tblDtsFieldRecordLists");
+                query.Delete();
+                List<string> errors = new List<string>();
+                _assets.Records.Delete(new[] { asset }, ref errors);
+            }
+        }
+
+        [Fact]
         public void Records_FindGetAndUpdate()
         {
             LogOn("portal");
