@@ -63,6 +63,7 @@ namespace Tests
         private readonly HttpClient _client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { Timeout = TimeSpan.FromMinutes(2) };
         private readonly MqCensusSessionCore _session = new MqCensusSessionCore();
         private readonly VNProject _assets;
+        private readonly VNDataStore _def = new VNDataStore(SQLServerManager.ConnectionString(""), "MqCenDef");
         private readonly VNDataStore _licenses = new VNDataStore(SQLServerManager.ConnectionString(""), SecurityToken.LICENSE_STORE);
 
         public ServiceCensusCoreTests(ServiceCensusCoreHost host)
@@ -160,8 +161,7 @@ namespace Tests
             values.Add(UserAccount.DtsFields.UserName, "pic-user");
             values.Add(UserAccount.DtsFields.DisplayPic, file);
             int id = users.Records.Create(values);
-            VNDataStore def = _session.DataStore(VNDataStore.DataStoreType.cenDef);
-            def.ExecuteNonQuery("INSERT INTO tblViewIcons (nViewID, nTypeID, tPath) VALUES (1, 0, '/icons/assets.png')");
+            _def.ExecuteNonQuery("INSERT INTO tblViewIcons (nViewID, nTypeID, tPath) VALUES (1, 0, '/icons/assets.png')");
             try
             {
                 Assert.Contains("\"Result\":true", Text("ViewIcon/Update?project=8&id=" + id));
@@ -172,7 +172,7 @@ namespace Tests
             }
             finally
             {
-                def.ExecuteNonQuery("DELETE FROM tblViewIcons WHERE nViewID = 1");
+                _def.ExecuteNonQuery("DELETE FROM tblViewIcons WHERE nViewID = 1");
                 List<string> errors = new List<string>();
                 users.Records.Delete(new[] { id }, ref errors);
                 File.Delete(file);
@@ -195,8 +195,7 @@ namespace Tests
             Assert.Contains("Serials2", Text("Query/Get?project=Assets&id=" + (id + 1)));
             _session.Projects.GetUsersProject().Fields.GetField(UserAccount.DtsFields.Security_Type).ChoiceValues.AddChoiceToDB("Auditors");
             Assert.Contains("\"Result\":true", Text("Query/GrantAccess?project=Assets&id=" + id, "{\"Group\":\"Auditors\"}"));
-            VNDataStore def = _session.DataStore(VNDataStore.DataStoreType.cenDef);
-            Assert.Equal(1, def.ExecuteQuery("SELECT * FROM tblObjectSecurity WHERE nFeature = 3 AND nObjectID = " + id).Tables[0].Rows.Count);
+            Assert.Equal(1, _def.ExecuteQuery("SELECT * FROM tblObjectSecurity WHERE nFeature = 3 AND nObjectID = " + id).Tables[0].Rows.Count);
             Assert.Contains("\"Result\":true", Text("Query/RevokeAccess?project=Assets&id=" + id, "{\"Group\":\"Auditors\"}"));
             Assert.Contains("\"Result\":false", Text("Query/GrantAccess?project=Assets&id=" + id, "{\"Group\":\"NoSuchGroup\"}"));
             Assert.Contains("\"Result\":true", Text("Query/Remove?project=Assets&id=" + id, "{\"ViewID\":1}"));
@@ -212,12 +211,8 @@ namespace Tests
             LogOn("portal");
             string serial = "SN-" + Guid.NewGuid().ToString("N").Substring(0, 8);
             int asset = NewAsset(serial, (int)Asset.StatusLifeCycle.Lost);
-            VNDataStore def = _session.DataStore(VNDataStore.DataStoreType.cenDef);
-            def.ExecuteNonQuery("INSERT INTO tblListLayouts (nID, nProjectID, tFields) VALUES (90, 15, '15036,15040')");
-            VNQuery query = new VNQuery { ID = IDGenerator.GetNextID(VNQueryCollection.TABLE, _assets.DataStore()), Name = "By ID" };
-            query.ConditionExpressions.Append(new ConditionExpression { FieldID = Asset.DtsFields.ID.ID, Value = "%1" });
-            Assert.True(query.AddToDB(_assets));
-            def.ExecuteNonQuery("INSERT INTO tblDtsFieldRecordLists (nFieldID, nSourceProjectID, nQueryID, nLayoutID) VALUES (15036, 15, " + query.ID + ", 90)");
+            VNQuery query = ByIDList();
+            _def.ExecuteNonQuery("INSERT INTO tblDtsFieldRecordLists (nFieldID, nSourceProjectID, nQueryID, nLayoutID) VALUES (15036, 15, " + query.ID + ", 90)");
             try
             {
                 Assert.Contains("\"SerialNumber\":\"" + serial + "\"", Text("ServiceCore/GetList?project=Assets&QueryID=1&LayoutID=90"));
@@ -227,12 +222,51 @@ namespace Tests
             }
             finally
             {
-                def.ExecuteNonQuery("DELETE FROM tblListLayouts WHERE nID = 90");
-                def.ExecuteNonQuery("DELETE FROM tblDtsFieldRecordLists");
-                query.Delete();
-                List<string> errors = new List<string>();
-                _assets.Records.Delete(new[] { asset }, ref errors);
+                _def.ExecuteNonQuery("DELETE FROM tblDtsFieldRecordLists");
+                DropByIDList(query, asset);
             }
+        }
+
+        [Fact]
+        public void Report_CSVExportAndReportSQL()
+        {
+            LogOn("portal");
+            string serial = "SN-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            int asset = NewAsset(serial);
+            VNQuery query = ByIDList();
+            _def.ExecuteNonQuery("INSERT INTO tblReports (nID, nProjectID, tCaption, nQueryID, nLayoutID) VALUES (7, 15, 'One asset', " + query.ID + ", 90)");
+            try
+            {
+                Assert.Equal("\"nID\",\"SerialNumber\",\"Status\"\r\n\"" + asset + "\",\"" + serial + "\",\"1\"\r\n",
+                    Text("Report/Export?project=Assets&id=7", "{\"RptParams\":{\"Values\":[\"" + asset + "\"]}}"));
+                Assert.Equal("SELECT [nID], [SerialNumber], [Status] FROM [tblDts] WHERE ([nID] = '" + asset + "') ORDER BY [nID] ASC", Text("Report/GetSQL?project=Assets&id=7&P1=" + asset));
+                Assert.Contains("not a report", Text("Report/Export?project=Assets&id=8", "{}"));
+            }
+            finally
+            {
+                _def.ExecuteNonQuery("DELETE FROM tblReports");
+                DropByIDList(query, asset);
+            }
+        }
+
+        /// <summary>
+        /// Layout 90 (serial number and status of assets) and a query of the asset whose ID is %1.
+        /// </summary>
+        private VNQuery ByIDList()
+        {
+            _def.ExecuteNonQuery("INSERT INTO tblListLayouts (nID, nProjectID, tFields) VALUES (90, 15, '15036,15040')");
+            VNQuery query = new VNQuery { ID = IDGenerator.GetNextID(VNQueryCollection.TABLE, _assets.DataStore()), Name = "By ID" };
+            query.ConditionExpressions.Append(new ConditionExpression { FieldID = Asset.DtsFields.ID.ID, Value = "%1" });
+            Assert.True(query.AddToDB(_assets));
+            return query;
+        }
+
+        private void DropByIDList(VNQuery query, int asset)
+        {
+            _def.ExecuteNonQuery("DELETE FROM tblListLayouts WHERE nID = 90");
+            query.Delete();
+            List<string> errors = new List<string>();
+            _assets.Records.Delete(new[] { asset }, ref errors);
         }
 
         [Fact]

@@ -130,7 +130,7 @@ namespace MqCenCore
     /// A list of a project's records: the query that selects them, the layout of its columns,
     /// the field it is sorted by (0: the record ID) and at most TopN rows (0: all).
     /// </summary>
-    public class DataListInfo
+    public partial class DataListInfo
     {
         public DataListInfo(VNProject project, int queryID, int layoutID, int sortID)
         {
@@ -160,13 +160,8 @@ namespace MqCenCore
         /// </summary>
         public DataTable GetRows()
         {
-            List<Field> fields = FieldIDs.Select(id => Project.Fields.GetField(id)).Where(f => f != null && f.Name != "nID").ToList();
-            SQLStatementBuilder st = new SQLStatementBuilder();
-            st.Select(Project.MainTable, new[] { "nID" }.Concat(fields.Select(f => f.Name)).ToArray());
-            st.AndToAllWhere(Conditions.ToString());
-            Field sort = Project.Fields.GetField(SortFieldID);
-            st.Sort(sort == null ? "nID" : sort.Name);
-            DataSet ds = Project.DataStore().ExecuteQuery(st);
+            List<Field> fields;
+            DataSet ds = Project.DataStore().ExecuteQuery(GetStatement(out fields));
             DataTable rows = ds.Tables[0];
             for (int i = 0; i < fields.Count; i++)
                 rows.Columns[i + 1].ColumnName = FieldColumnsTemplate == MqQueryEngine.FieldAliasTemplateEnum.FieldID ? fields[i].ID.ToString()
@@ -174,6 +169,29 @@ namespace MqCenCore
             while (TopN > 0 && rows.Rows.Count > TopN)
                 rows.Rows.RemoveAt(rows.Rows.Count - 1);
             return rows;
+        }
+    }
+
+    public partial class DataListInfo
+    {
+        /// <summary>
+        /// The SELECT of the list, its values written in.
+        /// </summary>
+        public string GetSQL()
+        {
+            List<Field> fields;
+            return GetStatement(out fields).GetSQL();
+        }
+
+        private SQLStatementBuilder GetStatement(out List<Field> fields)
+        {
+            fields = FieldIDs.Select(id => Project.Fields.GetField(id)).Where(f => f != null && f.Name != "nID").ToList();
+            SQLStatementBuilder st = new SQLStatementBuilder();
+            st.Select(Project.MainTable, new[] { "nID" }.Concat(fields.Select(f => f.Name)).ToArray());
+            st.AndToAllWhere(Conditions.ToString());
+            Field sort = Project.Fields.GetField(SortFieldID);
+            st.Sort(sort == null ? "nID" : sort.Name);
+            return st;
         }
     }
 
