@@ -270,6 +270,27 @@ namespace Tests
         }
 
         [Fact]
+        public void RulesActions_TestsARulesActionsOnARecord()
+        {
+            LogOn("portal");
+            int asset = NewAsset("SN-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+            _def.ExecuteNonQuery("INSERT INTO tblRuleActions (nProjectID, nRuleID, nOrder, nFieldID, tValue) VALUES (15, 3, 1, 15024, 'Rule-set'), (15, 3, 2, 15040, 'Lost')");
+            try
+            {
+                Assert.Equal("1", Text("RulesActions/TestActionsOnRecord?BusinessRule.ProjectID=Assets&BusinessRule.RuleID=3&DtsRecordID=" + asset));
+                DtsRecord record = _assets.Records.GetRecord(asset, true);
+                Assert.Equal("Rule-set", record.GetFieldValueS(Asset.DtsFields.Model));
+                Assert.Equal((int)Asset.StatusLifeCycle.Lost, record.GetFieldValueL(Asset.DtsFields.Status));
+            }
+            finally
+            {
+                _def.ExecuteNonQuery("DELETE FROM tblRuleActions");
+                List<string> errors = new List<string>();
+                _assets.Records.Delete(new[] { asset }, ref errors);
+            }
+        }
+
+        [Fact]
         public void Records_FindGetAndUpdate()
         {
             LogOn("portal");
