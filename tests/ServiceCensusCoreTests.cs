@@ -203,6 +203,7 @@ namespace Tests
             Assert.Contains("\"Result\":true", Text("Query/Delete?project=Assets&id=" + id));
             Assert.Contains("\"Result\":true", Text("Query/Delete?project=Assets&id=" + (id + 1)));
             Assert.Contains("\"Result\":false", Text("Query/Get?project=Assets&id=" + id));
+            _session.Projects.GetUsersProject().Fields.GetField(UserAccount.DtsFields.Security_Type).ChoiceValues.RemoveChoice("Auditors");
         }
 
         [Fact]
@@ -287,6 +288,43 @@ namespace Tests
                 _def.ExecuteNonQuery("DELETE FROM tblRuleActions");
                 List<string> errors = new List<string>();
                 _assets.Records.Delete(new[] { asset }, ref errors);
+            }
+        }
+
+        [Fact]
+        public void InTouch_BalancesFineTypesLocationsAndAPayment()
+        {
+            LogOn("portal");
+            VNProject users = _session.Projects.GetUsersProject(), accounts = _session.Projects.Get(VNProject.ProjTemplate.Accounts);
+            int north = users.Fields.GetField(UserAccount.DtsFields.Location).ChoiceValues.AddChoiceToDB("North");
+            accounts.Fields.GetField(VNAction.DtsFields.Charge_Type).ChoiceValues.AddChoiceToDB("Library fine");
+            FieldValueCollection values = users.FieldValuesToSave();
+            values.Add(UserAccount.DtsFields.UserName, "apisvc");
+            values.Add(UserAccount.DtsFields.Location, north);
+            int user = users.Records.Create(values);
+            values = accounts.FieldValuesToSave();
+            values.Add(MoneyTransaction.DtsFields.Transaction_Type, (int)MoneyTransaction.TransactionType.Charge);
+            values.Add(MoneyTransaction.DtsFields.Charge_Type, "Library fine");
+            values.Add(MoneyTransaction.DtsFields.User_ID, user);
+            values.Add(MoneyTransaction.DtsFields.Amount, 10m);
+            values.Add(MoneyTransaction.DtsFields.Balance, 10m);
+            int fine = accounts.Records.Create(values);
+            List<string> errors = new List<string>();
+            try
+            {
+                Assert.Contains("{\"id\":" + fine + ",\"userName\":\"apisvc\",\"location\":\"North\",\"chargeType\":\"Library fine\",\"amount\":10.0000,\"balance\":10.0000", Text("InTouch/Get"));
+                Assert.Contains("\"name\":\"Library fine\"", Text("InTouch/Items"));
+                Assert.Contains("{\"id\":" + north + ",\"name\":\"North\"}", Text("InTouch/Locations"));
+                Assert.Equal("True", Text("InTouch/Update", "{\"chargeUpdates\":[{\"fineId\":" + fine + ",\"amountPaid\":4,\"reference\":\"R1\"}]}"));
+                Assert.Equal(6m, accounts.Records.GetRecord(fine, true).GetFieldValueC(MoneyTransaction.DtsFields.Balance));
+                Assert.Single(accounts.Records.GetIDs("[Related_Transaction] = " + fine));
+            }
+            finally
+            {
+                users.Records.Delete(new[] { user }, ref errors);
+                accounts.DataStore().ExecuteNonQuery("DELETE FROM tblDts");
+                users.Fields.GetField(UserAccount.DtsFields.Location).ChoiceValues.RemoveChoice(north);
+                accounts.Fields.GetField(VNAction.DtsFields.Charge_Type).ChoiceValues.RemoveChoice("Library fine");
             }
         }
 

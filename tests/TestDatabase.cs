@@ -53,7 +53,7 @@ namespace Tests
     /// </summary>
     public sealed class ProgramDatabases
     {
-        public static readonly string[] Names = { "MqCenDef", "MqCenUsers", "MqCenAssets", "MqCenConfig", "MqCenActions", "MqCenHelpDesk", "MqCenChange", "Licenses_mdb" };
+        public static readonly string[] Names = { "MqCenDef", "MqCenUsers", "MqCenAssets", "MqCenConfig", "MqCenActions", "MqCenHelpDesk", "MqCenChange", "Licenses_mdb", "MqCenAccounts" };
 
         public ProgramDatabases()
         {

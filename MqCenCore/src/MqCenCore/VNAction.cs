@@ -71,6 +71,11 @@ namespace MqCenCore
             public static readonly DeclaredDtsField Description = new DeclaredDtsField(3008, "Description");
             public static readonly DeclaredDtsField Command = new DeclaredDtsField(3009, "Command");
             public static readonly DeclaredDtsField Action_Result = new DeclaredDtsField(3010, "Action_Result");
+
+            /// <summary>
+            /// The kind of a charge, a field of the Accounts project (its money transactions).
+            /// </summary>
+            public static readonly DeclaredDtsField Charge_Type = MoneyTransaction.DtsFields.Charge_Type;
         }
 
         public VNAction(DataRow row)

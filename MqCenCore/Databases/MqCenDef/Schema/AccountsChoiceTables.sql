@@ -1,0 +1,2 @@
+CREATE TABLE [dbo].[tblAccounts_Transaction_Type]([nID] [int] NOT NULL, [nChoiceID] [int] NULL, [tName] [varchar](255) NULL, CONSTRAINT [PK_tblAccounts_Transaction_Type] PRIMARY KEY CLUSTERED ([nID] ASC));
+CREATE TABLE [dbo].[tblAccounts_Charge_Type]([nID] [int] NOT NULL, [nChoiceID] [int] NULL, [tName] [varchar](255) NULL, CONSTRAINT [PK_tblAccounts_Charge_Type] PRIMARY KEY CLUSTERED ([nID] ASC));
