@@ -358,6 +358,61 @@ namespace Tests
         }
 
         [Fact]
+        public void Records_FindByLocationAndAgentData()
+        {
+            LogOn("portal");
+            int lab = _assets.Fields.GetField(Asset.DtsFields.Location).ChoiceValues.AddChoiceToDB("Lab");
+            string serial = "SN-" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            int asset = NewAsset(serial);
+            _assets.Records.GetRecord(asset).UpdateField(Asset.DtsFields.Location, lab);
+            _def.ExecuteNonQuery("INSERT INTO tblWebViewFields (nViewID, nFieldID, nOrder, bCanQueryBy) VALUES (1, 15036, 1, 1)");
+            _def.ExecuteNonQuery("INSERT INTO tblWebViewAttributes (nViewID, tName, tValue) VALUES (1, 'XML_Template', '<a s=\"[SerialNumber]\"/>')");
+            List<string> errors = new List<string>();
+            try
+            {
+                Assert.Contains("\"IdCollection\":[" + asset + "]", Text("Resources/FindRecordsByLocation", "{\"ProjectName\":\"Assets\",\"Location\":\"Lab\"}"));
+                Assert.Equal(DateTime.Today, _assets.Records.GetRecord(asset, true).GetFieldValueD(Asset.DtsFields.LastAudit).Date);
+                Assert.Contains("Location is required.", Text("Resources/FindRecordsByLocation", "{\"ProjectName\":\"Assets\"}"));
+                Assert.Equal("{\"numRecsFound\":1,\"id\":" + asset + ",\"xml\":\"<a s=\"" + serial + "\"/>\"}",
+                    Plain("ServiceCore/GetData", "{\"ProjID\":\"Assets\",\"Srch\":\"" + serial + "\",\"SrchFlds\":[15036],\"ViewID\":1}"));
+            }
+            finally
+            {
+                _def.ExecuteNonQuery("DELETE FROM tblWebViewFields");
+                _def.ExecuteNonQuery("DELETE FROM tblWebViewAttributes");
+                _assets.Records.Delete(new[] { asset }, ref errors);
+                _assets.Fields.GetField(Asset.DtsFields.Location).ChoiceValues.RemoveChoice(lab);
+            }
+        }
+
+        [Fact]
+        public void Records_AssetLifeCycleActions()
+        {
+            string tag = Guid.NewGuid().ToString("N").Substring(0, 8);
+            int laptop = _assets.Fields.GetField(Asset.DtsFields.AssetTypeFull).ChoiceValues.AddChoiceToDB("Laptop");
+            int accepted = NewAsset("SN-" + tag);
+            _assets.Records.GetRecord(accepted).UpdateField(Asset.DtsFields.UIDAcceptAsset, tag);
+            _client.DefaultRequestHeaders.Remove(SecurityToken.NAME);
+            Assert.Equal("/Good", Send("ServiceCore/AcceptAsset?RequestComplete=" + tag).Headers.Location.ToString());
+            Assert.NotEqual(DateTime.MinValue, _assets.Records.GetRecord(accepted, true).GetFieldValueD(Asset.DtsFields.User_Confirmation));
+            Assert.Equal("/connect/Error.html", Send("ServiceCore/AcceptAsset?RequestComplete=" + tag).Headers.Location.ToString());
+            LogOn("portal");
+            Assert.Contains("\"Result\":true", Text("ServiceCore/AddMultiple?project=Assets", "{\"CommonFieldVals\":[{\"FieldID\":15006,\"Value\":\"Laptop\"}],\"UniqueFields\":[15036],\"UniqueFieldVals\":\"A-" + tag + "\\nB-" + tag + "\"}"));
+            Assert.Contains("\"FailedVals\":\"C-" + tag, Text("ServiceCore/AddMultiple?project=Assets", "{\"UniqueFields\":[15036],\"UniqueFieldVals\":\"C-" + tag + "\"}"));
+            int[] added = _assets.Records.GetIDs("[SerialNumber] LIKE '_-" + tag + "'");
+            Assert.Equal(2, added.Length);
+            string bundled = Text("ServiceCore/AddListToContainer", "{\"CheckOption\":3,\"Values\":[\"A-" + tag + "\",\"none-" + tag + "\"]}");
+            Assert.Contains("\"ErrorMessage\":\"none-" + tag, bundled);
+            Assert.Equal(3, _assets.Records.GetRecord(added[0], true).GetFieldValueL(Asset.DtsFields.ToDoActions));
+            Assert.Contains("\"Result\":true", Text("ServiceCore/DeviceMonitor", "{\"Device\":\"B-" + tag + "\",\"User\":\"ann\",\"LocationLatitude\":45.5,\"LocationLongitude\":-73.5}"));
+            DtsRecord moved = _assets.Records.GetRecord(added[1], true);
+            Assert.Equal("ann 45.5", moved.GetFieldValueS(Asset.DtsFields.Primary_User) + " " + moved.GetFieldValueC(Asset.DtsFields.Location_Latitude).ToString("0.0"));
+            List<string> errors = new List<string>();
+            _assets.Records.Delete(_assets.Records.GetIDs("[SerialNumber] LIKE '%" + tag + "%' OR [SerialNumber] LIKE 'Container %'").Concat(new[] { accepted }), ref errors);
+            _assets.Fields.GetField(Asset.DtsFields.AssetTypeFull).ChoiceValues.RemoveChoice(laptop);
+        }
+
+        [Fact]
         public void Logon_AnExpiredTokenIsRefused()
         {
             LogonInfo caller = LogOn("portal", SecurityToken.TimeoutMinutes + 1);
