@@ -207,6 +207,15 @@ namespace Tests
         }
 
         [Fact]
+        public void Query_AQueryWrittenAsSQLKeepsItsConditions()
+        {
+            LogOn("portal");
+            Assert.Contains("\"ConditionsCanBeModified\":false,\"ConditionsStr\":\"[Status] = 4\"", Plain("Query/Get?project=Assets&id=1"));
+            Assert.Contains("\"Result\":true", Text("Query/Update?project=Assets&id=1", "{\"IsGlobal\":true,\"Conditions\":[{\"FieldID\":15036,\"Value\":\"x\"}]}"));
+            Assert.Equal("[Status] = 4", new MqQueryEngine(_assets).GetQueryCondition(1));
+        }
+
+        [Fact]
         public void Lists_OfAQueryAndOfARecordListField()
         {
             LogOn("portal");
@@ -316,6 +325,7 @@ namespace Tests
                 Assert.Contains("\"name\":\"Library fine\"", Text("InTouch/Items"));
                 Assert.Contains("{\"id\":" + north + ",\"name\":\"North\"}", Text("InTouch/Locations"));
                 Assert.Equal("True", Text("InTouch/Update", "{\"chargeUpdates\":[{\"fineId\":" + fine + ",\"amountPaid\":4,\"reference\":\"R1\"}]}"));
+                Assert.Equal("True", Text("InTouch/Update", "{\"chargeUpdates\":[{\"fineId\":" + fine + ",\"amountPaid\":0}]}"));
                 Assert.Equal(6m, accounts.Records.GetRecord(fine, true).GetFieldValueC(MoneyTransaction.DtsFields.Balance));
                 Assert.Single(accounts.Records.GetIDs("[Related_Transaction] = " + fine));
             }
