@@ -82,13 +82,10 @@ namespace MqCenCore
         /// </summary>
         public bool Delete()
         {
+            foreach (WebView view in Project.WebViews)
+                view.Remove(this);
             VNDataStore defStore = Project.DataStore(VNDataStore.DataStoreType.cenDef);
             SQLStatementBuilder st = new SQLStatementBuilder();
-            st.Start_Delete(WebView.QUERIES_TABLE);
-            st.AddEqualCondition("nQueryID", ID);
-            st.AndToAllWhere("[nViewID] IN (SELECT [nID] FROM [tblWebViews] WHERE [nProjectID] = " + Project.ID + ")");
-            defStore.ExecuteNonQuery(st);
-            st = new SQLStatementBuilder();
             st.Start_Delete("tblObjectSecurity");
             st.AddEqualCondition("nFeature", (int)MqSecurityManager.SecurityFeature.Query);
             st.AddEqualCondition("nObjectID", ID);
