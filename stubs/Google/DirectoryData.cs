@@ -14,6 +14,13 @@ namespace Google.Apis.Admin.Directory.directory_v1.Data
         public virtual string ETag { get; set; }
     }
 
+    /// <summary>
+    /// A mobile device of the customer (the program only names the type).
+    /// </summary>
+    public class MobileDevice : DirectorySchema
+    {
+    }
+
     public class ChromeOsDevices : DirectorySchema
     {
         [JsonProperty("chromeosdevices")]

@@ -7,14 +7,16 @@ using Newtonsoft.Json.Linq;
 namespace Servers
 {
     /// <summary>
-    /// Google's OAuth token endpoint and the Admin SDK Directory API as the program uses them: the
-    /// token endpoint issues access tokens for a refresh token (or an authorization code) of the
-    /// client, and refuses revoked ones; the Directory calls take such a token and work on the
+    /// Google's OAuth consent and token endpoints, the Admin SDK Directory API and Drive's file
+    /// upload and list as the program uses them: consent (/auth) sends the browser back to the
+    /// client's redirect URI with an authorization code and the state; the token endpoint issues
+    /// access tokens for a refresh token (or an authorization code) of the client, and refuses
+    /// revoked ones; Drive takes resumable uploads into one file list; the Directory calls take such a token and work on the
     /// customers' Chrome OS devices, OUs, users, groups, domains, paged by pageToken, with a
     /// per-customer request quota. Data: google { clientId, clientSecret, refreshTokens [...],
     /// revokedRefreshTokens [...], codes { code: refreshToken }, customers { id: { customerDomain,
     /// postalAddress, quota { requests, seconds }, domains [...], orgunits [...], devices [...],
-    /// users [...], groups [ { id, name, email, members [...] } ] } } }.
+    /// users [...], groups [ { id, name, email, members [...] } ] } }, files [...] }.
     /// </summary>
     public static class Google
     {
@@ -27,6 +29,8 @@ namespace Servers
             Tokens tokens = new Tokens();
             Program.Route("POST", "/token", r => Token(data, tokens, r.Body.Split('&').Select(p => p.Split(new[] { '=' }, 2)).Where(p => p.Length == 2)
                 .ToDictionary(p => Uri.UnescapeDataString(p[0]), p => Uri.UnescapeDataString(p[1].Replace('+', ' ')))));
+            Program.Route("GET", "/auth", r => Consent(data, r));
+            RegisterDrive(data, tokens);
             JObject customers = data["customers"] as JObject ?? new JObject();
             Func<Request, JObject> customer = r => customers[r.Route.Groups[1].Value] as JObject;
             const string devices = Root + "customer/([^/]+)/devices/chromeos";
@@ -48,6 +52,76 @@ namespace Servers
             Api("GET", Root + "groups", tokens, byQuery, (r, c) => Paged(r, Groups(r, c), "groups"));
             Api("GET", Root + "groups/([^/]+)/members", tokens, r => customers.Properties().Select(p => (JObject)p.Value).FirstOrDefault(c => GroupOf(c, r.Route.Groups[1].Value) != null),
                 (r, c) => Paged(r, GroupOf(c, r.Route.Groups[1].Value)["members"], "members"));
+        }
+
+        /// <summary>
+        /// The consent page answering at once for the client: back to its redirect URI with the
+        /// first authorization code of the data and the state.
+        /// </summary>
+        private static Response Consent(JObject data, Request r)
+        {
+            JProperty code = (data["codes"] as JObject)?.Properties().FirstOrDefault();
+            if (r.Query("client_id") != (string)data["clientId"] || code == null || r.Query("redirect_uri") == "")
+                return Response.Json(new JObject { ["error"] = "invalid_request", ["error_description"] = "Unknown client or no redirect URI." }, 400);
+            Response answer = new Response { Status = 302 };
+            answer.Headers["Location"] = r.Query("redirect_uri") + "?code=" + Uri.EscapeDataString(code.Name) + "&state=" + Uri.EscapeDataString(r.Query("state"));
+            return answer;
+        }
+
+        /// <summary>
+        /// Drive: a resumable upload (its metadata POSTed, then its bytes PUT to the session URL,
+        /// in chunks of a Content-Range each) adds a file to the list; GET lists the files, paged
+        /// by pageToken (an offset) and pageSize.
+        /// </summary>
+        private static void RegisterDrive(JObject data, Tokens tokens)
+        {
+            JArray files = data["files"] as JArray ?? (JArray)(data["files"] = new JArray());
+            Dictionary<string, Tuple<JObject, System.Text.StringBuilder>> uploads = new Dictionary<string, Tuple<JObject, System.Text.StringBuilder>>();
+            Func<Func<Request, Response>, Program.Handler> authorized = answer => r => tokens.Valid(r.BearerToken()) ? answer(r) : Error(401, "authError", "Invalid Credentials");
+            Program.Route("POST", "/upload/drive/v3/files", authorized(r =>
+            {
+                string id = Guid.NewGuid().ToString("N");
+                lock (uploads)
+                    uploads[id] = Tuple.Create(JObject.Parse(r.Body == "" ? "{}" : r.Body), new System.Text.StringBuilder());
+                Response answer = new Response();
+                answer.Headers["Location"] = r.Http.Url.GetLeftPart(UriPartial.Path) + "?uploadType=resumable&upload_id=" + id;
+                return answer;
+            }));
+            Program.Route("PUT", "/upload/drive/v3/files", authorized(r =>
+            {
+                Tuple<JObject, System.Text.StringBuilder> upload;
+                lock (uploads)
+                    if (!uploads.TryGetValue(r.Query("upload_id"), out upload))
+                        return Error(404, "notFound", "Upload session not found");
+                upload.Item2.Append(r.Body);
+                Match range = Regex.Match(r.Http.Headers["Content-Range"] ?? "", @"bytes (?:\d+-(\d+)|\*)/(\d+|\*)");
+                if (range.Groups[2].Value == "*" || (range.Groups[1].Success && long.Parse(range.Groups[1].Value) + 1 < long.Parse(range.Groups[2].Value)))
+                {
+                    Response more = new Response { Status = 308 };
+                    more.Headers["Range"] = "bytes=0-" + range.Groups[1].Value;
+                    return more;
+                }
+                JObject file = upload.Item1;
+                file["kind"] = "drive#file";
+                file["id"] = Guid.NewGuid().ToString("N").Substring(0, 12);
+                file["size"] = upload.Item2.Length.ToString();
+                file["content"] = upload.Item2.ToString();
+                lock (files)
+                    files.Add(file);
+                return Response.Json(file);
+            }));
+            Program.Route("GET", "/drive/v3/files", authorized(r =>
+            {
+                int offset = r.QueryInt("pageToken", 0), size = r.QueryInt("pageSize", 100);
+                JObject answer;
+                lock (files)
+                {
+                    answer = new JObject { ["files"] = Program.Page(files, offset, size) };
+                    if (offset + size < files.Count)
+                        answer["nextPageToken"] = (offset + size).ToString();
+                }
+                return Response.Json(answer);
+            }));
         }
 
         private static Response Token(JObject data, Tokens tokens, Dictionary<string, string> form)

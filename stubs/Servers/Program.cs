@@ -54,6 +54,7 @@ namespace Servers
     {
         public int Status = 200;
         public string Body = "";
+        public Dictionary<string, string> Headers = new Dictionary<string, string>();
 
         public static Response Json(JToken body, int status = 200)
         {
@@ -176,6 +177,8 @@ namespace Servers
             Console.WriteLine(context.Request.HttpMethod + " " + context.Request.Url.PathAndQuery + " " + response.Status);
             byte[] bytes = Encoding.UTF8.GetBytes(response.Body);
             context.Response.StatusCode = response.Status;
+            foreach (KeyValuePair<string, string> header in response.Headers)
+                context.Response.AddHeader(header.Key, header.Value);
             context.Response.ContentType = "application/json";
             context.Response.ContentLength64 = bytes.Length;
             context.Response.OutputStream.Write(bytes, 0, bytes.Length);

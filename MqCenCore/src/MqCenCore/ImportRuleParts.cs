@@ -31,6 +31,15 @@ namespace MqCenCore
             return Load(entity, source, session).Where(r => r.Enabled).ToList();
         }
 
+        /// <summary>
+        /// The rule of lowest ID that imports this kind of record from this source; null when there
+        /// is none.
+        /// </summary>
+        public static ImportRule GetFirst(ImportRule.ImportEntityType entity, ImportRule.SourceSystemType source, MqCensusSessionCore session)
+        {
+            return Load(entity, source, session).OrderBy(r => r.ID).FirstOrDefault();
+        }
+
         public static ImportRule Get(int id, MqCensusSessionCore session)
         {
             return session.Projects.Get(VNProject.ProjTemplate._28_Config_Import_Export).Records.GetRecord(id) == null ? null : new ImportRule(session, id);

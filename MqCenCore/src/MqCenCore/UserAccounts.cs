@@ -311,6 +311,7 @@ namespace MqCenCore
             public static class Users { public const string Name = "Users"; }
             public static class Students { public const string Name = "Students"; }
             public static class Teachers { public const string Name = "Teachers"; }
+            public static class Employees { public const string Name = "Employees"; }
         }
 
         /// <summary>

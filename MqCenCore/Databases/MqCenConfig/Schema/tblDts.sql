@@ -49,6 +49,7 @@ CREATE TABLE [dbo].[tblDts](
 	[SendmailUsesSmtpDotNet] [varchar](255) NULL,
 	[SU_VNLOCALE] [varchar](255) NULL,
 	[UseGoogleForAuthentication] [varchar](255) NULL,
+	[PublicURL] [varchar](255) NULL,
 	[SMTPHost] [varchar](255) NULL,
 	[SMTPPort] [varchar](255) NULL,
 	[SMTPUsername] [varchar](255) NULL,
