@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
+using System.Net.Http;
 using CyneZo;
 using Google.Apis.Admin.Directory.directory_v1;
 using Google.Apis.Admin.Directory.directory_v1.Data;
@@ -57,12 +59,17 @@ namespace Tests
         /// </summary>
         private DirectoryService Service(string refreshToken = "rt-good")
         {
-            AuthorizationCodeFlow flow = new AuthorizationCodeFlow(new AuthorizationCodeFlow.Initializer(_google.Url + "auth", _google.Url + "token")
+            return Service(_google.Url, refreshToken);
+        }
+
+        internal static DirectoryService Service(string url, string refreshToken = "rt-good")
+        {
+            AuthorizationCodeFlow flow = new AuthorizationCodeFlow(new AuthorizationCodeFlow.Initializer(url + "auth", url + "token")
             {
                 ClientSecrets = new ClientSecrets { ClientId = "g-client", ClientSecret = "g-secret" }
             });
             UserCredential credential = new UserCredential(flow, "admin", new TokenResponse { RefreshToken = refreshToken });
-            return new DirectoryService(new BaseClientService.Initializer { HttpClientInitializer = credential, BaseUri = _google.Url, ApplicationName = "tests" });
+            return new DirectoryService(new BaseClientService.Initializer { HttpClientInitializer = credential, BaseUri = url, ApplicationName = "tests" });
         }
 
         private ImportRule Rule(string customer = "C01", string ous = "/Schools", Action<FieldValueCollection> more = null)
@@ -328,4 +335,136 @@ namespace Tests
             Assert.Equal(new[] { "/Schools/North", "/Schools/South" }, gc.GetAllOUChildren("/Schools/").OrderBy(x => x));
         }
     }
+
+    /// <summary>
+    /// 009's Google routes through the web service's host, with the Google stand-in as the
+    /// integrations' service URL.
+    /// </summary>
+    public class GSuiteRoutesTests : IClassFixture<ServiceCensusCoreHost>, IClassFixture<GoogleStandIn>, IDisposable
+    {
+        private readonly MqCensusSessionCore _session = new MqCensusSessionCore();
+        private readonly ServiceCensusCoreHost _host;
+        private readonly GoogleStandIn _google;
+        private readonly HttpClient _client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { Timeout = TimeSpan.FromMinutes(3) };
+        private readonly List<int> _rules = new List<int>();
+
+        public GSuiteRoutesTests(ServiceCensusCoreHost host, GoogleStandIn google)
+        {
+            _host = host;
+            _google = google;
+            Assert.True(_session.OpenTrustedSession("MqService", ""));
+            LogonInfo caller = new LogonInfo { LogonName = "portal" };
+            Assert.True(new ViewSessionMgr().Logon(new VNDataStore(MqDBTools404.SQLServerManager.ConnectionString(""), SecurityToken.LICENSE_STORE), caller));
+            _client.DefaultRequestHeaders.Add(SecurityToken.NAME, caller.Token);
+        }
+
+        public void Dispose()
+        {
+            foreach (int id in _rules)
+                RecordImporterTests.DeleteRule(_session, id);
+            RecordImporterTests.DeleteWhere(_session, VNProject.ProjTemplate.Computers, "");
+            RecordImporterTests.DeleteWhere(_session, VNProject.ProjTemplate.Users, "[Email_1] LIKE '%@oak.edu'");
+            _session.DataStore(VNDataStore.DataStoreType.Config).ExecuteNonQuery("DELETE FROM tblImportMappedGroups");
+        }
+
+        /// <summary>
+        /// A Google integration of the stand-in's client (Type 1, devices of /Schools, users of
+        /// mapped /Schools), with the token JSON given.
+        /// </summary>
+        private int Rule(string token)
+        {
+            int id = RecordImporterTests.AddRule(_session, ImportRule.ImportEntityType.Devices, ImportRule.SourceSystemType.GSuite, new string[0], v =>
+            {
+                v.Add(ConfigurationItem.DtsFields.Type, 1);
+                v.Add(ConfigurationItem.DtsFields.TenantID, "C01");
+                v.Add(ConfigurationItem.DtsFields.ClientID, "g-client");
+                v.Add(ConfigurationItem.DtsFields.SecretKey, "g-secret");
+                v.Add(ConfigurationItem.DtsFields.Configuration, token);
+                v.Add(ImportRule.RuleFields.ServiceURL, _google.Url);
+                v.Add(ImportRule.GoogleFields.Source_Filter_1, "/Schools");
+                v.Add(ImportRule.GoogleFields.SyncUsers, 1);
+            });
+            _rules.Add(id);
+            return id;
+        }
+
+        private string Token(int rule)
+        {
+            return new ImportRule(_session, rule).DtsRecord.GetFieldValueS(ConfigurationItem.DtsFields.Configuration);
+        }
+
+        private HttpResponseMessage Get(string path)
+        {
+            return _client.GetAsync(_host.Url + path).Result;
+        }
+
+        private HttpResponseMessage Post(string path, string json)
+        {
+            return _client.PostAsync(_host.Url + path, new StringContent(json, System.Text.Encoding.UTF8, "application/json")).Result;
+        }
+
+        [Fact]
+        public void SetupAuthentication_ConnectsThroughGooglesConsent_KeepingTheToken_AndResetClearsIt()
+        {
+            int rule = Rule("");
+            HttpResponseMessage step = Get("GSuite/SetupAuthentication/" + rule);
+            Assert.StartsWith(_google.Url + "auth?", step.Headers.Location.ToString());
+            for (int i = 0; i < 3; i++)
+                step = _client.GetAsync(step.Headers.Location).Result;
+            Assert.Equal("/connect/Success.html", step.Headers.Location.ToString());
+            Assert.Contains("\"refresh_token\":\"rt-good\"", Token(rule));
+
+            Assert.Contains("\"Result\":true", Get("GSuite/Reset?integrationRecID=" + rule).Content.ReadAsStringAsync().Result);
+            Assert.Equal("", Token(rule));
+        }
+
+        [Fact]
+        public void SyncRoutes_BringDevicesAndUsersIn_AndAPendingActionReachesTheDevice()
+        {
+            DtsRecord global = _session.Settings.GetRecord(ConfigurationItem.RecordIDs.Global);
+            global.UpdateField(global.Project.Fields.GetField("PublicURL", true).ID, _host.Url);
+            int rule = Rule("{\"refresh_token\":\"rt-good\"}");
+            _session.DataStore(VNDataStore.DataStoreType.Config).ExecuteNonQuery("INSERT INTO tblImportMappedGroups (nID, nImportRuleID, tExternalName, tInternalName) VALUES (1, " + rule + ", '/Schools', 'Students')");
+
+            Assert.Contains("SyncInProgress", Get("GSuite/SyncDevices/" + rule).Headers.Location.ToString());
+            VNProject assets = _session.Projects.Get(VNProject.ProjTemplate.Computers);
+            DtsRecord a1 = assets.Records.GetRecordWithAnyKey("SN-A1", Asset.DtsFields.SerialNumber.ID);
+            Assert.Equal("d1", a1.GetFieldValueS(Asset.DtsFields.ExternalID));
+            Assert.Equal(HttpStatusCode.Redirect, Get("GSuite/SyncUsers").StatusCode);
+            Assert.Contains("Students", _session.UserAccounts.FirstWithEmail("ann@oak.edu").GetGroups());
+
+            a1.UpdateField(Asset.DtsFields.ToDoActions, (int)Asset.Action.disable);
+            Get("GSuite/ExecutePendingActions");
+            ChromeosdevicesResource.ListRequest req = GoogleTests.Service(_google.Url).Chromeosdevices.List("C01");
+            req.Query = "id:SN-A1";
+            Assert.Equal("DISABLED", req.Execute().Chromeosdevices[0].Status);
+        }
+
+        [Fact]
+        public void UploadFile_PutsTheServerFileInTheDriveFolder()
+        {
+            int rule = Rule("{\"refresh_token\":\"rt-good\"}");
+            string file = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "upload-" + Guid.NewGuid().ToString("N") + ".txt");
+            System.IO.File.WriteAllText(file, "inventory");
+            Assert.Equal(HttpStatusCode.Redirect, Post("GSuite/UploadFile", "{\"TargetSystem\":" + rule + ",\"Source\":\"" + file + "\",\"Target\":\"folder-1\"}").StatusCode);
+
+            HttpClient drive = new HttpClient();
+            drive.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer",
+                ((UserCredential)GoogleTests.Service(_google.Url).HttpClientInitializer).GetAccessTokenForRequestAsync().Result);
+            string files = "";
+            for (int i = 0; i < 50 && !files.Contains(System.IO.Path.GetFileName(file)); i++, System.Threading.Thread.Sleep(200))
+                files = drive.GetStringAsync(_google.Url + "drive/v3/files").Result;
+            Assert.Contains("\"parents\":[\"folder-1\"],", files);
+            Assert.Contains("\"content\":\"inventory\"", files);
+            System.IO.File.Delete(file);
+        }
+
+        [Fact]
+        public void LogOn_RefusesATokenGoogleDidNotSign()
+        {
+            HttpResponseMessage answer = _client.PostAsync(_host.Url + "GSuite/LogOn", new FormUrlEncodedContent(new Dictionary<string, string> { ["credential"] = "eyJhbGciOiJSUzI1NiJ9.e30.c2ln" })).Result;
+            Assert.Equal(_host.Url + "connect/logon.asp", answer.Headers.Location.ToString());
+        }
+    }
 }
+

@@ -1,6 +1,8 @@
 // Stands in for Google.Apis.Auth.Mvc (the ASP.NET MVC part of Google's OAuth library, not served
 // here): the action filter that hands the authorization callback's query to the action, over the
 // served Google.Apis.Auth.
+using System.Collections.Specialized;
+using System.Linq;
 using System.Web.Mvc;
 using Google.Apis.Auth.OAuth2.Responses;
 
@@ -14,7 +16,8 @@ namespace Google.Apis.Auth.OAuth2.Mvc.Filters
     {
         public override void OnActionExecuting(ActionExecutingContext filterContext)
         {
-            filterContext.ActionParameters["authorizationCode"] = new AuthorizationCodeResponseUrl(filterContext.HttpContext.Request.Url.Query);
+            NameValueCollection query = filterContext.HttpContext.Request.QueryString;
+            filterContext.ActionParameters["authorizationCode"] = new AuthorizationCodeResponseUrl(query.AllKeys.Where(k => k != null).ToDictionary(k => k, k => query[k]));
             base.OnActionExecuting(filterContext);
         }
     }

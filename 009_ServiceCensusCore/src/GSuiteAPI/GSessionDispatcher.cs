@@ -2,12 +2,14 @@ namespace GSuiteAPI
 {
     using System;
     using System.Collections.Generic;
+    using System.Net.Http;
     using System.Threading;
     using System.Threading.Tasks;
     using System.Web.Mvc;
     using Google.Apis.Admin.Directory.directory_v1;
     using Google.Apis.Auth.OAuth2;
     using Google.Apis.Auth.OAuth2.Web;
+    using Google.Apis.Http;
     using Google.Apis.Services;
     using MqCenCore;
     using MqUtilsNET;
@@ -111,10 +113,48 @@ namespace GSuiteAPI
         {
             return new DirectoryService(new BaseClientService.Initializer()
             {
-                HttpClientInitializer = credential,
+                HttpClientInitializer = new ServiceURLInitializer(credential, importRule.ServiceURL),
                 ApplicationName = ApplicationName,
                 BaseUri = string.IsNullOrEmpty(importRule.ServiceURL) ? null : importRule.ServiceURL
             });
+        }
+    }
+
+    /// <summary>
+    /// The credential of an integration for the Google services made with it (Directory, and
+    /// Drive, which reuses the Directory service's initializer): when the integration has a
+    /// service URL, their requests to Google's API addresses go there instead.
+    /// </summary>
+    public class ServiceURLInitializer : IConfigurableHttpClientInitializer, IHttpExecuteInterceptor
+    {
+        private static readonly string[] GoogleAPIs = { "https://www.googleapis.com/", "https://admin.googleapis.com/" };
+        private readonly UserCredential _credential;
+        private readonly string _serviceURL;
+
+        public ServiceURLInitializer(UserCredential credential, string serviceURL)
+        {
+            _credential = credential;
+            _serviceURL = serviceURL;
+        }
+
+        public void Initialize(ConfigurableHttpClient httpClient)
+        {
+            _credential.Initialize(httpClient);
+            if (!string.IsNullOrEmpty(_serviceURL))
+            {
+                httpClient.MessageHandler.AddExecuteInterceptor(this);
+            }
+        }
+
+        public Task InterceptAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            string url = request.RequestUri.ToString();
+            string google = Array.Find(GoogleAPIs, u => url.StartsWith(u, StringComparison.OrdinalIgnoreCase));
+            if (google != null)
+            {
+                request.RequestUri = new Uri(_serviceURL + url.Substring(google.Length));
+            }
+            return Task.FromResult(0);
         }
     }
 }

@@ -134,7 +134,7 @@ INSERT [dbo].[tblDtsFields] ([nID], [nProjectID], [tGID], [tName], [tCaption], [
 INSERT [dbo].[tblDtsFields] ([nID], [nProjectID], [tGID], [tName], [tCaption], [nDataType], [tTable], [nTableDSType]) VALUES (28110, 28, 'SendmailUsesSmtpDotNet', 'SendmailUsesSmtpDotNet', 'SendmailUsesSmtpDotNet', 1, 'tblDts', 1)
 INSERT [dbo].[tblDtsFields] ([nID], [nProjectID], [tGID], [tName], [tCaption], [nDataType], [tTable], [nTableDSType]) VALUES (28111, 28, 'SU_VNLOCALE', 'SU_VNLOCALE', 'SU VNLOCALE', 1, 'tblDts', 1)
 INSERT [dbo].[tblDtsFields] ([nID], [nProjectID], [tGID], [tName], [tCaption], [nDataType], [tTable], [nTableDSType]) VALUES (28112, 28, 'UseGoogleForAuthentication', 'UseGoogleForAuthentication', 'UseGoogleForAuthentication', 1, 'tblDts', 1)
-INSERT [dbo].[tblDtsFields] ([nID], [nProjectID], [tGID], [tName], [tCaption], [nDataType], [tTable], [nTableDSType]) VALUES (28113, 28, 'PublicURL', 'PublicURL', 'PublicURL', 1, 'tblDts', 1)
+INSERT [dbo].[tblDtsFields] ([nID], [nProjectID], [tGID], [tName], [tCaption], [nDataType], [tTable], [nTableDSType]) VALUES (28140, 28, 'PublicURL', 'PublicURL', 'PublicURL', 1, 'tblDts', 1)
 INSERT [dbo].[tblDtsFields] ([nID], [nProjectID], [tGID], [tName], [tCaption], [nDataType], [tTable], [nTableDSType]) VALUES (33, 15, 'Revision', 'Revision', 'Revision', 3, 'tblDts', 9)
 INSERT [dbo].[tblDtsFields] ([nID], [nProjectID], [tGID], [tName], [tCaption], [nDataType], [tTable], [nTableDSType]) VALUES (28301, 28, 'RuleName', 'RuleName', 'RuleName', 1, 'tblDts', 1)
 INSERT [dbo].[tblDtsFields] ([nID], [nProjectID], [tGID], [tName], [tCaption], [nDataType], [tTable], [nTableDSType]) VALUES (28302, 28, 'Enabled', 'Enabled', 'Enabled', 2, 'tblDts', 1)
