@@ -441,6 +441,15 @@ namespace Tests
         }
 
         [Fact]
+        public void ARevokedToken_OpensNoSession()
+        {
+            int rule = Rule("");
+            Get("GSuite/Reset?integrationRecID=" + rule);
+            new ImportRule(_session, rule).DtsRecord.UpdateField(ConfigurationItem.DtsFields.Configuration, "{\"refresh_token\":\"rt-revoked\"}");
+            Assert.Contains("\"Result\":false", Get("GSuite/CountDevices/" + rule).Content.ReadAsStringAsync().Result);
+        }
+
+        [Fact]
         public void UploadFile_PutsTheServerFileInTheDriveFolder()
         {
             int rule = Rule("{\"refresh_token\":\"rt-good\"}");
