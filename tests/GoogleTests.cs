@@ -434,7 +434,7 @@ namespace Tests
             Assert.Contains("Students", _session.UserAccounts.FirstWithEmail("ann@oak.edu").GetGroups());
 
             a1.UpdateField(Asset.DtsFields.ToDoActions, (int)Asset.Action.disable);
-            Get("GSuite/ExecutePendingActions");
+            Assert.Contains("\"Result\":true", Get("GSuite/ExecutePendingActions").Content.ReadAsStringAsync().Result);
             ChromeosdevicesResource.ListRequest req = GoogleTests.Service(_google.Url).Chromeosdevices.List("C01");
             req.Query = "id:SN-A1";
             Assert.Equal("DISABLED", req.Execute().Chromeosdevices[0].Status);

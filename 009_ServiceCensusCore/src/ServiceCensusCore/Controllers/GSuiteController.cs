@@ -461,7 +461,7 @@ namespace ServiceCensusCore.Controllers
 
                         google.ActionExecuter.ExecutePendingActions();
                     }
-
+                    ret = new ServiceCensusCore.RequestResponseEntities.StandardResponse() { Result = true, Redirect = "", Message = "Task complete." };
                 }
 
                 session.CloseSession();
