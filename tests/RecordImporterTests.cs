@@ -132,6 +132,7 @@ namespace Tests
                     "*Company=" + F(UserAccount.DtsFields.Organization), "Site=" + F(UserAccount.DtsFields.Location) });
             // Last_Name and Email_1 are mapped by their column names.
             string folder = DropFile(rule, "staff.csv", "Login,Emp,Last_Name,Email_1,Company,Site\nxl.kim,E1,Kim,kim@school.org,Acme Ltd,North School\nxl.lee,E2,Lee,lee@school.org,,\n");
+            DropFile(rule, "more.json", "[{\"Login\":\"xl.ng\",\"Emp\":\"E3\",\"Last_Name\":\"Ng\",\"Email_1\":\"\",\"Company\":\"Acme Ltd\",\"Site\":\"North School\"}]");
             try
             {
                 new ExcelImporter(_session).ImportUsers(false);
@@ -143,16 +144,21 @@ namespace Tests
                 Assert.Equal(_session.Organizations.Get("Acme Ltd").ID, kim.DtsRecUser.GetFieldValueL(UserAccount.DtsFields.Organization));
                 Assert.Equal(new[] { "Users" }, kim.GetGroups());
                 Assert.Equal("Lee", _session.UserAccounts.FirstWithExternalID_Excel("E2").DtsRecUser.GetFieldValueS(UserAccount.DtsFields.Last_Name));
+                // The JSON file comes after the CSV file, so its organization already exists.
+                DtsRecord ng = _session.UserAccounts.FirstWithExternalID_Excel("E3").DtsRecUser;
+                Assert.Equal(loc, ng.GetFieldValueL(UserAccount.DtsFields.Location));
+                Assert.Equal(kim.DtsRecUser.GetFieldValueL(UserAccount.DtsFields.Organization), ng.GetFieldValueL(UserAccount.DtsFields.Organization));
+                Assert.Single(Directory.GetFiles(folder, "more_*.json.bak"));
                 Assert.False(File.Exists(Path.Combine(folder, "staff.csv")));
                 Assert.Single(Directory.GetFiles(folder, "staff_*.csv.bak"));
                 ImportRule done = new ImportRule(_session, rule);
-                Assert.Equal(2, done.DtsRecord.GetFieldValueL(ImportRule.RuleFields.Total_Added));
+                Assert.Equal(3, done.DtsRecord.GetFieldValueL(ImportRule.RuleFields.Total_Added));
                 Assert.Contains("was imported", done.DtsRecord.GetFieldValueS(ConfigurationItem.DtsFields.Log));
             }
             finally
             {
                 DeleteRule(_session, rule);
-                DeleteWhere(_session, VNProject.ProjTemplate.Users, "ExternalID_Excel IN ('E1','E2') OR Full_Name = 'Acme Ltd'");
+                DeleteWhere(_session, VNProject.ProjTemplate.Users, "ExternalID_Excel IN ('E1','E2','E3') OR Full_Name = 'Acme Ltd'");
             }
         }
     
@@ -189,17 +195,59 @@ namespace Tests
         }
 
         [Fact]
+        public void ExcelImporter_ImportAssets_CreatesAssetsOfAKnownType_FromTheRuleFolderFile()
+        {
+            int rule = AddRule(_session, ImportRule.ImportEntityType.Asset, ImportRule.SourceSystemType.Excel,
+                new[] { "Serial=" + F(Asset.DtsFields.SerialNumber), "Type=" + F(Asset.DtsFields.AssetType) },
+                v => v.Add(ImportRule.RuleFields.UniqueFields, "Serial"));
+            // Model is mapped by its column name; a row of an unknown type is refused.
+            string folder = DropFile(rule, "devices.csv", "Serial,Type,Model\nXA-1,Laptop,ThinkPad X1\nXA-2,Toaster,T1\n");
+            try
+            {
+                new ExcelImporter(_session).ImportAssets(false);
+
+                DtsRecord laptop = _session.Projects.Get(VNProject.ProjTemplate.Asset).Records.GetRecordWithAnyKey("XA-1", Asset.DtsFields.ExternalID_Excel.ID);
+                Assert.Equal((int)MqUtilsNET.Basic.AssetTypes.Laptop, laptop.GetFieldValueL(Asset.DtsFields.AssetType));
+                Assert.Equal("ThinkPad X1", laptop.GetFieldValueS(Asset.DtsFields.Model));
+                Assert.Equal(rule, laptop.GetFieldValueL(Asset.DtsFields.IntegrationSource));
+                Assert.Single(_session.Projects.Get(VNProject.ProjTemplate.Asset).Records.GetIDs("IntegrationSource = " + rule));
+                Assert.Single(Directory.GetFiles(folder, "devices_*.csv.bak"));
+            }
+            finally
+            {
+                DeleteRule(_session, rule);
+                DeleteWhere(_session, VNProject.ProjTemplate.Asset, "IntegrationSource = " + rule);
+            }
+        }
+
+        [Fact]
+        public void JAMFImporter_SyncAll_ImportsMobileDevices_OfTheTypeTheRuleDefaultGives()
+        {
+            int rule = JamfRule("Mobile Devices", new Dictionary<int, string> { { Asset.DtsFields.AssetType.ID, "2" } });
+            try
+            {
+                new JAMFImporter(_session).SyncAll(true);
+
+                VNProject assets = _session.Projects.Get(VNProject.ProjTemplate.Asset);
+                DtsRecord ipad = assets.Records.GetRecordWithAnyKey("M-7", Asset.DtsFields.ExternalID.ID);
+                Assert.Equal("DMP777", ipad.GetFieldValueS(Asset.DtsFields.SerialNumber));
+                Assert.Equal("IPAD-07", ipad.GetFieldValueS(Asset.DtsFields.ComputerName));
+                Assert.Equal("iPad (9th generation)", ipad.GetFieldValueS(Asset.DtsFields.Model_Description));
+                Assert.Equal(2, ipad.GetFieldValueL(Asset.DtsFields.AssetType));
+                Assert.Equal(rule, ipad.GetFieldValueL(Asset.DtsFields.IntegrationSource));
+            }
+            finally
+            {
+                DeleteRule(_session, rule);
+                DeleteWhere(_session, VNProject.ProjTemplate.Asset, "IntegrationSource = " + rule);
+            }
+        }
+
+        [Fact]
         public void JAMFImporter_SyncAll_ImportsComputersAsAssets_AndReusesTheSavedToken()
         {
             int user = _session.Projects.GetUsersProject().Records.Create(UserValues("j.doe"));
-            int rule = AddRule(_session, ImportRule.ImportEntityType.Assets, ImportRule.SourceSystemType.JAMF, new string[0], v =>
-            {
-                v.Add(ImportRule.RuleFields.ServiceURL, _servers.Url);
-                v.Add(ConfigurationItem.DtsFields.Username, "api");
-                v.Add(ConfigurationItem.DtsFields.Password, Convert.ToBase64String(System.Security.Cryptography.ProtectedData.Protect(
-                    System.Text.Encoding.UTF8.GetBytes("jamf-pass"), null, System.Security.Cryptography.DataProtectionScope.CurrentUser)));
-                v.Add(ConfigurationItem.DtsFields.EntitiesToSynchronize, "Computers;Mobile Devices");
-            });
+            int rule = JamfRule("Computers;Mobile Devices");
             try
             {
                 new JAMFImporter(_session).SyncAll(true);
@@ -238,12 +286,8 @@ namespace Tests
             global.UpdateField(ConfigurationItem.DtsFields.TypesToImport_OneRoster, "Students;Staff");
             int rule = AddRule(_session, ImportRule.ImportEntityType.Users, ImportRule.SourceSystemType.OneRoster,
                 new[] { "sourceId=" + F(UserAccount.DtsFields.ExternalID), "username=" + F(UserAccount.DtsFields.UserName),
-                    "familyName=" + F(UserAccount.DtsFields.Last_Name), "email=" + F(UserAccount.DtsFields.Email_1) }, v =>
-                {
-                    v.Add(ImportRule.RuleFields.ServiceURL, _servers.Url);
-                    v.Add(ConfigurationItem.DtsFields.ClientID, "or-client");
-                    v.Add(ConfigurationItem.DtsFields.SecretKey, "or-secret");
-                });
+                    "familyName=" + F(UserAccount.DtsFields.Last_Name), "email=" + F(UserAccount.DtsFields.Email_1),
+                    "location=" + F(UserAccount.DtsFields.Location) }, Client(_servers.Url, "or-client", "or-secret"));
             try
             {
                 new OneRosterConnector().ImportUsers(_session);
@@ -254,6 +298,7 @@ namespace Tests
                 Assert.Contains("Students", ann.GetGroups());
                 Assert.Contains("Teachers", _session.UserAccounts.FirstWithExternalID("t1").GetGroups());
                 Assert.NotNull(_session.UserAccounts.FirstWithExternalID("st4"));
+                Assert.Equal(_session.Locations.GetByShortName("Oak School").ID, ann.DtsRecUser.GetFieldValueL(UserAccount.DtsFields.Location));
                 Assert.NotNull(_session.Locations.GetByShortName("Elm School"));
                 Assert.Equal((int)ImportRule.ImportStatus.Success, new ImportRule(_session, rule).DtsRecord.GetFieldValueL(ImportRule.RuleFields.LastRunStatus));
             }
@@ -273,12 +318,7 @@ namespace Tests
             int rule = AddRule(_session, ImportRule.ImportEntityType.Users, ImportRule.SourceSystemType.PowerSchool,
                 new[] { "id=" + F(UserAccount.DtsFields.ExternalID_PowerSchool), "name.last_name=" + F(UserAccount.DtsFields.Last_Name),
                     "contact_info.email=" + F(UserAccount.DtsFields.Email_1), "emails.work_email=" + F(UserAccount.DtsFields.Email_1),
-                    "EXT.u_students_extension.locker=" + F(UserAccount.DtsFields.Lunch_ID) }, v =>
-                {
-                    v.Add(ImportRule.RuleFields.ServiceURL, _servers.Url);
-                    v.Add(ConfigurationItem.DtsFields.ClientID, "ps-client");
-                    v.Add(ConfigurationItem.DtsFields.SecretKey, "ps-secret");
-                });
+                    "EXT.u_students_extension.locker=" + F(UserAccount.DtsFields.Lunch_ID) }, Client(_servers.Url, "ps-client", "ps-secret"));
             try
             {
                 new PowerSchoolConnector().ImportUsers(_session);
@@ -298,6 +338,149 @@ namespace Tests
                 settings.UpdateField(ConfigurationItem.DtsFields.TypesToImport_PowerSchool, "");
                 DeleteRule(_session, rule);
                 DeleteWhere(_session, VNProject.ProjTemplate.Users, "ExternalID_PowerSchool IS NOT NULL");
+            }
+        }
+
+        [Fact]
+        public void OneRosterAndPowerSchool_PageThroughMoreThanOnePageOf100()
+        {
+            Newtonsoft.Json.Linq.JArray or = new Newtonsoft.Json.Linq.JArray(), ps = new Newtonsoft.Json.Linq.JArray();
+            for (int i = 0; i < 101; i++)
+            {
+                or.Add(Newtonsoft.Json.Linq.JObject.FromObject(new { sourceId = "pg" + i, email = "pg" + i + "@big.edu" }));
+                ps.Add(Newtonsoft.Json.Linq.JObject.Parse("{id:'" + (5000 + i) + "',contact_info:{email:'p" + i + "@big.org'},school_enrollment:{enroll_status:'A'}}"));
+            }
+            Directory.CreateDirectory(_data);
+            string data = Path.Combine(_data, "paging.json");
+            File.WriteAllText(data, Newtonsoft.Json.Linq.JObject.FromObject(new
+            {
+                oneroster = new { clientId = "c", secret = "s", schools = new[] { new { sourceId = "g1", name = "Big School", metadata = new { city = "Bigtown" }, students = or } } },
+                powerschool = new { clientId = "c", secret = "s", district = new { name = "Big District", uuid = "BIG" }, schools = new[] { new { id = "21", name = "Big High", addresses = new { physical = new { city = "Bigtown" } }, students = ps } } }
+            }).ToString());
+            DtsRecord global = _session.Settings.GetRecord(ConfigurationItem.RecordIDs.Global), settings = _session.Settings.GetRecord(ConfigurationItem.RecordIDs.ImportRule);
+            global.UpdateField(ConfigurationItem.DtsFields.TypesToImport_OneRoster, "Students");
+            settings.UpdateField(ConfigurationItem.DtsFields.TypesToImport_PowerSchool, "Students");
+            List<int> rules = new List<int>();
+            using (StandInServers big = new DataServers(data))
+            {
+                Action<FieldValueCollection> service = Client(big.Url, "c", "s");
+                try
+                {
+                    rules.Add(AddRule(_session, ImportRule.ImportEntityType.Users, ImportRule.SourceSystemType.OneRoster,
+                        new[] { "sourceId=" + F(UserAccount.DtsFields.ExternalID), "email=" + F(UserAccount.DtsFields.Email_1) }, service));
+                    rules.Add(AddRule(_session, ImportRule.ImportEntityType.Users, ImportRule.SourceSystemType.PowerSchool,
+                        new[] { "id=" + F(UserAccount.DtsFields.ExternalID_PowerSchool), "contact_info.email=" + F(UserAccount.DtsFields.Email_1) }, service));
+                    new OneRosterConnector().ImportUsers(_session);
+                    new PowerSchoolConnector().ImportUsers(_session);
+
+                    VNProject users = _session.Projects.GetUsersProject();
+                    Assert.Equal(101, users.Records.GetIDs("ExternalID LIKE 'pg%'").Length);
+                    Assert.Equal(101, users.Records.GetIDs("ExternalID_PowerSchool LIKE 's5%'").Length);
+                }
+                finally
+                {
+                    global.UpdateField(ConfigurationItem.DtsFields.TypesToImport_OneRoster, "");
+                    settings.UpdateField(ConfigurationItem.DtsFields.TypesToImport_PowerSchool, "");
+                    rules.ForEach(r => DeleteRule(_session, r));
+                    DeleteWhere(_session, VNProject.ProjTemplate.Users, "ExternalID LIKE 'pg%' OR ExternalID_PowerSchool IS NOT NULL");
+                }
+            }
+        }
+
+        [Fact]
+        public void MaximumItems_LimitsTheUsersTakenFromEachPage()
+        {
+            DtsRecord global = _session.Settings.GetRecord(ConfigurationItem.RecordIDs.Global);
+            global.UpdateField(ConfigurationItem.DtsFields.TypesToImport_OneRoster, "Students");
+            int rule = AddRule(_session, ImportRule.ImportEntityType.Users, ImportRule.SourceSystemType.OneRoster,
+                new[] { "sourceId=" + F(UserAccount.DtsFields.ExternalID) }, Client(_servers.Url, "or-client", "or-secret", v => v.Add(ConfigurationItem.DtsFields.MaximumItems, 2)));
+            try
+            {
+                new OneRosterConnector().ImportUsers(_session);
+                // Oak School's page has three students, Elm School's one.
+                Assert.Equal(new[] { "st1", "st2", "st4" }, new[] { "st1", "st2", "st3", "st4" }.Where(id => _session.UserAccounts.FirstWithExternalID(id) != null));
+            }
+            finally
+            {
+                global.UpdateField(ConfigurationItem.DtsFields.TypesToImport_OneRoster, "");
+                DeleteRule(_session, rule);
+                DeleteWhere(_session, VNProject.ProjTemplate.Users, "ExternalID LIKE 'st%'");
+            }
+        }
+
+        [Fact]
+        public void PowerSchoolConnector_GetStudentsCount_LogsTheStudentsPerSchoolAndTheDistrictTotal()
+        {
+            string log = PowerSchoolReport(new string[0], s => new PowerSchoolConnector().GetStudentsCount(s, "school_enrollment.enroll_status==A"), "District total");
+            Assert.Contains("1) River High = 2\r\n\r\nDistrict total = 2", log);
+        }
+
+        [Fact]
+        public void PowerSchoolConnector_TestPowerSchoolExtensions_LogsTheMappedColumnsOfActiveStudents_AndImportsNothing()
+        {
+            string log = PowerSchoolReport(new[] { "id=" + F(UserAccount.DtsFields.ExternalID_PowerSchool), "EXT.u_students_extension.locker=" + F(UserAccount.DtsFields.Lunch_ID) },
+                s => new PowerSchoolConnector().TestPowerSchoolExtensions(s), "TestPowerSchoolExtensions - End");
+            Assert.Contains("EXT.u_students_extension.locker (Lunch ID-" + F(UserAccount.DtsFields.Lunch_ID) + ") = L-12", log);
+            Assert.Null(_session.UserAccounts.FirstWithExternalID_PowerSchool("s101"));
+        }
+
+        /// <summary>
+        /// A JAMF rule at the stand-in for the given entities, its password stored as the service keeps it.
+        /// </summary>
+        private int JamfRule(string entities, Dictionary<int, string> defaults = null)
+        {
+            return AddRule(_session, ImportRule.ImportEntityType.Assets, ImportRule.SourceSystemType.JAMF, new string[0], v =>
+            {
+                v.Add(ImportRule.RuleFields.ServiceURL, _servers.Url);
+                v.Add(ConfigurationItem.DtsFields.Username, "api");
+                v.Add(ConfigurationItem.DtsFields.Password, Convert.ToBase64String(System.Security.Cryptography.ProtectedData.Protect(
+                    System.Text.Encoding.UTF8.GetBytes("jamf-pass"), null, System.Security.Cryptography.DataProtectionScope.CurrentUser)));
+                v.Add(ConfigurationItem.DtsFields.EntitiesToSynchronize, entities);
+            }, defaults);
+        }
+
+        /// <summary>
+        /// A rule's service URL, client ID and secret (and more values).
+        /// </summary>
+        private static Action<FieldValueCollection> Client(string url, string id, string secret, Action<FieldValueCollection> more = null)
+        {
+            return v =>
+            {
+                v.Add(ImportRule.RuleFields.ServiceURL, url);
+                v.Add(ConfigurationItem.DtsFields.ClientID, id);
+                v.Add(ConfigurationItem.DtsFields.SecretKey, secret);
+                more?.Invoke(v);
+            };
+        }
+
+        private class DataServers : StandInServers
+        {
+            public DataServers(string data) : base(data)
+            {
+            }
+        }
+
+        /// <summary>
+        /// Runs a PowerSchool report on a session of its own under a PowerSchool rule with the given
+        /// mappings, and returns the program's log once it holds the given end text.
+        /// </summary>
+        private string PowerSchoolReport(string[] mappings, Action<MqCensusSessionCore> report, string end)
+        {
+            int rule = AddRule(_session, ImportRule.ImportEntityType.Users, ImportRule.SourceSystemType.PowerSchool, mappings, Client(_servers.Url, "ps-client", "ps-secret"));
+            Directory.CreateDirectory(_data);
+            string path = Path.Combine(_data, "report.log"), programLog = Environment.GetEnvironmentVariable("MQCEN_LOG");
+            Environment.SetEnvironmentVariable("MQCEN_LOG", path);
+            try
+            {
+                report(new MqCensusSessionCore());
+                for (int i = 0; i < 300 && !(File.Exists(path) && File.ReadAllText(path).Contains(end)); i++)
+                    System.Threading.Thread.Sleep(100);
+                return File.ReadAllText(path);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("MQCEN_LOG", programLog);
+                DeleteRule(_session, rule);
             }
         }
 

@@ -413,9 +413,8 @@ namespace RecordImporter
       System.Data.DataTable src = null;
       try
       {
-        // JSON_Deserialize is called on the path string itself; the expected JSON shape is an
-        // array of flat row objects that maps to DataTable columns.
-        src = filepath.JSON_Deserialize<DataTable>();
+        // The expected JSON shape is an array of flat row objects that maps to DataTable columns.
+        src = File.ReadAllText(filepath).JSON_Deserialize<DataTable>();
       }
       catch (System.Exception ex)
       {

@@ -87,10 +87,9 @@ namespace RecordImporter
                         recordNumber++;
                     }
 
-                    // recordNumber starts at 1 and is incremented after each added row. With
-                    // maximumItems = 3, the loop stops after 2 rows, because recordNumber reaches
-                    // 3.
-                    if(recordNumber >= maximumItems && maximumItems > 0)
+                    // recordNumber starts at 1 and is incremented after each added row, so it
+                    // passes maximumItems once that many rows are added.
+                    if(recordNumber > maximumItems && maximumItems > 0)
                     {
                         MqEventLog.LogInformation("Exiting the import because there's a limit of " + maximumItems, MqEventLog.EventLogLevel.Basic);
                         break;

@@ -149,6 +149,12 @@ namespace MqCenCore
                 if (field.DataType == DataType.SingleChoice && dbValue is string && (string)dbValue != "")
                 {
                     int id = field.ConvertToChoiceIDIfNeeded((string)dbValue);
+                    // A user's location may be given by its full name (VNLocation.ResolveFullName),
+                    // an organization (a users record) by its name.
+                    if (id == ChoiceTable.ID_NotFound && field.ID == UserAccount.DtsFields.Location.ID)
+                        id = _project.Session.Locations.FirstWithFullName((string)dbValue)?.ID ?? id;
+                    if (id == ChoiceTable.ID_NotFound && field.ID == UserAccount.DtsFields.Organization.ID)
+                        id = _project.Session.Organizations.Get((string)dbValue)?.ID ?? id;
                     if (id == ChoiceTable.ID_NotFound)
                         MqEventLog.LogWarning("FieldValueCollection, " + dbValue + " is not a choice of " + field.Name);
                     dbValue = id == ChoiceTable.ID_NotFound ? null : (object)id;

@@ -44,7 +44,7 @@ namespace MqCenCore
             Accounts = 30,
             AssetPlanCycleAndDisposal = Asset,
             Property = 32,
-            RecordProfile = 33,
+            RecordProfile = Users,
             Widgets = 40
         }
 
