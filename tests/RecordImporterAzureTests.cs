@@ -12,8 +12,8 @@ namespace Tests
 {
     /// <summary>
     /// The services' stand-in serving tests/data/microsoft.json, its login on HTTPS with a
-    /// certificate made for it (which this test process trusts), reached through the settings
-    /// MQCEN_MICROSOFT_LOGIN and MQCEN_MICROSOFT_GRAPH.
+    /// certificate made for it (which this test process and the web host it starts trust), reached
+    /// through the settings MQCEN_MICROSOFT_LOGIN and MQCEN_MICROSOFT_GRAPH.
     /// </summary>
     public sealed class MicrosoftStandIn : IDisposable
     {
@@ -35,6 +35,8 @@ namespace Tests
             Run("rsa -in key.pem -outform PVK -pvk-none -out .mono/httplistener/" + https + ".pvk");
             string thumbprint = new X509Certificate2(Path.Combine(certs, https + ".cer")).Thumbprint;
             ServicePointManager.ServerCertificateValidationCallback = (s, cert, chain, errors) => errors == System.Net.Security.SslPolicyErrors.None || new X509Certificate2(cert).Thumbprint == thumbprint;
+            // The web host started after this trusts it too.
+            Environment.SetEnvironmentVariable("MQCEN_TRUSTED_CERTIFICATE", thumbprint);
             string dir = AppDomain.CurrentDomain.BaseDirectory;
             ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + Path.Combine(dir, "Servers.exe") + "\" \"" + Path.Combine(dir, "data", "microsoft.json") + "\" " + http + " " + https)
             { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true };
@@ -56,6 +58,7 @@ namespace Tests
         {
             Environment.SetEnvironmentVariable("MQCEN_MICROSOFT_LOGIN", null);
             Environment.SetEnvironmentVariable("MQCEN_MICROSOFT_GRAPH", null);
+            Environment.SetEnvironmentVariable("MQCEN_TRUSTED_CERTIFICATE", null);
             ServicePointManager.ServerCertificateValidationCallback = null;
             _process.StandardInput.Close();
             if (!_process.WaitForExit(5000))
@@ -76,9 +79,9 @@ namespace Tests
         /// <summary>
         /// An Entra/Intune rule of the stand-in's tenant that maps the Entra groups to local groups.
         /// </summary>
-        private int AddAzureRule(string entities, string secret = "app-secret", params string[] groups)
+        internal static int AddAzureRule(MqCensusSessionCore session, string entities, string secret = "app-secret", params string[] groups)
         {
-            int id = RecordImporterTests.AddRule(_session, ImportRule.ImportEntityType.Asset, ImportRule.SourceSystemType.MicrosoftAzure, new string[0], v =>
+            int id = RecordImporterTests.AddRule(session, ImportRule.ImportEntityType.Asset, ImportRule.SourceSystemType.MicrosoftAzure, new string[0], v =>
             {
                 v.Add(ConfigurationItem.DtsFields.TenantID, "contoso-tenant");
                 v.Add(ConfigurationItem.DtsFields.ClientID, "importer-app");
@@ -86,25 +89,25 @@ namespace Tests
                 v.Add(ConfigurationItem.DtsFields.EntitiesToSynchronize, entities);
                 v.Add(ImportRule.RuleFields.UpdateGroupsFromSource, 1);
             });
-            VNDataStore ds = _session.DataStore(VNDataStore.DataStoreType.Config);
+            VNDataStore ds = session.DataStore(VNDataStore.DataStoreType.Config);
             foreach (string group in groups)
                 ds.ExecuteNonQuery("INSERT INTO tblImportMappedGroups (nID, nImportRuleID, tExternalName, tInternalName) VALUES ("
                     + (ds.GetTable("tblImportMappedGroups").GetMax("nID") + 1) + ", " + id + ", '" + group.Split('=')[0] + "', '" + group.Split('=')[1] + "')");
             return id;
         }
 
-        private void Cleanup(int rule)
+        internal static void Cleanup(MqCensusSessionCore session, int rule)
         {
-            _session.DataStore(VNDataStore.DataStoreType.Config).ExecuteNonQuery("DELETE FROM tblImportMappedGroups WHERE nImportRuleID = " + rule);
-            RecordImporterTests.DeleteRule(_session, rule);
-            RecordImporterTests.DeleteWhere(_session, VNProject.ProjTemplate.Asset, "IntegrationSource = " + rule + " OR SerialNumber = 'SN-200'");
-            RecordImporterTests.DeleteWhere(_session, VNProject.ProjTemplate.Users, "ExternalID LIKE 'e-00%' OR UserName = 'bo.lin@contoso.test'");
+            session.DataStore(VNDataStore.DataStoreType.Config).ExecuteNonQuery("DELETE FROM tblImportMappedGroups WHERE nImportRuleID = " + rule);
+            RecordImporterTests.DeleteRule(session, rule);
+            RecordImporterTests.DeleteWhere(session, VNProject.ProjTemplate.Asset, "IntegrationSource = " + rule + " OR SerialNumber = 'SN-200'");
+            RecordImporterTests.DeleteWhere(session, VNProject.ProjTemplate.Users, "ExternalID LIKE 'e-00%' OR UserName = 'bo.lin@contoso.test'");
         }
 
         [Fact]
         public void AzureImporter_SyncAll_ImportsGroupMembersAsUsers_AndIntuneAndEntraDevicesAsAssets_OverPages()
         {
-            int rule = AddAzureRule("Users;Computers;Entra Devices", "app-secret", "Staff=Users");
+            int rule = AddAzureRule(_session, "Users;Computers;Entra Devices", "app-secret", "Staff=Users");
             try
             {
                 Assert.False(new AzureImporter(_session).SyncAll());
@@ -128,7 +131,7 @@ namespace Tests
             }
             finally
             {
-                Cleanup(rule);
+                Cleanup(_session, rule);
             }
         }
 
@@ -147,7 +150,7 @@ namespace Tests
         {
             int byID = AddUser("cy.old", "e-003", "", "Teachers");
             int byMail = AddUser("bo.lin@contoso.test", "", "bo.lin@contoso.test", "");
-            int rule = AddAzureRule("Users", "app-secret", "Staff=Users");
+            int rule = AddAzureRule(_session, "Users", "app-secret", "Staff=Users");
             // Accounts not yet linked are matched by the users' field the setting names.
             DtsRecord global = _session.Settings.GetRecord(ConfigurationItem.RecordIDs.Global);
             global.UpdateField(_session.Projects.Get(VNProject.ProjTemplate.ConfigurationItem).Fields.GetField("CensusUserImportMatch", false).ID, "[Email_1]");
@@ -163,7 +166,7 @@ namespace Tests
             finally
             {
                 global.UpdateField(_session.Projects.Get(VNProject.ProjTemplate.ConfigurationItem).Fields.GetField("CensusUserImportMatch", false).ID, "");
-                Cleanup(rule);
+                Cleanup(_session, rule);
             }
         }
 
@@ -175,7 +178,7 @@ namespace Tests
             values.Add(Asset.DtsFields.SerialNumber, "SN-200");
             values.Add(Asset.DtsFields.AssetType, (int)MqUtilsNET.Basic.AssetTypes.Computer);
             int bySerial = assets.Records.Create(values);
-            int rule = AddAzureRule("Computers");
+            int rule = AddAzureRule(_session, "Computers");
             try
             {
                 new AzureImporter(_session).SyncAll();
@@ -188,14 +191,14 @@ namespace Tests
             }
             finally
             {
-                Cleanup(rule);
+                Cleanup(_session, rule);
             }
         }
 
         [Fact]
         public void AzureImporter_SyncAll_WithASecretTheLoginRefuses_ImportsNothing_AndReportsNoError()
         {
-            int rule = AddAzureRule("Users;Computers", "wrong-secret", "Staff=Users");
+            int rule = AddAzureRule(_session, "Users;Computers", "wrong-secret", "Staff=Users");
             try
             {
                 Assert.False(new AzureImporter(_session).SyncAll());
@@ -205,7 +208,7 @@ namespace Tests
             }
             finally
             {
-                Cleanup(rule);
+                Cleanup(_session, rule);
             }
         }
     }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Web;
@@ -7,10 +8,11 @@ using Newtonsoft.Json.Linq;
 namespace Servers
 {
     /// <summary>
-    /// Microsoft's login (the v2.0 token endpoint: client credentials) and Graph v1.0 as the
+    /// Microsoft's login (the v2.0 authorize and token endpoints: client credentials, authorization
+    /// codes of the mail client and refresh tokens) and Graph v1.0 as the
     /// Entra/Intune importers read them: users, groups (with a displayName filter), group members,
     /// a user's manager, devices and Intune managed devices, paged by $top with @odata.nextLink.
-    /// Data: microsoft { tenant, clientId, secret, pageSize, users [...], groups [ { id,
+    /// Data: microsoft { tenant, clientId, secret, mailClientId, mailSecret, pageSize, users [...], groups [ { id,
     /// displayName, members [ids] } ], devices [...], managedDevices [...] }.
     /// </summary>
     public static class Microsoft
@@ -18,12 +20,38 @@ namespace Servers
         public static void Register(JObject data)
         {
             Tokens tokens = new Tokens();
+            // Codes of the authorize step (code -> client and redirect URI) and refresh tokens (-> client).
+            Dictionary<string, string> codes = new Dictionary<string, string>(), refreshTokens = new Dictionary<string, string>();
+            Func<string, string, bool> client = (id, secret) => (id == (string)data["clientId"] && secret == (string)data["secret"])
+                || (id == (string)data["mailClientId"] && secret == (string)data["mailSecret"]);
+            // The user signs in and consents at once: back to the redirect URI with a code and the state.
+            Program.Route("GET", "/([^/]+)/oauth2/v2.0/authorize", r =>
+            {
+                string id = r.Query("client_id"), redirect = r.Query("redirect_uri");
+                if (r.Route.Groups[1].Value != (string)data["tenant"] || (id != (string)data["clientId"] && id != (string)data["mailClientId"]) || r.Query("response_type") != "code" || redirect == "")
+                    return Response.Json(new JObject { ["error"] = "invalid_request" }, 400);
+                string code = Guid.NewGuid().ToString("N");
+                lock (codes)
+                    codes[code] = id + " " + redirect;
+                return new Response { Status = 302, Location = redirect + (redirect.Contains("?") ? "&" : "?") + "code=" + code + "&state=" + Uri.EscapeDataString(r.Query("state")) };
+            });
             Program.Route("POST", "/([^/]+)/oauth2/v2.0/token", r =>
             {
                 var form = HttpUtility.ParseQueryString(r.Body);
-                if (r.Route.Groups[1].Value != (string)data["tenant"] || form["client_id"] != (string)data["clientId"] || form["client_secret"] != (string)data["secret"])
+                if (r.Route.Groups[1].Value != (string)data["tenant"] || !client(form["client_id"], form["client_secret"]))
                     return Response.Json(new JObject { ["error"] = "invalid_client" }, 401);
-                return Response.Json(new JObject { ["token_type"] = "Bearer", ["expires_in"] = 3600, ["access_token"] = tokens.Issue(DateTime.UtcNow.AddHours(1)) });
+                JObject token = new JObject { ["token_type"] = "Bearer", ["expires_in"] = 3600, ["access_token"] = tokens.Issue(DateTime.UtcNow.AddHours(1)) };
+                string grant = form["grant_type"], issuedTo;
+                lock (codes)
+                {
+                    if (grant == "authorization_code" && !(codes.TryGetValue(form["code"] ?? "", out issuedTo) && codes.Remove(form["code"]) && issuedTo == form["client_id"] + " " + form["redirect_uri"]))
+                        return Response.Json(new JObject { ["error"] = "invalid_grant" }, 400);
+                    if (grant == "refresh_token" && !(refreshTokens.TryGetValue(form["refresh_token"] ?? "", out issuedTo) && issuedTo == form["client_id"]))
+                        return Response.Json(new JObject { ["error"] = "invalid_grant" }, 400);
+                    if (grant == "authorization_code" || grant == "refresh_token")
+                        refreshTokens[(string)(token["refresh_token"] = Guid.NewGuid().ToString("N"))] = form["client_id"];
+                }
+                return Response.Json(token);
             });
             JArray users = data["users"] as JArray ?? new JArray();
             JArray groups = data["groups"] as JArray ?? new JArray();

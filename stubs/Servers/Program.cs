@@ -54,6 +54,10 @@ namespace Servers
     {
         public int Status = 200;
         public string Body = "";
+        /// <summary>
+        /// Where a redirect (302) sends the browser.
+        /// </summary>
+        public string Location;
 
         public static Response Json(JToken body, int status = 200)
         {
@@ -176,6 +180,8 @@ namespace Servers
             Console.WriteLine(context.Request.HttpMethod + " " + context.Request.Url.PathAndQuery + " " + response.Status);
             byte[] bytes = Encoding.UTF8.GetBytes(response.Body);
             context.Response.StatusCode = response.Status;
+            if (response.Location != null)
+                context.Response.RedirectLocation = response.Location;
             context.Response.ContentType = "application/json";
             context.Response.ContentLength64 = bytes.Length;
             context.Response.OutputStream.Write(bytes, 0, bytes.Length);

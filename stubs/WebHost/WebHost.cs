@@ -120,6 +120,18 @@ namespace WebHost
     /// </summary>
     public class Bridge : MarshalByRefObject
     {
+        /// <summary>
+        /// Besides the certificates the machine trusts, HTTPS calls of the application trust the one
+        /// whose thumbprint MQCEN_TRUSTED_CERTIFICATE names (a test's own HTTPS stand-in).
+        /// </summary>
+        public Bridge()
+        {
+            string trusted = Environment.GetEnvironmentVariable("MQCEN_TRUSTED_CERTIFICATE");
+            if (!String.IsNullOrEmpty(trusted))
+                ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, errors) =>
+                    errors == System.Net.Security.SslPolicyErrors.None || new System.Security.Cryptography.X509Certificates.X509Certificate2(certificate).Thumbprint == trusted;
+        }
+
         public override object InitializeLifetimeService()
         {
             return null;

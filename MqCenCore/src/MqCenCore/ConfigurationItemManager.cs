@@ -25,6 +25,7 @@ namespace MqCenCore
             ExecuteMode,
             MailServicePollInterval,
             ProcessEmailAttachment,
+            PublicURL,
             SendmailUsesSmtpDotNet,
             SMTPEnableSsl,
             SMTPEnableTLS,

@@ -159,13 +159,18 @@ namespace MqCenCore
             return Row[field.Name];
         }
 
+        public string GetFieldValueS(DeclaredDtsField field)
+        {
+            return GetFieldValueS(field.ID);
+        }
+
         /// <summary>
         /// The value as text; a single-choice field gives the choice's name.
         /// </summary>
-        public string GetFieldValueS(DeclaredDtsField field)
+        public string GetFieldValueS(int fieldID)
         {
-            string value = MqCenUtils.IfNull(GetFieldValue(field));
-            Field def = Project.Fields.GetField(field.ID);
+            string value = MqCenUtils.IfNull(GetFieldValue(fieldID));
+            Field def = Project.Fields.GetField(fieldID);
             return def != null && value != "" ? def.ConvertToChoiceNameIfNeeded(value) : value;
         }
 

@@ -18,7 +18,7 @@ namespace MqUtilsNET
             return (value == null || value == DBNull.Value) ? "" : value.ToString();
         }
 
-        public static int IfNullL(object value)
+        public static int IfNullL(this object value)
         {
             if (IsNullOrEmpty(value))
                 return 0;

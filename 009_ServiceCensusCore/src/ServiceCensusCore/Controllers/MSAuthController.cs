@@ -26,7 +26,7 @@ namespace ServiceCensusCore.Controllers
     public const string USER_NAME_PARAMETER = "UserName";
 
 
-    private const string MICROSOFT_LOGIN = "https://login.microsoftonline.com/{0}/oauth2/v2.0/";
+    private static string MICROSOFT_LOGIN => MicrosoftCloud.AuthorityHost + "{0}/oauth2/v2.0/";
 
     private const string MAIL_STATE_COOKIE = "MailOAuthState";
 
@@ -540,10 +540,7 @@ namespace ServiceCensusCore.Controllers
       try
       {
 
-        TokenCredentialOptions options = new TokenCredentialOptions
-        {
-          AuthorityHost = AzureAuthorityHosts.AzurePublicCloud
-        };
+        TokenCredentialOptions options = MicrosoftCloud.CredentialOptions();
         MqEventLog.LogInformation("Starting the Users,Devices Intune get token");
 
         var scopes = new[] { "https://graph.microsoft.com/.default" };

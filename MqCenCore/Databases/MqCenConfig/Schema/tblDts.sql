@@ -80,5 +80,6 @@ CREATE TABLE [dbo].[tblDts](
 	[Source_Filter_2] [text] NULL,
 	[LostOU] [varchar](255) NULL,
 	[SyncUsers] [int] NULL,
+	[PublicURL] [varchar](255) NULL,
  CONSTRAINT [PK_tblDts] PRIMARY KEY CLUSTERED ([nID] ASC)
 )
