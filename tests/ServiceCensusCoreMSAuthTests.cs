@@ -1,7 +1,9 @@
 using System;
 using System.Net;
 using System.Net.Http;
+using CyneZo;
 using MqCenCore;
+using MqDBTools404;
 using Xunit;
 
 namespace Tests
@@ -26,18 +28,20 @@ namespace Tests
     {
         private readonly string _url;
         // The browser: it keeps cookies and trusts the stand-in's certificate as this process does.
-        private readonly HttpClient _client = new HttpClient(new HttpClientHandler
-        {
-            AllowAutoRedirect = false,
-            CookieContainer = new CookieContainer(),
-            ServerCertificateCustomValidationCallback = (m, cert, chain, errors) => ServicePointManager.ServerCertificateValidationCallback(m, cert, chain, errors)
-        }) { Timeout = TimeSpan.FromMinutes(2) };
+        private readonly CookieContainer _cookies = new CookieContainer();
+        private readonly HttpClient _client;
         private readonly MqCensusSessionCore _session = new MqCensusSessionCore();
         private readonly VNProject _config;
 
         public ServiceCensusCoreMSAuthTests(MSAuthHost host)
         {
             _url = host.Web.Url;
+            _client = new HttpClient(new HttpClientHandler
+            {
+                AllowAutoRedirect = false,
+                CookieContainer = _cookies,
+                ServerCertificateCustomValidationCallback = (m, cert, chain, errors) => ServicePointManager.ServerCertificateValidationCallback(m, cert, chain, errors)
+            }) { Timeout = TimeSpan.FromMinutes(2) };
             Assert.True(_session.OpenTrustedSession("MqService", ""));
             _config = _session.Projects.Get(VNProject.ProjTemplate.ConfigurationItem);
         }
@@ -78,6 +82,37 @@ namespace Tests
             finally
             {
                 RecordImporterTests.DeleteRule(_session, rule);
+            }
+        }
+
+        /// <summary>
+        /// Sign-in as the identity the request comes with (here a logon to the views, by its
+        /// cookie): the user it names gets a logon of its own, whose token the logon page is
+        /// handed; signing out expires the identity's cookie.
+        /// </summary>
+        [Fact]
+        public void MSAuth_SignIn_GivesTheSignedInUserALogonAndSignsOut()
+        {
+            FieldValueCollection values = _session.Projects.GetUsersProject().FieldValuesToSave();
+            values.Add(UserAccount.DtsFields.UserName, "sso.user");
+            int user = _session.Projects.GetUsersProject().Records.Create(values);
+            try
+            {
+                Assert.Equal("False", Get(_url + "MSAuth/IsEnabled").Content.ReadAsStringAsync().Result);
+                Assert.Equal(HttpStatusCode.Unauthorized, Get(_url + "MSAuth/GetUser").StatusCode);
+                LogonInfo logon = new LogonInfo { LogonName = "sso.user" };
+                Assert.True(new ViewSessionMgr().Logon(new VNDataStore(SQLServerManager.ConnectionString(""), SecurityToken.LICENSE_STORE), logon));
+                _cookies.Add(new Uri(_url), new Cookie(SecurityToken.NAME, logon.Token));
+                Assert.Equal("sso.user", Get(_url + "MSAuth/GetUser").Content.ReadAsStringAsync().Result);
+                string signedIn = Get(_url + "MSAuth/GetIdentity").Headers.Location.AbsoluteUri;
+                Assert.StartsWith(_url + "?VNToken=", signedIn);
+                Assert.NotEqual(_url + "?VNToken=" + logon.Token, signedIn);
+                Assert.Equal(HttpStatusCode.OK, Get(_url + "MSAuth/LogOut").StatusCode);
+                Assert.Equal(HttpStatusCode.Unauthorized, Get(_url + "MSAuth/GetUser").StatusCode);
+            }
+            finally
+            {
+                RecordImporterTests.DeleteWhere(_session, VNProject.ProjTemplate.Users, "nID = " + user);
             }
         }
 

@@ -6,6 +6,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Security.Claims;
+using System.Security.Principal;
 using System.Web;
 
 using Microsoft.Owin;
@@ -90,7 +91,8 @@ namespace Microsoft.Owin.Security
         /// </summary>
         public IEnumerable<AuthenticationDescription> GetAuthenticationTypes()
         {
-            return User.Identities.Where(i => i.IsAuthenticated).Select(i => new AuthenticationDescription { AuthenticationType = i.AuthenticationType }).ToList();
+            IIdentity identity = _context.User?.Identity;
+            return identity != null && identity.IsAuthenticated ? new[] { new AuthenticationDescription { AuthenticationType = identity.AuthenticationType } } : new AuthenticationDescription[0];
         }
 
         /// <summary>
