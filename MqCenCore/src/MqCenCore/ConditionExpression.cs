@@ -1,3 +1,5 @@
+using System.Web.Script.Serialization;
+
 namespace MqCenCore
 {
     /// <summary>
@@ -10,5 +12,11 @@ namespace MqCenCore
         public string Operator { get; set; } = "=";
         public string Value { get; set; } = "";
         public string Join { get; set; } = "AND";
+
+        /// <summary>
+        /// The field's column, when the condition was made from the field itself.
+        /// </summary>
+        [ScriptIgnore]
+        internal string FieldName { get; set; }
     }
 }

@@ -30,16 +30,4 @@ namespace MqCenCore
             }
         }
     }
-
-    /// <summary>
-    /// Macros a user field may hold instead of a user.
-    /// </summary>
-    public static class UserMacros
-    {
-        public static class None
-        {
-            public const int ID = 0;
-            public const string Name = "None";
-        }
-    }
 }

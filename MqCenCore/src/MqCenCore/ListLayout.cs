@@ -71,6 +71,7 @@ namespace MqCenCore
     {
         public const string TABLE = "tblSystemCustomQueries";
         private readonly VNProject _project;
+        private readonly Dictionary<int, VNQuery> _loaded = new Dictionary<int, VNQuery>();
 
         internal VNQueryCollection(VNProject project)
         {
@@ -87,6 +88,9 @@ namespace MqCenCore
         /// </summary>
         public VNQuery Get(int id)
         {
+            VNQuery query;
+            if (_loaded.TryGetValue(id, out query))
+                return query;
             SQLStatementBuilder st = new SQLStatementBuilder();
             st.SelectAll(TABLE);
             st.AddEqualCondition("nID", id);
@@ -94,8 +98,10 @@ namespace MqCenCore
             if (ds == null || ds.Tables[0].Rows.Count == 0)
                 return null;
             VNDataRow row = new VNDataRow(ds.Tables[0].Rows[0]);
-            return new VNQuery
+            return _loaded[id] = new VNQuery
             {
+                Project = _project,
+                ConditionExpressions = ConditionExpressionCollection.Load(_project, row.Get("tConditions"), row.Get("tWhere")),
                 ID = id,
                 Name = row.Get("tName"),
                 Caption = row.Get("tCaption"),
@@ -124,7 +130,7 @@ namespace MqCenCore
     /// A list of a project's records: the query that selects them, the layout of its columns,
     /// the field it is sorted by (0: the record ID) and at most TopN rows (0: all).
     /// </summary>
-    public class DataListInfo
+    public partial class DataListInfo
     {
         public DataListInfo(VNProject project, int queryID, int layoutID, int sortID)
         {
@@ -133,7 +139,13 @@ namespace MqCenCore
             ListLayout layout = project.ListLayouts.Get(layoutID > 0 ? layoutID : Query?.DefaultLayoutID ?? 0);
             FieldIDs = layout == null ? new int[0] : layout.GetFieldIDs();
             SortFieldID = sortID > 0 ? sortID : Query?.DefaultSortID ?? 0;
+            Conditions = Query == null ? new ConditionExpressionCollection { Project = project } : Query.ConditionExpressions.Clone();
         }
+
+        /// <summary>
+        /// The conditions of the list: a copy of the query's.
+        /// </summary>
+        public ConditionExpressionCollection Conditions { get; }
 
         public VNProject Project { get; }
         public VNQuery Query { get; }
@@ -148,14 +160,8 @@ namespace MqCenCore
         /// </summary>
         public DataTable GetRows()
         {
-            List<Field> fields = FieldIDs.Select(id => Project.Fields.GetField(id)).Where(f => f != null && f.Name != "nID").ToList();
-            SQLStatementBuilder st = new SQLStatementBuilder();
-            st.Select(Project.MainTable, new[] { "nID" }.Concat(fields.Select(f => f.Name)).ToArray());
-            if (Query != null)
-                st.AndToAllWhere(Query.Where);
-            Field sort = Project.Fields.GetField(SortFieldID);
-            st.Sort(sort == null ? "nID" : sort.Name);
-            DataSet ds = Project.DataStore().ExecuteQuery(st);
+            List<Field> fields;
+            DataSet ds = Project.DataStore().ExecuteQuery(GetStatement(out fields));
             DataTable rows = ds.Tables[0];
             for (int i = 0; i < fields.Count; i++)
                 rows.Columns[i + 1].ColumnName = FieldColumnsTemplate == MqQueryEngine.FieldAliasTemplateEnum.FieldID ? fields[i].ID.ToString()
@@ -166,6 +172,29 @@ namespace MqCenCore
         }
     }
 
+    public partial class DataListInfo
+    {
+        /// <summary>
+        /// The SELECT of the list, its values written in.
+        /// </summary>
+        public string GetSQL()
+        {
+            List<Field> fields;
+            return GetStatement(out fields).GetSQL();
+        }
+
+        private SQLStatementBuilder GetStatement(out List<Field> fields)
+        {
+            fields = FieldIDs.Select(id => Project.Fields.GetField(id)).Where(f => f != null && f.Name != "nID").ToList();
+            SQLStatementBuilder st = new SQLStatementBuilder();
+            st.Select(Project.MainTable, new[] { "nID" }.Concat(fields.Select(f => f.Name)).ToArray());
+            st.AndToAllWhere(Conditions.ToString());
+            Field sort = Project.Fields.GetField(SortFieldID);
+            st.Sort(sort == null ? "nID" : sort.Name);
+            return st;
+        }
+    }
+
     public partial class VNProject
     {
         public ListLayoutCollection ListLayouts
@@ -173,9 +202,11 @@ namespace MqCenCore
             get { return new ListLayoutCollection(this); }
         }
 
+        private VNQueryCollection _queries;
+
         public VNQueryCollection Queries
         {
-            get { return new VNQueryCollection(this); }
+            get { return _queries ?? (_queries = new VNQueryCollection(this)); }
         }
     }
 
