@@ -55,6 +55,10 @@ namespace Servers
         public int Status = 200;
         public string Body = "";
         public Dictionary<string, string> Headers = new Dictionary<string, string>();
+        /// <summary>
+        /// Where a redirect (302) sends the browser.
+        /// </summary>
+        public string Location;
 
         public static Response Json(JToken body, int status = 200)
         {
@@ -179,6 +183,8 @@ namespace Servers
             context.Response.StatusCode = response.Status;
             foreach (KeyValuePair<string, string> header in response.Headers)
                 context.Response.AddHeader(header.Key, header.Value);
+            if (response.Location != null)
+                context.Response.RedirectLocation = response.Location;
             context.Response.ContentType = "application/json";
             context.Response.ContentLength64 = bytes.Length;
             context.Response.OutputStream.Write(bytes, 0, bytes.Length);

@@ -1,19 +1,19 @@
 using System;
 using System.Web;
 
-using CyneZo;
 using MqCenCore;
 using MqUtilsNET;
 
 namespace ServiceCensusCore
 {
     /// <summary>
-    /// Signs a user known to an outside identity provider (Google, Microsoft) in to the views: the
-    /// user's account is added or brought up to date, and a logon to the views made for it.
+    /// Signs a user whom an outside identity provider (Azure AD, Google) vouches for in to the
+    /// program: a logon to the views (tblLogons of the license store) for the program user of that
+    /// user name or e-mail, whose token the views' logon URL then carries. An account the provider
+    /// describes (with its e-mail) is added, or brought up to date, first.
     /// </summary>
     public class ExternalLogon
     {
-        private const string LOGON_PAGE = "/connect/logon.asp";
         private readonly HttpRequestBase _request;
 
         public ExternalLogon(HttpRequestBase request)
@@ -22,38 +22,36 @@ namespace ServiceCensusCore
         }
 
         /// <summary>
-        /// The views' logon page on the host of the request.
+        /// The views' logon page on the site the request came to.
         /// </summary>
         public static string GetDefaultLogonURL(HttpRequestBase request)
         {
-            return request.Url.GetLeftPart(UriPartial.Authority) + LOGON_PAGE;
+            return request.Url.GetLeftPart(UriPartial.Authority) + "/connect/logon.asp";
         }
 
         /// <summary>
-        /// Adds the account of the logon (or updates the one with its e-mail: names, outside ID,
-        /// authentication, groups added) and logs it on to the views; redirectSuffix is the query
-        /// that hands the logon page the new logon's token and user name. False when the logon
-        /// names no user or a step fails.
+        /// Logs on the user that info names (UserName, else UserAccount.Email), found among the
+        /// users as user name or e-mail; redirectSuffix is then the query string that hands the
+        /// logon's token (VNToken) to the logon page. False when no such user is found.
         /// </summary>
-        public bool SignIn(ExternalLogonInfo logonInfo, out string redirectSuffix)
+        public bool SignIn(ExternalLogonInfo info, out string redirectSuffix)
         {
             redirectSuffix = "";
-            bool ret = false;
+            string name = String.IsNullOrEmpty(info.UserName) ? info.UserAccount.Email : info.UserName;
+            if (String.IsNullOrEmpty(name))
+                return false;
+            MqCensusSessionCore session = new MqCensusSessionCore();
+            VNLogonInfoFile logonFile = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
+            if (!session.OpenTrustedSession(logonFile.User, logonFile.CenSessionFile))
+                return false;
             try
             {
-                if (String.IsNullOrEmpty(logonInfo.UserName))
+                UserAccount user = session.UserAccounts.FirstWithLogonName(name) ?? session.UserAccounts.FirstWithEmail(name);
+                UserAccountBase account = info.UserAccount;
+                if (!String.IsNullOrEmpty(account.Email))
                 {
-                    return false;
-                }
-                MqCensusSessionCore session = new MqCensusSessionCore();
-                VNLogonInfoFile infoFile = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
-                if (session.OpenTrustedSession(infoFile.User, infoFile.CenSessionFile))
-                {
-                    UserAccountBase account = logonInfo.UserAccount;
-                    VNProject users = session.Projects.GetUsersProject();
-                    FieldValueCollection values = users.FieldValuesToSave();
+                    FieldValueCollection values = session.Projects.GetUsersProject().FieldValuesToSave();
                     values.Add(UserAccount.DtsFields.Authentication, account.Authentication);
-                    UserAccount user = session.UserAccounts.FirstWithEmail(account.Email);
                     UpdatableDtsRecord.UpdateResults result;
                     if (user == null)
                     {
@@ -68,20 +66,22 @@ namespace ServiceCensusCore
                         session.UserAccounts.AccountManager.UpdateUser(user, values, out result);
                         user.AddToGroups(account.Groups);
                     }
-                    LogonInfo logon = new LogonInfo() { LogonName = logonInfo.UserName };
-                    if (user != null && new ViewSessionMgr().Logon(new VNDataStore(GlobalVariables.Get("LicConStr"), SecurityToken.LICENSE_STORE), logon))
-                    {
-                        redirectSuffix = "?s=" + HttpUtility.UrlEncode(logon.Token) + "&UN=" + HttpUtility.UrlEncode(logonInfo.UserName);
-                        ret = true;
-                    }
-                    session.CloseSession();
                 }
+                if (user == null)
+                {
+                    MqEventLog.LogWarning("ExternalLogon.SignIn: no user " + name);
+                    return false;
+                }
+                LogonInfo logon = new LogonInfo { LogonName = user.DtsRecUser.GetFieldValueS(UserAccount.DtsFields.UserName) };
+                if (!new ViewSessionMgr(session).Logon(SecurityToken.LicenseStore(), logon))
+                    return false;
+                redirectSuffix = "?" + SecurityToken.NAME + "=" + HttpUtility.UrlEncode(logon.Token);
+                return true;
             }
-            catch (Exception ex)
+            finally
             {
-                MqEventLog.LogError(ex);
+                session.CloseSession();
             }
-            return ret;
         }
     }
 }
