@@ -15,48 +15,12 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// The dashboard (006) served by the README's start command: WebHost.exe on its folder and a
-    /// free loopback port, working as the service user of a logon file of the test's own.
+    /// The dashboard (006) served by the README's start command.
     /// </summary>
-    public sealed class DashEndpointHost : IDisposable
+    public sealed class DashEndpointHost : WebAppHost
     {
-        private readonly Process _host;
-        private readonly string _logon = Path.GetTempFileName();
-        public readonly string Log = Path.GetTempFileName();
-        public readonly string Url;
-
-        public DashEndpointHost()
+        public DashEndpointHost() : base("006_DashEndpoint", "src")
         {
-            Assert.True(new ProgramDatabases().Created);
-            File.WriteAllText(_logon, "[LogonInfo]\nUser=MqService\nCenSessionFile=" + SQLServerManager.SettingsFile + "\n");
-            string root = AppDomain.CurrentDomain.BaseDirectory;
-            while (!File.Exists(Path.Combine(root, "MqCenCore.sln")))
-                root = Path.GetDirectoryName(root.TrimEnd('/'));
-            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            int port = ((IPEndPoint)free.LocalEndpoint).Port;
-            free.Stop();
-            Url = "http://127.0.0.1:" + port + "/";
-
-            ProcessStartInfo start = new ProcessStartInfo("mono", "WebHost.exe \"" + Path.Combine(root, "006_DashEndpoint", "src") + "\" " + port)
-            {
-                WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory,
-                UseShellExecute = false,
-                RedirectStandardOutput = true
-            };
-            start.EnvironmentVariables["MQCEN_LOGON_INFO"] = _logon;
-            start.EnvironmentVariables["MQCEN_LOG"] = Log;
-            start.EnvironmentVariables["MQCEN_SERVER_INI"] = SQLServerManager.SettingsFile;
-            _host = Process.Start(start);
-            _host.StandardOutput.ReadLine();
-        }
-
-        public void Dispose()
-        {
-            _host.Kill();
-            _host.WaitForExit();
-            File.Delete(_logon);
-            File.Delete(Log);
         }
     }
 

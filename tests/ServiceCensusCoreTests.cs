@@ -16,44 +16,12 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// The web service (009) served by the README's start command on a free loopback port, working
-    /// as the service user of a logon file of the test's own.
+    /// The web service (009) served by the README's start command.
     /// </summary>
-    public sealed class ServiceCensusCoreHost : IDisposable
+    public sealed class ServiceCensusCoreHost : WebAppHost
     {
-        private readonly Process _host;
-        private readonly string _logon = Path.GetTempFileName();
-        public readonly string Url;
-
-        public ServiceCensusCoreHost()
+        public ServiceCensusCoreHost() : base("009_ServiceCensusCore", "src", "ServiceCensusCore")
         {
-            Assert.True(new ProgramDatabases().Created);
-            File.WriteAllText(_logon, "[LogonInfo]\nUser=MqService\nCenSessionFile=" + SQLServerManager.SettingsFile + "\n");
-            string root = AppDomain.CurrentDomain.BaseDirectory;
-            while (!File.Exists(Path.Combine(root, "MqCenCore.sln")))
-                root = Path.GetDirectoryName(root.TrimEnd('/'));
-            TcpListener free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            int port = ((IPEndPoint)free.LocalEndpoint).Port;
-            free.Stop();
-            Url = "http://127.0.0.1:" + port + "/";
-            ProcessStartInfo start = new ProcessStartInfo("mono", "WebHost.exe \"" + Path.Combine(root, "009_ServiceCensusCore", "src", "ServiceCensusCore") + "\" " + port)
-            {
-                WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory,
-                UseShellExecute = false,
-                RedirectStandardOutput = true
-            };
-            start.EnvironmentVariables["MQCEN_LOGON_INFO"] = _logon;
-            start.EnvironmentVariables["MQCEN_SERVER_INI"] = SQLServerManager.SettingsFile;
-            _host = Process.Start(start);
-            _host.StandardOutput.ReadLine();
-        }
-
-        public void Dispose()
-        {
-            _host.Kill();
-            _host.WaitForExit();
-            File.Delete(_logon);
         }
     }
 

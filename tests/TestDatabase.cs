@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using CyneZo;
 using MqDBTools404;
 
@@ -64,5 +65,52 @@ namespace Tests
         }
 
         public bool Created { get; }
+    }
+
+    /// <summary>
+    /// A web application served by the README's start command (WebHost.exe on its folder) on a
+    /// free loopback port, on the program's databases made afresh, working as the service user of
+    /// a logon file of the test's own; the host logs to Log.
+    /// </summary>
+    public class WebAppHost : IDisposable
+    {
+        private readonly System.Diagnostics.Process _host;
+        private readonly string _logon = Path.GetTempFileName();
+        public readonly string Log = Path.GetTempFileName();
+        public readonly string Url;
+
+        protected WebAppHost(params string[] site)
+        {
+            Xunit.Assert.True(new ProgramDatabases().Created);
+            File.WriteAllText(_logon, "[LogonInfo]\nUser=MqService\nCenSessionFile=" + SQLServerManager.SettingsFile + "\n");
+            string root = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(root, "MqCenCore.sln")))
+                root = Path.GetDirectoryName(root.TrimEnd('/'));
+            System.Net.Sockets.TcpListener free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            free.Start();
+            int port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            Url = "http://127.0.0.1:" + port + "/";
+            System.Diagnostics.ProcessStartInfo start = new System.Diagnostics.ProcessStartInfo("mono",
+                "WebHost.exe \"" + Path.Combine(new[] { root }.Concat(site).ToArray()) + "\" " + port)
+            {
+                WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory,
+                UseShellExecute = false,
+                RedirectStandardOutput = true
+            };
+            start.EnvironmentVariables["MQCEN_LOGON_INFO"] = _logon;
+            start.EnvironmentVariables["MQCEN_LOG"] = Log;
+            start.EnvironmentVariables["MQCEN_SERVER_INI"] = SQLServerManager.SettingsFile;
+            _host = System.Diagnostics.Process.Start(start);
+            _host.StandardOutput.ReadLine();
+        }
+
+        public void Dispose()
+        {
+            _host.Kill();
+            _host.WaitForExit();
+            File.Delete(_logon);
+            File.Delete(Log);
+        }
     }
 }
