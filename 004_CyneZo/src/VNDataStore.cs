@@ -210,7 +210,16 @@ namespace CyneZo
         /// </summary>
         public VNDataRow GetRow(string sql)
         {
-            DataSet ds = ExecuteQuery(sql);
+            return FirstRow(ExecuteQuery(sql));
+        }
+
+        public VNDataRow GetRow(SQLStatementBuilder st)
+        {
+            return FirstRow(ExecuteQuery(st));
+        }
+
+        private static VNDataRow FirstRow(DataSet ds)
+        {
             if (ds == null || ds.Tables[0].Rows.Count == 0)
                 return null;
             return new VNDataRow(ds.Tables[0].Rows[0]);

@@ -91,8 +91,8 @@ namespace MqCenCore
             st.Select("tValue", "tblProjectProperties");
             st.AddEqualCondition("nProjectID", project.ID);
             st.AddEqualCondition("tName", property.ToString());
-            System.Data.DataSet ds = _session.DataStore(CyneZo.VNDataStore.DataStoreType.cenDef).ExecuteQuery(st);
-            return ds != null && ds.Tables[0].Rows.Count > 0 ? ds.Tables[0].Rows[0][0] : null;
+            CyneZo.VNDataRow row = _session.DataStore(CyneZo.VNDataStore.DataStoreType.cenDef).GetRow(st);
+            return row == null ? null : row.DataRow[0];
         }
 
         /// <summary>

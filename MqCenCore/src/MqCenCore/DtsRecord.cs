@@ -135,8 +135,7 @@ namespace MqCenCore
                     SQLStatementBuilder st = new SQLStatementBuilder();
                     st.SelectAll(Project.MainTable);
                     st.AddEqualCondition("nID", ID);
-                    DataSet ds = Project.DataStore().ExecuteQuery(st);
-                    _row = ds != null && ds.Tables[0].Rows.Count > 0 ? ds.Tables[0].Rows[0] : null;
+                    _row = Project.DataStore().GetRow(st)?.DataRow;
                     _loaded = true;
                 }
                 return _row;

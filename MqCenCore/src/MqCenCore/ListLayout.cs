@@ -47,8 +47,8 @@ namespace MqCenCore
             st.SelectAll("tblListLayouts");
             st.AddEqualCondition("nID", id);
             st.AddEqualCondition("nProjectID", _project.ID);
-            DataSet ds = _project.DataStore(VNDataStore.DataStoreType.cenDef).ExecuteQuery(st);
-            return ds != null && ds.Tables[0].Rows.Count > 0 ? new ListLayout(ds.Tables[0].Rows[0]) : null;
+            VNDataRow row = _project.DataStore(VNDataStore.DataStoreType.cenDef).GetRow(st);
+            return row == null ? null : new ListLayout(row.DataRow);
         }
     }
 
@@ -94,10 +94,9 @@ namespace MqCenCore
             SQLStatementBuilder st = new SQLStatementBuilder();
             st.SelectAll(TABLE);
             st.AddEqualCondition("nID", id);
-            DataSet ds = _project.DataStore().ExecuteQuery(st);
-            if (ds == null || ds.Tables[0].Rows.Count == 0)
+            VNDataRow row = _project.DataStore().GetRow(st);
+            if (row == null)
                 return null;
-            VNDataRow row = new VNDataRow(ds.Tables[0].Rows[0]);
             return _loaded[id] = new VNQuery
             {
                 Project = _project,

@@ -178,7 +178,7 @@ namespace MqCenCore
                 SQLStatementBuilder st = new SQLStatementBuilder();
                 st.SelectAll("tblProjects");
                 st.AddEqualCondition("nID", id);
-                VNDataRow row = Rows(st);
+                VNDataRow row = _session.GetDatabase(MqCensusSessionCore.DEFINITIONS_DATABASE).GetRow(st);
                 if (row == null)
                     return null;
                 project = new VNProject(_session, row.DataRow);
@@ -195,7 +195,7 @@ namespace MqCenCore
             SQLStatementBuilder st = new SQLStatementBuilder();
             st.Select("nID", "tblProjects");
             st.AddEqualCondition("tName", name);
-            VNDataRow row = Rows(st);
+            VNDataRow row = _session.GetDatabase(MqCensusSessionCore.DEFINITIONS_DATABASE).GetRow(st);
             return row == null ? null : Get(row.GetL("nID"));
         }
 
@@ -247,10 +247,5 @@ namespace MqCenCore
             return ids;
         }
 
-        private VNDataRow Rows(SQLStatementBuilder st)
-        {
-            DataSet ds = _session.GetDatabase(MqCensusSessionCore.DEFINITIONS_DATABASE).ExecuteQuery(st);
-            return ds != null && ds.Tables[0].Rows.Count > 0 ? new VNDataRow(ds.Tables[0].Rows[0]) : null;
-        }
     }
 }

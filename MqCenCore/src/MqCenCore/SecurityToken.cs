@@ -87,14 +87,9 @@ namespace MqCenCore
             st.SelectAll("tblLogons");
             st.AddEqualCondition("tToken", token);
             st.Sort("nID", OrderDirection.Descending);
-            VNDataRow row = First(store, st);
+            VNDataRow row = store.GetRow(st);
             return row == null ? null : new DataRowOfToken { LogonName = row.Get("tLogonName"), LastAccess = row.GetD("dtLastAccess") };
         }
 
-        internal static VNDataRow First(VNDataStore store, SQLStatementBuilder st)
-        {
-            System.Data.DataSet ds = store.ExecuteQuery(st);
-            return ds != null && ds.Tables[0].Rows.Count > 0 ? new VNDataRow(ds.Tables[0].Rows[0]) : null;
-        }
     }
 }

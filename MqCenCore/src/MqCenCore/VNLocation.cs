@@ -123,11 +123,11 @@ namespace MqCenCore
             SQLStatementBuilder st = new SQLStatementBuilder();
             st.SelectAll(table.SourceTableName);
             st.AddEqualCondition("nID", id);
-            DataSet ds = table.ChoicesDataStore.ExecuteQuery(st);
-            if (ds == null || ds.Tables[0].Rows.Count == 0)
+            VNDataRow row = table.ChoicesDataStore.GetRow(st);
+            if (row == null)
                 return null;
             VNLocation loc = new VNLocation(_session, id);
-            loc.Load(ds.Tables[0].Rows[0]);
+            loc.Load(row.DataRow);
             return loc;
         }
 

@@ -37,11 +37,10 @@ namespace MqCenCore
             SQLStatementBuilder st = new SQLStatementBuilder();
             st.SelectAll("tblWebViews");
             st.AddEqualCondition("tName", ViewName);
-            DataSet ds = session.DataStore(VNDataStore.DataStoreType.cenDef).ExecuteQuery(st);
-            if (ds == null || ds.Tables[0].Rows.Count == 0)
+            VNDataRow row = session.DataStore(VNDataStore.DataStoreType.cenDef).GetRow(st);
+            if (row == null)
                 return null;
-            DataRow row = ds.Tables[0].Rows[0];
-            return new WebView(session.Projects.Get(VNDataRow.GetL(row, "nProjectID")), VNDataRow.GetL(row, "nID"));
+            return new WebView(session.Projects.Get(row.GetL("nProjectID")), row.GetL("nID"));
         }
 
         /// <summary>
