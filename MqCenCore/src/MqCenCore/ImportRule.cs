@@ -16,12 +16,12 @@ namespace MqCenCore
         /// </summary>
         public enum ImportSource
         {
-            Excel = 1,
-            MicrosoftAzure = 2,
-            GSuite = 3,
-            JAMF = 4,
-            OneRoster = 5,
-            PowerSchool = 6
+            Excel = ImportRule.SourceSystemType.Excel,
+            MicrosoftAzure = ImportRule.SourceSystemType.MicrosoftAzure,
+            GSuite = ImportRule.SourceSystemType.GSuite,
+            JAMF = ImportRule.SourceSystemType.JAMF,
+            OneRoster = ImportRule.SourceSystemType.OneRoster,
+            PowerSchool = ImportRule.SourceSystemType.PowerSchool
         }
 
         /// <summary>
@@ -29,9 +29,9 @@ namespace MqCenCore
         /// </summary>
         public enum ImportAddSyncFlags
         {
-            ImportNewAndSync = 0,
-            SyncOnly = 1,
-            ImportNewOnly = 2
+            ImportNewAndSync = ImportRule.ImportNewItemsAndSyncEnum.Not_Set,
+            SyncOnly = ImportRule.ImportNewItemsAndSyncEnum.DoNotImportNew,
+            ImportNewOnly = ImportRule.ImportNewItemsAndSyncEnum.DoNotSyncExisting
         }
 
         public enum CompleteNotifyAction
