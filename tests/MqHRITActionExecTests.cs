@@ -254,6 +254,21 @@ namespace Tests
         }
 
         [Fact]
+        public void ExpiredResource_GetsItsActionsOnce_AndStaysInItsFinalStatus()
+        {
+            Action(52, VNAction.ActionTypeEnum.Command, (int)VNAction.EventTypeEnum.Status, "true");
+            Resource(520, 52, (int)VNAsset.AssetProvisionStatus.Expired, 0);
+            Sql("MqCenAssets", "UPDATE tblDts SET Expiration_Date = '" + DateTime.Today.AddDays(-1).ToString("yyyy-MM-dd") + "' WHERE nID = 520");
+            for (int cycle = 0; cycle < 3; cycle++)
+            {
+                _engine.ExecuteActions(_session);
+                Assert.Equal((int)VNAsset.AssetProvisionStatus.Deprovisioned, ResourceStatus(520));
+                Assert.Equal(1L, Convert.ToInt64(Value("MqCenActions", "SELECT COUNT(*) FROM tblActionExec WHERE nActionID = 52")));
+                Assert.Equal(VNAction.ExecutionStatus.Terminated, ExecStatus(52));
+            }
+        }
+
+        [Fact]
         public void RequestedResource_IsProvisionedWhenItsActionsAndTheHiringApprovalAreDone()
         {
             Action(50, VNAction.ActionTypeEnum.Command, (int)VNAction.EventTypeEnum.Status, "true");

@@ -8,17 +8,18 @@ using MqUtilsNET;
 namespace MqHRITActionExec
 {
     /// <summary>
-    /// Resources whose Expiration_Date has passed: each is set Expired once, and its actions for
-    /// the Expired status are queued.
+    /// Resources whose Expiration_Date has passed: each has its actions for the Expired status
+    /// queued once and is set Deprovisioned, a status that the provisioning passes leave alone
+    /// (they would set an Expired resource back to Provisioned).
     /// </summary>
     public class ExpiredAssets
     {
         public void TriggerActions(MqCensusSessionCore session)
         {
             ResourceTriggers.Each(session, "Expiration_Date", row =>
-                VNDataRow.GetL(row, "Status") != (int)VNAsset.AssetProvisionStatus.Expired &&
+                VNDataRow.GetL(row, "Status") != (int)VNAsset.AssetProvisionStatus.Deprovisioned &&
                 VNDataRow.GetD(row, "Expiration_Date") < DateTime.Now,
-                VNAsset.AssetProvisionStatus.Expired, VNAsset.AssetProvisionStatus.Expired);
+                VNAsset.AssetProvisionStatus.Expired, VNAsset.AssetProvisionStatus.Deprovisioned);
         }
     }
 
