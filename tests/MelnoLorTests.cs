@@ -36,17 +36,26 @@ namespace Tests
 
         public void Dispose()
         {
+            foreach (string f in new[] { ExtConnectorConfiguration.CONFIGURATION_FILE, ExtConnectorConfiguration.QUERY_RULES_FILE })
+                File.Delete(Path.Combine(ExeFolder, f));
             _server.ExecuteNonQuery("DROP DATABASE IF EXISTS [" + _src + "]");
             Directory.Delete(_dir, true);
         }
 
+        private static string ExeFolder
+        {
+            get { return Path.GetDirectoryName(typeof(ESA).Assembly.Location); }
+        }
+
         /// <summary>
-        /// Saves the connector folder's configuration (the settings dialog's save) and reads it back.
+        /// Saves the connector folder's configuration (the settings dialog's save), with the output
+        /// in the test's folder, and reads it back.
         /// </summary>
         private ExtConnectorConfiguration Config(string folder, string org = "", string url = "")
         {
             ExtConnectorConfiguration cfg = new ExtConnectorConfiguration(folder);
             Assert.False(cfg.Loaded);
+            cfg.OutputPath = Path.Combine(_dir, "Output");
             cfg.Settings.Source.Name = _src;
             cfg.Settings.Source.WindowsAuthentication = true;
             cfg.Settings.OrganizationID = org;
@@ -72,18 +81,24 @@ namespace Tests
         }
 
         /// <summary>
-        /// What ESA.ExecuteQueryRules does with each rule.
+        /// A run of the agent as its scheduled task starts it: ESA on its own folder, the connector
+        /// folder, whose configuration and rules are these. Returns the run's log.
         /// </summary>
-        private static void Export(ISQLQueryFilesExternalDataConnector connector, ExtSystemFileTx fileTx)
+        private string Esa(string org, string url, params string[][] rules)
         {
-            foreach (DataRow row in connector.QueryRules.Rows)
+            File.Delete(Path.Combine(ExeFolder, ExtConnectorConfiguration.CONFIGURATION_FILE));
+            Config(ExeFolder, org, url);
+            Rules(Path.Combine(ExeFolder, ExtConnectorConfiguration.QUERY_RULES_FILE), rules);
+            string log = Path.Combine(_dir, "esa.log"), programLog = Environment.GetEnvironmentVariable("MQCEN_LOG");
+            Environment.SetEnvironmentVariable("MQCEN_LOG", log);
+            try
             {
-                ExtSystemQueryRule rule = new ExtSystemQueryRule(connector);
-                Assert.True(rule.Load(row));
-                IQueryExporter exporter = rule.OutputBaseFile.EndsWith(".csv")
-                    ? new ESA_EntGrpQuery_OneFile(connector.Configuration.OutputPath, connector.Configuration.Settings)
-                    : (IQueryExporter)new ESA_EntGrpQuery_DiffPerEntity_VarFiles(connector.Configuration.OutputPath, connector.Configuration.Settings);
-                exporter.QueryAndTransfer(rule, connector.Source, fileTx, out string log);
+                new ESA().QueryAndTransfer();
+                return File.ReadAllText(log);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("MQCEN_LOG", programLog);
             }
         }
 
@@ -101,19 +116,16 @@ namespace Tests
         public void ScheduledExport_WritesCsvAndAdoXmlDiffToTheUploadFolder()
         {
             string upload = Path.Combine(_dir, "upload");
-            var connector = Generic("ORG", "", new[] { "Computers.csv", "Name0", "v_R_System", upload },
-                new[] { "Computers", "ResourceID AS tSID, Name0", "v_R_System", upload },
+            Esa("ORG", "", new[] { "Computers.csv", "Name0", "Systems", upload },
+                new[] { "Computers", "ResourceID AS tSID, Name0", "Systems", upload },
                 new[] { "Software.csv", "ProductName0", "v_GS_INSTALLED_SOFTWARE", upload, "ProductName0" });
-            ExtSystemFileTx fileTx = new ExtSystemFileTx(connector.Configuration.Settings, connector.Configuration.OutputPath);
-            Assert.True(connector.OnBeforeQueryData(fileTx));
-            Export(connector, fileTx);
 
             Assert.Equal("\"Name0\",\"Organization\"\r\n\"PC-1\",\"ORG\"\r\n\"PC-2\",\"ORG\"\r\n\"PC-3\",\"ORG\"\r\n", File.ReadAllText(Upload("Computers.csv")));
             Assert.DoesNotContain("Runtime", File.ReadAllText(Upload("Software.csv")));
             Assert.Contains("Office", File.ReadAllText(Upload("Software.csv")));
             DataTable sent = MqUtilsNET.XML.XMLADOFileToDataSet(Upload("Computers_1-500.diff.xml")).Tables[0];
             Assert.Equal(new[] { "1_ORG", "2_ORG", "3_ORG" }, sent.Rows.Cast<DataRow>().Select(r => (string)r["tSID"]));
-            Assert.Equal(new[] { "Computers_1-500.range.xml" }, Directory.GetFiles(connector.Configuration.OutputPath).Select(Path.GetFileName));
+            Assert.Equal(new[] { "Computers_1-500.range.xml" }, Directory.GetFiles(Path.Combine(_dir, "Output")).Select(Path.GetFileName));
         }
 
         [Fact]
@@ -122,9 +134,11 @@ namespace Tests
             var connector = Generic("", "", new[] { "Computers", "ResourceID AS tSID, Name0", "v_R_System", Path.Combine(_dir, "upload") });
             ExtSystemFileTx fileTx = new ExtSystemFileTx(connector.Configuration.Settings, connector.Configuration.OutputPath);
             fileTx.Prepare();
+            ExtSystemQueryRule rule = new ExtSystemQueryRule(connector);
+            Assert.True(rule.Load(connector.QueryRules.Rows[0]));
             Func<string[]> exportDiff = () =>
             {
-                Export(connector, fileTx);
+                new ESA_EntGrpQuery_DiffPerEntity_VarFiles(connector.Configuration.OutputPath, connector.Configuration.Settings).QueryAndTransfer(rule, connector.Source, fileTx, out string log);
                 string[] sent = Directory.GetFiles(Path.Combine(_dir, "upload"), "*.diff.xml").OrderBy(f => f).SelectMany(f =>
                     MqUtilsNET.XML.XMLADOFileToDataSet(f).Tables[0].Rows.Cast<DataRow>().Select(r => (string)r["tSID"])).ToArray();
                 Array.ForEach(Directory.GetFiles(Path.Combine(_dir, "upload")), File.Delete);
@@ -145,8 +159,13 @@ namespace Tests
         }
 
         [Fact]
-        public async Task FileHandOver_PostsToTheServer_WhenTheUploadFolderIsNoFolder()
+        public async Task FileHandOver_PostsToTheServer_WhenTheUploadFolderIsNoFolder_AndKeepsTheFileWithNoServer()
         {
+            string[] rule = { "Computers.csv", "Name0", "Systems", "upload\\SCCM" };
+            Assert.Contains("No server URL to post", Esa("", "", rule));
+            Assert.False(File.Exists("/upload/SCCM"));
+            Assert.Contains("\"PC-3\"", File.ReadAllText(Path.Combine(_dir, "Output", "Computers.csv")));
+
             TcpListener free = new TcpListener(IPAddress.Loopback, 0);
             free.Start();
             string url = "http://127.0.0.1:" + ((IPEndPoint)free.LocalEndpoint).Port + "/";
@@ -162,16 +181,13 @@ namespace Tests
                     ctx.Response.Close();
                     return ctx.Request.HttpMethod + " " + ctx.Request.Url.AbsolutePath + " " + body;
                 });
-                var connector = Generic("", url, new[] { "Computers.csv", "Name0", "v_R_System", "upload\\SCCM" });
-                ExtSystemFileTx fileTx = new ExtSystemFileTx(connector.Configuration.Settings, connector.Configuration.OutputPath);
-                fileTx.Prepare();
-                Export(connector, fileTx);
+                Esa("", url, rule);
                 Assert.Same(received, await Task.WhenAny(received, Task.Delay(10000)));
                 string request = await received;
                 Assert.StartsWith("POST /upload/SCCM ", request);
                 Assert.Contains("filename=\"Computers.csv\"", request);
                 Assert.Contains("\"PC-3\"", request);
-                Assert.Empty(Directory.GetFiles(connector.Configuration.OutputPath));
+                Assert.Empty(Directory.GetFiles(Path.Combine(_dir, "Output")));
             }
         }
 

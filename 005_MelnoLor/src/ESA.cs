@@ -39,8 +39,7 @@ namespace MelnoLor
                 } else
                 {
                     MqEventLog.LogWarning("The connector is missing the configuration. Displaying the parameters dialog now.");
-                    SourceDSForm form1 = new SourceDSForm();
-                    form1.ShowDialog();
+                    ShowSettingsDialog();
                 }
                 _profiler.Finish();
 
@@ -49,6 +48,17 @@ namespace MelnoLor
             {
                 MqEventLog.LogError(e);
             }
+        }
+
+        /// <summary>
+        /// The settings dialog, in a method of its own so that QueryAndTransfer compiles where WPF
+        /// is missing (the tests on Mono).
+        /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        void ShowSettingsDialog()
+        {
+            SourceDSForm form1 = new SourceDSForm();
+            form1.ShowDialog();
         }
 
         void ExecuteQueryRules(ISQLQueryFilesExternalDataConnector connector, ExtSystemFileTx fileTx)

@@ -30,10 +30,13 @@ namespace MelnoLor
         }
 
         /// <summary>
-        /// Posts the file to VIZORURL/uploadFolder; a failure is thrown to the caller.
+        /// Posts the file to VIZORURL/uploadFolder; a failure, a missing VIZORURL among them, is
+        /// thrown to the caller.
         /// </summary>
         public void Transfer(string localFile, string uploadFolder)
         {
+            if (String.IsNullOrEmpty(_settings.VIZORURL))
+                throw new InvalidOperationException("No server URL to post " + localFile + " to: the upload folder " + uploadFolder + " is not a folder.");
             string url = _settings.VIZORURL.TrimEnd('/') + "/" + (uploadFolder ?? "").Replace('\\', '/').Trim('/');
             MqEventLog.LogInformation("ExtSystemFileTx.Transfer, " + localFile + " to " + url, MqEventLog.EventLogLevel.LogVerbose);
             using (WebClient client = new WebClient())

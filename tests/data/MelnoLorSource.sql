@@ -1,4 +1,5 @@
 CREATE TABLE v_R_System (ResourceID int, Name0 varchar(100));
+CREATE VIEW Systems AS SELECT ResourceID, Name0 FROM v_R_System;
 CREATE TABLE v_GS_INSTALLED_SOFTWARE (ResourceID int, ProductName0 varchar(255));
 CREATE TABLE v_Add_Remove_Programs (ResourceID int, DisplayName0 varchar(255));
 CREATE TABLE NODES (NODENAME varchar(100), DOMAINNAME varchar(100), FKLOCATIONS int NULL);
