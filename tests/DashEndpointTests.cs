@@ -111,6 +111,8 @@ namespace Tests
             Assert.Contains("id='ControlWidget15' class='libWidgetButtonUninstall' value='Remove'", html);
             Assert.Contains("id='ControlWidget17' class='libWidgetButtonInstall' value='Add'", html);
             Assert.True(html.IndexOf("Assets by Location") < html.IndexOf("Lost Assets"));
+            foreach (System.Text.RegularExpressions.Match image in System.Text.RegularExpressions.Regex.Matches(html, "<img src='([^']+)'"))
+                Assert.Equal(HttpStatusCode.OK, Get(image.Groups[1].Value).StatusCode);
         }
 
         [Fact]
@@ -142,8 +144,7 @@ namespace Tests
         [Fact]
         public void WarmUp_Answers_AndLogsThatItRan()
         {
-            // On Mono the worker's Windows account cannot be read; the page logs that and writes nothing.
-            Assert.Equal(HttpStatusCode.OK, Get("WarmUp.aspx").StatusCode);
+            Assert.Equal("Dashboard running as " + Environment.UserName, Get("WarmUp.aspx").Content.ReadAsStringAsync().Result);
             Assert.Contains("WarmUp.aspx initiated", File.ReadAllText(_host.Log));
         }
     }

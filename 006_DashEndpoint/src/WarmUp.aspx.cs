@@ -18,7 +18,7 @@ namespace DashEndpoint
                 MqEventLog.LogError("WarmUp.aspx initiated");
 
                 // Reports the Windows account the worker process runs under.
-                string sUser = WindowsIdentity.GetCurrent().User.Translate(typeof(NTAccount)).Value;
+                string sUser = WindowsIdentity.GetCurrent().Name;
                 Response.Write("Dashboard running as "+ sUser);
             }
             catch (Exception ex)
