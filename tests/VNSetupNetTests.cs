@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using MqCenCore;
@@ -37,11 +38,12 @@ namespace Tests
 
         /// <summary>
         /// Data folder and log of a run are Folder/name and Folder/name.log; with mailCheck, 007's
-        /// MqMailCheck is the installed service.
+        /// MqMailCheck is the installed service; a launcher ("timeout 120 ") starts mono.
         /// </summary>
-        public Process Start(string args, string name, string serverIni = null, bool mailCheck = false)
+        public Process Start(string args, string name, string serverIni = null, bool mailCheck = false, string launcher = "")
         {
-            ProcessStartInfo psi = new ProcessStartInfo("mono", "\"" + Path.Combine(Folder, "VNSetupNet.exe") + "\" " + args) { UseShellExecute = false };
+            string[] run = (launcher + "mono").Split(' ');
+            ProcessStartInfo psi = new ProcessStartInfo(run[0], String.Join(" ", run.Skip(1)) + " \"" + Path.Combine(Folder, "VNSetupNet.exe") + "\" " + args) { UseShellExecute = false };
             psi.EnvironmentVariables["MQCEN_DATA"] = Path.Combine(Folder, name);
             psi.EnvironmentVariables["MQCEN_LOG"] = Path.Combine(Folder, name + ".log");
             psi.EnvironmentVariables["MQCEN_SERVER_INI"] = serverIni ?? SQLServerManager.SettingsFile;
@@ -49,9 +51,9 @@ namespace Tests
             return Process.Start(psi);
         }
 
-        public int Run(string args, string name, bool mailCheck = false)
+        public int Run(string args, string name, bool mailCheck = false, string launcher = "")
         {
-            using (Process process = Start(args, name, null, mailCheck))
+            using (Process process = Start(args, name, null, mailCheck, launcher))
             {
                 Assert.True(process.WaitForExit(60000));
                 return process.ExitCode;
@@ -92,9 +94,9 @@ namespace Tests
         }
 
         [Fact]
-        public void Setup_CreatesTheDatabasesAndTheConnectorFolders()
+        public void Setup_CreatesTheDatabasesAndTheConnectorFolders_AlsoStartedThroughALauncher()
         {
-            Assert.Equal(0, _program.Run("", "setup"));
+            Assert.Equal(0, _program.Run("", "setup", false, "timeout 120 "));
 
             foreach (string db in _program.Databases)
             {
@@ -163,6 +165,7 @@ namespace Tests
             using (silent.AcceptTcpClient())
             {
                 Assert.Equal(0, _program.Run("", "second"));
+                Assert.Contains("another instance is running", _program.Log("second"));
                 Assert.False(first.HasExited);
                 first.Kill();
                 first.WaitForExit();

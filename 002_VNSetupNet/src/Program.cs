@@ -47,7 +47,7 @@ namespace VNSetupNet
                 }
                 else
                 {
-                    MqEventLog.LogInformation("Exiting the current process since another instance is running. Current process:" + Environment.CommandLine, MqEventLog.EventLogLevel.DEBUG);
+                    MqEventLog.LogInformation("Exiting the current process since another instance is running. Current process:" + Environment.CommandLine);
                 }
             }
             catch (Exception e)

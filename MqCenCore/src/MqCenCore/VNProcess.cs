@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using MqUtilsNET;
 
@@ -12,17 +13,22 @@ namespace MqCenCore
     public static class VNProcess
     {
         /// <summary>
-        /// Another running copy of this program: a process whose command line names an exe of the
-        /// same file name. Null when there is none.
+        /// Another running copy of this program: a process started by the same program as this
+        /// one (the first word of the command line: the runtime, or the exe itself) whose command
+        /// line names an exe of the same file name. A launcher (timeout, flock, a shell) that names
+        /// the exe is no copy. Null when there is none.
         /// </summary>
         public static Process FindSameProcessRunningInstance()
         {
             int currentId = Process.GetCurrentProcess().Id;
             string exe = Path.GetFileName(Assembly.GetEntryAssembly().Location);
+            string starter = Path.GetFileName(CommandLineArgs(currentId).FirstOrDefault());
             foreach (Process process in Process.GetProcesses())
             {
-                if (process.Id != currentId &&
-                    Array.Exists(CommandLineArgs(process.Id), arg => String.Equals(Path.GetFileName(arg), exe, StringComparison.OrdinalIgnoreCase)))
+                string[] args = CommandLineArgs(process.Id);
+                if (process.Id != currentId && args.Length > 0 &&
+                    String.Equals(Path.GetFileName(args[0]), starter, StringComparison.OrdinalIgnoreCase) &&
+                    Array.Exists(args, arg => String.Equals(Path.GetFileName(arg), exe, StringComparison.OrdinalIgnoreCase)))
                 {
                     return process;
                 }
