@@ -125,6 +125,8 @@ namespace Tests
                 Assert.True(killed);
             }
             Assert.False(SetupProgram.MailCheckRuns());
+            // No lock file is left behind, which would keep mono-service from starting it again.
+            Assert.False(File.Exists(Path.Combine(Path.GetTempPath(), MqMailCheckService.ServiceName + ".lock")));
             AssertTheOthersReportedNotInstalled(_program.Log("stop"));
         }
 

@@ -74,6 +74,10 @@ namespace ServiceManager
                     throw new TimeoutException("Service " + ServiceName + " did not become " + status + " within " + timeout + ".");
                 Thread.Sleep(100);
             }
+            // A service stopped before mono-service has set up its signal handling ends without
+            // removing its lock file, which would keep mono-service from starting it again.
+            if (status == ServiceControllerStatus.Stopped)
+                File.Delete(_lockFile);
         }
 
         private string InstalledExe()
