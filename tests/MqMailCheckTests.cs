@@ -96,8 +96,9 @@ namespace Tests
                 .Cast<DataRow>().Select(r => r[0].ToString()).ToArray();
         }
 
-        private void Poll()
+        private void Poll(bool licence = true)
         {
+            Chilkat.Global.TestLicence = licence;
             new IncomingMailMonitor().ProcessIntegrationsForProject(_project, _session, new MailIntegrationParameters());
         }
 
@@ -106,6 +107,7 @@ namespace Tests
         {
             uint[] uids = Mailbox("imap@mail.test", "imap-test", Mail("a1"), Mail("a2"));
             AddIntegration(143, "imap@mail.test", "imap-test");
+            Chilkat.Global.TestLicence = true;
 
             // The service's pass: its own session from the logon file, a task per mail project.
             new IncomingMailMonitor().Start();
@@ -122,19 +124,23 @@ namespace Tests
         }
 
         [Fact]
-        public void Imap_StartsAfterTheLastUid()
+        public void Imap_StartsAfterTheLastUid_OnlyBehindTheLicence()
         {
             uint[] uids = Mailbox("imap@mail.test", "imap-test", Mail("b1"), Mail("b2"), Mail("b3"));
             AddIntegration(993, "imap@mail.test", "imap-test", uids[0].ToString());
+            Poll(false);
+            Assert.Empty(Records());
             Poll();
             Assert.Equal(new[] { "imap@mail.test;;<b2@example.org>", "imap@mail.test;;<b3@example.org>" }, Records());
         }
 
         [Fact]
-        public void Pop3_NewMailBecomesRecords_OnceEach()
+        public void Pop3_NewMailBecomesRecords_OnceEach_OnlyBehindTheLicence()
         {
             Mailbox("pop@mail.test", "pop-test", Mail("p1"), Mail("p2"));
             AddIntegration(995, "pop@mail.test", "pop-test");
+            Poll(false);
+            Assert.Empty(Records());
             Poll();
             Poll();
             Assert.Equal(new[] { "pop@mail.test;;<p1@example.org>", "pop@mail.test;;<p2@example.org>" }, Records());
@@ -147,7 +153,7 @@ namespace Tests
             Directory.CreateDirectory(folder);
             Mail("m1").WriteTo(Path.Combine(folder, "item1.eml"));
             AddIntegration(7830, folder, "");
-            Poll();
+            Poll(false);
             Directory.Delete(folder, true);
             Assert.Equal(new[] { folder + ";;<m1@example.org>" }, Records());
         }

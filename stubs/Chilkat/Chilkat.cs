@@ -1,7 +1,8 @@
 // Stands in for the Chilkat .NET mail components (Imap, MailMan, Email, MessageSet, StringArray,
 // CkDateTime, Global), which no registry serves: only the members the program calls, doing the
 // mail work on MailKit/MimeKit. The licence check stays in force: the unlock calls refuse, and
-// only a test may set Global.TestLicence to have them accept.
+// only a test may set Global.TestLicence to have them accept; Imap and MailMan do no work until
+// an unlock call has succeeded.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -314,12 +315,14 @@ namespace Chilkat
         }
 
         /// <summary>
-        /// Runs a call, keeping its outcome in LastMethodSuccess and LastErrorText.
+        /// Runs a call once unlocked, keeping its outcome in LastMethodSuccess and LastErrorText.
         /// </summary>
         protected T Run<T>(Func<T> call, T failed)
         {
             try
             {
+                if (new Global().UnlockStatus == 0)
+                    throw new InvalidOperationException("The component is not unlocked: UnlockComponent or UnlockBundle has not succeeded.");
                 T result = call();
                 LastMethodSuccess = true;
                 LastErrorText = "";
