@@ -426,11 +426,11 @@ namespace Tests
             int rule = Rule("{\"refresh_token\":\"rt-good\"}");
             _session.DataStore(VNDataStore.DataStoreType.Config).ExecuteNonQuery("INSERT INTO tblImportMappedGroups (nID, nImportRuleID, tExternalName, tInternalName) VALUES (1, " + rule + ", '/Schools', 'Students')");
 
-            Assert.Contains("SyncInProgress", Get("GSuite/SyncDevices/" + rule).Headers.Location.ToString());
+            Assert.Contains("devices are synchronized", Get(Get("GSuite/SyncDevices/" + rule).Headers.Location.ToString().TrimStart('/')).Content.ReadAsStringAsync().Result);
             VNProject assets = _session.Projects.Get(VNProject.ProjTemplate.Computers);
             DtsRecord a1 = assets.Records.GetRecordWithAnyKey("SN-A1", Asset.DtsFields.SerialNumber.ID);
             Assert.Equal("d1", a1.GetFieldValueS(Asset.DtsFields.ExternalID));
-            Assert.Equal(HttpStatusCode.Redirect, Get("GSuite/SyncUsers").StatusCode);
+            Assert.Contains("users are synchronized", Get(Get("GSuite/SyncUsers").Headers.Location.ToString().TrimStart('/')).Content.ReadAsStringAsync().Result);
             Assert.Contains("Students", _session.UserAccounts.FirstWithEmail("ann@oak.edu").GetGroups());
 
             a1.UpdateField(Asset.DtsFields.ToDoActions, (int)Asset.Action.disable);
@@ -471,6 +471,7 @@ namespace Tests
         [Fact]
         public void LogOn_RefusesATokenGoogleDidNotSign()
         {
+            _client.DefaultRequestHeaders.Remove(SecurityToken.NAME);
             HttpResponseMessage answer = _client.PostAsync(_host.Url + "GSuite/LogOn", new FormUrlEncodedContent(new Dictionary<string, string> { ["credential"] = "eyJhbGciOiJSUzI1NiJ9.e30.c2ln" })).Result;
             Assert.Equal(_host.Url + "connect/logon.asp", answer.Headers.Location.ToString());
         }

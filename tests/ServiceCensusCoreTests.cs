@@ -87,6 +87,9 @@ namespace Tests
         [Fact]
         public void Logon_GivesATokenKeepsItAliveAndChecksIt()
         {
+            string token = Text("TokenCreator/Index");
+            Assert.Equal(token, Text("Logon/Index", "{\"s\":\"<CALLER_TOKEN>\",\"UN\":\"ann\"}"));
+            Assert.Equal("ann", Text("Logon/ValidateToken?userName=bob"));
             LogonInfo caller = LogOn("portal");
             Assert.Equal("", Text("Logon/Index?s=wrong&UN=ann"));
             Assert.Equal("True", Text("Logon/UpdateSessionStatus?sessionID=" + caller.ID));
@@ -134,6 +137,9 @@ namespace Tests
             {
                 Assert.Contains("\"Result\":true", Text("ViewIcon/Update?project=8&id=" + id));
                 Assert.Equal("icon-bytes", Text("ViewIcon/GetImage?project=8&id=" + id));
+                HttpResponseMessage other = Send("ViewIcon/GetImage?project=8&id=999999&View=1");
+                Assert.Equal("/icons/assets.png", other.Headers.Location.ToString());
+                Assert.Equal(TimeSpan.FromDays(90), other.Headers.CacheControl.MaxAge);
                 Assert.Contains(id.ToString(), Text("ViewIcon/GetIconRecs?project=8").Split(';'));
                 Assert.Equal("/icons/assets.png", Send("ViewIcon/GetImageNoCache?project=8&id=999999&View=1").Headers.Location.ToString());
                 Assert.Equal("/icons/assets.png", Send("ViewIcon/GetStaticImage?project=15&View=1").Headers.Location.ToString());
@@ -191,16 +197,22 @@ namespace Tests
             int asset = NewAsset(serial, (int)Asset.StatusLifeCycle.Lost);
             VNQuery query = ByIDList();
             _def.ExecuteNonQuery("INSERT INTO tblDtsFieldRecordLists (nFieldID, nSourceProjectID, nQueryID, nLayoutID) VALUES (15036, 15, " + query.ID + ", 90)");
+            int lost = 0;
             try
             {
                 Assert.Contains("\"SerialNumber\":\"" + serial + "\"", Text("ServiceCore/GetList?project=Assets&QueryID=1&LayoutID=90"));
                 string rec = "<Rec ID=\"" + asset + "\" URL=\"/views/assets.aspx?RecID=" + asset + "\"><F N=\"SerialNumber\">" + serial + "</F>";
                 Assert.Contains(rec, Text("UIList/GetListXML?project=Assets", "{\"QueryID\":" + query.ID + ",\"LayoutID\":90,\"Params\":[{\"Val\":\"" + asset + "\"}]}"));
                 Assert.Contains(rec, Text("UIList/GetListXML?project=Assets&FieldID=15036&DtsRecordID=" + asset));
+                lost = int.Parse(Regex.Match(Text("Query/Add?project=Assets", "{\"Name\":\"Lost\",\"IsGlobal\":true,\"Conditions\":[{\"FieldID\":15040,\"Value\":\"Lost\"}]}"), "\"Data\":\"(\\d+)\"").Groups[1].Value);
+                Assert.Contains("\"SerialNumber\":\"" + serial + "\"", Text("ServiceCore/GetList?project=Assets&QueryID=" + lost + "&LayoutID=90"));
+                Assert.Contains(rec, Text("UIList/GetListXML?project=Assets", "{\"QueryID\":" + lost + ",\"LayoutID\":90}"));
+                Assert.Contains("GetListXML", Text("UIList/Index"));
             }
             finally
             {
                 _def.ExecuteNonQuery("DELETE FROM tblDtsFieldRecordLists");
+                Text("Query/Delete?project=Assets&id=" + lost);
                 DropByIDList(query, asset);
             }
         }
@@ -255,6 +267,7 @@ namespace Tests
             _def.ExecuteNonQuery("INSERT INTO tblRuleActions (nProjectID, nRuleID, nOrder, nFieldID, tValue) VALUES (15, 3, 1, 15024, 'Rule-set'), (15, 3, 2, 15040, 'Lost')");
             try
             {
+                Assert.Contains("TestActionsOnRecord", Text("RulesActions/Index"));
                 Assert.Equal("1", Text("RulesActions/TestActionsOnRecord?BusinessRule.ProjectID=Assets&BusinessRule.RuleID=3&DtsRecordID=" + asset));
                 DtsRecord record = _assets.Records.GetRecord(asset, true);
                 Assert.Equal("Rule-set", record.GetFieldValueS(Asset.DtsFields.Model));
@@ -314,6 +327,8 @@ namespace Tests
             string serial = _assets.Records.GetRecord(id).GetFieldValueS(Asset.DtsFields.SerialNumber);
             Assert.Contains("\"Data\":" + id, Text("ServiceCore/GetID?project=Assets", "{\"SearchInFields\":[15036],\"MatchKey\":\"" + serial + "\"}"));
             Assert.Contains(serial, Text("ServiceCore/FindFirst?project=Assets", "{\"MatchKey\":\"" + serial + "\"}"));
+            Assert.Contains(serial, Text("ServiceCore/Get?project=Assets&id=" + id));
+            Assert.Contains("\"nID\":" + id, Plain("ServiceCore/FindFirstUserInput?project=Assets&matchKey=" + serial));
             Assert.Contains("\"Result\":true", Text("ServiceCore/UpdateFields", "{\"ProjectID\":\"Assets\",\"RecordIDs\":[" + id + "],\"FieldValues\":[{\"FieldID\":15024,\"Value\":\"X1\"}]}"));
             Assert.Equal("X1", _assets.Records.GetRecord(id).GetFieldValueS(Asset.DtsFields.Model));
             Assert.Contains("NoSuchStatus is not a choice of Status", Text("ServiceCore/UpdateFields", "{\"ProjectID\":\"Assets\",\"RecordIDs\":[" + id + "],\"FieldValues\":[{\"FieldID\":15040,\"Value\":\"NoSuchStatus\"}]}"));

@@ -181,8 +181,19 @@ namespace MqCenCore
             return name + " " + op + " {" + (values.Count - 1) + "}";
         }
 
+        /// <summary>
+        /// The field conditions as saved: a choice named as a value is kept as its ID, so that lists
+        /// which take values as they are (ValueOfChoiceFieldsByName false) read it too.
+        /// </summary>
         internal string ToJSON()
         {
+            foreach (ConditionExpression condition in _items)
+            {
+                Field field = Project?.Fields.GetField(condition.FieldID);
+                int id = field?.DataType == DataType.SingleChoice ? field.ConvertToChoiceIDIfNeeded(condition.Value) : ChoiceTable.ID_NotFound;
+                if (id != ChoiceTable.ID_NotFound)
+                    condition.Value = id.ToString();
+            }
             return VNString.JSON_Serialize(_items);
         }
 

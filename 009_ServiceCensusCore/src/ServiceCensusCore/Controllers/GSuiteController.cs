@@ -111,6 +111,7 @@ namespace ServiceCensusCore.Controllers
         #endregion devices
 
 
+        [AllowAnonymous]
         public RedirectResult LogOn()
         {
             string url = "";
@@ -155,6 +156,12 @@ namespace ServiceCensusCore.Controllers
             {
                 throw ex;
             }
+        }
+
+        [HttpGet]
+        public ActionResult SyncInProgress()
+        {
+            return View();
         }
 
 

@@ -8,6 +8,7 @@ namespace ServiceCensusCore.Controllers
 {
     public class LogonController : Controller
     {        
+        [AllowAnonymous]
         public string Index(string s, string UN)
         {
             String response = String.Empty;

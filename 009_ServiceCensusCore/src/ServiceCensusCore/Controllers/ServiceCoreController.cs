@@ -538,15 +538,6 @@ namespace ServiceCensusCore.Controllers
         /// <param name="id">The id of the record</param>
         /// <returns>JSON object (operation details and statuses)</returns>
         [HttpGet]
-        public ActionResult Get(string project, string id)
-        {
-            var request = new FindDtsRecordRequest();
-            request.MatchKey = id;
-            request.SearchInFields = new int[] { 1 };
-            return FindFirst(project, request);
-        }
-
-        [HttpGet]
         public ActionResult Get(string project, string id, FindDtsRecordRequest request)
         {
             request.MatchKey = id;
@@ -669,7 +660,7 @@ namespace ServiceCensusCore.Controllers
             {
                 MqEventLog.LogError(ex);
             }
-            return Json(result);
+            return Json(result, JsonRequestBehavior.AllowGet);
         }
 
         /// <summary>

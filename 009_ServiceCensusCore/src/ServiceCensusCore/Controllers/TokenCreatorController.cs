@@ -7,6 +7,7 @@ namespace ServiceCensusCore.Controllers
 {
     public class TokenCreatorController : Controller
     {
+        [AllowAnonymous]
         public string Index()
         {
             return MqCenCore.SecurityToken.Get(Request);
