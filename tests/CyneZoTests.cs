@@ -62,6 +62,9 @@ namespace Tests
             Assert.Equal(2, choices.GetID("Closed"));
             Assert.Equal("Open", choices.GetName(1));
             Assert.Equal(ChoiceTable.ID_NotFound, choices.GetID("Nope"));
+            bool isID;
+            Assert.True(choices.IsValidValue("Closed", out isID) && !isID);
+            Assert.False(choices.IsValidValue("Purple", out isID));
 
             int added = choices.AddChoiceToDB("Won't \\ fix");
             Assert.Equal(3, added);

@@ -108,6 +108,7 @@ namespace Tests
         public void AzureImporter_SyncAll_ImportsGroupMembersAsUsers_AndIntuneAndEntraDevicesAsAssets_OverPages()
         {
             int rule = AddAzureRule(_session, "Users;Computers;Entra Devices", "app-secret", "Staff=Users");
+            RecordImporterTests.AddMappings(_session, rule, "CompanyName=" + UserAccount.DtsFields.Supervisor.ID);
             try
             {
                 Assert.False(new AzureImporter(_session).SyncAll());
@@ -116,6 +117,8 @@ namespace Tests
                 Assert.Equal("Ray", ann.DtsRecUser.GetFieldValueS(UserAccount.DtsFields.Last_Name));
                 Assert.Equal("ann.ray@contoso.test", ann.DtsRecUser.GetFieldValueS(UserAccount.DtsFields.Email_1));
                 Assert.Equal(new[] { "Users" }, ann.GetGroups());
+                // The supervisor is the manager's display name.
+                Assert.Equal("Ann Ray", _session.UserAccounts.FirstWithExternalID("e-002").DtsRecUser.GetFieldValueS(UserAccount.DtsFields.Supervisor));
                 // Three members on pages of two.
                 Assert.NotNull(_session.UserAccounts.FirstWithExternalID("e-003"));
 

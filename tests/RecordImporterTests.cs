@@ -82,17 +82,23 @@ namespace Tests
             values.Add(ConfigurationItem.DtsFields.SourceType, (int)source);
             more?.Invoke(values);
             int id = config.Records.Create(values);
+            AddMappings(session, id, mappings);
+            VNDataStore ds = session.DataStore(VNDataStore.DataStoreType.Config);
+            foreach (KeyValuePair<int, string> df in defaults ?? new Dictionary<int, string>())
+                ds.ExecuteNonQuery("INSERT INTO tblImportDefaultValues (nID, nImportRuleID, nFieldID, tDefaultValue) VALUES ("
+                    + (ds.GetTable("tblImportDefaultValues").GetMax("nID") + 1) + ", " + id + ", " + df.Key + ", '" + df.Value + "')");
+            return id;
+        }
+
+        internal static void AddMappings(MqCensusSessionCore session, int rule, params string[] mappings)
+        {
             VNDataStore ds = session.DataStore(VNDataStore.DataStoreType.Config);
             foreach (string mapping in mappings)
             {
                 string[] parts = mapping.TrimStart('*').Split('=');
                 ds.ExecuteNonQuery("INSERT INTO tblImportMappedFields (nID, nImportRuleID, tExternalFieldName, nFieldID, fCreateChoiceValIfMissing, fDisabled) VALUES ("
-                    + (ds.GetTable("tblImportMappedFields").GetMax("nID") + 1) + ", " + id + ", '" + parts[0] + "', " + parts[1] + ", " + (mapping.StartsWith("*") ? 1 : 0) + ", 0)");
+                    + (ds.GetTable("tblImportMappedFields").GetMax("nID") + 1) + ", " + rule + ", '" + parts[0] + "', " + parts[1] + ", " + (mapping.StartsWith("*") ? 1 : 0) + ", 0)");
             }
-            foreach (KeyValuePair<int, string> df in defaults ?? new Dictionary<int, string>())
-                ds.ExecuteNonQuery("INSERT INTO tblImportDefaultValues (nID, nImportRuleID, nFieldID, tDefaultValue) VALUES ("
-                    + (ds.GetTable("tblImportDefaultValues").GetMax("nID") + 1) + ", " + id + ", " + df.Key + ", '" + df.Value + "')");
-            return id;
         }
 
         internal static void DeleteRule(MqCensusSessionCore session, int id)
@@ -154,6 +160,11 @@ namespace Tests
                 ImportRule done = new ImportRule(_session, rule);
                 Assert.Equal(3, done.DtsRecord.GetFieldValueL(ImportRule.RuleFields.Total_Added));
                 Assert.Contains("was imported", done.DtsRecord.GetFieldValueS(ConfigurationItem.DtsFields.Log));
+
+                // A second import updates the user, whose row names the organization that now exists.
+                DropFile(rule, "again.csv", "Login,Emp,Last_Name,Email_1,Company,Site\nxl.kim,E1,Kim-Lee,kim@school.org,Acme Ltd,North School\n");
+                new ExcelImporter(_session).ImportUsers(true);
+                Assert.Equal("Kim-Lee", _session.UserAccounts.FirstWithExternalID_Excel("E1").DtsRecUser.GetFieldValueS(UserAccount.DtsFields.Last_Name));
             }
             finally
             {
@@ -198,10 +209,10 @@ namespace Tests
         public void ExcelImporter_ImportAssets_CreatesAssetsOfAKnownType_FromTheRuleFolderFile()
         {
             int rule = AddRule(_session, ImportRule.ImportEntityType.Asset, ImportRule.SourceSystemType.Excel,
-                new[] { "Serial=" + F(Asset.DtsFields.SerialNumber), "Type=" + F(Asset.DtsFields.AssetType) },
+                new[] { "Serial=" + F(Asset.DtsFields.SerialNumber), "Type=" + F(Asset.DtsFields.AssetType), "Device=" + F(Asset.DtsFields.Name) },
                 v => v.Add(ImportRule.RuleFields.UniqueFields, "Serial"));
             // Model is mapped by its column name; a row of an unknown type is refused.
-            string folder = DropFile(rule, "devices.csv", "Serial,Type,Model\nXA-1,Laptop,ThinkPad X1\nXA-2,Toaster,T1\n");
+            string folder = DropFile(rule, "devices.csv", "Serial,Type,Device,Model\nXA-1,Laptop,Loaner 1,ThinkPad X1\nXA-2,Toaster,T,T1\n");
             try
             {
                 new ExcelImporter(_session).ImportAssets(false);
@@ -209,6 +220,7 @@ namespace Tests
                 DtsRecord laptop = _session.Projects.Get(VNProject.ProjTemplate.Asset).Records.GetRecordWithAnyKey("XA-1", Asset.DtsFields.ExternalID_Excel.ID);
                 Assert.Equal((int)MqUtilsNET.Basic.AssetTypes.Laptop, laptop.GetFieldValueL(Asset.DtsFields.AssetType));
                 Assert.Equal("ThinkPad X1", laptop.GetFieldValueS(Asset.DtsFields.Model));
+                Assert.Equal("Loaner 1", laptop.GetFieldValueS(Asset.DtsFields.Name));
                 Assert.Equal(rule, laptop.GetFieldValueL(Asset.DtsFields.IntegrationSource));
                 Assert.Single(_session.Projects.Get(VNProject.ProjTemplate.Asset).Records.GetIDs("IntegrationSource = " + rule));
                 Assert.Single(Directory.GetFiles(folder, "devices_*.csv.bak"));
@@ -267,7 +279,7 @@ namespace Tests
                 Assert.NotEqual("", token);
                 new JAMFImporter(_session).SyncAll(true);
                 Assert.Equal(token, saved.DtsRecord.GetFieldValueS(ConfigurationItem.DtsFields.AccessToken));
-                saved.DtsRecord.UpdateField(ConfigurationItem.DtsFields.ExpirationDate, DateTime.Today.AddDays(-1));
+                saved.DtsRecord.UpdateField(ConfigurationItem.DtsFields.ExpirationDate, DateTime.Now.AddMinutes(-1));
                 new JAMFImporter(_session).SyncAll(true);
                 Assert.NotEqual(token, saved.DtsRecord.GetFieldValueS(ConfigurationItem.DtsFields.AccessToken));
             }
@@ -301,6 +313,11 @@ namespace Tests
                 Assert.Equal(_session.Locations.GetByShortName("Oak School").ID, ann.DtsRecUser.GetFieldValueL(UserAccount.DtsFields.Location));
                 Assert.NotNull(_session.Locations.GetByShortName("Elm School"));
                 Assert.Equal((int)ImportRule.ImportStatus.Success, new ImportRule(_session, rule).DtsRecord.GetFieldValueL(ImportRule.RuleFields.LastRunStatus));
+                // Each school's city hangs under the country; a second run updates the users, their location given by its full name.
+                Assert.Equal(VNLocation.LevelEnum.Country, _session.Locations.Get(_session.Locations.GetByShortName("Shelbyville").ParentID)?.Level);
+                ann.DtsRecUser.UpdateField(UserAccount.DtsFields.Last_Name, "Old");
+                new OneRosterConnector().ImportUsers(_session);
+                Assert.Equal("Oak", _session.UserAccounts.FirstWithExternalID("st1").DtsRecUser.GetFieldValueS(UserAccount.DtsFields.Last_Name));
             }
             finally
             {

@@ -313,11 +313,11 @@ namespace CyneZo
                     else
                         valueIsID = true;
                 }
+                else
+                    valid = false;
 
-                // This is reached only when the text parsed as an ID that does not exist. Text
-                // that is not a number leaves valid true, so the name lookup is skipped and any
-                // non-numeric value passes. A numeric string that names a value is accepted by
-                // name, with valueIsID left false.
+                // Reached for text that is not a number and for a number that is not an ID: a
+                // value with that name is accepted, with valueIsID left false.
                 if (!valid)
                 {
                     if (!ValueExists(teval))

@@ -74,7 +74,7 @@ namespace RecordImporter
                         string AssetExternalID = mappedDataRow.VNDataRow.Get(ImpRuleDefinition.UniqueFields);
                         ImpRuleDefinition.Logger.LogInformation("Importing the asset with External ID:" + AssetExternalID, MqEventLog.EventLogLevel.Information);
                         targetObject.AdditionalData.Add(Asset.DtsFields.ExternalID_Excel, AssetExternalID);
-                        targetObject.Name = mappedDataRow.Get(Asset.DtsFields.Name);
+                        targetObject.Name = mappedDataRow.VNDataRow.Get(ImpRuleDefinition.MappedFields.FirstOrDefault(f => f.FieldID == Asset.DtsFields.Name.ID)?.ExternalFieldName ?? "");
                         if (string.IsNullOrEmpty(targetObject.Name))
                         {
                             targetObject.Name = mappedDataRow.VNDataRow.Get(ImpRuleDefinition.UniqueFields);

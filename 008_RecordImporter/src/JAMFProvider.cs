@@ -446,7 +446,7 @@ namespace RecordImporter
 
         /// <summary>
         /// Loads the saved token and expiry. It signs in again when there is no token or the expiry
-        /// is before today, so a token that expires later today is still reused.
+        /// has passed.
         /// </summary>
         private bool CheckandSetToken()
         {
@@ -463,7 +463,7 @@ namespace RecordImporter
              }
              // This check runs after the empty-token check, so both can call StartAuth and the
              // second result wins.
-             if (refresh.CompareTo(DateTime.Today) < 0)
+             if (refresh.CompareTo(DateTime.Now) < 0)
              {
                   gettoken = StartAuth();
              }

@@ -142,8 +142,7 @@ namespace RecordImporter
                     {
                         // create hierarchy elements as needed & switch to those to resolve parents
                         string strCountry = DefaultCountry();
-                        // A new country record is added each time a school is created, without
-                        // first looking for an existing one.
+                        // Adding a country that exists gives the existing one.
                         VNLocation parentLoc = new VNLocation(_session, 0)
                         {
                             ShortName = strCountry,

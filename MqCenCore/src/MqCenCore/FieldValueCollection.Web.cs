@@ -57,7 +57,7 @@ namespace MqCenCore
                     errors.Add("Field " + value.FieldID + " is not in " + _project.Name + ".");
                 else if (text == "" || value.Value is DateTime || value.Value is Enum || (value.Value != null && value.Value.GetType().IsPrimitive) || value.Value is decimal)
                     continue;
-                else if (field.DataType == DataType.SingleChoice && field.ConvertToChoiceIDIfNeeded(text) == ChoiceTable.ID_NotFound)
+                else if (field.DataType == DataType.SingleChoice && ChoiceID(field, text) == ChoiceTable.ID_NotFound)
                     errors.Add(text + " is not a choice of " + field.Name + ".");
                 else if ((field.DataType == DataType.Number || field.DataType == DataType.Integer || field.DataType == DataType.Long) && !MqCenUtils.IsNumeric(text))
                     errors.Add(text + " is not a number for " + field.Name + ".");
@@ -75,7 +75,7 @@ namespace MqCenCore
             Field field = _project.Fields.GetField(value.FieldID);
             string text = value.Value is Enum ? Convert.ToInt32(value.Value).ToString() : value.ValueS;
             if (field != null && field.DataType == DataType.SingleChoice && text != "")
-                text = field.ConvertToChoiceIDIfNeeded(text).ToString();
+                text = ChoiceID(field, text).ToString();
             string storedText = stored is decimal ? ((decimal)stored).ToString(CultureInfo.InvariantCulture) : MqCenUtils.IfNull(stored);
             if (MqCenUtils.IsNumeric(text) && MqCenUtils.IsNumeric(storedText))
                 return MqCenUtils.IfNullCurrency(text) == MqCenUtils.IfNullCurrency(storedText);

@@ -148,13 +148,7 @@ namespace MqCenCore
                     dbValue = null;
                 if (field.DataType == DataType.SingleChoice && dbValue is string && (string)dbValue != "")
                 {
-                    int id = field.ConvertToChoiceIDIfNeeded((string)dbValue);
-                    // A user's location may be given by its full name (VNLocation.ResolveFullName),
-                    // an organization (a users record) by its name.
-                    if (id == ChoiceTable.ID_NotFound && field.ID == UserAccount.DtsFields.Location.ID)
-                        id = _project.Session.Locations.FirstWithFullName((string)dbValue)?.ID ?? id;
-                    if (id == ChoiceTable.ID_NotFound && field.ID == UserAccount.DtsFields.Organization.ID)
-                        id = _project.Session.Organizations.Get((string)dbValue)?.ID ?? id;
+                    int id = ChoiceID(field, (string)dbValue);
                     if (id == ChoiceTable.ID_NotFound)
                         MqEventLog.LogWarning("FieldValueCollection, " + dbValue + " is not a choice of " + field.Name);
                     dbValue = id == ChoiceTable.ID_NotFound ? null : (object)id;
@@ -167,6 +161,21 @@ namespace MqCenCore
                 columns.Add(new KeyValuePair<string, object>(field.Name, dbValue));
             }
             return columns;
+        }
+
+        /// <summary>
+        /// The ID of a single choice given by ID or name, ChoiceTable.ID_NotFound when it is none. A
+        /// user's location may be given by its full name (VNLocation.ResolveFullName), an
+        /// organization (a users record) by its name.
+        /// </summary>
+        internal int ChoiceID(Field field, string text)
+        {
+            int id = field.ConvertToChoiceIDIfNeeded(text);
+            if (id == ChoiceTable.ID_NotFound && field.ID == UserAccount.DtsFields.Location.ID)
+                id = _project.Session.Locations.FirstWithFullName(text)?.ID ?? id;
+            if (id == ChoiceTable.ID_NotFound && field.ID == UserAccount.DtsFields.Organization.ID)
+                id = _project.Session.Organizations.Get(text)?.ID ?? id;
+            return id;
         }
     }
 }

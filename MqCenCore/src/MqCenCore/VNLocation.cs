@@ -51,12 +51,15 @@ namespace MqCenCore
         }
 
         /// <summary>
-        /// Adds the location and returns its new ID.
+        /// Adds the location and returns its new ID; a name that exists gives the existing
+        /// location's ID, the location left as it is.
         /// </summary>
         public int Add()
         {
             ChoiceTable table = VNLocationCollection.Table(_session);
             ID = table.AddChoiceToDB(ShortName);
+            if (ID == ChoiceTable.Take_Next_ID)
+                return ID = table.GetID(ShortName.Trim());
             SQLStatementBuilder st = new SQLStatementBuilder();
             st.Start_Update(table.SourceTableName);
             st.AddUpdateSet("nLevel", (int)Level);

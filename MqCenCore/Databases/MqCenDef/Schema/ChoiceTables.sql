@@ -10,7 +10,6 @@ CREATE TABLE [dbo].[tblUserAccount_Organizational_Unit]([nID] [int] NOT NULL, [n
 CREATE TABLE [dbo].[tblUserAccount_Security_Type]([nID] [int] NOT NULL, [nChoiceID] [int] NULL, [tName] [varchar](255) NULL, CONSTRAINT [PK_tblUserAccount_Security_Type] PRIMARY KEY CLUSTERED ([nID] ASC));
 CREATE TABLE [dbo].[tblUserAccount_StateProv]([nID] [int] NOT NULL, [nChoiceID] [int] NULL, [tName] [varchar](255) NULL, CONSTRAINT [PK_tblUserAccount_StateProv] PRIMARY KEY CLUSTERED ([nID] ASC));
 CREATE TABLE [dbo].[tblUserAccount_Status]([nID] [int] NOT NULL, [nChoiceID] [int] NULL, [tName] [varchar](255) NULL, CONSTRAINT [PK_tblUserAccount_Status] PRIMARY KEY CLUSTERED ([nID] ASC));
-CREATE TABLE [dbo].[tblUserAccount_Supervisor]([nID] [int] NOT NULL, [nChoiceID] [int] NULL, [tName] [varchar](255) NULL, CONSTRAINT [PK_tblUserAccount_Supervisor] PRIMARY KEY CLUSTERED ([nID] ASC));
 CREATE TABLE [dbo].[tblAsset_Allocated_To_Person]([nID] [int] NOT NULL, [nChoiceID] [int] NULL, [tName] [varchar](255) NULL, CONSTRAINT [PK_tblAsset_Allocated_To_Person] PRIMARY KEY CLUSTERED ([nID] ASC));
 CREATE TABLE [dbo].[tblAsset_AssetType]([nID] [int] NOT NULL, [nChoiceID] [int] NULL, [tName] [varchar](255) NULL, CONSTRAINT [PK_tblAsset_AssetType] PRIMARY KEY CLUSTERED ([nID] ASC));
 CREATE TABLE [dbo].[tblAsset_AssetTypeFull]([nID] [int] NOT NULL, [nChoiceID] [int] NULL, [tName] [varchar](255) NULL, CONSTRAINT [PK_tblAsset_AssetTypeFull] PRIMARY KEY CLUSTERED ([nID] ASC));

@@ -38,7 +38,7 @@ CREATE TABLE [dbo].[tblUser](
 	[StateProv] [int] NULL,
 	[Status] [int] NULL,
 	[StreetAddress_1] [varchar](255) NULL,
-	[Supervisor] [int] NULL,
+	[Supervisor] [varchar](255) NULL,
 	[UserName] [varchar](255) NULL,
 	[Job_Position] [int] NULL,
 	[Job_Title] [int] NULL,
