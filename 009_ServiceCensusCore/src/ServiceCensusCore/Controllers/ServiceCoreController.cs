@@ -537,6 +537,15 @@ namespace ServiceCensusCore.Controllers
         /// <param name="project">The project name to search</param>
         /// <param name="id">The id of the record</param>
         /// <returns>JSON object (operation details and statuses)</returns>
+        [NonAction]
+        public ActionResult Get(string project, string id)
+        {
+            var request = new FindDtsRecordRequest();
+            request.MatchKey = id;
+            request.SearchInFields = new int[] { 1 };
+            return FindFirst(project, request);
+        }
+
         [HttpGet]
         public ActionResult Get(string project, string id, FindDtsRecordRequest request)
         {
