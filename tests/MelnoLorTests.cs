@@ -36,7 +36,7 @@ namespace Tests
 
         public void Dispose()
         {
-            foreach (string f in new[] { ExtConnectorConfiguration.CONFIGURATION_FILE, ExtConnectorConfiguration.QUERY_RULES_FILE })
+            foreach (string f in new[] { ExtConnectorConfiguration.CONFIGURATION_FILE, ExtConnectorConfiguration.QUERY_RULES_FILE, "VNExportRulesARP.xml" })
                 File.Delete(Path.Combine(ExeFolder, f));
             _server.ExecuteNonQuery("DROP DATABASE IF EXISTS [" + _src + "]");
             Directory.Delete(_dir, true);
@@ -210,27 +210,17 @@ namespace Tests
         [Fact]
         public void Factory_PicksTheConnectorFromTheRulesSource()
         {
-            string exeFolder = Path.GetDirectoryName(typeof(ESA).Assembly.Location);
-            string[] files = { ExtConnectorConfiguration.CONFIGURATION_FILE, ExtConnectorConfiguration.QUERY_RULES_FILE, "VNExportRulesARP.xml" };
-            try
+            Assert.Null(SQLQueryFilesExternalDataConnectorFactory.GetDataConnector());
+            Config(ExeFolder);
+            Rules(Path.Combine(ExeFolder, "VNExportRulesARP.xml"), new[] { "ARP", "", "v_Add_Remove_Programs", "" });
+            Type[] expected = { typeof(SCCMConnector), typeof(VecDiscoveryConnector), typeof(VecDiscoveryConnector), typeof(GenericSQLQueryFilesExternalDataConnector) };
+            string[][] froms = { new[] { "v_R_System" }, new[] { "NODES" }, new[] { "v_R_System", "NODES" }, new[] { "v_Other" } };
+            for (int i = 0; i < froms.Length; i++)
             {
-                Assert.Null(SQLQueryFilesExternalDataConnectorFactory.GetDataConnector());
-                Config(exeFolder);
-                Rules(Path.Combine(exeFolder, files[2]), new[] { "ARP", "", "v_Add_Remove_Programs", "" });
-                Type[] expected = { typeof(SCCMConnector), typeof(VecDiscoveryConnector), typeof(VecDiscoveryConnector), typeof(GenericSQLQueryFilesExternalDataConnector) };
-                string[][] froms = { new[] { "v_R_System" }, new[] { "NODES" }, new[] { "v_R_System", "NODES" }, new[] { "v_Other" } };
-                for (int i = 0; i < froms.Length; i++)
-                {
-                    Rules(Path.Combine(exeFolder, files[1]), froms[i].Select(f => new[] { "X", "", f, "" }).ToArray());
-                    ISQLQueryFilesExternalDataConnector connector = SQLQueryFilesExternalDataConnectorFactory.GetDataConnector();
-                    Assert.IsType(expected[i], connector);
-                    Assert.Equal(_src, connector.Source.DatabaseName);
-                }
-            }
-            finally
-            {
-                foreach (string f in files)
-                    File.Delete(Path.Combine(exeFolder, f));
+                Rules(Path.Combine(ExeFolder, ExtConnectorConfiguration.QUERY_RULES_FILE), froms[i].Select(f => new[] { "X", "", f, "" }).ToArray());
+                ISQLQueryFilesExternalDataConnector connector = SQLQueryFilesExternalDataConnectorFactory.GetDataConnector();
+                Assert.IsType(expected[i], connector);
+                Assert.Equal(_src, connector.Source.DatabaseName);
             }
         }
 
