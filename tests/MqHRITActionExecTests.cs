@@ -211,10 +211,10 @@ namespace Tests
         [Fact]
         public void DirectoryActions_DisableTheAccountAndAddItToTheGroup()
         {
-            // The tests' directory server of .ci/ldap on loopback.
-            const string root = "dc=mqcen,dc=test", server = "LDAP://127.0.0.1:3389/", admin = "cn=admin," + root;
-            Sql("MqCenConfig", "UPDATE tblDts SET ADServer = '" + server + root + "', ADUsername = '" + admin + "', ADPassword = 'mqcen' WHERE nID = 1");
-            using (DirectoryEntry staff = new DirectoryEntry(server + "ou=Staff," + root, admin, "mqcen"))
+            // The tests' directory server of .ci/ldap on loopback, bound anonymously (README, 001).
+            const string root = "dc=mqcen,dc=test", server = "LDAP://127.0.0.1:3389/";
+            Sql("MqCenConfig", "UPDATE tblDts SET ADServer = '" + server + root + "', ADUsername = '', ADPassword = '' WHERE nID = 1");
+            using (DirectoryEntry staff = new DirectoryEntry(server + "ou=Staff," + root, "", ""))
             {
                 // An enabled account (userAccountControl 512) and a group.
                 DirectoryEntry user = NewEntry(staff, "cn=emp", new[] { "user", "securityPrincipal" }, "sn", "emp", "sAMAccountName", "emp", "userAccountControl", "512");
