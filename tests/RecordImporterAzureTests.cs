@@ -30,15 +30,16 @@ namespace Tests
             probe2.Stop();
             string certs = Path.Combine(_dir, ".mono", "httplistener");
             Directory.CreateDirectory(certs);
-            Run("req -x509 -newkey rsa:2048 -nodes -keyout key.pem -out cert.pem -days 2 -subj /CN=127.0.0.1");
-            Run("x509 -in cert.pem -outform DER -out .mono/httplistener/" + https + ".cer");
-            Run("rsa -in key.pem -outform PVK -pvk-none -out .mono/httplistener/" + https + ".pvk");
+            // A fixed certificate (CN=127.0.0.1): Mono's HTTPS listener fails the handshake with some
+            // freshly made RSA keys, so a key it is known to serve with is kept in data.
+            string dir = AppDomain.CurrentDomain.BaseDirectory, data = Path.Combine(dir, "data");
+            Run("x509 -in \"" + Path.Combine(data, "standin-cert.pem") + "\" -outform DER -out .mono/httplistener/" + https + ".cer");
+            Run("rsa -in \"" + Path.Combine(data, "standin-key.pem") + "\" -outform PVK -pvk-none -out .mono/httplistener/" + https + ".pvk");
             string thumbprint = new X509Certificate2(Path.Combine(certs, https + ".cer")).Thumbprint;
             ServicePointManager.ServerCertificateValidationCallback = (s, cert, chain, errors) => errors == System.Net.Security.SslPolicyErrors.None || new X509Certificate2(cert).Thumbprint == thumbprint;
             // The web host started after this trusts it too.
             Environment.SetEnvironmentVariable("MQCEN_TRUSTED_CERTIFICATE", thumbprint);
-            string dir = AppDomain.CurrentDomain.BaseDirectory;
-            ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + Path.Combine(dir, "Servers.exe") + "\" \"" + Path.Combine(dir, "data", "microsoft.json") + "\" " + http + " " + https)
+            ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + Path.Combine(dir, "Servers.exe") + "\" \"" + Path.Combine(data, "microsoft.json") + "\" " + http + " " + https)
             { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true };
             start.EnvironmentVariables["XDG_CONFIG_HOME"] = _dir;
             _process = Process.Start(start);
