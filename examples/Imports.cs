@@ -36,10 +36,10 @@ namespace Examples
             switch (command)
             {
                 case "excel-users":
-                    new ExcelImporter(session).ImportUsers(force);
+                    new ExcelImporter(session).ImportUsers(force).Wait();
                     return PrintLogs(session, ImportRule.ImportEntityType.Users, ImportRule.SourceSystemType.Excel);
                 case "excel-assets":
-                    new ExcelImporter(session).ImportAssets(force);
+                    new ExcelImporter(session).ImportAssets(force).Wait();
                     return PrintLogs(session, ImportRule.ImportEntityType.Asset, ImportRule.SourceSystemType.Excel);
                 case "jamf":
                     new JAMFImporter(session).SyncAll(force);

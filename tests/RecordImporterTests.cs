@@ -172,6 +172,23 @@ namespace Tests
                 DeleteWhere(_session, VNProject.ProjTemplate.Users, "ExternalID_Excel IN ('E1','E2','E3') OR Full_Name = 'Acme Ltd'");
             }
         }
+
+        [Fact]
+        public void ExcelImporter_ImportUsersFromFile_ReadsAFileWithAnUpperCaseExtension()
+        {
+            int rule = AddRule(_session, ImportRule.ImportEntityType.Users, ImportRule.SourceSystemType.Excel, new[] { "Emp=" + F(UserAccount.DtsFields.ExternalID_Excel) });
+            string folder = DropFile(rule, "STAFF.CSV", "Emp,Last_Name\nE8,Upper\n");
+            try
+            {
+                Assert.True(new ExcelImporter(_session).ImportUsersFromFile(Path.Combine(folder, "STAFF.CSV"), new UserImportRule(_session, new ImportRule(_session, rule))));
+                Assert.Equal("Upper", _session.UserAccounts.FirstWithExternalID_Excel("E8").DtsRecUser.GetFieldValueS(UserAccount.DtsFields.Last_Name));
+            }
+            finally
+            {
+                DeleteRule(_session, rule);
+                DeleteWhere(_session, VNProject.ProjTemplate.Users, "ExternalID_Excel = 'E8'");
+            }
+        }
     
         [Fact]
         public void UserImportRule_MatchesByExternalIDFirst_ThenAnUnlinkedAccountByTheMatchSetting()
@@ -229,6 +246,93 @@ namespace Tests
             {
                 DeleteRule(_session, rule);
                 DeleteWhere(_session, VNProject.ProjTemplate.Asset, "IntegrationSource = " + rule);
+            }
+        }
+
+        [Fact]
+        public void ExcelImporter_ImportAssets_WithNoNameMapping_FinishesThePage()
+        {
+            int rule = AddRule(_session, ImportRule.ImportEntityType.Asset, ImportRule.SourceSystemType.Excel,
+                new[] { "Serial=" + F(Asset.DtsFields.SerialNumber), "Type=" + F(Asset.DtsFields.AssetType) }, v => v.Add(ImportRule.RuleFields.UniqueFields, "Serial"));
+            DropFile(rule, "devices.csv", "Serial,Type\nXB-1,Laptop\n");
+            try
+            {
+                new ExcelImporter(_session).ImportAssets(false);
+                Assert.Contains("Finished processing page #1", new ImportRule(_session, rule).DtsRecord.GetFieldValueS(ConfigurationItem.DtsFields.Log));
+            }
+            finally
+            {
+                DeleteRule(_session, rule);
+                DeleteWhere(_session, VNProject.ProjTemplate.Asset, "IntegrationSource = " + rule);
+            }
+        }
+
+        private class Gadget
+        {
+            public string Name { get; set; }
+            public DateTime Bought { get; set; }
+            public bool Managed { get; set; }
+            public long Size { get; set; }
+        }
+
+        private class FailsOnBad : AssetConverter<string, List<string>>
+        {
+            public FailsOnBad(MqCensusSessionCore session, ImportRule rule) : base(session, rule)
+            {
+            }
+
+            public override bool ValidateAdd(string item, ImportProcess<string, AssetBase, List<string>> process)
+            {
+                return item != "bad" ? true : throw new FormatException(item);
+            }
+        }
+
+        [Fact]
+        public void ImportFramework_ConvertsDatesAndSimpleValues_ImportsThePageAfterAFailedItem_AndGivesTheLastCompletedRun()
+        {
+            DateTime run = new DateTime(2024, 5, 6, 7, 8, 9);
+            int rule = AddRule(_session, ImportRule.ImportEntityType.Asset, ImportRule.SourceSystemType.Excel, new string[0], v =>
+            {
+                v.Add(ConfigurationItem.DtsFields.LastRun, run);
+                v.Add(ImportRule.RuleFields.LastRunStatus, (int)ImportRule.ImportStatus.Success);
+            });
+            try
+            {
+                ImportRule impRule = new ImportRule(_session, rule);
+                Gadget[] gadgets = { new Gadget { Name = "pc", Bought = run, Managed = true, Size = 5000000000 } };
+                System.Data.DataRow flat = new ImportToDataTableConverter(null).Convert(gadgets, impRule).Rows[0];
+                Assert.Equal(new[] { "True", "5000000000" }, new[] { flat["Managed"], flat["Size"] });
+                System.Data.DataRow nested = new ImportToDataTableConverter(null) { ConvertPropertiesInLowerLevels = true }.Convert(gadgets, impRule).Rows[0];
+                Assert.Equal(new[] { "pc", run.ToShortDateString(), "True" }, new[] { nested["Name"], nested["Bought"], nested["Managed"] });
+
+                VNProject assets = _session.Projects.Get(VNProject.ProjTemplate.Asset);
+                ImportProcess<string, AssetBase, List<string>> process = new ImportProcess<string, AssetBase, List<string>>(assets, impRule, new ImportProcessParameters());
+                process.Converter = new FailsOnBad(_session, impRule);
+                process.ImportPage(new List<string> { "a", "bad", "c" });
+                Assert.Equal(3, process.Progress.TotalProcessed);
+
+                Assert.Equal(run, new ImportContinuation(impRule, assets).GetLastCompletedImportTS());
+            }
+            finally
+            {
+                DeleteRule(_session, rule);
+            }
+        }
+
+        [Fact]
+        public void JAMFComputerConverter_FillSpecificData_GivesAComputerWithoutAModelItsTypeAndID()
+        {
+            int rule = JamfRule("Computers");
+            try
+            {
+                AssetBase asset = new AssetBase(_session.Projects.Get(VNProject.ProjTemplate.Asset));
+                Assert.True(new JAMFComputerConverter(_session, new ImportRule(_session, rule)).FillSpecificData(new JAMFComputer { udid = "U-9", name = "Lab 9" }, asset));
+                Assert.Equal((int)MqUtilsNET.Basic.AssetTypes.Computer, asset.AssetType);
+                Assert.Equal("U-9", asset.ExternalID);
+            }
+            finally
+            {
+                DeleteRule(_session, rule);
             }
         }
 

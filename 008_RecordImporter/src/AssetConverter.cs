@@ -268,10 +268,13 @@ namespace RecordImporter
                     // Converter-specific and mapped fields are filled first, then common data,
                     // then the asset is matched and saved; matching needs the asset type and
                     // serial number set by the converter.
-                    SetConverterSpecificData(asset, assetSrc, importProcess, _projectAssets);
-                    SetCommonData(asset, importProcess.Converter, ImpRuleDefinition);
-                    MqEventLog.LogInformationDebug("Finish setting data:" + asset.Name);
-                    ImportAsset(asset, importProcess);
+                    // An asset whose converter-specific data could not be filled is not saved.
+                    if (SetConverterSpecificData(asset, assetSrc, importProcess, _projectAssets))
+                    {
+                        SetCommonData(asset, importProcess.Converter, ImpRuleDefinition);
+                        MqEventLog.LogInformationDebug("Finish setting data:" + asset.Name);
+                        ImportAsset(asset, importProcess);
+                    }
                 }
             }
             catch (Exception ex)
@@ -364,11 +367,14 @@ namespace RecordImporter
             return externalID;
         }
 
-        private static void SetConverterSpecificData<T0,T1>(AssetBase targetObject, T0 sourceObj, ImportProcess<T0, AssetBase,T1> importProcess, VNProject projectAssets)
+        private static bool SetConverterSpecificData<T0,T1>(AssetBase targetObject, T0 sourceObj, ImportProcess<T0, AssetBase,T1> importProcess, VNProject projectAssets)
         {
             try
             {
-                importProcess.Converter.FillSpecificData(sourceObj, targetObject);
+                if (!importProcess.Converter.FillSpecificData(sourceObj, targetObject))
+                {
+                    return false;
+                }
                 SetConverterSpecificData_MappedFields(targetObject, sourceObj, importProcess, projectAssets);
                 // Stops the profiler here without a matching Start in this method.
                 importProcess._profiler.Stop();
@@ -377,6 +383,7 @@ namespace RecordImporter
             {
                 MqEventLog.LogError(ex);
             }
+            return true;
         }
 
 

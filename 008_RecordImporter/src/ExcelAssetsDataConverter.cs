@@ -30,13 +30,21 @@ namespace RecordImporter
         }
         /// <summary>
         /// Re-enables the asset type and name mappings once a page has been imported.
-        /// Allocated_To_Person is not re-enabled here. Throws if either mapping is absent from the
-        /// rule, because the null result of FirstOrDefault is dereferenced.
+        /// Allocated_To_Person is not re-enabled here. A mapping that is absent from the rule is
+        /// skipped.
         /// </summary>
         public override bool AfterPageImport(object param1, ref List<DataRow> param2)
         {
-            (ImpRuleDefinition.MappedFields.FirstOrDefault(f => f.FieldID == Asset.DtsFields.AssetType.ID)).Disabled = false;
-            (ImpRuleDefinition.MappedFields.FirstOrDefault(f => f.FieldID == Asset.DtsFields.Name.ID)).Disabled = false;
+            MqCenCore.MappedField typeField = ImpRuleDefinition.MappedFields.FirstOrDefault(f => f.FieldID == Asset.DtsFields.AssetType.ID);
+            if (typeField != null)
+            {
+                typeField.Disabled = false;
+            }
+            MqCenCore.MappedField nameField = ImpRuleDefinition.MappedFields.FirstOrDefault(f => f.FieldID == Asset.DtsFields.Name.ID);
+            if (nameField != null)
+            {
+                nameField.Disabled = false;
+            }
             return false;
         }
         /// <summary>

@@ -10,6 +10,7 @@ using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Security.Permissions;
+using System.Threading.Tasks;
 using System.Timers;
 using CyneZo;
 
@@ -41,7 +42,7 @@ namespace RecordImporter
     /// Imports the users using the filePath given, or the default importFolderPath (depends on rule)
     /// </summary>
     /// <param name="forceImports">if set to <c>true</c> [force imports].</param>
-    public async void ImportUsers(bool forceImports, string filePath = "")
+    public async Task ImportUsers(bool forceImports, string filePath = "")
     {
       // A non-empty filePath makes the method do nothing; only rule-driven imports run.
       if (filePath == "")
@@ -220,7 +221,7 @@ namespace RecordImporter
     /// Imports the assets.
     /// </summary>
     /// <param name="forceImports">if set to <c>true</c> [force imports].</param>
-    public async void ImportAssets(bool forceImports, string filePath = "")
+    public async Task ImportAssets(bool forceImports, string filePath = "")
     {
       Setup();
       if (filePath == "")
@@ -280,10 +281,10 @@ namespace RecordImporter
         MqEventLog.LogInformation("Starting GetSrcData");
         switch (filePath)
         {
-          // Extension checks are case-sensitive. ".xlsx" is tested before ".xls" because a name
-          // ending in ".xlsx" does not end in ".xls" but sharing the prefix could invite a wrong
-          // order. A file named "A.XLSX" matches no case and returns null.
-          case string s when s.EndsWith(EXT_XLSX):
+          // Extension checks ignore case, so "A.XLSX" is read as ".xlsx". ".xlsx" is tested before
+          // ".xls" because a name ending in ".xlsx" does not end in ".xls" but sharing the prefix
+          // could invite a wrong order.
+          case string s when s.EndsWith(EXT_XLSX, StringComparison.OrdinalIgnoreCase):
             srcData = GetSrcData_xlsx(filePath);
             if (srcData != null)
             {
@@ -293,7 +294,7 @@ namespace RecordImporter
               }
             }
             break;
-          case string s when s.EndsWith(EXT_XLS):
+          case string s when s.EndsWith(EXT_XLS, StringComparison.OrdinalIgnoreCase):
             srcData = GetSrcData_xls(filePath);
             if (srcData != null)
             {
@@ -303,10 +304,10 @@ namespace RecordImporter
               }
             }
             break;
-          case string s when s.EndsWith(EXT_CSV):
+          case string s when s.EndsWith(EXT_CSV, StringComparison.OrdinalIgnoreCase):
             srcData = GetSrcData_csv(filePath, trimValues);
             break;
-          case string s when s.EndsWith(EXT_JSON):
+          case string s when s.EndsWith(EXT_JSON, StringComparison.OrdinalIgnoreCase):
             srcData = GetSrcData_json(filePath);
             break;
         }
@@ -477,8 +478,8 @@ namespace RecordImporter
           foreach (string importFileT in importFilesTypes)
           {
             // The "*.xls" pattern also matches ".xlsx" files because Windows extension matching
-            // treats three-letter extensions specially, so .xlsx files can be listed twice.
-            string[] filesInFolder = Directory.GetFiles(importFolder, "*" + importFileT);
+            // treats three-letter extensions specially, so only names ending in the extension are kept.
+            string[] filesInFolder = Directory.GetFiles(importFolder, "*" + importFileT).Where(f => f.EndsWith(importFileT, StringComparison.OrdinalIgnoreCase)).ToArray();
             foreach (string fileName in filesInFolder)
             {
               VNAttachment attachment = new VNAttachment(project);

@@ -165,14 +165,18 @@ namespace RecordImporter
                     if(mappedField.CreateChoiceValIfMissing == true)
                     {
                         string contratorName = MqCenUtils.IfNull(record[mappedField.ExternalFieldName]);
-                        // When the organization already exists, its name stays in the cell; only
-                        // newly created ones are replaced by the value returned from Create.
+                        // An existing organization is replaced by its ID; a new one is created and
+                        // replaced by the value returned from Create.
                         if (contratorName != "" && _session.Organizations.Exists(contratorName) == false)
                         {
                             UserAccountBase contractor = new UserAccountBase();
 
                             contractor.Name = contratorName;
                             contratorName = _session.Organizations.Create(contractor).ToString();
+                        }
+                        else if (contratorName != "")
+                        {
+                            contratorName = _session.Organizations.Get(contratorName).ID.ToString();
                         }
 
                         record[mappedField.ExternalFieldName] = contratorName;

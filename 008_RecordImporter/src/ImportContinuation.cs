@@ -157,14 +157,14 @@ namespace RecordImporter
         }
 
         /// <summary>
-        /// Computes the value only while the cache still holds DateTime.MinValue; callers get
-        /// DateTime.MinValue if nothing assigns _lastFullRun.
+        /// Computes the value only while the cache still holds DateTime.MinValue; it stays
+        /// DateTime.MinValue while the rule has no successful completed run.
         /// </summary>
         public DateTime GetLastCompletedImportTS()
         {
             if (_lastFullRun == DateTime.MinValue)
             {
-                _importRule.GetLastCompletedImportTS(_projectImportedTo, true);
+                _lastFullRun = _importRule.GetLastCompletedImportTS(_projectImportedTo, true);
             }
             return _lastFullRun;;
         }

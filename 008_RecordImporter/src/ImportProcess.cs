@@ -241,16 +241,25 @@ estimatedTotal = this._importToProject.Records.GetCount(countSB);
                         if (itemToImport != null && BeforeImportOneEntity(itemToImport))
                         {
                             var imp = "";
-                            if (Converter.ValidateAdd(itemToImport, this))
+                            try
                             {
-                                // The common ID is taken from the created object, not from the
-                                // source item.
-                                T createdObject = Converter.ImportOne(itemToImport, this);
-
-                                if (createdObject != null)
+                                if (Converter.ValidateAdd(itemToImport, this))
                                 {
-                                    imp = Converter.GetCommonID(createdObject);
+                                    // The common ID is taken from the created object, not from the
+                                    // source item.
+                                    T createdObject = Converter.ImportOne(itemToImport, this);
+
+                                    if (createdObject != null)
+                                    {
+                                        imp = Converter.GetCommonID(createdObject);
+                                    }
                                 }
+                            }
+                            catch (Exception ex)
+                            {
+                                // A failed item is logged and counted, and the rest of the page
+                                // is still imported; its empty ID leaves the resume point.
+                                MqUtilsNET.MqEventLog.LogError(ex);
                             }
                             // Returning false means the item limit was reached, which ends this
                             // page.
@@ -264,8 +273,8 @@ estimatedTotal = this._importToProject.Records.GetCount(countSB);
             }
             catch (Exception ex)
             {
-                // One exception ends the rest of the page, but the page is still finished and
-                // saved by the caller.
+                // An exception outside an item's import ends the rest of the page, but the page
+                // is still finished and saved by the caller.
                 MqUtilsNET.MqEventLog.LogError(ex);
             }
         }

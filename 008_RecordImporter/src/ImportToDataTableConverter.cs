@@ -164,7 +164,7 @@ namespace RecordImporter
                 {
                     // Nested properties are flattened into dotted column names such as
                     // "Address.City", matching the names CreateDataTableStructure created.
-                    if (propInfo.PropertyType != typeof(string) && ConvertPropertiesInLowerLevels)
+                    if (propInfo.PropertyType != typeof(string) && !propInfo.PropertyType.IsValueType && propInfo.PropertyType != propInfo.DeclaringType && ConvertPropertiesInLowerLevels)
                     {
                         PropertyInfo[] newProps = propInfo.PropertyType.GetProperties();
                         if (newProps != null)
@@ -215,6 +215,13 @@ namespace RecordImporter
                                         row[propName] = value.ToString();
                                         break;
                                     case Enums.PropertyValueType.Unknown:
+                                        // Other simple values (bool, long, decimal, double) are
+                                        // stored as invariant text.
+                                        if (value is IConvertible)
+                                        {
+                                            row[propName] = System.Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture);
+                                            break;
+                                        }
                                         MqEventLog.LogInformation(propName + " is type unknown.", MqEventLog.EventLogLevel.Error, "DataRow_LoadPropertyValues");
                                         break;
                                     default:
@@ -294,9 +301,10 @@ namespace RecordImporter
                     MqEventLog.LogInformation("Processing property: " + propInfo.Name + ", Type: " + propInfo.PropertyType.ToString(),
                         MqEventLog.EventLogLevel.Detailed, "CreateDataTableStructure");
 
-                    // Strings are treated as leaves even though they have properties; otherwise
-                    // Length and Chars would become columns.
-                    if (propInfo.PropertyType != typeof(string) && ConvertPropertiesInLowerLevels)
+                    // Strings, values such as dates and a property of its own class's type are
+                    // treated as leaves; otherwise Length and Chars would become columns, and a
+                    // date or a self-referencing class would nest without end.
+                    if (propInfo.PropertyType != typeof(string) && !propInfo.PropertyType.IsValueType && propInfo.PropertyType != propInfo.DeclaringType && ConvertPropertiesInLowerLevels)
                     {
                         PropertyInfo[] newProps = propInfo.PropertyType.GetProperties();
                         // A type with no public properties gets no column at all when flattening

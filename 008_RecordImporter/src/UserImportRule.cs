@@ -464,7 +464,8 @@ namespace RecordImporter
                 userToImport.AdditionalData.Add(MqCenCore.UserAccount.DtsFields.Last_Imported_Date, System.DateTime.Now);
                 userToImport.AdditionalData.Add(MqCenCore.UserAccount.DtsFields.Last_Imported_Time, System.DateTime.Now);
             }
-            catch ( Exception e) { MqEventLog.LogError(e); }
+            // Rethrown so that ImportUser skips a user that could not be filled completely.
+            catch ( Exception e) { MqEventLog.LogError(e); throw; }
         }
 
         private void SetCategory(MqCenCore.UserAccountBase userToImport, MqCenCore.MappedDataRow userRecord)

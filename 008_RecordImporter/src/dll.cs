@@ -58,8 +58,8 @@ namespace RecordImporter
         }
 
         /// <summary>
-        /// Returns true even when the source is null or a step throws. The exception is only
-        /// logged, so a partly filled asset can still be passed on.
+        /// Returns true even when the source is null, and false when a step throws, so a partly
+        /// filled asset is not saved.
         /// </summary>
         public override bool FillSpecificData(JAMFComputer sourceObj, AssetBase targetObject)
         {
@@ -68,8 +68,7 @@ namespace RecordImporter
             {
                 if (sourceObj != null)
                 {
-                    // The type must be set first because SetAssetType reads model, and a null
-                    // model throws here before any field is copied.
+                    // The type is set first; a device without a model becomes a Computer.
                     SetAssetType(sourceObj, targetObject);
                     targetObject.ExternalID = sourceObj.udid;
 
@@ -98,6 +97,7 @@ namespace RecordImporter
             catch (Exception ex)
             {
                 MqEventLog.LogError(ex, MqEventLog.EventLogLevel.MqDevError);
+                result = false;
             }
             return result;
         }
@@ -113,11 +113,11 @@ namespace RecordImporter
 
         /// <summary>
         /// The model is matched in lower case, so "MacBook Pro" and "macbook" both become Laptop.
-        /// Every other model, including unknown ones, becomes Computer.
+        /// Every other model, including unknown or missing ones, becomes Computer.
         /// </summary>
         private void SetAssetType(JAMFComputer sourceObj, AssetBase targetObject)
         {
-            string model =  sourceObj.model.ToLower();
+            string model =  sourceObj.model?.ToLower();
             
             switch (model)
             {
