@@ -2,6 +2,7 @@ using System;
 using System.Data;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using CyneZo;
 using MailKit;
@@ -109,10 +110,9 @@ namespace Tests
             AddIntegration(143, "imap@mail.test", "imap-test");
             Chilkat.Global.TestLicence = true;
 
-            // The service's pass: its own session from the logon file, a task per mail project.
+            // The service's pass: its own session from the logon file, a task per mail project,
+            // each done before the pass closes that session.
             new IncomingMailMonitor().Start();
-            for (int i = 0; i < 100 && LastUid() != uids[1].ToString(); i++)
-                Thread.Sleep(200);
 
             Assert.Equal(new[] { "imap@mail.test;;<a1@example.org>", "imap@mail.test;;<a2@example.org>" }, Records());
             Assert.Equal(uids[1].ToString(), LastUid());
@@ -132,6 +132,18 @@ namespace Tests
             Assert.Empty(Records());
             Poll();
             Assert.Equal(new[] { "imap@mail.test;;<b2@example.org>", "imap@mail.test;;<b3@example.org>" }, Records());
+        }
+
+        [Fact]
+        public void Imap_FirstRun_NoMailSinceTheTimestamp_TakesNoOldMail()
+        {
+            MimeMessage old = Mail("o1");
+            old.Date = new DateTimeOffset(2020, 1, 1, 0, 0, 0, TimeSpan.Zero);
+            Mailbox("imap@mail.test", "imap-test", old);
+            AddIntegration(993, "imap@mail.test", "imap-test");
+            _mail.ExecuteNonQuery("UPDATE tblMailIntegration SET dTimeStamp = '2021-01-01'");
+            Poll();
+            Assert.Empty(Records());
         }
 
         [Fact]
@@ -219,6 +231,18 @@ namespace Tests
                 client.Inbox.Open(FolderAccess.ReadOnly);
                 return client.Inbox.Count > 0 ? client.Inbox.GetMessage(0) : null;
             }
+        }
+
+        [Fact]
+        public void Service_KeepsItsSessionOpen_ForTheSendTimer()
+        {
+            Type service = typeof(MqMailCheck.MqMailCheck);
+            BindingFlags hidden = BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
+            service.GetMethod("OnStart", hidden).Invoke(Activator.CreateInstance(service), new object[] { null });
+            FieldInfo field(string name) => service.GetField(name, hidden);
+            ((System.Timers.Timer)field("_timerSend").GetValue(null)).Stop();
+            ((System.Timers.Timer)field("_timer").GetValue(null)).Stop();
+            Assert.NotEqual(0, ((MqCensusSessionCore)field("_session").GetValue(null)).GetUserID());
         }
 
         [Fact]

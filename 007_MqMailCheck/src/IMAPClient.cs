@@ -118,7 +118,7 @@ namespace MqMailCheck
                         blnLoggedIn = _imap.Login(_integration.Mailbox, Email.GetFieldValueS(ConfigurationItem.DtsFields.AccessToken));
                     }
                     
-                    MqEventLog.LogInformation("Trying to log in to :" + _imap.ConnectedToHost +"  "+ _imap.SessionLog);
+                    MqEventLog.LogInformation("Trying to log in to :" + _imap.ConnectedToHost);
                     //  Login
                     if (!blnLoggedIn)
                     {
@@ -144,6 +144,11 @@ namespace MqMailCheck
                     if (_integrParams.TimestampFirstEmailToProcess != DateTime.MinValue)
                     {
                         intUIDToProcess = GetUIDOfTimestamp(_imap, _integrParams.TimestampFirstEmailToProcess);
+                    }
+                    // 0: no message on or after the timestamp, so there is nothing to fetch yet.
+                    if (intUIDToProcess == 0)
+                    {
+                        return messageUIDList;
                     }
                     // "n:*" always matches at least the highest UID in the mailbox, even when it
                     // is below n. That is why the previously processed UID can come back and is
@@ -294,8 +299,6 @@ namespace MqMailCheck
                     blnSuccess = _imap.Connect(integration.Hostname);
                 }
                 MqEventLog.LogInformation($"IMAPClient.Initialize IMAP is using a Connect timeout of '{timeOutInt}' as well as a Read timeout of '{readTimeOutInt}'.");
-
-                blnSuccess = true;
             } // end try
             catch (Exception ex)
             {
@@ -322,10 +325,6 @@ namespace MqMailCheck
                 MqEventLog.LogInformation($"IMAPClient.GetUIDToProcess, No email defined. Since we will start processing emails for the first time, get the message UID of this timestamp (local date): {integration.TimeStamp.ToLocalTime()} for mailbox {integration.Mailbox}", MqEventLog.EventLogLevel.Minimal);
                 //No integration into the database so far.  Get message UID of timestamp for the when we will begin processing and save to the database.
                 intReturnUIDToProcess = GetUIDOfTimestamp(imap, integration.TimeStamp);
-                if (intReturnUIDToProcess == 0)
-                {
-                    intReturnUIDToProcess = 1;
-                }
 
                 MqEventLog.LogInformation($"IMAPClient.GetMessages, We will start processing emails for the first time, the first message UID of this timestamp is: {intReturnUIDToProcess} for mailbox {integration.Mailbox}", MqEventLog.EventLogLevel.Minimal);
             }

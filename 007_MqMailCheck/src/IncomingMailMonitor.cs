@@ -86,13 +86,12 @@ namespace MqMailCheck
                 {
                     MailIntegrationParameters integrParams = GetGlobalMailIntegParams(session);
 
-                    // Each email-enabled project gets its own Task that is not awaited. So the
-                    // loop, and the session close below, can run while those tasks are still using
-                    // the shared session and integrParams.
+                    // Each email-enabled project gets its own Task, which is waited for before the
+                    // next project, so the session close below runs only after every task is done.
                     foreach (VNProject project in session.Projects)
                     {
-                        // Stops starting new projects once the parent service thread stops; tasks
-                        // already started keep running.
+                        // Stops starting new projects once the parent service thread stops; a task
+                        // already started runs to its end.
                         if  (ParentThread  != null && !ParentThread.Running) { break; }
 
                         session.OpenProject(project.ID, true);
@@ -105,9 +104,9 @@ namespace MqMailCheck
                                  this.ProcessIntegrationsForProject(project, session, integrParams);
                             });
                             mailTask.Start();
-                            // The temp attachment directory is deleted right after the task
-                            // starts, so the deletion can race with that project's mail
-                            // processing.
+                            mailTask.Wait();
+                            // The temp attachment directory is deleted once that project's mail
+                            // processing is done.
                             DeleteTempAttachDir(project);
                         } // end if the project has an email integration
 

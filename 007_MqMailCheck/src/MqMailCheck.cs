@@ -97,9 +97,10 @@ namespace MqMailCheck
                     }
                 }
 
-                // The session is closed here although _session still refers to it and the send
-                // handler later uses that reference.
-                session.CloseSession();
+                // A session that did not open is closed here; the one kept in _session stays open
+                // for the send handler.
+                if (_session != session)
+                    session.CloseSession();
             }
             catch (Exception ex)
             {
