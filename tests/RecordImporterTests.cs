@@ -292,6 +292,24 @@ namespace Tests
         }
 
         [Fact]
+        public void JAMFImporter_SyncAll_SchoolEdition_ImportsTheDevicesOfApiDevices_WithTheRulesToken()
+        {
+            int rule = JamfRule("Mobile Devices", new Dictionary<int, string> { { Asset.DtsFields.AssetType.ID, "2" } }, "school-key");
+            try
+            {
+                new JAMFImporter(_session).SyncAll(true);
+
+                DtsRecord ipad = _session.Projects.Get(VNProject.ProjTemplate.Asset).Records.GetRecordWithAnyKey("M-7", Asset.DtsFields.ExternalID.ID);
+                Assert.Equal("DMP777", ipad?.GetFieldValueS(Asset.DtsFields.SerialNumber));
+            }
+            finally
+            {
+                DeleteRule(_session, rule);
+                DeleteWhere(_session, VNProject.ProjTemplate.Asset, "IntegrationSource = " + rule);
+            }
+        }
+
+        [Fact]
         public void OneRosterConnector_ImportUsers_ImportsStudentsAndStaffPerSchool_WithLocationsAndGroups()
         {
             DtsRecord global = _session.Settings.GetRecord(ConfigurationItem.RecordIDs.Global);
@@ -349,6 +367,8 @@ namespace Tests
                 Assert.NotNull(_session.UserAccounts.FirstWithExternalID_PowerSchool("s102"));
                 Assert.Null(_session.UserAccounts.FirstWithExternalID_PowerSchool("s103"));
                 Assert.Contains("Teachers", _session.UserAccounts.FirstWithExternalID_PowerSchool("t91").GetGroups());
+                // The school's location hangs under its state.
+                Assert.Equal("IL", _session.Locations.Get(_session.Locations.GetByShortName("River High").ParentID).ShortName);
             }
             finally
             {
@@ -405,6 +425,49 @@ namespace Tests
         }
 
         [Fact]
+        public void OneRosterAndPowerSchool_StopPaging_AtAnEmptyAnswer_AndRecordAFailedRun_WithoutAToken()
+        {
+            DtsRecord global = _session.Settings.GetRecord(ConfigurationItem.RecordIDs.Global), settings = _session.Settings.GetRecord(ConfigurationItem.RecordIDs.ImportRule);
+            global.UpdateField(ConfigurationItem.DtsFields.TypesToImport_OneRoster, "Students;Staff");
+            settings.UpdateField(ConfigurationItem.DtsFields.TypesToImport_PowerSchool, "Students;Staff");
+            Directory.CreateDirectory(_data);
+            string data = Path.Combine(_data, "empty.json");
+            List<int> rules = new List<int>();
+            try
+            {
+                // Empty answers: the school list, then a school's students and teachers (staff).
+                foreach (string schools in new[] { "null", "[{sourceId:'e1',id:'31',name:'Empty School',students:null,teachers:null,staff:null}]" })
+                {
+                    File.WriteAllText(data, "{oneroster:{clientId:'c',secret:'s',schools:" + schools + "},powerschool:{clientId:'c',secret:'s',districtStaff:null,schools:" + schools + "}}");
+                    using (StandInServers empty = new DataServers(data))
+                    {
+                        rules.Add(AddRule(_session, ImportRule.ImportEntityType.Users, ImportRule.SourceSystemType.OneRoster, new string[0], Client(empty.Url, "c", "s")));
+                        rules.Add(AddRule(_session, ImportRule.ImportEntityType.Users, ImportRule.SourceSystemType.PowerSchool, new string[0], Client(empty.Url, "c", "s")));
+                        Assert.True(System.Threading.Tasks.Task.Run(() =>
+                        {
+                            new OneRosterConnector().ImportUsers(_session);
+                            new PowerSchoolConnector().ImportUsers(_session);
+                        }).Wait(60000));
+                        rules.ForEach(r => DeleteRule(_session, r));
+                        rules.Clear();
+                    }
+                }
+                // A refused token request fails the run instead of importing with no token.
+                rules.Add(AddRule(_session, ImportRule.ImportEntityType.Users, ImportRule.SourceSystemType.OneRoster, new string[0], Client(_servers.Url, "or-client", "wrong")));
+                rules.Add(AddRule(_session, ImportRule.ImportEntityType.Users, ImportRule.SourceSystemType.PowerSchool, new string[0], Client(_servers.Url, "ps-client", "wrong")));
+                new OneRosterConnector().ImportUsers(_session);
+                new PowerSchoolConnector().ImportUsers(_session);
+                Assert.All(rules, r => Assert.Equal((int)ImportRule.ImportStatus.Failed, new ImportRule(_session, r).DtsRecord.GetFieldValueL(ImportRule.RuleFields.LastRunStatus)));
+            }
+            finally
+            {
+                global.UpdateField(ConfigurationItem.DtsFields.TypesToImport_OneRoster, "");
+                settings.UpdateField(ConfigurationItem.DtsFields.TypesToImport_PowerSchool, "");
+                rules.ForEach(r => DeleteRule(_session, r));
+            }
+        }
+
+        [Fact]
         public void MaximumItems_LimitsTheUsersTakenFromEachPage()
         {
             DtsRecord global = _session.Settings.GetRecord(ConfigurationItem.RecordIDs.Global);
@@ -441,10 +504,32 @@ namespace Tests
             Assert.Null(_session.UserAccounts.FirstWithExternalID_PowerSchool("s101"));
         }
 
+        [Fact]
+        public void PowerSchoolConnector_ImportUsers_ImportsNoRowsOfAPageThatFailsToConvert()
+        {
+            DtsRecord settings = _session.Settings.GetRecord(ConfigurationItem.RecordIDs.ImportRule);
+            settings.UpdateField(ConfigurationItem.DtsFields.TypesToImport_PowerSchool, "Students");
+            // The homeroom column is mapped, but the students have none.
+            int rule = AddRule(_session, ImportRule.ImportEntityType.Users, ImportRule.SourceSystemType.PowerSchool,
+                new[] { "id=" + F(UserAccount.DtsFields.ExternalID_PowerSchool), "contact_info.email=" + F(UserAccount.DtsFields.Email_1),
+                    "homeroom=" + F(UserAccount.DtsFields.Homeroom_Teacher) }, Client(_servers.Url, "ps-client", "ps-secret"));
+            try
+            {
+                new PowerSchoolConnector().ImportUsers(_session);
+                Assert.Null(_session.UserAccounts.FirstWithEmail("bea@river.org"));
+            }
+            finally
+            {
+                settings.UpdateField(ConfigurationItem.DtsFields.TypesToImport_PowerSchool, "");
+                DeleteRule(_session, rule);
+                DeleteWhere(_session, VNProject.ProjTemplate.Users, "ExternalID_PowerSchool IS NOT NULL");
+            }
+        }
+
         /// <summary>
         /// A JAMF rule at the stand-in for the given entities, its password stored as the service keeps it.
         /// </summary>
-        private int JamfRule(string entities, Dictionary<int, string> defaults = null)
+        private int JamfRule(string entities, Dictionary<int, string> defaults = null, string secretKey = null)
         {
             return AddRule(_session, ImportRule.ImportEntityType.Assets, ImportRule.SourceSystemType.JAMF, new string[0], v =>
             {
@@ -453,6 +538,8 @@ namespace Tests
                 v.Add(ConfigurationItem.DtsFields.Password, Convert.ToBase64String(System.Security.Cryptography.ProtectedData.Protect(
                     System.Text.Encoding.UTF8.GetBytes("jamf-pass"), null, System.Security.Cryptography.DataProtectionScope.CurrentUser)));
                 v.Add(ConfigurationItem.DtsFields.EntitiesToSynchronize, entities);
+                if (secretKey != null)
+                    v.Add(ConfigurationItem.DtsFields.SecretKey, secretKey);
             }, defaults);
         }
 

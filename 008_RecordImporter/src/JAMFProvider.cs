@@ -275,9 +275,8 @@ namespace RecordImporter
                             result = task.Result;
                         }
                     }    
-                    // This call is not awaited. It writes devices.json in the background, so the
-                    // file read just after it may get the previous run's file.
-                    RequestFromJAMFSchoolV1Async(Endpoint.MobileDevicesSchools);
+                    // Waited for, so the file read just after it gets this run's devices.json.
+                    Connector.WaitForTask(RequestFromJAMFSchoolV1Async(Endpoint.MobileDevicesSchools));
                     if(String.IsNullOrEmpty(result)) 
                         {
                             result = GetJsonFromFile(importRule);
@@ -299,16 +298,16 @@ namespace RecordImporter
        
 
         /// <summary>
-        /// async void: callers cannot await it or catch its exceptions, so failures only show up in
-        /// the log. It writes the response to a per-rule file under the import folder.
+        /// Failures only show up in the log. It writes the response to a per-rule file under the
+        /// import folder.
         /// </summary>
-        public async void RequestFromJAMFSchoolV1Async(string entitie)
+        public async Task RequestFromJAMFSchoolV1Async(string entitie)
         {
             try
             {
-                string cred = "Basic " + System.Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes(_rule.UserName + ":" + _rule.PassWord));
+                string cred = "Basic " + System.Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes(_rule.UserName + ":" + _password));
                 var client = new HttpClient();
-                var request = new HttpRequestMessage(HttpMethod.Get, _rule.ServiceURL + entitie);
+                var request = new HttpRequestMessage(HttpMethod.Get, _serviceURL + "/" + entitie);
                   request.Headers.Add("Authorization", cred);
                  HttpResponseMessage response = await client.SendAsync(request);
                  response.EnsureSuccessStatusCode();
@@ -371,7 +370,7 @@ namespace RecordImporter
         }
 
         /// <summary>
-        /// Sends the cached Token with the Basic scheme. It always requests /api/devices and
+        /// Sends the saved or a new Token with the Bearer scheme. It always requests /api/devices and
         /// ignores its parameters.
         /// </summary>
         private async Task<string> RequestFromJAMFSchoolv2Async(string JAMFobjectToImport, int start)
@@ -379,10 +378,10 @@ namespace RecordImporter
             string responseBody;
             try
             {
-                
+                CheckandSetToken();
                 var client = new HttpClient();
                 var request = new HttpRequestMessage(HttpMethod.Get, _serviceURL+ "/api/devices");
-                request.Headers.Add("Authorization", "Basic " + this.Token);
+                request.Headers.Add("Authorization", "Bearer " + this.Token);
                 HttpResponseMessage response = await client.SendAsync(request);
                 response.EnsureSuccessStatusCode();
                 responseBody = await response.Content.ReadAsStringAsync();

@@ -57,6 +57,11 @@ namespace RecordImporter
                                 var authToken = authenticationTokenTask.Result;
                                 // The token itself is never logged, only whether one came back.
                                 MqEventLog.LogInformation("authToken=" + (string.IsNullOrEmpty(authToken) ? "" : "***"));
+                                if (string.IsNullOrEmpty(authToken))
+                                {
+                                    rule.SetLastRunData(ImportRule.ImportStatus.Failed);
+                                    continue;
+                                }
 
                                 var importers = new OneRosterImporter(userImportRuleDefinition, session, authToken);
                                 var importerTask = importers.Import();
@@ -89,8 +94,7 @@ namespace RecordImporter
         }
 
         /// <summary>
-        /// Returns an empty string on any failure, and callers go on to use that as the bearer
-        /// token.
+        /// Returns an empty string on any failure, and callers then record the rule's run as failed.
         /// </summary>
         public async Task<string> GetAuthenticationToken(ImportRule rule)
         {
@@ -110,12 +114,12 @@ namespace RecordImporter
                 var keyValuePair = Convert.ToBase64String(Encoding.UTF8.GetBytes($"{strClientID}:{strClientSecret}"));
                 var httpClient = new HttpClient
                 {
-                    BaseAddress = new Uri($"{strURL}/API/token")
+                    BaseAddress = new Uri($"{strURL}/API/token/")
                 };
                 httpClient.DefaultRequestHeaders.TryAddWithoutValidation("Authorization", $"Basic {keyValuePair}");
 
                 // The relative path has no leading slash, so it is resolved against the
-                // BaseAddress ending in "/API/token".
+                // BaseAddress ending in "/API/token/".
                 var request = new HttpRequestMessage(HttpMethod.Post, "oauth/access_token/");
                 string content = "grant_type=client_credentials";
                 request.Content = new StringContent(content, Encoding.UTF8, "application/x-www-form-urlencoded");

@@ -11,7 +11,7 @@ namespace RecordImporter
     {
         /// <summary>
         /// Rewrites location and homeroom teacher in each row before handing it to the user
-        /// converter; errors are logged and stop the remaining rows.
+        /// converter; errors are logged, stop the remaining rows and are passed on to the caller.
         /// </summary>
         public void ConvertAll(DataTable records, MqCensusSessionCore session, ImportRule rule, VNLocation schoolLocation)
         {
@@ -73,6 +73,7 @@ namespace RecordImporter
             catch (Exception ex)
             {
                 MqEventLog.LogError(ex);
+                throw;
             }
         }
     }

@@ -47,8 +47,8 @@ namespace RecordImporter
                 int intCurrentOffset = 0;
                 bool boolMoreRecords = true;
 
-                // Pages of 100; the loop ends only when a page comes back with no school list, and
-                // a failed status throws out of the whole import.
+                // Pages of 100; the loop ends when a page comes back with no school list, and a
+                // failed status throws out of the whole import.
                 while (boolMoreRecords)
                 {
                     strQuery = "ims/oneroster/v1p1/schools?limit=100&offset=" + intCurrentOffset;
@@ -61,8 +61,8 @@ namespace RecordImporter
                         var schoolsString = await response.Content.ReadAsStringAsync();
                         MqEventLog.LogInformation("schoolsString=" + schoolsString);
                         var schoolContainer = JsonConvert.DeserializeObject<Entities.OneRoster.OneRosterSchoolContainer>(schoolsString);
-                        // A null container ends neither this page nor the loop, so the offset
-                        // still advances and the next page is asked for.
+                        // An empty body (a null container) ends the loop, as a page without schools does.
+                        boolMoreRecords = schoolContainer != null;
                         if (schoolContainer != null)
                         {
                             if (schoolContainer.orgs.school == null)
@@ -271,6 +271,7 @@ namespace RecordImporter
                         var studentString = await response.Content.ReadAsStringAsync();
                         MqEventLog.LogInformation("studentString=" + studentString);
                         var studentContainer = JsonConvert.DeserializeObject<Entities.OneRoster.OneRosterStudentContainer>(studentString);
+                        boolMoreRecords = studentContainer != null;
                         if (studentContainer != null)
                         {
                             var students = studentContainer.users.student;
@@ -360,6 +361,7 @@ namespace RecordImporter
                         var staffString = await response.Content.ReadAsStringAsync();
                         MqEventLog.LogInformation("staffString=" + staffString);
                         var staffContainer = JsonConvert.DeserializeObject<Entities.OneRoster.OneRosterStaffContainer>(staffString);
+                        boolMoreRecords = staffContainer != null;
                         if (staffContainer != null)
                         {
                             var staffs = staffContainer.users.staff;

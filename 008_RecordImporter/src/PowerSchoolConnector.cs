@@ -155,6 +155,11 @@ namespace RecordImporter
                                 string authToken = requestGetTokenTask.Result;
 
                                 MqEventLog.LogInformation("PowerSchoolConnector.ImportUsers authToken received=" + !string.IsNullOrEmpty(authToken));
+                                if (string.IsNullOrEmpty(authToken))
+                                {
+                                    r.SetLastRunData(2);
+                                    continue;
+                                }
                                 // Users without an email are skipped during import; the count and
                                 // test paths leave this flag unset.
                                 rule.SkipIfNoEmail = true;
@@ -239,8 +244,8 @@ namespace RecordImporter
             }
             catch (Exception exc) {
                 MqEventLog.LogError(exc);
-                // Callers treat an empty string as "no token" only in the log line; they still
-                // construct the importer with it.
+                // ImportUsers records the rule's run as failed on an empty string; the count and
+                // test passes still construct the importer with it.
                 return "";
             }
         }

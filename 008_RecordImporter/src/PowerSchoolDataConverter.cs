@@ -25,8 +25,8 @@ namespace RecordImporter
         };
 
         /// <summary>
-        /// Any exception is logged and swallowed, so rows handled before a failure keep their
-        /// changes and the caller gets no error.
+        /// Any exception is logged and passed on to the caller, so a table that is only partly
+        /// rewritten is not imported.
         /// </summary>
         public void ConvertAll
             (DataTable records, 
@@ -197,6 +197,7 @@ namespace RecordImporter
             catch (Exception ex)
             {
                 MqEventLog.LogError(ex);
+                throw;
             }
         }
          /// <summary>

@@ -25,6 +25,7 @@ namespace RecordImporter
         private int _totalStudents = 0;
         private int _totalStaff = 0;
         private string _authToken = "";
+        private HttpClient _client = null;
         /// <summary>
         /// Set once GetExtensionsFromMappings has scanned the mappings. After that, _extensions is
         /// reused for every page and every school, so mapping changes made during a run are not
@@ -214,6 +215,7 @@ namespace RecordImporter
                                             string studentString = await response.Content.ReadAsStringAsync();
                                             MqEventLog.LogInformation("PowerSchoolImporter.ImportStudents studentString=" + studentString, MqEventLog.EventLogLevel.InfoSublevel1);
                                             PowerSchoolStudentContainer objStudents = JsonConvert.DeserializeObject<PowerSchoolStudentContainer>(studentString);
+                                            boolMoreRecords = objStudents != null;
                                             if (objStudents != null)
                                             {
                                                 List<PowerSchoolStudentDetail> students = objStudents.students.student;
@@ -351,6 +353,7 @@ namespace RecordImporter
                         string schoolsString = await response.Content.ReadAsStringAsync();
                         MqEventLog.LogInformation("PowerSchoolImporter.Import schoolsString=" + schoolsString, MqEventLog.EventLogLevel.InfoSublevel2);
                         PowerSchoolSchoolContainer objSchools = JsonConvert.DeserializeObject<PowerSchoolSchoolContainer>(schoolsString);
+                        boolMoreRecords = objSchools != null;
                         if (objSchools != null)
                         {
                             if (objSchools.schools.school == null)
@@ -508,8 +511,8 @@ namespace RecordImporter
                             // Second add the state
                             VNLocation stateLoc = new VNLocation(_session, 0);
                             // The state-level entry is named from the school's physical address
-                            // city.
-                            stateLoc.ShortName = school.addresses.physical.city;
+                            // state.
+                            stateLoc.ShortName = school.addresses.physical.state_province;
                             stateLoc.Level = VNLocation.LevelEnum.StateProvinceRegion;
                             stateLoc.Country = countryName;
                             stateLoc.Status = Role.Status.Active;
@@ -593,6 +596,7 @@ namespace RecordImporter
                         string studentString = await response.Content.ReadAsStringAsync();
                         MqEventLog.LogInformation("PowerSchoolImporter.ImportStudents studentString=" + studentString, MqEventLog.EventLogLevel.InfoSublevel1);
                         PowerSchoolStudentContainer objStudents = JsonConvert.DeserializeObject<PowerSchoolStudentContainer>(studentString);
+                        boolMoreRecords = objStudents != null;
                         if (objStudents != null)
                         {
                             List<PowerSchoolStudentDetail> students = objStudents.students.student;
@@ -688,6 +692,7 @@ namespace RecordImporter
                         string staffString = await response.Content.ReadAsStringAsync();
                         MqEventLog.LogInformation("PowerSchoolImporter.ImportStaff staffString=" + staffString, MqEventLog.EventLogLevel.InfoSublevel1);
                         PowerSchoolStaffContainer objStaffs = JsonConvert.DeserializeObject<PowerSchoolStaffContainer>(staffString);
+                        boolMoreRecords = objStaffs != null;
                         if (objStaffs != null)
                         {
                             List<PowerSchoolStaffDetail> staffs = objStaffs.staffs.staff;
@@ -967,18 +972,22 @@ namespace RecordImporter
         }
 
         /// <summary>
-        /// A new client is built on every call, with the rule's service URL as the base address for
-        /// the relative ws/v1 paths, a JSON Accept header and a bearer token.
+        /// One client serves the instance's run, built on the first call, with the rule's service URL
+        /// as the base address for the relative ws/v1 paths, a JSON Accept header and a bearer token.
         /// TryAddWithoutValidation adds the Authorization header without the typed header checks.
         /// </summary>
         private HttpClient GetHttpClient()
         {
+            if (_client != null)
+            {
+                return _client;
+            }
             HttpClient client = new HttpClient();
             client.BaseAddress = new Uri(_importRule.ImpRuleDefinition.ServiceURL);
             client.DefaultRequestHeaders.Accept.Clear();
             client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
             client.DefaultRequestHeaders.TryAddWithoutValidation("Authorization", string.Format("Bearer {0}", _authToken));
-            return client;
+            return _client = client;
         }
 
         /// <summary>

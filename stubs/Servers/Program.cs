@@ -62,7 +62,7 @@ namespace Servers
 
         public static Response Json(JToken body, int status = 200)
         {
-            return new Response { Status = status, Body = body.ToString(Newtonsoft.Json.Formatting.None) };
+            return new Response { Status = status, Body = body?.ToString(Newtonsoft.Json.Formatting.None) ?? "" };
         }
     }
 

@@ -6,7 +6,8 @@ namespace Servers
 {
     /// <summary>
     /// JAMF Pro: the API token (Basic user and password) and the Classic API lists, which take a
-    /// Bearer token and page by page and page-size. Data: jamf { username, password, tokenMinutes,
+    /// Bearer token and page by page and page-size; the School edition's device list (api/devices,
+    /// Bearer token) gives the mobile devices. Data: jamf { username, password, tokenMinutes,
     /// computers [...], mobile_devices [...] }.
     /// </summary>
     public static class Jamf
@@ -33,13 +34,14 @@ namespace Servers
                     return Response.Json(new JObject { [key] = Program.Page(data[key], r.QueryInt("page", 0) * size, size) });
                 });
             }
+            Program.Route("GET", "/api/devices", r => tokens.Valid(r.BearerToken()) ? Response.Json(new JObject { ["mobile_devices"] = data["mobile_devices"] }) : new Response { Status = 401 });
         }
     }
 
     /// <summary>
     /// OneRoster 1.1 as the importer reads it: a client-credentials token, then schools and each
-    /// school's students and teachers, paged by limit and offset. A page past the end has no list.
-    /// Data: oneroster { clientId, secret, schools [ { sourceId, name, metadata, students [...],
+    /// school's students and teachers, paged by limit and offset. A page past the end has no list; a
+    /// list given as null is answered with an empty body. Data: oneroster { clientId, secret, schools [ { sourceId, name, metadata, students [...],
     /// teachers [...] } ] }.
     /// </summary>
     public static class OneRoster
@@ -47,7 +49,7 @@ namespace Servers
         public static void Register(JObject data)
         {
             Tokens tokens = new Tokens();
-            ClientToken.Register("/API/oauth/access_token", data, tokens);
+            ClientToken.Register("/API/token/oauth/access_token", data, tokens);
             const string root = "/ims/oneroster/v1p1/schools";
             Program.Route("GET", root, r => Paged(r, tokens, data["schools"], "orgs", "school", s => new JObject(((JObject)s).Properties().Where(p => p.Name != "students" && p.Name != "teachers"))));
             Program.Route("GET", root + "/([^/]+)/students", r => Paged(r, tokens, School(data, r)?["students"], "users", "student", s => s));
@@ -63,6 +65,8 @@ namespace Servers
         {
             if (!tokens.Valid(r.BearerToken()))
                 return Response.Json(new JObject { ["error"] = "unauthorized" }, 401);
+            if (list?.Type == JTokenType.Null)
+                return new Response();
             JArray page = Program.Page(list, r.QueryInt("offset", 0), r.QueryInt("limit", 100));
             JObject content = new JObject();
             if (page.Count > 0)
@@ -92,7 +96,8 @@ namespace Servers
     /// <summary>
     /// PowerSchool's ws/v1 API: a client-credentials token, the district, its schools, each school's
     /// staff (school 0: the district office) and students (q=path==value filters), paged by page
-    /// (from 1) and pagesize, and a student's extension fields. A page past the end has no list.
+    /// (from 1) and pagesize, and a student's extension fields. A page past the end has no list; a
+    /// list given as null is answered with an empty body.
     /// Data: powerschool { clientId, secret, district {...}, districtStaff [...], schools [ { id,
     /// name, addresses, staff [...], students [...] } ], extensions { studentId: { name, _field } } }.
     /// </summary>
@@ -134,7 +139,7 @@ namespace Servers
         /// </summary>
         private static JToken Filter(JToken list, string q)
         {
-            if (list == null || String.IsNullOrEmpty(q))
+            if (!(list is JArray) || String.IsNullOrEmpty(q))
                 return list;
             string[] parts = q.Split(new[] { "==" }, StringSplitOptions.None);
             return new JArray(list.Where(s => (string)s.SelectToken(parts[0]) == parts[1]));
@@ -142,6 +147,8 @@ namespace Servers
 
         private static JObject Paged(Request r, JToken list, string outer, string inner, Func<JToken, JToken> shape)
         {
+            if (list?.Type == JTokenType.Null)
+                return null;
             int size = r.QueryInt("pagesize", 100);
             JArray page = Program.Page(list, (r.QueryInt("page", 1) - 1) * size, size);
             JObject content = new JObject();
