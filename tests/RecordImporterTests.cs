@@ -425,7 +425,7 @@ namespace Tests
         }
 
         [Fact]
-        public void OneRosterAndPowerSchool_StopPaging_AtAnEmptyAnswer_AndRecordAFailedRun_WithoutAToken()
+        public void OneRosterAndPowerSchool_StopPagingAtAnEmptyAnswer_FailARunWithoutAToken_AndSkipAPageThatFailsToConvert()
         {
             DtsRecord global = _session.Settings.GetRecord(ConfigurationItem.RecordIDs.Global), settings = _session.Settings.GetRecord(ConfigurationItem.RecordIDs.ImportRule);
             global.UpdateField(ConfigurationItem.DtsFields.TypesToImport_OneRoster, "Students;Staff");
@@ -452,18 +452,24 @@ namespace Tests
                         rules.Clear();
                     }
                 }
-                // A refused token request fails the run instead of importing with no token.
+                // A refused token request fails the run instead of importing with no token; a page whose
+                // rows fail to convert (the mapped homeroom column is missing) is not imported.
                 rules.Add(AddRule(_session, ImportRule.ImportEntityType.Users, ImportRule.SourceSystemType.OneRoster, new string[0], Client(_servers.Url, "or-client", "wrong")));
                 rules.Add(AddRule(_session, ImportRule.ImportEntityType.Users, ImportRule.SourceSystemType.PowerSchool, new string[0], Client(_servers.Url, "ps-client", "wrong")));
+                rules.Add(AddRule(_session, ImportRule.ImportEntityType.Users, ImportRule.SourceSystemType.PowerSchool,
+                    new[] { "id=" + F(UserAccount.DtsFields.ExternalID_PowerSchool), "contact_info.email=" + F(UserAccount.DtsFields.Email_1),
+                        "homeroom=" + F(UserAccount.DtsFields.Homeroom_Teacher) }, Client(_servers.Url, "ps-client", "ps-secret")));
                 new OneRosterConnector().ImportUsers(_session);
                 new PowerSchoolConnector().ImportUsers(_session);
-                Assert.All(rules, r => Assert.Equal((int)ImportRule.ImportStatus.Failed, new ImportRule(_session, r).DtsRecord.GetFieldValueL(ImportRule.RuleFields.LastRunStatus)));
+                Assert.All(rules.Take(2), r => Assert.Equal((int)ImportRule.ImportStatus.Failed, new ImportRule(_session, r).DtsRecord.GetFieldValueL(ImportRule.RuleFields.LastRunStatus)));
+                Assert.Null(_session.UserAccounts.FirstWithEmail("bea@river.org"));
             }
             finally
             {
                 global.UpdateField(ConfigurationItem.DtsFields.TypesToImport_OneRoster, "");
                 settings.UpdateField(ConfigurationItem.DtsFields.TypesToImport_PowerSchool, "");
                 rules.ForEach(r => DeleteRule(_session, r));
+                DeleteWhere(_session, VNProject.ProjTemplate.Users, "ExternalID_PowerSchool IS NOT NULL");
             }
         }
 
@@ -502,28 +508,6 @@ namespace Tests
                 s => new PowerSchoolConnector().TestPowerSchoolExtensions(s), "TestPowerSchoolExtensions - End");
             Assert.Contains("EXT.u_students_extension.locker (Lunch ID-" + F(UserAccount.DtsFields.Lunch_ID) + ") = L-12", log);
             Assert.Null(_session.UserAccounts.FirstWithExternalID_PowerSchool("s101"));
-        }
-
-        [Fact]
-        public void PowerSchoolConnector_ImportUsers_ImportsNoRowsOfAPageThatFailsToConvert()
-        {
-            DtsRecord settings = _session.Settings.GetRecord(ConfigurationItem.RecordIDs.ImportRule);
-            settings.UpdateField(ConfigurationItem.DtsFields.TypesToImport_PowerSchool, "Students");
-            // The homeroom column is mapped, but the students have none.
-            int rule = AddRule(_session, ImportRule.ImportEntityType.Users, ImportRule.SourceSystemType.PowerSchool,
-                new[] { "id=" + F(UserAccount.DtsFields.ExternalID_PowerSchool), "contact_info.email=" + F(UserAccount.DtsFields.Email_1),
-                    "homeroom=" + F(UserAccount.DtsFields.Homeroom_Teacher) }, Client(_servers.Url, "ps-client", "ps-secret"));
-            try
-            {
-                new PowerSchoolConnector().ImportUsers(_session);
-                Assert.Null(_session.UserAccounts.FirstWithEmail("bea@river.org"));
-            }
-            finally
-            {
-                settings.UpdateField(ConfigurationItem.DtsFields.TypesToImport_PowerSchool, "");
-                DeleteRule(_session, rule);
-                DeleteWhere(_session, VNProject.ProjTemplate.Users, "ExternalID_PowerSchool IS NOT NULL");
-            }
         }
 
         /// <summary>
