@@ -96,6 +96,33 @@ namespace Tests
             }, Asset.StatusLifeCycle.Lost, Asset.StatusLifeCycle.In_Stock);
         }
 
+        [Fact]
+        public void LostDevicesWithRecentActivity_FlagsTheLostAssetsActiveInTheLastDay()
+        {
+            VNProject assets = _session.Projects.Get(VNProject.ProjTemplate.Devices);
+            // A lost asset active now, a lost one active three days ago, one in stock active now.
+            int[] ids = Enumerable.Range(0, 3).Select(i =>
+            {
+                FieldValueCollection values = assets.FieldValuesToSave();
+                values.Add(Asset.DtsFields.Status, i < 2 ? Asset.StatusLifeCycle.Lost : Asset.StatusLifeCycle.In_Stock);
+                values.Add(Asset.DtsFields.LastActiveTime, DateTime.Now.AddDays(i == 1 ? -3 : 0));
+                return assets.Records.Create(values);
+            }).ToArray();
+            AssetAnalytics analytics = new AssetAnalytics(_session);
+            analytics.CreateTable();
+            List<string> errors = null;
+            try
+            {
+                analytics.LostDevicesWithRecentActivity();
+                Assert.Equal(new object[] { ids[0].ToString() }, assets.ExecuteQuery("SELECT Output00 FROM AnalyticsResults").Tables[0].Rows.Cast<System.Data.DataRow>().Select(r => r[0]));
+            }
+            finally
+            {
+                assets.Records.Delete(ids, ref errors);
+                assets.DataStore().ExecuteNonQuery("DROP TABLE AnalyticsResults");
+            }
+        }
+
         private void Restrict(MqSecurityManager.SecurityFeature feature, int objectID, bool restrict)
         {
             SQLStatementBuilder st = new SQLStatementBuilder();

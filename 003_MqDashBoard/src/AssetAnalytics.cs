@@ -135,7 +135,7 @@ namespace MqDashBoard
         }
 
         /// <summary>
-        /// Every record ID returned is flagged, with no further filtering in the loop.
+        /// Every lost asset active in the last 24 hours is flagged, with no filtering in the loop.
         /// </summary>
         public void LostDevicesWithRecentActivity()
         {
@@ -147,9 +147,10 @@ namespace MqDashBoard
                 SQLStatementBuilder builder = new SQLStatementBuilder();
                 builder.AddEqualCondition(Asset.DtsFields.Status, (int)Asset.Status.Lost);
 
-                string strCondition = " " + Asset.DtsFields.LastActiveTime.Name + " >= ";
+                string strCondition = " " + Asset.DtsFields.LastActiveTime.Name + " >= {0}";
+                builder.AddCondition(strCondition, DateTime.Now.AddDays(-1));
 
-                var ints = _assetsProj.Records.GetIDs(strCondition);
+                var ints = _assetsProj.Records.GetIDs(builder);
 
                 foreach (var assetId in ints)
                 {
