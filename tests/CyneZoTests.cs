@@ -83,6 +83,15 @@ namespace Tests
         }
 
         [Fact]
+        public void CreateAndRegister_GivesATableThatSavesItsListTypeAndDependency()
+        {
+            ChoiceTable kinds = ChoiceTable.CreateAndRegister(new ChoiceTableDef { ID = 2, SourceTableName = "tblKinds", DSType = VNDataStore.DataStoreType.cenDef, Caption = "Kinds" }, _db.Stores);
+            kinds.SetListType(ChoiceTable.Type.Long_Dynamic_1Col);
+            kinds.CreateDependentValueColumnInTable("tblStatus");
+            Assert.Equal(new object[] { 3, "tblStatus" }, _db.Def.Store.ExecuteQuery("SELECT nType, tDependentTable FROM tblDtsFieldValueTables WHERE tSourceTableName = 'tblKinds'").Tables[0].Rows[0].ItemArray);
+        }
+
+        [Fact]
         public void Field_ConvertsChoiceNamesAndIDs()
         {
             Field status = _db.Fields().GetField("GID-STATUS", false);
@@ -214,6 +223,12 @@ namespace Tests
                 again.CompareAndRemoveUnchanged(file, new List<string> { "1", "2", "3" }, "ID", skipSeen, out results);
                 Assert.Equal(new[] { "3" }, again.Table.Rows.Cast<DataRow>().Select(r => (string)r["ID"]));
                 Assert.Equal(new List<string> { "3" }, results.IDsNotFound);
+
+                // A missing file finds none of the rows, so the search goes on to the next file.
+                VNDataTable search = new VNDataTable(People(new[] { "1", "Ann", "tue" }, new[] { "2", "Bob & <Co> 'x'", "tue" }, new[] { "3", "Cy", "tue" }));
+                search.SearchRowsInFiles(new[] { file + ".missing", file }, new List<string> { "1", "2", "3" }, "ID", skipSeen, ref results);
+                Assert.Equal(new[] { "3" }, search.Table.Rows.Cast<DataRow>().Select(r => (string)r["ID"]));
+                Assert.Equal(new List<string> { "3" }, results.IDsNotFound);
             }
             finally
             {
@@ -242,6 +257,7 @@ namespace Tests
             var json = (List<Dictionary<string, object>>)new VNDataTable(table).ToJSON(2);
             Assert.Equal(2, json.Count);
             Assert.Equal("Bob", json[1]["Name"]);
+            Assert.Empty((List<Dictionary<string, object>>)new VNDataTable(table).ToJSON(0));
         }
 
         [Fact]

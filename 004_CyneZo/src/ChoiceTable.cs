@@ -1023,6 +1023,7 @@ namespace CyneZo
                 bool addDefaultValues = true;
                 VNDataStore ds = dataStores.Get(tblDef.DSType);
 
+                table._dsColl = dataStores;
                 table.CopyFrom(tblDef);
                 // The table is created before it is registered and filled, because the default
                 // values are inserted into it.

@@ -98,6 +98,7 @@ namespace CyneZo
             catch (Exception ex)
             {
                 MqUtilsNET.MqEventLog.LogError(ex);
+                id = -5555;
             }
             return id;
         }

@@ -166,11 +166,12 @@ namespace CyneZo
 
         /// <summary>
         /// Loads the first table of an ADO XML file and compares against it; a missing, empty-named
-        /// or unreadable file leaves empty results and no rows removed.
+        /// or unreadable file leaves every listed ID not found and no rows removed.
         /// </summary>
         public void CompareAndRemoveUnchanged(string fileToCompareTo, System.Collections.Generic.List<string> rowIDsToCompare, string uniqueField, string[] excludeColumns, out TableComparisonResults comparisonResults)
         {
             comparisonResults = new TableComparisonResults();
+            comparisonResults.IDsNotFound.AddRange(rowIDsToCompare ?? new List<string>());
            
             MqEventLog.LogInformation("VNDataTable.CompareAndRemoveUnchanged File, Checking in the data of file:" + fileToCompareTo);
 
@@ -424,6 +425,12 @@ namespace CyneZo
                 int rowCount = 0;
                 foreach (DataRow oRow in Table.Rows)
                 {
+                    if (rowCount >= maxRows)
+                    {
+                        break;
+
+                    }
+
                     childRow = new Dictionary<string, object>();
                     foreach (DataColumn oCol in Table.Columns)
                     {
@@ -432,12 +439,6 @@ namespace CyneZo
 
                     parentRow.Add(childRow);
                     rowCount++;
-
-                    if (rowCount >= maxRows)
-                    {
-                        break;
-
-                    }
 
                 }
 
