@@ -131,6 +131,7 @@ namespace Tests
             HttpResponseMessage response = Get("viewredirect.aspx?ViewID=1&QueryID=1");
             Assert.Equal(HttpStatusCode.MovedPermanently, response.StatusCode);
             Assert.Equal("/views/assets.aspx?QueryID=1", response.Headers.Location.OriginalString);
+            Assert.Equal(HttpStatusCode.NotFound, Get("viewredirect.aspx?ViewID=x").StatusCode);
         }
 
         [Fact]

@@ -21,8 +21,12 @@ namespace DashEndpoint
                 QueryID = MqCenUtils.IfNullL(Request.QueryString["QueryID"]);
             }
             string URL = GetViewURL(ViewID, QueryID);
-            // Redirects with a 301 status. A failure in GetViewURL makes this an empty URL.
-            Response.RedirectPermanent(URL);
+            // Redirects with a 301 status. A failure in GetViewURL makes this an empty URL,
+            // answered with 404.
+            if (URL == "")
+                Response.StatusCode = 404;
+            else
+                Response.RedirectPermanent(URL);
         }
         private string GetViewURL(string ViewID, int queryID)
         {
