@@ -140,11 +140,13 @@ namespace Tests
             Assert.Equal((int)VNAsset.AssetProvisionStatus.DeprovisionFailed, ResourceStatus(501));
         }
 
-        [Fact]
-        public void EndedJob_WhileAnotherIsActive_ReleasesOnlyTheEndedJobsOwnResources()
+        [Theory]
+        [InlineData("1")]
+        [InlineData("NULL")]
+        public void EndedJob_WhileAnotherIsActive_ReleasesOnlyTheEndedJobsOwnResources(string otherJobStatus)
         {
             Job(ENDED_JOB, 1, DateTime.Now.AddMinutes(-1));
-            Job(OTHER_JOB, 2, DateTime.Now.AddYears(1), "1");
+            Job(OTHER_JOB, 2, DateTime.Now.AddYears(1), otherJobStatus);
             int[] roles = { ENDED_JOB, 1, 3, OTHER_JOB };
             for (int i = 0; i < roles.Length; i++)
             {

@@ -675,10 +675,9 @@ namespace MqHRITActionExec
 
                 string userJobTable = GetJobTable(session);
 
-                // Unlike EmployeeHasActiveJobs, this query does not accept a NULL
-                // Employment_Status, so jobs with no status do not count as sharing the role.
+                // As in EmployeeHasActiveJobs, a job with a NULL Employment_Status counts as active.
                 string sql = "SELECT * FROM [" + userJobTable + "] WHERE [" + roleFieldName + "]=" + roleID + " " +
-                             "AND [nID]=" + employeeID + " AND [Employment_Status]<>" + (int)VNUser.UserStatus.Terminating;
+                             "AND [nID]=" + employeeID + " AND ([Employment_Status] IS NULL OR [Employment_Status]<>" + (int)VNUser.UserStatus.Terminating + ")";
 
                 DataSet otherEmpJobs = usersDB.ExecuteQuery(sql);
                 if (otherEmpJobs != null)
