@@ -130,7 +130,7 @@ namespace MqDashBoard
 
                 // The position is appended after the existing widgets in that column, without
                 // filling gaps.
-                int position = this.InstalledWidgets.Where(c => c.Column == iShortestColumnID).Count() + 1;
+                int position = this.InstalledWidgets.Where(c => c.Column == iShortestColumnID).Select(c => c.Position).DefaultIfEmpty(0).Max() + 1;
                 this.InstalledWidgets.Add(new InstalledWidget(widgetID, iShortestColumnID, position, int.Parse(wid.Element("Height").Value)));
 
             }

@@ -110,7 +110,7 @@ namespace MqDashBoard
                     new XElement("TemplateWidget", row["bTemplateWidget"]),
 					new XElement("SubTitle", row["tSubTitle"]),
 					new XElement("QueryID", row["nQueryID"]),
-					new XElement("SecondaryQueryID", row["nSecondaryQueryID"] ?? 0),
+					new XElement("SecondaryQueryID", MqCenUtils.IfNullL(row["nSecondaryQueryID"])),
 					new XElement("FieldID", row["nFieldID"]),
 					new XElement("ViewID", row["nViewID"])
 					);
