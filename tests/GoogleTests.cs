@@ -147,6 +147,10 @@ namespace Tests
             DtsRecord rec = AddAsset(Asset.DtsFields.SerialNumber, "SN-B1");
             Connector(rule).SyncDevice(new Asset(_assets, rec.ID));
             Assert.Equal("d3", _assets.Records.GetRecord(rec.ID).GetFieldValueS(Asset.DtsFields.ExternalID));
+            // An asset read without its serial number (as the pending actions are) takes it from its record.
+            DtsRecord unread = AddAsset(Asset.DtsFields.SerialNumber, "SN-B2");
+            Connector(rule).SyncDevice(new AssetBase(_assets) { ID = unread.ID });
+            Assert.Equal("d4", _assets.Records.GetRecord(unread.ID).GetFieldValueS(Asset.DtsFields.ExternalID));
         }
 
         [Fact]
@@ -181,6 +185,17 @@ namespace Tests
         }
 
         [Fact]
+        public void ExecutePendingActions_GoesPastAPassOfAssetsWhoseActionsFail()
+        {
+            ImportRule rule = Rule();
+            for (int i = 0; i < 20; i++)
+                AddAsset(Asset.DtsFields.ExternalID, "nope-" + i, Asset.DtsFields.IntegrationSource, rule.ID, Asset.DtsFields.ToDoActions, (int)Asset.Action.chr_reboot);
+            int reboot = AddAsset(Asset.DtsFields.ExternalID, "d6", Asset.DtsFields.IntegrationSource, rule.ID, Asset.DtsFields.ToDoActions, (int)Asset.Action.chr_reboot).ID;
+            Connector(rule).ActionExecuter.ExecutePendingActions();
+            Assert.Null(_assets.Records.GetRecord(reboot).GetFieldValue(Asset.DtsFields.ToDoActions));
+        }
+
+        [Fact]
         public void Execute_TakesTheActionByNameOrNumber_AndKeepsItWhenItFails()
         {
             GoogleActionExecuter exec = Connector(Rule()).ActionExecuter;
@@ -199,9 +214,11 @@ namespace Tests
         [Fact]
         public void OnLostDevices_DisablesTheDevice_OrMovesTheAssetToTheLostOU()
         {
-            int lost = AddAsset(Asset.DtsFields.ExternalID, "d5").ID;
-            Assert.True(Connector(Rule()).OnLostDevices(new[] { lost }));
+            ImportRule rule = Rule();
+            int lost = AddAsset(Asset.DtsFields.ExternalID, "d5", Asset.DtsFields.IntegrationSource, rule.ID, Asset.DtsFields.Status, 4, Asset.DtsFields.UpdatedDate, DateTime.Now).ID;
+            Assert.True(Connector(rule).OnLostDevices(new[] { lost }));
             Assert.Equal("DISABLED", Device("SN-C1").Status);
+            Assert.True(Connector(rule).OnLostAllDevices(DateTime.Today));
 
             ImportRule withOU = Rule(more: v => v.Add(ImportRule.GoogleFields.LostOU, "/Lost"));
             Connector(withOU).SyncOUs();
@@ -259,8 +276,21 @@ namespace Tests
             Assert.Equal(DateTime.Today, _assets.Records.GetRecord(seen).GetFieldValueD(Asset.DtsFields.Last_Imported_Date).Date);
             Assert.Equal(1, _assets.Records.GetRecord(gone).GetFieldValueL(Asset.DtsFields.NeedsAttention_NotSeenRecently));
 
-            gc.CountDevices();
+            Assert.Equal(2, gc.CountDevices());
             Assert.Contains("The number of devices in Org Unit :/Schools is: 2", rule.DtsRecord.GetFieldValueS(ConfigurationItem.DtsFields.Log));
+        }
+
+        [Fact]
+        public void NotSyncedAssets_AreLeftWithoutGooglesAnswer_AndAllAreVerifiedPastAHundredNotInGoogle()
+        {
+            ImportRule rule = Rule();
+            int[] gone = Enumerable.Range(0, 101).Select(i => AddAsset(Asset.DtsFields.SerialNumber, "SN-GONE-" + i, Asset.DtsFields.IntegrationSource, rule.ID, Asset.DtsFields.State, 1,
+                Asset.DtsFields.Last_Imported_Date, DateTime.Today.AddDays(-10)).ID).ToArray();
+            Connector(rule, "rt-revoked").VerifyIfNotSyncedAssetsExistInGoogle();
+            Assert.Equal(0, _assets.Records.GetRecord(gone[0]).GetFieldValueL(Asset.DtsFields.NeedsAttention_NotSeenRecently));
+
+            Assert.True(System.Threading.Tasks.Task.Run(() => Connector(rule).VerifyIfNotSyncedAssetsExistInGoogle()).Wait(TimeSpan.FromMinutes(3)));
+            Assert.Equal(1, _assets.Records.GetRecord(gone[100]).GetFieldValueL(Asset.DtsFields.NeedsAttention_NotSeenRecently));
         }
 
         [Fact]
@@ -279,7 +309,7 @@ namespace Tests
             FieldValueCollection v = users.FieldValuesToSave();
             v.Add(UserAccount.DtsFields.ExternalID, "u5");
             v.Add(UserAccount.DtsFields.Email_1, "eve@oak.edu");
-            Connector(Rule()).SuspendUser(new UserAccount(_session, users.Records.Create(v)));
+            Assert.True(Connector(Rule()).SuspendUser(new UserAccount(_session, users.Records.Create(v))));
             UsersResource.ListRequest req = Service().Users.List();
             req.Customer = "C01";
             req.Query = "email=eve@oak.edu";
@@ -312,6 +342,18 @@ namespace Tests
         }
 
         [Fact]
+        public void UserSync_OfTheRootOU_AsksForTheRootPath_AndGroupsThatContainEachOtherAreListedOnce()
+        {
+            ImportRule rule = Rule();
+            _session.DataStore(VNDataStore.DataStoreType.Config).ExecuteNonQuery("INSERT INTO tblImportMappedGroups (nID, nImportRuleID, tExternalName, tInternalName) VALUES (1, " + rule.ID + ", '/', 'Students')");
+            GoogleConnector gc = Connector(new ImportRule(_session, rule.ID));
+            new GoogleUserImporter(gc.DirectoryService, _session, gc.ImportRule).Sync(new ImportProcessParameters());
+            Assert.Contains("orgUnitPath='/'", new ImportRule(_session, rule.ID).DtsRecord.GetFieldValueS(ConfigurationItem.DtsFields.Log));
+
+            Assert.Equal(new[] { "ann@oak.edu", "bob@oak.edu" }, new GoogleGroup("Clubs", Service(), rule).GetAllMemberUsers().OrderBy(m => m));
+        }
+
+        [Fact]
         public void ExecuteRequest_RetriesOnTheRateLimit_AndStopsAndMailsOnARevokedToken()
         {
             ImportRule busy = Rule("C02");
@@ -331,7 +373,7 @@ namespace Tests
         public void OUs_AreSentAsPathsWithoutSlashes_AndChildrenListedByPath()
         {
             GoogleConnector gc = Connector(Rule());
-            Assert.Equal("Schools/North", gc.GetOUID("/Schools/North/"));
+            Assert.Equal("id:2", gc.GetOUID("/Schools/North/"));
             Assert.Equal(new[] { "/Schools/North", "/Schools/South" }, gc.GetAllOUChildren("/Schools/").OrderBy(x => x));
         }
     }

@@ -2,7 +2,9 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
+using System.Linq;
 using System.Security.Cryptography.X509Certificates;
+using System.Threading.Tasks;
 using CyneZo;
 using MqCenCore;
 using RecordImporter;
@@ -117,6 +119,7 @@ namespace Tests
                 UserAccount ann = _session.UserAccounts.FirstWithExternalID("e-001");
                 Assert.Equal("Ray", ann.DtsRecUser.GetFieldValueS(UserAccount.DtsFields.Last_Name));
                 Assert.Equal("ann.ray@contoso.test", ann.DtsRecUser.GetFieldValueS(UserAccount.DtsFields.Email_1));
+                Assert.Equal("+1 555 0101", ann.DtsRecUser.GetFieldValueS(UserAccount.DtsFields.Phone_1));
                 Assert.Equal(new[] { "Users" }, ann.GetGroups());
                 // The supervisor is the manager's display name.
                 Assert.Equal("Ann Ray", _session.UserAccounts.FirstWithExternalID("e-002").DtsRecUser.GetFieldValueS(UserAccount.DtsFields.Supervisor));
@@ -195,6 +198,44 @@ namespace Tests
             }
             finally
             {
+                Cleanup(_session, rule);
+            }
+        }
+
+        [Fact]
+        public void AzureConnector_LogAllGroups_EndsWhenTheNextPageOfGroupsOrOfMembersCannotBeFetched()
+        {
+            // A Graph of one group of 100 members whose pages link to a next page that cannot be had.
+            System.Net.Sockets.TcpListener probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            string graphURL = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/", next = "\"@odata.nextLink\":\"http://127.0.0.1:1/v1.0/next\"";
+            probe.Stop();
+            HttpListener graph = new HttpListener();
+            graph.Prefixes.Add(graphURL);
+            graph.Start();
+            string members = string.Join(",", Enumerable.Range(0, 100).Select(i => "{\"@odata.type\":\"#microsoft.graph.user\",\"id\":\"m" + i + "\"}"));
+            Task.Run(() =>
+            {
+                while (graph.IsListening)
+                {
+                    HttpListenerContext c = graph.GetContext();
+                    byte[] body = System.Text.Encoding.UTF8.GetBytes("{\"value\":[" + (c.Request.Url.AbsolutePath.EndsWith("/members") ? members : "{\"id\":\"g-1\",\"displayName\":\"Big\"}") + "]," + next + "}");
+                    c.Response.OutputStream.Write(body, 0, body.Length);
+                    c.Response.Close();
+                }
+            });
+            string standIn = Environment.GetEnvironmentVariable("MQCEN_MICROSOFT_GRAPH");
+            Environment.SetEnvironmentVariable("MQCEN_MICROSOFT_GRAPH", graphURL + "v1.0");
+            int rule = AddAzureRule(_session, "Users");
+            try
+            {
+                AzureConnector connector = new AzureConnector(new ImportRule(_session, rule));
+                Assert.True(Task.Run(() => connector.LogAllGroups(new ImportRule(_session, rule))).Wait(TimeSpan.FromMinutes(1)));
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("MQCEN_MICROSOFT_GRAPH", standIn);
+                graph.Close();
                 Cleanup(_session, rule);
             }
         }

@@ -205,8 +205,8 @@ namespace RecordImporter
           if (tick.Status == TaskStatus.RanToCompletion)
           {
             IGraphServiceGroupsCollectionPage f = tick.Result;
-            // The loop ends only when a page has no next-page link; if fetching the next page does
-            // not complete, f keeps the same page and that page is processed again.
+            // The loop ends when a page has no next-page link or fetching the next page does not
+            // complete.
             while (f != null)
             {
               if (f.Count > 0)
@@ -229,8 +229,7 @@ namespace RecordImporter
                     // members, the default page size. A group of 250 gives 100 + 100 + 50.
                     if (groupMembersPage.Count == 100)
                     {
-                      // If a next-page fetch does not complete, groupMembersPage stays the same
-                      // and the same request is retried.
+                      // If a next-page fetch does not complete, the count stops at the pages read.
                       while (groupMembersPage.NextPageRequest != null)
                       {
                         Task<IGroupMembersCollectionWithReferencesPage> taskPageRequest = groupMembersPage.NextPageRequest.GetAsync();
@@ -239,6 +238,10 @@ namespace RecordImporter
                         {
                           groupMembersPage = taskPageRequest.Result;
                           UserCount += groupMembersPage.Count;
+                        }
+                        else
+                        {
+                          break;
                         }
                       }
                     }
@@ -261,6 +264,10 @@ namespace RecordImporter
                 if (taskNext.Status == TaskStatus.RanToCompletion)
                 {
                   f = taskNext.Result;
+                }
+                else
+                {
+                  f = null;
                 }
               }
             }

@@ -152,7 +152,7 @@ namespace RecordImporter
 
             item = new MappedField(_session, _importRule.ID)
             {
-                ExternalFieldName = "buninessPhones",
+                ExternalFieldName = "businessPhones",
                 FieldID = MqCenCore.UserAccount.DtsFields.Phone_1.ID
             };
             list.Add(item);

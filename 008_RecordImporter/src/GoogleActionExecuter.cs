@@ -24,8 +24,9 @@ namespace RecordImporter
     }
 
     /// <summary>
-    /// Runs at most 10 passes of up to 20 assets each, so one call handles at most 200 actions.
-    /// Returns the result of the last asset processed, not of the whole batch.
+    /// Runs at most 10 passes of up to 20 assets each, so one call handles at most 200 actions;
+    /// each pass takes the assets after the last one tried, so a failed action is not retried in
+    /// the same call. Returns the result of the last asset processed, not of the whole batch.
     /// </summary>
     public bool ExecutePendingActions()
     {
@@ -34,9 +35,10 @@ namespace RecordImporter
       try
       {
         VNProject assetsProj = _session.Projects.Get(VNProject.ProjTemplate.google);
+        int lastID = 0;
         for (int i = 0; i < 10; i++)
         {
-          List<AssetBase> assetsWithActions = GetAssetsWithPendingAction(assetsProj, _gc.ImportRule.ID);
+          List<AssetBase> assetsWithActions = GetAssetsWithPendingAction(assetsProj, _gc.ImportRule.ID, lastID);
           if (assetsWithActions == null || assetsWithActions.Count <= 0)
             break;
 
@@ -48,6 +50,7 @@ namespace RecordImporter
             FieldValueCollection fieldsToUpdate = assetsProj.FieldValuesToSave();
             ret = Execute(asset, asset.ToDoActions, fieldsToUpdate);
             cntDone += 1;
+            lastID = asset.ID;
             // Logs the first asset and then every hundredth, to keep the log short on large
             // batches.
             if (cntDone == 1 || (cntDone % 100) == 0)
@@ -73,13 +76,15 @@ namespace RecordImporter
       return ret;
     }
 
-    private static List<AssetBase> GetAssetsWithPendingAction(VNProject assetsProj, int integrationRecID)
+    private static List<AssetBase> GetAssetsWithPendingAction(VNProject assetsProj, int integrationRecID, int afterID)
     {
       List<AssetBase> ret = null;
 
       SQLStatementBuilder conditions = new SQLStatementBuilder();
       conditions.AddCondition_IsNotNull(Asset.DtsFields.ToDoActions);
       conditions.AddEqualCondition(Asset.DtsFields.IntegrationSource, integrationRecID);
+      conditions.AddGTCondition(Asset.DtsFields.ID, afterID);
+      conditions.Sort(Asset.DtsFields.ID);
 
       const int PASS_SIZE = 20;
       DataTable dt = assetsProj.Records.Get(conditions, PASS_SIZE, new string[] { Asset.DtsFields.ID.Name, Asset.DtsFields.ExternalID.Name, Asset.DtsFields.ToDoActions.Name  } );

@@ -326,7 +326,7 @@ namespace RecordImporter
                     
                     foreach (string ot in mOUs.Values)
                     {
-                        CountDevicesInOU(_importRule, ot, _directoryService);
+                        iCountDevices += CountDevicesInOU(_importRule, ot, _directoryService);
                     }
 
                     _importRule.Logger.LogInformation("Finished counting devices per Org Unit", MqEventLog.EventLogLevel.Information);
@@ -336,9 +336,6 @@ namespace RecordImporter
                     MqEventLog.LogInformation("The Google Directory Service is null", MqEventLog.EventLogLevel.Information);
                 }
 
-                // The result comes from the import rule's TotalProcessed. CountDevicesInOU only
-                // logs the counts for each OU and does not add to it.
-                iCountDevices = _importRule.TotalProcessed;
                 _importRule.CommitLog();
             }
             catch (System.Exception ex)
@@ -351,7 +348,7 @@ namespace RecordImporter
 
 
 
-        private void CountDevicesInOU(ImportRule importRule, string orgUnit, DirectoryService directoryService)
+        private int CountDevicesInOU(ImportRule importRule, string orgUnit, DirectoryService directoryService)
         {
             try
             {
@@ -393,13 +390,14 @@ namespace RecordImporter
                     string sBody = "The number of devices in Org Unit :" + orgUnit + " is: " + progress.TotalProcessed;
                     importRule.Logger.LogInformation(sBody, MqEventLog.EventLogLevel.Information);
                     importRule.CommitLog();
+                    return progress.TotalProcessed;
                 }
             }
             catch (System.Exception ex)
             {
                 MqEventLog.LogError(ex);
             }
-            
+            return 0;
         }
 
 
@@ -550,10 +548,8 @@ namespace RecordImporter
                 {
                     ImportRule gIntegration = ImportRuleCollection.Get(id, session);
 
-                    // A record that cannot be found (null) goes to the else branch, which reads
-                    // its ScheduledTask. A missing integration therefore ends the whole analysis
-                    // in the catch block, and the method reports the sync as healthy unless an
-                    // earlier integration had already failed.
+                    // A record that cannot be found (null) goes to the else branch, which logs it
+                    // with no last run, and the analysis goes on with the next integration.
                     if (gIntegration != null && gIntegration.Enabled)
                     {
                         log += "\nIntegration ID: " + id + ".\nThe last time it ran was on " + gIntegration.ScheduledTask.LastRun;
@@ -626,7 +622,7 @@ namespace RecordImporter
                     }
                     else
                     {
-                        log += "\nThe integration ID: " + id + " is not enabled and was last run on:" + gIntegration.ScheduledTask.LastRun;
+                        log += "\nThe integration ID: " + id + " is not enabled and was last run on:" + gIntegration?.ScheduledTask.LastRun;
                     }
 
                 }
@@ -660,6 +656,7 @@ namespace RecordImporter
                     User result = _directoryService.Users.Update(user2Update, user.ExternalID).Execute();
 
                     MqEventLog.LogInformation("Google user with ID=" + user.ExternalID + " was suspended, VZ user: " + user.ID);
+                    success = true;
                 }
 
             }
@@ -823,6 +820,7 @@ namespace RecordImporter
 
         public string GetOUID(string ouName)
         {
+            string orgID = null;
             try
             {
                 // The path is passed without leading or trailing slashes.
@@ -830,14 +828,14 @@ namespace RecordImporter
 
                 OrgUnit org = _directoryService.Orgunits.Get(_importRule.TenantID, ouName).Execute();
                 _importRule.Logger.LogInformation("OrgUnit details:" + VNString.JSON_Serialize(org), MqEventLog.EventLogLevel.Information);
-                string orgID = org.OrgUnitId;
+                orgID = org.OrgUnitId;
             }
             catch (Exception ex)
             {
                 MqEventLog.LogError(ex);
             }
 
-            return ouName;
+            return orgID;
         }
 
         
@@ -880,10 +878,11 @@ namespace RecordImporter
             return ouFullNames;
         }
 
-        public ChromeOsDevice GetDeviceDetailsFromGoogle(string sn, out bool doNotTryAgain)
+        public ChromeOsDevice GetDeviceDetailsFromGoogle(string sn, out bool doNotTryAgain, out bool answered)
         {
             ChromeOsDevice chDevice = null;
             doNotTryAgain = false;
+            answered = false;
             try
             {
                 if (!string.IsNullOrEmpty(sn))
@@ -900,6 +899,7 @@ namespace RecordImporter
                     // Goes through ExecuteRequest so that throttling errors are retried and an
                     // expired token is reported to the caller.
                     ChromeOsDevices cDevices = ExecuteRequest(listReq, _importRule, out doNotTryAgain);
+                    answered = cDevices != null;
                     int iTotalItems = 0;
 
                     if (cDevices != null && cDevices.Chromeosdevices != null)
@@ -1142,7 +1142,7 @@ namespace RecordImporter
                     foreach (DtsRecord asset in assets)
                     {
                         bool doNotTryAgain;
-                        ChromeOsDevice device = GetDeviceDetailsFromGoogle(asset.GetFieldValueS(Asset.DtsFields.SerialNumber), out doNotTryAgain);
+                        ChromeOsDevice device = GetDeviceDetailsFromGoogle(asset.GetFieldValueS(Asset.DtsFields.SerialNumber), out doNotTryAgain, out _);
 
                         if (device != null)
                         {
@@ -1230,9 +1230,9 @@ namespace RecordImporter
         {
             try
             {
-                // A blank serial number on the passed asset is loaded again from its stored record
-                // before the Google query is built. A null SerialNumber throws here.
-                if (string.IsNullOrWhiteSpace(asset.SerialNumber.Trim()))
+                // A blank or null serial number on the passed asset is loaded again from its
+                // stored record before the Google query is built.
+                if (string.IsNullOrWhiteSpace(asset.SerialNumber))
                 {
                     Asset a = new Asset(_session.Projects.Get(VNProject.ProjTemplate.Computers), asset.ID);
                     asset.SerialNumber = a.SerialNumber;                    
@@ -1307,7 +1307,7 @@ namespace RecordImporter
 
                 int[] assetIDs = computersProject.Records.GetIDs(cecLost);
 
-                OnLostDevices(assetIDs);
+                success = OnLostDevices(assetIDs);
             }
             catch (Exception ex)
             {
@@ -1430,7 +1430,7 @@ namespace RecordImporter
                         // alone.
                         if (onlyUpdateIfGoogleValueEmpty)
                         {
-                            device = GetDeviceDetailsFromGoogle(asset.SerialNumber, out doNotTryAgain);
+                            device = GetDeviceDetailsFromGoogle(asset.SerialNumber, out doNotTryAgain, out _);
                         }
 
                         // When the token has expired, nothing is sent.
@@ -1792,7 +1792,7 @@ namespace RecordImporter
                 int iTotalProcessed = _importRule.CountImportedSince_Assets(mainProj, sixDaysAgo);
 
                 //Process it 100 at a time until it returns a smaller number
-                int[] fewAssets = GetNotSyncedRecentlyAssets(100);
+                int[] fewAssets = GetNotSyncedRecentlyAssets(100, 0);
 
                 int iRecurseCount = 0;
                 bool doNotTryAgain = false;
@@ -1814,10 +1814,10 @@ namespace RecordImporter
                         }
                     }
 
-                    // The next batch is read again from the database, not taken from an offset.
-                    // Each verified asset gets a new Last_Imported_Date or is flagged, which drops
-                    // it out of the query, so the same top 100 do not come back.
-                    fewAssets = GetNotSyncedRecentlyAssets(100);
+                    // The next batch is read again from the database, after the last asset of this
+                    // one: a flagged asset keeps its old Last_Imported_Date and still meets the
+                    // query, so the same top 100 would come back.
+                    fewAssets = GetNotSyncedRecentlyAssets(100, fewAssets.Last());
 
                     int currentTotalAssets = 0; 
                     if(fewAssets != null)
@@ -1828,9 +1828,8 @@ namespace RecordImporter
                     MqEventLog.LogInformation(log, MqEventLog.EventLogLevel.Information);
 
                     // The loop stops early when a batch comes back smaller than the page size and
-                    // no smaller than the previous batch. That means the last pass removed nothing
-                    // from the query result, and running again would only repeat the same assets.
-                    // The cycle cap and the token flag are the other ways out.
+                    // no smaller than the previous batch. The cycle cap and the token flag are the
+                    // other ways out.
                     if (doNotTryAgain || iRecurseCount > 100000 || (currentTotalAssets < 100 && (currentTotalAssets == prevTotalAssets)) )
                     {
                         //if we are dealing with 14K assets without being able to process them, then it is better to stop and check manually.
@@ -1844,7 +1843,7 @@ namespace RecordImporter
             }
         }
 
-        private int[] GetNotSyncedRecentlyAssets(int topN)
+        private int[] GetNotSyncedRecentlyAssets(int topN, int afterID)
         {
             int[] fewAssets = null;
             try
@@ -1860,11 +1859,11 @@ namespace RecordImporter
                 ConditionExpressionCollection cec = new ConditionExpressionCollection();
                 cec.AndEquals(mainProj.Fields.GetField(Asset.DtsFields.IntegrationSource), _importRule.ID);
                 cec.AndEquals(mainProj.Fields.GetField(Asset.DtsFields.State), 1);
-                // Assets from this integration with State 1 whose last import is on or before four
-                // days before today are treated as not synced recently. The cutoff is midnight, so
-                // on the 10th it is the 6th at 00:00.
+                // Assets after afterID from this integration with State 1 whose last import is on
+                // or before four days before today are treated as not synced recently. The cutoff
+                // is midnight, so on the 10th it is the 6th at 00:00.
                 cec.AndLTE(mainProj.Fields.GetField(Asset.DtsFields.Last_Imported_Date), olderThanDate);
-                fewAssets = mainProj.Records.GetIDs(cec, topN);
+                fewAssets = mainProj.Records.GetIDs(cec).Where(id => id > afterID).OrderBy(id => id).Take(topN).ToArray();
             }
             catch (Exception ex)
             {
@@ -1890,7 +1889,7 @@ namespace RecordImporter
                 DtsRecord assetRec = mainProj.Records.GetRecord(assetID);
 
 
-                ChromeOsDevice device = GetDeviceDetailsFromGoogle(assetRec.GetFieldValueS(Asset.DtsFields.SerialNumber), out doNotTryAgain);
+                ChromeOsDevice device = GetDeviceDetailsFromGoogle(assetRec.GetFieldValueS(Asset.DtsFields.SerialNumber), out doNotTryAgain, out bool answered);
 
                 if (device != null)
                 {
@@ -1914,12 +1913,11 @@ namespace RecordImporter
                     //Assume VZ is wrong in those cases, because this is the way
                     assetRec.UpdateField(Asset.DtsFields.Last_Imported_Date, DateTime.Now);
                 }
-                else
+                else if (answered)
                 {
                     log += " does not exist in Google. Setting to Not seen recently.";
-                    // Only a device that Google did not return is flagged. If the lookup fails or
-                    // the token has expired, GetDeviceDetailsFromGoogle also returns null, and the
-                    // asset is then flagged in the same way.
+                    // Only a device that Google answered without is flagged. If the lookup fails or
+                    // the token has expired, the asset is left as it is.
                     assetRec.UpdateField(Asset.DtsFields.NeedsAttention_NotSeenRecently, 1);
                 }
             }

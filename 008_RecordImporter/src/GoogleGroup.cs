@@ -23,6 +23,7 @@ namespace RecordImporter
         private DirectoryService _gdirectorySvc;
         private MqCenCore.ImportRule _importRule;
         private string _groupName;
+        private HashSet<string> _visitedGroupIDs = new HashSet<string>();
 
         public GoogleGroup(string groupName, DirectoryService gdirectorySvc, ImportRule importRule)
         {
@@ -62,12 +63,12 @@ namespace RecordImporter
                             {
                                 // A nested group is expanded by building a new GoogleGroup from
                                 // its ID. GetID then searches by name with that ID, finds nothing
-                                // and falls back to using the ID itself. Nothing tracks visited
-                                // groups, so two groups that contain each other recurse without
-                                // end.
+                                // and falls back to using the ID itself. The groups already
+                                // visited are shared, so a group met again is not expanded again.
                                 _importRule.Logger.LogInformation("\nOne member is a group: " + user.Id + ", so we'll get the members inside...", MqEventLog.EventLogLevel.Minimal);
-                                GoogleGroup subGroup = new GoogleGroup(user.Id, _gdirectorySvc, _importRule);
-                                oneListOfUsers.AddRange(subGroup.GetAllMemberUsers());
+                                GoogleGroup subGroup = new GoogleGroup(user.Id, _gdirectorySvc, _importRule) { _visitedGroupIDs = _visitedGroupIDs };
+                                if (_visitedGroupIDs.Add(user.Id))
+                                    oneListOfUsers.AddRange(subGroup.GetAllMemberUsers());
                             }
                             else
                                 oneListOfUsers.Add(user.Email);
@@ -142,6 +143,7 @@ namespace RecordImporter
                 // it as the group key.
                 if (string.IsNullOrEmpty(groupID))
                     groupID = _groupName;
+                _visitedGroupIDs.Add(groupID);
 
                 MembersResource.ListRequest request = _gdirectorySvc.Members.List(groupID);
                 // Pages of 100 members; the count of pages fetched follows from this, e.g. 250

@@ -327,8 +327,8 @@ namespace RecordImporter
                 if (!string.IsNullOrWhiteSpace(forOrgUnit))
                 {
                     // A trailing slash is removed so that a path such as "/Sales/" is sent as
-                    // '/Sales'.
-                    forOrgUnit = forOrgUnit.TrimEnd('/');
+                    // '/Sales'; the root "/" stays '/'.
+                    forOrgUnit = forOrgUnit.TrimEnd('/').PadLeft(1, '/');
                     desiredQuery += " orgUnitPath=" + VNString.SurroundSingleQuote(forOrgUnit);
                 }
 
