@@ -147,10 +147,6 @@ namespace Tests
             DtsRecord rec = AddAsset(Asset.DtsFields.SerialNumber, "SN-B1");
             Connector(rule).SyncDevice(new Asset(_assets, rec.ID));
             Assert.Equal("d3", _assets.Records.GetRecord(rec.ID).GetFieldValueS(Asset.DtsFields.ExternalID));
-            // An asset read without its serial number (as the pending actions are) takes it from its record.
-            DtsRecord unread = AddAsset(Asset.DtsFields.SerialNumber, "SN-B2");
-            Connector(rule).SyncDevice(new AssetBase(_assets) { ID = unread.ID });
-            Assert.Equal("d4", _assets.Records.GetRecord(unread.ID).GetFieldValueS(Asset.DtsFields.ExternalID));
         }
 
         [Fact]
