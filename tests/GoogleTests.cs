@@ -447,6 +447,18 @@ namespace Tests
             Get("GSuite/Reset?integrationRecID=" + rule);
             new ImportRule(_session, rule).DtsRecord.UpdateField(ConfigurationItem.DtsFields.Configuration, "{\"refresh_token\":\"rt-revoked\"}");
             Assert.Contains("\"Result\":false", Get("GSuite/CountDevices/" + rule).Content.ReadAsStringAsync().Result);
+            Assert.Equal("", Token(rule));
+        }
+
+        [Fact]
+        public void AConsentUnderWay_OutlivesAnotherIntegrationsReset()
+        {
+            int rule = Rule(""), other = Rule("");
+            HttpResponseMessage step = Get("GSuite/SetupAuthentication/" + rule);
+            Assert.Contains("\"Result\":true", Get("GSuite/Reset?integrationRecID=" + other).Content.ReadAsStringAsync().Result);
+            for (int i = 0; i < 3; i++)
+                step = _client.GetAsync(step.Headers.Location).Result;
+            Assert.Equal("/connect/Success.html", step.Headers.Location?.ToString());
         }
 
         [Fact]

@@ -117,6 +117,7 @@ namespace Tests
             LogOn("portal");
             Assert.Contains("{\"ID\":2,\"Name\":\"Student\"", Text("VNChoices/GetValues?Proj=8&FID=8004"));
             Assert.Contains("\"tName\":\"Administrator\"", Text("VNChoices/GetValues_Simple?Proj=15&TBL=tblUserAccount_Category&DS=6"));
+            Assert.Equal("", Text("VNChoices/GetValues_Simple?Proj=15&TBL=tblWebViews&DS=6"));
             Assert.Equal("3", Text("VNChoices/GetChoiceID?ProjID=8&FieldID=8004&ChoiceName=Staff"));
             Assert.Equal("Teacher", Text("VNChoices/GetChoiceName?ProjID=8&FieldID=8004&ChoiceID=4"));
         }
@@ -174,8 +175,9 @@ namespace Tests
             Assert.Contains("\"Result\":false", Text("Query/GrantAccess?project=Assets&id=" + id, "{\"Group\":\"NoSuchGroup\"}"));
             Assert.Contains("\"Result\":true", Text("Query/Remove?project=Assets&id=" + id, "{\"ViewID\":1}"));
             Assert.DoesNotContain("Serials", Text("Query/GetAll?project=Assets&id=1"));
-            Assert.Contains("\"Result\":true", Text("Query/Delete?project=Assets&id=" + id));
-            Assert.Contains("\"Result\":true", Text("Query/Delete?project=Assets&id=" + (id + 1)));
+            Assert.Equal(HttpStatusCode.NotFound, Send("Query/Delete?project=Assets&id=" + id).StatusCode);
+            Assert.Contains("\"Result\":true", Text("Query/Delete?project=Assets&id=" + id, "{}"));
+            Assert.Contains("\"Result\":true", Text("Query/Delete?project=Assets&id=" + (id + 1), "{}"));
             Assert.Contains("\"Result\":false", Text("Query/Get?project=Assets&id=" + id));
             _session.Projects.GetUsersProject().Fields.GetField(UserAccount.DtsFields.Security_Type).ChoiceValues.RemoveChoice("Auditors");
         }
@@ -212,7 +214,7 @@ namespace Tests
             finally
             {
                 _def.ExecuteNonQuery("DELETE FROM tblDtsFieldRecordLists");
-                Text("Query/Delete?project=Assets&id=" + lost);
+                Text("Query/Delete?project=Assets&id=" + lost, "{}");
                 DropByIDList(query, asset);
             }
         }
@@ -307,6 +309,7 @@ namespace Tests
                 Assert.Contains("{\"id\":" + north + ",\"name\":\"North\"}", Text("InTouch/Locations"));
                 Assert.Equal("True", Text("InTouch/Update", "{\"chargeUpdates\":[{\"fineId\":" + fine + ",\"amountPaid\":4,\"reference\":\"R1\"}]}"));
                 Assert.Equal("True", Text("InTouch/Update", "{\"chargeUpdates\":[{\"fineId\":" + fine + ",\"amountPaid\":0}]}"));
+                Assert.Equal("False", Text("InTouch/Update", "{\"chargeUpdates\":[{\"fineId\":999999,\"amountPaid\":4}]}"));
                 Assert.Equal(6m, accounts.Records.GetRecord(fine, true).GetFieldValueC(MoneyTransaction.DtsFields.Balance));
                 Assert.Single(accounts.Records.GetIDs("[Related_Transaction] = " + fine));
             }
@@ -392,6 +395,7 @@ namespace Tests
             LogOn("portal");
             Assert.Contains("\"Result\":true", Text("ServiceCore/AddMultiple?project=Assets", "{\"CommonFieldVals\":[{\"FieldID\":15006,\"Value\":\"Laptop\"}],\"UniqueFields\":[15036],\"UniqueFieldVals\":\"A-" + tag + "\\nB-" + tag + "\"}"));
             Assert.Contains("\"FailedVals\":\"C-" + tag, Text("ServiceCore/AddMultiple?project=Assets", "{\"UniqueFields\":[15036],\"UniqueFieldVals\":\"C-" + tag + "\"}"));
+            Assert.Contains("NoSuchStatus is not a choice of Status.\",\"FailedVals\":\"D-" + tag, Text("ServiceCore/AddMultiple?project=Assets", "{\"CommonFieldVals\":[{\"FieldID\":15006,\"Value\":\"Laptop\"},{\"FieldID\":15040,\"Value\":\"NoSuchStatus\"}],\"UniqueFields\":[15036],\"UniqueFieldVals\":\"D-" + tag + "\"}"));
             int[] added = _assets.Records.GetIDs("[SerialNumber] LIKE '_-" + tag + "'");
             Assert.Equal(2, added.Length);
             string bundled = Text("ServiceCore/AddListToContainer", "{\"CheckOption\":3,\"Values\":[\"A-" + tag + "\",\"none-" + tag + "\"]}");
@@ -403,6 +407,14 @@ namespace Tests
             List<string> errors = new List<string>();
             _assets.Records.Delete(_assets.Records.GetIDs("[SerialNumber] LIKE '%" + tag + "%' OR [SerialNumber] LIKE 'Container %'").Concat(new[] { accepted }), ref errors);
             _assets.Fields.GetField(Asset.DtsFields.AssetTypeFull).ChoiceValues.RemoveChoice(laptop);
+        }
+
+        [Fact]
+        public void GSuite_SyncAllAnswersAGetAndAConsentErrorIsShownAsText()
+        {
+            LogOn("portal");
+            Assert.Contains("\"Result\":true", Text("GSuite/SyncAll"));
+            Assert.Equal("Error: access_denied, Tom &amp; Jerry,", Text("AuthCallback/IndexAsync?error=access_denied&error_description=Tom+%26+Jerry"));
         }
 
         [Fact]

@@ -257,8 +257,8 @@ namespace GSuiteAPI
 
                 if (store == null)
                 {
-                    // This store is used only to blank the database token. Constructing it also
-                    // empties the shared cache.
+                    // This store is used only to blank the database token and the integration's
+                    // cached entries.
                     store = new GSuiteDataStore(integrationRecID, "");
                 }
 

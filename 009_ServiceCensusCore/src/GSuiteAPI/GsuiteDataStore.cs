@@ -20,13 +20,18 @@ namespace GSuiteAPI
         private int _integrationRecID = 0;
 
         /// <summary>
-        /// Every new store replaces the process-wide credential list with an empty one, so creating
-        /// any store drops cached tokens of all integrations, not only this one.
+        /// The first store makes the process-wide credential list; the stores share it, each one
+        /// keeping its entries under keys that start with its integration ID. The list is used
+        /// under lock (typeof(SessionGsuite)).
         /// </summary>
         public GSuiteDataStore(int integrationRecID, string token)
         {
             MqEventLog.LogInformation("GSuiteDataStore.GSuiteDataStore being created.");
-            SessionGsuite.Credentials = new List<Item>();
+            lock (typeof(SessionGsuite))
+            {
+                if (SessionGsuite.Credentials == null)
+                    SessionGsuite.Credentials = new List<Item>();
+            }
             _integrationRecID = integrationRecID;
         }
 
@@ -43,8 +48,11 @@ namespace GSuiteAPI
             {
                 // Empties the shared cache for every integration. Only memory is cleared; the
                 // database copy stays, so the next GetAsync for a key without "oauth_" reloads it.
-                SessionGsuite.Credentials = null;
-                SessionGsuite.Credentials = new List<Item>();
+                lock (typeof(SessionGsuite))
+                {
+                    SessionGsuite.Credentials = null;
+                    SessionGsuite.Credentials = new List<Item>();
+                }
             });
         }
 
@@ -62,9 +70,17 @@ namespace GSuiteAPI
             await Task.Run(() =>
             {
                 // When no entry matches, item is null and Remove returns false without throwing,
-                // so deleting an unknown key is a no-op. The database copy is not touched.
-                Item item = SessionGsuite.Credentials.Where(y => y.Key == key).FirstOrDefault();
-                SessionGsuite.Credentials.Remove(item);
+                // so deleting an unknown key is a no-op. The database copy of a token is blanked
+                // too, so that GetAsync does not load it again.
+                lock (typeof(SessionGsuite))
+                {
+                    Item item = SessionGsuite.Credentials.Where(y => y.Key == _integrationRecID + ":" + key).FirstOrDefault();
+                    SessionGsuite.Credentials.Remove(item);
+                }
+                if (!key.Contains("oauth_"))
+                {
+                    SaveTokenToDB("");
+                }
             });
         }
 
@@ -87,7 +103,11 @@ namespace GSuiteAPI
                 }
                 // The lookup runs synchronously and the result is wrapped in an already completed
                 // task.
-                Item lukupItem = SessionGsuite.Credentials.Where(x => x.Key == key).FirstOrDefault();
+                Item lukupItem = null;
+                lock (typeof(SessionGsuite))
+                {
+                    lukupItem = SessionGsuite.Credentials.Where(x => x.Key == _integrationRecID + ":" + key).FirstOrDefault();
+                }
                 if (lukupItem != null)
                 {
                     MqEventLog.LogInformation("GSuiteDataStore.GetAsync, value found for key: " + key);
@@ -145,7 +165,7 @@ namespace GSuiteAPI
                     // The cache is updated before the database. SaveTokenToDB logs its own errors
                     // and its result is ignored here, so a failed save still leaves the cache
                     // updated.
-                    AddTokenToCache(token, key);
+                    AddTokenToCache(token, _integrationRecID + ":" + key);
                     if (!key.Contains("oauth_"))
                     {
                         SaveTokenToDB(token);
@@ -168,13 +188,16 @@ namespace GSuiteAPI
             MqEventLog.LogInformation("Adding the token to the cache with key: " + key);
             // Keys stay unique because an entry is added only when none matches. SingleOrDefault
             // throws InvalidOperationException if two entries ever share a key.
-            Item item = SessionGsuite.Credentials.SingleOrDefault(x => x.Key == key);
-            if (item == null)
+            lock (typeof(SessionGsuite))
             {
-                SessionGsuite.Credentials.Add(new Item { Key = key, Value = token });
-                return;
+                Item item = SessionGsuite.Credentials.SingleOrDefault(x => x.Key == key);
+                if (item == null)
+                {
+                    SessionGsuite.Credentials.Add(new Item { Key = key, Value = token });
+                    return;
+                }
+                item.Value = token;
             }
-            item.Value = token;
         }
 
         /// <summary>
@@ -182,12 +205,13 @@ namespace GSuiteAPI
         /// </summary>
         public void ClearToken()
         {
-            // Clears the in-memory tokens of all integrations, but blanks the stored token only
-            // for this integration.
+            // Clears this integration's in-memory entries and blanks its stored token.
             MqEventLog.LogInformation("GSuiteDataStore.ClearToken for integration:" + _integrationRecID, MqEventLog.EventLogLevel.Minimal);
             //Session cache
-            SessionGsuite.Credentials = null;
-            SessionGsuite.Credentials = new List<Item>();
+            lock (typeof(SessionGsuite))
+            {
+                SessionGsuite.Credentials.RemoveAll(x => x.Key.StartsWith(_integrationRecID + ":"));
+            }
             //DB
             SaveTokenToDB("");
         }

@@ -342,7 +342,7 @@ namespace ServiceCensusCore.Controllers
         public async Task<ActionResult> SyncAll()
         {
             StandardResponse response = await Sync(0, null, MqCenCore.ImportRule.ImportEntityType.Devices, MqCenCore.ImportRule.ImportEntityType.Users);
-            return Json(response);
+            return Json(response, JsonRequestBehavior.AllowGet);
         }
 
         private async Task<ServiceCensusCore.RequestResponseEntities.StandardResponse> Sync(int onlyIntegrationRecID, int[] fieldsToSync, params MqCenCore.ImportRule.ImportEntityType[] syncEntities)
@@ -678,7 +678,7 @@ namespace ServiceCensusCore.Controllers
             {
                 string error = errorResponse.Error + ", " + errorResponse.ErrorDescription + "," + errorResponse.ErrorUri;
                 MqUtilsNET.MqEventLog.LogError(error);
-                return Content("Error: " + error);
+                return Content("Error: " + HttpUtility.HtmlEncode(error));
             }
             catch (Exception e)
             {

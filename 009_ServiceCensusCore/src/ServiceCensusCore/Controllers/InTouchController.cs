@@ -197,6 +197,10 @@ namespace ServiceCensusCore.Controllers
                             }
                         }
                     }
+                    else
+                    {
+                        response = false;
+                    }
 
                 }
             }

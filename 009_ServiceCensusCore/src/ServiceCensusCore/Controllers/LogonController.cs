@@ -157,6 +157,7 @@ namespace ServiceCensusCore.Controllers
             catch (Exception Ex)
             {
                 MqEventLog.LogError(Ex);
+                throw;
             }
 
             return response;

@@ -69,6 +69,7 @@ namespace ServiceCensusCore.Controllers
             return VNString.JSON_Serialize(resp);
         }
 
+        [HttpPost]
         public string Delete(string project, string id, QueryDetails request)
         {
             OperationResult<string> resp = new OperationResult<string>();

@@ -297,7 +297,7 @@ namespace ServiceCensusCore.Controllers
                     MqEventLog.LogInformation("Call create asset with " + fieldValues.ToStringIDs(false), MqEventLog.EventLogLevel.logEventLogLevelHigh);//Dont print JSON in log. There are no encoded values here
                     string errorMsg;
                     int newAssetID = CreateAsset(fieldValues, assetsProject, out errorMsg);
-                    if (errorMsg != "")//If this is the case, it will be due to a missing parameter
+                    if (errorMsg != "")//If this is the case, a parameter is missing or the asset was not created
                     {
                         rst.Result = false;
                         var failedItem = new AddAssetsResponse.AddAssetResult();
@@ -342,6 +342,7 @@ namespace ServiceCensusCore.Controllers
                     UpdatableDtsRecord.UpdateResults updateResults;
                     var assetCreator = new AssetCreator(assetsProject);
                     newID = assetCreator.Create(iAssetType, fieldValues, out updateResults);
+                    errorMsg = updateResults.Message;
                 }
                 else
                 {

@@ -123,6 +123,7 @@ namespace ServiceCensusCore.Controllers
 						viewSession.Logon.Token = SecurityToken.Get(Request);
 						result = virtualDir.GetNextAvailable(viewSession, null);
 					}
+					mqCensusSessionCore.CloseSession();
 				}
 			}
 			catch (Exception ex)

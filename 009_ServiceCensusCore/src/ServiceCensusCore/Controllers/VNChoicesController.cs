@@ -194,7 +194,12 @@ namespace ServiceCensusCore.Controllers
 				string sTable = "";
 				sTable = MqCenUtils.IfNull(request.QueryString.Get("TBL"));
 				VNDataStore.DataStoreType dsType = (VNDataStore.DataStoreType)MqCenUtils.IfNullL(request.QueryString.Get("DS"));
-				if (sTable != "")
+				// Only a choice table defined in tblDtsFieldValueTables (as a field's choice table is) is read.
+				SQLStatementBuilder st = new SQLStatementBuilder();
+				st.SelectAll(ChoiceTable.TBL_DTS_FIELD_VALUE_TABLES);
+				st.AddEqualCondition(ChoiceTable.FLD_SRC_TBL_NAME, sTable);
+				st.AddEqualCondition(ChoiceTable.FLD_DS_TYPE, (int)dsType);
+				if (sTable != "" && (proj.VNDataStores.Get(VNDataStore.DataStoreType.cenDef).GetRow(st) != null || proj.VNDataStores.Get(VNDataStore.DataStoreType.cenUsers).GetRow(st) != null))
 				{
 					result = new ChoiceTable(sTable, dsType, proj.VNDataStores);
 				}

@@ -75,22 +75,25 @@ namespace ServiceCensusCore.Controllers
 				int viewId = this.GetViewID();
 				var typeId = this.GetTypeID();
 				ViewDisplayPic viewDisplayPic;
-				if (_defaultViewIcons.Exists((ViewDisplayPic x) => x.ViewID == viewId) && typeId == 0)
+				lock (_defaultViewIcons)
 				{
-					viewDisplayPic = _defaultViewIcons.Find((ViewDisplayPic x) => x.ViewID == viewId);
-				}
-				else
-				{
-					MqEventLog.LogInformation("Getting view icon for " + viewId + " from DB", MqEventLog.EventLogLevel.Detail_02, "GetStaticImage");
-					var proj = WebSessionProxy.Get(Request).Projects.Get(project);
-					proj.Open();
-                    DisplayPic displayPic = new DisplayPic(proj, 0, viewId, typeId, _defaultViewIcons);
-					viewDisplayPic = displayPic.AltPath();
-					if (viewDisplayPic.Path == "")
+					if (_defaultViewIcons.Exists((ViewDisplayPic x) => x.ViewID == viewId) && typeId == 0)
 					{
-						viewDisplayPic = displayPic.DefaultPath();
+						viewDisplayPic = _defaultViewIcons.Find((ViewDisplayPic x) => x.ViewID == viewId);
 					}
-					WebSessionProxy.OnEndRequest(Request);
+					else
+					{
+						MqEventLog.LogInformation("Getting view icon for " + viewId + " from DB", MqEventLog.EventLogLevel.Detail_02, "GetStaticImage");
+						var proj = WebSessionProxy.Get(Request).Projects.Get(project);
+						proj.Open();
+						DisplayPic displayPic = new DisplayPic(proj, 0, viewId, typeId, _defaultViewIcons);
+						viewDisplayPic = displayPic.AltPath();
+						if (viewDisplayPic.Path == "")
+						{
+							viewDisplayPic = displayPic.DefaultPath();
+						}
+						WebSessionProxy.OnEndRequest(Request);
+					}
 				}
 				result = GetIconAction(viewDisplayPic);
 			}
@@ -115,13 +118,16 @@ namespace ServiceCensusCore.Controllers
 					ViewIconCache viewIconCache = new ViewIconCache(_defaultViewIcons, _uploadedIcons);
 					viewIconCache.PreloadAllIcons();
 				}
-				if (_uploadedIcons.Exists((ViewDisplayPic x) => x.ProjectID == project && x.RecordID == id))
+				lock (_uploadedIcons)
 				{
-					viewDisplayPic = _uploadedIcons.Find((ViewDisplayPic x) => x.ProjectID == project && x.RecordID == id);
-				}
-				else
-				{
-					viewDisplayPic = GetDisplayPic(project, id);
+					if (_uploadedIcons.Exists((ViewDisplayPic x) => x.ProjectID == project && x.RecordID == id))
+					{
+						viewDisplayPic = _uploadedIcons.Find((ViewDisplayPic x) => x.ProjectID == project && x.RecordID == id);
+					}
+					else
+					{
+						viewDisplayPic = GetDisplayPic(project, id);
+					}
 				}
 				result = GetIconAction(viewDisplayPic);
 			}
@@ -160,7 +166,11 @@ namespace ServiceCensusCore.Controllers
 			var viewId = GetViewID();
 			var typeId = GetTypeID();
 			DisplayPic displayPic = new DisplayPic(proj,id,viewId,typeId,_defaultViewIcons);
-			var viewDisplayPic = displayPic.Get();
+			ViewDisplayPic viewDisplayPic;
+			lock (_defaultViewIcons)
+			{
+				viewDisplayPic = displayPic.Get();
+			}
 			WebSessionProxy.OnEndRequest(Request);
 			return viewDisplayPic;
 		}
@@ -176,20 +186,23 @@ namespace ServiceCensusCore.Controllers
 					ViewIconCache viewIconCache = new ViewIconCache(_defaultViewIcons, _uploadedIcons);
 					viewIconCache.PreloadAllIcons();
 				}
-				if (_uploadedIcons.Count > 0)
+				lock (_uploadedIcons)
 				{
-					var list = _uploadedIcons.FindAll((ViewDisplayPic x) => x.ProjectID == project);
-					if (list != null)
+					if (_uploadedIcons.Count > 0)
 					{
-						List<int> list2 = new List<int>();
-						foreach (ViewDisplayPic icon in list)
+						var list = _uploadedIcons.FindAll((ViewDisplayPic x) => x.ProjectID == project);
+						if (list != null)
 						{
-							if (!list2.Exists((int x) => x == icon.RecordID))
+							List<int> list2 = new List<int>();
+							foreach (ViewDisplayPic icon in list)
 							{
-								list2.Add(icon.RecordID);
+								if (!list2.Exists((int x) => x == icon.RecordID))
+								{
+									list2.Add(icon.RecordID);
+								}
 							}
+							result = string.Join(";", list2);
 						}
-						result = string.Join(";", list2);
 					}
 				}
 			}
