@@ -448,6 +448,7 @@ namespace Tests
             new ImportRule(_session, rule).DtsRecord.UpdateField(ConfigurationItem.DtsFields.Configuration, "{\"refresh_token\":\"rt-revoked\"}");
             Assert.Contains("\"Result\":false", Get("GSuite/CountDevices/" + rule).Content.ReadAsStringAsync().Result);
             Assert.Equal("", Token(rule));
+            Assert.Equal("/connect/GSuite/NotEnabled.htm", Get("GSuite/SyncDevices/" + rule).Headers.Location.ToString());
         }
 
         [Fact]

@@ -400,6 +400,7 @@ namespace ServiceCensusCore.Controllers
             catch (Exception ex)
             {
                 MqUtilsNET.MqEventLog.LogError(ex);
+                ret = new ServiceCensusCore.RequestResponseEntities.StandardResponse() { Result = false, Redirect = "/connect/GSuite/NotEnabled.htm", Message = "Problems synchronizing. See event log for more information." };
             }
 
             return ret;
