@@ -114,7 +114,7 @@ namespace Tests
             RecordImporterTests.AddMappings(_session, rule, "CompanyName=" + UserAccount.DtsFields.Supervisor.ID);
             try
             {
-                Assert.False(new AzureImporter(_session).SyncAll());
+                Assert.True(new AzureImporter(_session).SyncAll());
 
                 UserAccount ann = _session.UserAccounts.FirstWithExternalID("e-001");
                 Assert.Equal("Ray", ann.DtsRecUser.GetFieldValueS(UserAccount.DtsFields.Last_Name));
@@ -246,7 +246,7 @@ namespace Tests
             int rule = AddAzureRule(_session, "Users;Computers", "wrong-secret", "Staff=Users");
             try
             {
-                Assert.False(new AzureImporter(_session).SyncAll());
+                Assert.True(new AzureImporter(_session).SyncAll());
 
                 Assert.Null(_session.UserAccounts.FirstWithExternalID("e-001"));
                 Assert.Empty(_session.Projects.Get(VNProject.ProjTemplate.Asset).Records.GetIDs("IntegrationSource = " + rule));

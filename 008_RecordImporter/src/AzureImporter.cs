@@ -226,7 +226,7 @@ namespace RecordImporter
         }
 
         /// <summary>
-        /// This always returns false, whatever the outcome.
+        /// Returns true once the due rules have run, false when the run fails.
         /// </summary>
         public bool SyncAll()
         {
@@ -258,7 +258,7 @@ namespace RecordImporter
                     else
                         MqEventLog.LogWarning("SyncAll: there are no import rules to execute", MqEventLog.EventLogLevel.Debug);
                 }
-
+                ok = true;
             }
             catch (Exception ex)
             {

@@ -100,7 +100,7 @@ namespace ServiceCensusCore.Controllers
         if (s.OpenTrustedSession(li.User, li.CenSessionFile, "TRUSTED_SESSION_PASSWORD"))
         {
           AzureImporter importer = new AzureImporter(s);
-          if (importer.SyncAll())
+          if (!importer.SyncAll())
           {
             response.Result = false;
             response.Message = "error on SyncAll";
