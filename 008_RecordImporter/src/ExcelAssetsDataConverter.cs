@@ -35,15 +35,13 @@ namespace RecordImporter
         /// </summary>
         public override bool AfterPageImport(object param1, ref List<DataRow> param2)
         {
-            MqCenCore.MappedField typeField = ImpRuleDefinition.MappedFields.FirstOrDefault(f => f.FieldID == Asset.DtsFields.AssetType.ID);
-            if (typeField != null)
+            foreach (DeclaredDtsField assetMPField in new[] { Asset.DtsFields.AssetType, Asset.DtsFields.Name })
             {
-                typeField.Disabled = false;
-            }
-            MqCenCore.MappedField nameField = ImpRuleDefinition.MappedFields.FirstOrDefault(f => f.FieldID == Asset.DtsFields.Name.ID);
-            if (nameField != null)
-            {
-                nameField.Disabled = false;
+                MqCenCore.MappedField field = ImpRuleDefinition.MappedFields.FirstOrDefault(f => f.FieldID == assetMPField.ID);
+                if (field != null)
+                {
+                    field.Disabled = false;
+                }
             }
             return false;
         }

@@ -164,7 +164,7 @@ namespace RecordImporter
                 {
                     // Nested properties are flattened into dotted column names such as
                     // "Address.City", matching the names CreateDataTableStructure created.
-                    if (propInfo.PropertyType != typeof(string) && !propInfo.PropertyType.IsValueType && propInfo.PropertyType != propInfo.DeclaringType && ConvertPropertiesInLowerLevels)
+                    if (IsFlattened(propInfo))
                     {
                         PropertyInfo[] newProps = propInfo.PropertyType.GetProperties();
                         if (newProps != null)
@@ -301,10 +301,7 @@ namespace RecordImporter
                     MqEventLog.LogInformation("Processing property: " + propInfo.Name + ", Type: " + propInfo.PropertyType.ToString(),
                         MqEventLog.EventLogLevel.Detailed, "CreateDataTableStructure");
 
-                    // Strings, values such as dates and a property of its own class's type are
-                    // treated as leaves; otherwise Length and Chars would become columns, and a
-                    // date or a self-referencing class would nest without end.
-                    if (propInfo.PropertyType != typeof(string) && !propInfo.PropertyType.IsValueType && propInfo.PropertyType != propInfo.DeclaringType && ConvertPropertiesInLowerLevels)
+                    if (IsFlattened(propInfo))
                     {
                         PropertyInfo[] newProps = propInfo.PropertyType.GetProperties();
                         // A type with no public properties gets no column at all when flattening
@@ -363,6 +360,17 @@ namespace RecordImporter
 #pragma warning restore CS8601 // Possible null reference assignment.
 
             return false;
+        }
+
+        /// <summary>
+        /// Whether a property's own properties become columns, with lower-level conversion on.
+        /// Strings, values such as dates and a property of its own class's type are treated as
+        /// leaves; otherwise Length and Chars would become columns, and a date or a
+        /// self-referencing class would nest without end.
+        /// </summary>
+        private bool IsFlattened(PropertyInfo propInfo)
+        {
+            return propInfo.PropertyType != typeof(string) && !propInfo.PropertyType.IsValueType && propInfo.PropertyType != propInfo.DeclaringType && ConvertPropertiesInLowerLevels;
         }
 
         /// <summary>
