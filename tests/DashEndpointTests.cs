@@ -19,7 +19,7 @@ namespace Tests
     /// </summary>
     public sealed class DashEndpointHost : WebAppHost
     {
-        public DashEndpointHost() : base("006_DashEndpoint", "src")
+        public DashEndpointHost() : base("DashEndpoint")
         {
         }
     }
