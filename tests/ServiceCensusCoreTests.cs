@@ -20,7 +20,7 @@ namespace Tests
     /// </summary>
     public sealed class ServiceCensusCoreHost : WebAppHost
     {
-        public ServiceCensusCoreHost() : base("009_ServiceCensusCore", "src", "ServiceCensusCore")
+        public ServiceCensusCoreHost() : base("ServiceCensusCore")
         {
         }
     }
