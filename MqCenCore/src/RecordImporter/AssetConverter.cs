@@ -542,7 +542,7 @@ namespace RecordImporter
             return MqCenCore.Asset.DtsFields.ExternalID.ID;
         }
 
-        public virtual bool AfterPageImport(object param1, ref U param2)
+        public virtual bool AfterPageImport(object source, ref U page)
         {
             return true;
         }
@@ -561,7 +561,7 @@ namespace RecordImporter
             return targetEntity.SerialNumber;
         }
 
-        public virtual bool GetPageToImport(object param1, ref U param2, ref IList<S> nextPageToImport)
+        public virtual bool GetPageToImport(object source, ref U page, ref IList<S> nextPageToImport)
         {
             throw new NotImplementedException();
         }

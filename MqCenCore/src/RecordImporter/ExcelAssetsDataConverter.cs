@@ -33,7 +33,7 @@ namespace RecordImporter
         /// Allocated_To_Person is not re-enabled here. A mapping that is absent from the rule is
         /// skipped.
         /// </summary>
-        public override bool AfterPageImport(object param1, ref List<DataRow> param2)
+        public override bool AfterPageImport(object source, ref List<DataRow> page)
         {
             foreach (DeclaredDtsField assetMPField in new[] { Asset.DtsFields.AssetType, Asset.DtsFields.Name })
             {
@@ -138,12 +138,12 @@ namespace RecordImporter
         /// <summary>
         /// The whole page passed in is imported as-is. False only when it is null.
         /// </summary>
-        public override bool GetPageToImport(object param1, ref List<DataRow> param2, ref IList<DataRow> nextPageToImport)
+        public override bool GetPageToImport(object source, ref List<DataRow> page, ref IList<DataRow> nextPageToImport)
         {
             bool bResult = false;
             try
             {
-                nextPageToImport = param2;
+                nextPageToImport = page;
                 if (nextPageToImport != null)
                 {
                     bResult = true;

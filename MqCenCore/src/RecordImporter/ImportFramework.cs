@@ -21,8 +21,8 @@ namespace RecordImporter
         string GetCommonID(S sourceEntity);
         string GetCommonID(T targetEntity);
         int GetExternalIDField();
-        bool AfterPageImport(object param1, ref U param2);
-        bool GetPageToImport(object param1, ref U param2, ref IList<S> nextPageToImport);
+        bool AfterPageImport(object source, ref U page);
+        bool GetPageToImport(object source, ref U page, ref IList<S> nextPageToImport);
     }
 
     /// <summary>

@@ -417,7 +417,7 @@ estimatedTotal = this._importToProject.Records.GetCount(countSB);
             return retVal;
         }
 
-        public bool AfterPageImport(object param1, ref U param2, FieldValueCollection fieldsToSaveInConfigItem)
+        public bool AfterPageImport(object source, ref U page, FieldValueCollection fieldsToSaveInConfigItem)
         {
             bool retVal = false;
             try
@@ -427,7 +427,7 @@ estimatedTotal = this._importToProject.Records.GetCount(countSB);
 
                 // The converter's false answer means the import is finished. The whole import
                 // continues only if both the converter and the limit check agree.
-                bool status = Converter.AfterPageImport(param1, ref param2);
+                bool status = Converter.AfterPageImport(source, ref page);
 
                 if (AfterPageImport_Common(fieldsToSaveInConfigItem, !status))
                 {
@@ -448,11 +448,11 @@ estimatedTotal = this._importToProject.Records.GetCount(countSB);
             return retVal;
         }
 
-        public void Import(object param1, ref U param2, IExternalEntityConverter<S, T, U> converter, FieldValueCollection fieldsToSaveInConfigItem)
+        public void Import(object source, ref U page, IExternalEntityConverter<S, T, U> converter, FieldValueCollection fieldsToSaveInConfigItem)
         {
             try
             {
-                if (param1 != null && param2 != null)
+                if (source != null && page != null)
                 {
                     if (BeforeStartImport(converter))
                     {
@@ -464,7 +464,7 @@ estimatedTotal = this._importToProject.Records.GetCount(countSB);
                         // Both conditions are checked on every pass. GetPageToImport runs first,
                         // so it is called once more even after isMoreToProcess turns false, and
                         // its result is then discarded.
-                        while (Converter.GetPageToImport(param1, ref param2, ref nextPageToImport) && isMoreToProcess)
+                        while (Converter.GetPageToImport(source, ref page, ref nextPageToImport) && isMoreToProcess)
                         {
                             _profiler.Stop();
                             // Last() throws on an empty page. The outer catch then ends the import
@@ -474,7 +474,7 @@ estimatedTotal = this._importToProject.Records.GetCount(countSB);
                                 ImportPage(nextPageToImport);
                             }
                             _profiler.Start("AfterPageImport");
-                            if (AfterPageImport(param1, ref param2, null))
+                            if (AfterPageImport(source, ref page, null))
                             {
                                 isMoreToProcess = true;
                             }

@@ -149,7 +149,7 @@ namespace RecordImporter
         /// Returning false tells ImportProcess the import is finished, so devices are always
         /// imported as a single page.
         /// </summary>
-        public override bool AfterPageImport(object param1, ref JAMFDevices param2)
+        public override bool AfterPageImport(object source, ref JAMFDevices page)
         {
             return false;
         }
@@ -164,15 +164,15 @@ namespace RecordImporter
         /// stops only because AfterPageImport returns false. A null list gives an empty page and
         /// still returns true.
         /// </summary>
-        public override bool GetPageToImport(object param1, ref JAMFDevices param2, ref IList<JAMFDevice> nextPageToImport)
+        public override bool GetPageToImport(object source, ref JAMFDevices page, ref IList<JAMFDevice> nextPageToImport)
         {
             bool retVal = false;
             try
             {
                 nextPageToImport = new List<JAMFDevice>();       
-                if (param2 != null)
+                if (page != null)
                 {
-                    foreach (JAMFDevice jamfDevice in param2.List)
+                    foreach (JAMFDevice jamfDevice in page.List)
                     {
                         nextPageToImport.Add(jamfDevice);
                     }

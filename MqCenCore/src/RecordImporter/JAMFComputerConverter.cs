@@ -204,7 +204,7 @@ namespace RecordImporter
         /// Stops the run once the total processed reaches PageSize. For example, with PageSize 100,
         /// the run ends after the record that brings the total to 100.
         /// </summary>
-        public override bool AfterPageImport(object param1, ref JAMFComputers param2)
+        public override bool AfterPageImport(object source, ref JAMFComputers page)
         {
             bool continueTheRun = true;
             MqEventLog.LogInformation("processed:" + processed+" pageSize"+ PageSize);
@@ -227,7 +227,7 @@ namespace RecordImporter
         /**
          * the import Process needs to have control of how many records are retrieved on each page
          */
-        public override bool GetPageToImport(object param1, ref JAMFComputers param2, ref IList<JAMFComputer> nextPageToImport)
+        public override bool GetPageToImport(object source, ref JAMFComputers page, ref IList<JAMFComputer> nextPageToImport)
         {
             bool returnValue = false;
             try
@@ -235,9 +235,9 @@ namespace RecordImporter
                 // A fresh list is always created, so a null or empty source gives an empty page
                 // rather than null, and the method returns true unless copying throws.
                 nextPageToImport = new List<JAMFComputer>();
-                if (param2 != null)
+                if (page != null)
                 {
-                    foreach (JAMFComputer computer in param2.List)
+                    foreach (JAMFComputer computer in page.List)
                     {
                         nextPageToImport.Add(computer);
                     }
@@ -293,10 +293,10 @@ namespace RecordImporter
             {
                 if (!string.IsNullOrEmpty(computers))
                 {
-                    RootComputerList pupils = JsonConvert.DeserializeObject<RootComputerList>(computers);
-                    if (pupils.computers != null)
+                    RootComputerList computerList = JsonConvert.DeserializeObject<RootComputerList>(computers);
+                    if (computerList.computers != null)
                     {
-                        List = Clone(pupils.computers);
+                        List = Clone(computerList.computers);
                     }
                 }
             }

@@ -31,8 +31,8 @@ namespace RecordImporter
                 // An empty or null response leaves both lists null and does not throw.
                 if (!String.IsNullOrEmpty(devices))
                 {
-                    RootDevicesList pupils = JsonConvert.DeserializeObject<RootDevicesList>(devices);
-                    ListO = pupils.mobile_devices;
+                    RootDevicesList devicesList = JsonConvert.DeserializeObject<RootDevicesList>(devices);
+                    ListO = devicesList.mobile_devices;
                     if (ListO != null)
                     {
                         List = clone(ListO);

@@ -211,7 +211,7 @@ namespace RecordImporter
         {
            
             int start = 0;
-            JAMFComputers pupils = null;
+            JAMFComputers computers = null;
             try
             {
 
@@ -223,7 +223,7 @@ namespace RecordImporter
                     result = RequestFromJAMF(Endpoint.Computers, start);
                     if (!String.IsNullOrEmpty(result))
                     {
-                        pupils = new JAMFComputers(result);
+                        computers = new JAMFComputers(result);
                     }
                 }
                 
@@ -233,7 +233,7 @@ namespace RecordImporter
                 MqEventLog.LogError(ex, MqEventLog.EventLogLevel.MqDevError); 
             }
 
-            return pupils;
+            return computers;
         }
         private DateTime GetToken()
         {
@@ -340,18 +340,18 @@ namespace RecordImporter
             string result= string.Empty;
             try
             {
-                VNAttachmentCollection py = new VNAttachmentCollection(importRule.Session.Projects.Get(VNProject.ProjTemplate.ImportSource));
+                VNAttachmentCollection attachments = new VNAttachmentCollection(importRule.Session.Projects.Get(VNProject.ProjTemplate.ImportSource));
                 ExcelImporter excelImporter = new ExcelImporter(importRule.Session);
                 VNAttachmentCollection files = excelImporter.GetFolderFiles(importRule.Session.Projects.Get(VNProject.ProjTemplate.ImportSource), importRule);
                 if (files!=null)
                 {
-                    py.Append(files);
+                    attachments.Append(files);
                 }
-                MqEventLog.LogInformation("Files Found:" + py.Items.Count);
+                MqEventLog.LogInformation("Files Found:" + attachments.Items.Count);
                
-                if (py.Items.Count > 0)
+                if (attachments.Items.Count > 0)
                 {
-                VNAttachment file = py.Items[0];
+                VNAttachment file = attachments.Items[0];
                     if (file.Source == AttachmentSource.VNProject && file !=null)
                     {
                     result =System.IO.File.ReadAllText(file.Path(_rule.ID.ToString()));

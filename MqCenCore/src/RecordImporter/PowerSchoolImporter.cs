@@ -127,10 +127,10 @@ namespace RecordImporter
 
                                             await AddExtensionData(dataTable, UserAccount.CategoryEnum.Student);
 
-                                            PowerSchoolDataConverter landshark = new PowerSchoolDataConverter();
+                                            PowerSchoolDataConverter dataConverter = new PowerSchoolDataConverter();
                                             // Null location: this test does not create or look up
                                             // school locations.
-                                            landshark.ConvertAll(dataTable, _session, _importRule.ImpRuleDefinition, null);
+                                            dataConverter.ConvertAll(dataTable, _session, _importRule.ImpRuleDefinition, null);
 
                                             LogTestDetails(dataTable, _importRule.ImpRuleDefinition.MappedFields, _session.Projects.Get(VNProject.ProjTemplate.RecordProfile));
                                             dataTable = null;
@@ -627,8 +627,8 @@ namespace RecordImporter
                                 // the EXT. columns those steps map.
                                 await AddExtensionData(dataTable, UserAccount.CategoryEnum.Student);
 
-                                PowerSchoolDataConverter landshark = new PowerSchoolDataConverter();
-                                landshark.ConvertAll(dataTable, _session, _importRule.ImpRuleDefinition, schoolLocation);
+                                PowerSchoolDataConverter dataConverter = new PowerSchoolDataConverter();
+                                dataConverter.ConvertAll(dataTable, _session, _importRule.ImpRuleDefinition, schoolLocation);
 
                                 _importRule.Import(dataTable, new string[] { UserGroup.BuiltinGroups.Students.Name });
                                 studentCount = studentCount + students.Count;
@@ -724,8 +724,8 @@ namespace RecordImporter
 
                                 _importRule.ImpRuleDefinition.AddDefaultValue(UserAccount.DtsFields.Category, ((int)UserAccount.CategoryEnum.Staff).ToString());
 
-                                PowerSchoolDataConverter landshark = new PowerSchoolDataConverter();
-                                landshark.ConvertAll(dataTable, _session, _importRule.ImpRuleDefinition, null);
+                                PowerSchoolDataConverter dataConverter = new PowerSchoolDataConverter();
+                                dataConverter.ConvertAll(dataTable, _session, _importRule.ImpRuleDefinition, null);
 
                                 _importRule.Import(dataTable, new string[] { UserGroup.BuiltinGroups.Teachers.Name });
                                 staffCount = staffCount + staffs.Count;
