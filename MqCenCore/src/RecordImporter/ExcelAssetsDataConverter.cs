@@ -273,7 +273,7 @@ namespace RecordImporter
                     }
                     // Zero or -5555 here means no usable type was resolved. The failure is only
                     // logged, and the asset is not rejected at this point.
-                    if (targetObject.AssetType == 0 || targetObject.AssetType == -5555)
+                    if (targetObject.AssetType == 0 || targetObject.AssetType == ChoiceTable.ID_NotFound)
                     {
                         string message = " => Failed to add asset [" + targetObject.AdditionalData.GetValueS(Asset.DtsFields.Name) + "] with external ID: " + targetObject.AdditionalData.GetValueS(GetExternalIDField()) + " because there was no valid Asset Type specified: " + destTypeID;
                         ImpRuleDefinition.Logger.LogInformation(message, MqEventLog.EventLogLevel.Detailed);

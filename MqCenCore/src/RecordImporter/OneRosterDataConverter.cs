@@ -36,7 +36,7 @@ namespace RecordImporter
                                 MqEventLog.LogInformation("Before convert, loc value = " + MqCenUtils.IfNull(row[mappedLocField.ExternalFieldName]), MqEventLog.EventLogLevel.Informational1);
 
                                 // change the mapped location field in row from whatever it was to school name for import resolution
-                                string convertedLoc = schoolLocation.ResolveFullName(3);
+                                string convertedLoc = schoolLocation.ResolveFullName((int)VNLocation.LevelEnum.City);
                                 row[mappedLocField.ExternalFieldName] = convertedLoc;
 
                                 MqEventLog.LogInformation("After convert, loc value = " + MqCenUtils.IfNull(row[mappedLocField.ExternalFieldName]), MqEventLog.EventLogLevel.Informational1);

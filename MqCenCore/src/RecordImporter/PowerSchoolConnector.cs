@@ -157,7 +157,7 @@ namespace RecordImporter
                                 MqEventLog.LogInformation("PowerSchoolConnector.ImportUsers authToken received=" + !string.IsNullOrEmpty(authToken));
                                 if (string.IsNullOrEmpty(authToken))
                                 {
-                                    r.SetLastRunData(2);
+                                    r.SetLastRunData(ImportRule.ImportStatus.Failed);
                                     continue;
                                 }
                                 // Users without an email are skipped during import; the count and
@@ -174,7 +174,7 @@ namespace RecordImporter
                                     // Last-run data is recorded only when the import finishes
                                     // within the timeout, so a timed-out rule stays due and is
                                     // picked up again on the next call.
-                                    r.SetLastRunData(1);
+                                    r.SetLastRunData(ImportRule.ImportStatus.Success);
                                 }
                                 else
                                 {

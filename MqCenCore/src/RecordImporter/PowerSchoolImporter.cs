@@ -643,7 +643,7 @@ namespace RecordImporter
                     }
                 }
 
-                importRule.SetLastRunData(1);
+                importRule.SetLastRunData(ImportRule.ImportStatus.Success);
                 _totalStudents = _totalStudents + studentCount;
                 MqEventLog.LogInformation("PowerSchoolImporter.ImportStudents found " + studentCount + " students at " + school.name, MqEventLog.EventLogLevel.InfoSublevel2);
             }
@@ -740,7 +740,7 @@ namespace RecordImporter
                     }
                 }
 
-                importRule.SetLastRunData(1);
+                importRule.SetLastRunData(ImportRule.ImportStatus.Success);
                 _totalStaff = _totalStaff + staffCount;
                 MqEventLog.LogInformation("PowerSchoolImporter.ImportStaff found " + staffCount + " staff at " + schoolName, MqEventLog.EventLogLevel.InfoSublevel2);
             }

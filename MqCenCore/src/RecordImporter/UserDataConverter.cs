@@ -166,7 +166,7 @@ namespace RecordImporter
                                     // lookup.
                                     if (id != 0)
                                     {
-                                        if (id != -5555)
+                                        if (id != ChoiceTable.ID_NotFound)
                                             choiceValue = foundValues;
                                     }
                                     // A value left unchanged is cached too, so the next row with
