@@ -166,9 +166,9 @@ namespace RecordImporter
                     int deviceTypeID = 0;
                     // Source fields are added only on creation, so updates never set them from
                     // here.
-                    assetToImport.AdditionalData.Add(MqCenCore.Asset.DtsFields.Source_Type, (object)this.ImpRuleDefinition.ImportSource);
-                    assetToImport.AdditionalData.Add(MqCenCore.Asset.DtsFields.Source_Name, (object)this.ImpRuleDefinition.Name);
-                    assetToImport.AdditionalData.Add(MqCenCore.Asset.DtsFields.IntegrationSource, (object)this.ImpRuleDefinition.ID);
+                    assetToImport.AdditionalData.Add(MqCenCore.Asset.DtsFields.Source_Type, this.ImpRuleDefinition.ImportSource);
+                    assetToImport.AdditionalData.Add(MqCenCore.Asset.DtsFields.Source_Name, this.ImpRuleDefinition.Name);
+                    assetToImport.AdditionalData.Add(MqCenCore.Asset.DtsFields.IntegrationSource, this.ImpRuleDefinition.ID);
 
                     deviceTypeID = assetToImport.AssetType;
                     // Duplicates the asset-type check in ImportAsset; a type of zero or less
@@ -223,12 +223,12 @@ namespace RecordImporter
             {
                 
                 // Date and time fields both take the same DateTime.Now so they stay consistent.
-                assetToImport.AdditionalData.Add(MqCenCore.Asset.DtsFields.Last_Imported_Date, (object)DateTime.Now);
-                assetToImport.AdditionalData.Add(MqCenCore.Asset.DtsFields.Last_Imported_Time, (object)DateTime.Now);
+                assetToImport.AdditionalData.Add(MqCenCore.Asset.DtsFields.Last_Imported_Date, DateTime.Now);
+                assetToImport.AdditionalData.Add(MqCenCore.Asset.DtsFields.Last_Imported_Time, DateTime.Now);
 
                 if (rule.Organization != null)
                 {
-                    assetToImport.AdditionalData.Add(MqCenCore.Asset.DtsFields.Organization, (object)rule.Organization.ID);
+                    assetToImport.AdditionalData.Add(MqCenCore.Asset.DtsFields.Organization, rule.Organization.ID);
                 }
 
                 if (converter.AdditionalFieldValues != null && converter.AdditionalFieldValues.List != null)

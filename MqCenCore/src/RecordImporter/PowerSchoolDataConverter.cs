@@ -69,7 +69,7 @@ namespace RecordImporter
                     // so rule is known to be non-null here.
                     if (categoryPrefix != "")
                     {
-                        externalID = (MappedField)rule.MappedFields
+                        externalID = rule.MappedFields
                             .Where(f => f.FieldID == DtsFields.ExternalID_PowerSchool.ID)
                             .FirstOrDefault();
                     }
@@ -98,7 +98,7 @@ namespace RecordImporter
                         if (schoolLocation != null)
                         {
 
-                            var location = (MappedField)rule.MappedFields
+                            var location = rule.MappedFields
                                 .Where(f => f.FieldID == DtsFields.Location.ID)
                                 .FirstOrDefault();
 
@@ -114,7 +114,7 @@ namespace RecordImporter
                                 MqEventLog.LogInformation("PowerSchoolDataConverter.ConvertAll, After convert, loc value = " + MqCenUtils.IfNull(dr[location.ExternalFieldName]));
                             }
 
-                            var homeroom = (MappedField)rule.MappedFields
+                            var homeroom = rule.MappedFields
                                 .Where(f => f.FieldID == DtsFields.Homeroom_Teacher.ID)
                                 .FirstOrDefault();
 
@@ -146,7 +146,7 @@ namespace RecordImporter
 
                         // Runs for every row even when rule was null, so a null rule throws here
                         // and is caught below.
-                        var sct = (MappedField)rule.MappedFields
+                        var sct = rule.MappedFields
                             .Where(f => f.FieldID == DtsFields.Category.ID)
                             .FirstOrDefault();
 
@@ -188,7 +188,7 @@ namespace RecordImporter
                         {
                             // Matches columns to mapped fields by caption, ignoring case; mf may
                             // be null for an unmapped column.
-                            var mf = (MappedField)rule.MappedFields.Where(f => f.ExternalFieldName.ToLower() == col.Caption.ToLower()).FirstOrDefault();
+                            var mf = rule.MappedFields.Where(f => f.ExternalFieldName.ToLower() == col.Caption.ToLower()).FirstOrDefault();
                             ud.ConvertMappedDataRowColumn(col, mdr, mf);
                         }
                     }

@@ -337,9 +337,9 @@ namespace RecordImporter
 
                     if (doUpdateAuth && ImpRuleDefinition.ImportAuthType > 0)
                     {
-                        userToImport.Authentication = (int)ImpRuleDefinition.ImportAuthType;
+                        userToImport.Authentication = ImpRuleDefinition.ImportAuthType;
 
-                        userToImport.AdditionalData.Add(UserAccount.DtsFields.Authentication, (int)ImpRuleDefinition.ImportAuthType);
+                        userToImport.AdditionalData.Add(UserAccount.DtsFields.Authentication, ImpRuleDefinition.ImportAuthType);
                         userToImport.AdditionalData.Add(UserAccount.DtsFields.Can_Log_In, 1);
                     }
 
@@ -495,7 +495,7 @@ namespace RecordImporter
 
         private void SetExternalIDForImport(MqCenCore.UserAccountBase userToImport, MqCenCore.MappedDataRow userRecord)
         {
-            var uniqueFieldsValue = (string) userRecord.VNDataRow.Get(ImpRuleDefinition.UniqueFields);
+            var uniqueFieldsValue = userRecord.VNDataRow.Get(ImpRuleDefinition.UniqueFields);
 
                 switch (ImpRuleDefinition.ImportSource)
                 {
