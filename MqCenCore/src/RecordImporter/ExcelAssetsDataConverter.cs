@@ -114,22 +114,22 @@ namespace RecordImporter
         /// </summary>
         public override string GetCommonID(DataRow sourceEntity)
         {
-            string cDfn = "";
-            Field cField = _project.Fields.GetField(Asset.DtsFields.SerialNumber);
-            cDfn = VNDataRow.Get(sourceEntity, cField.GID);
+            string serialNumber = "";
+            Field serialNumberField = _project.Fields.GetField(Asset.DtsFields.SerialNumber);
+            serialNumber = VNDataRow.Get(sourceEntity, serialNumberField.GID);
 
-            if (string.IsNullOrEmpty(cDfn))
+            if (string.IsNullOrEmpty(serialNumber))
             {
-                cDfn = VNDataRow.Get(sourceEntity, cField.Caption);
+                serialNumber = VNDataRow.Get(sourceEntity, serialNumberField.Caption);
             }
-            if (string.IsNullOrEmpty(cDfn))
+            if (string.IsNullOrEmpty(serialNumber))
             {
-                cDfn = VNDataRow.Get(sourceEntity, cField.Name);
+                serialNumber = VNDataRow.Get(sourceEntity, serialNumberField.Name);
             }
 
-            MqEventLog.LogInformationDebug("GetCommonID returned:" + cDfn);
+            MqEventLog.LogInformationDebug("GetCommonID returned:" + serialNumber);
 
-            return cDfn;
+            return serialNumber;
         }
         public override int GetExternalIDField()
         {

@@ -102,8 +102,8 @@ namespace RecordImporter
     /// </summary>
     private void Setup()
     {
-      var pr = _session.Data.GetProject(MqCenCore.VNProject.ProjTemplate.UserGroups);
-      ConfigurationSetupData configSetup = new ConfigurationSetupData(pr);
+      var userGroupsProject = _session.Data.GetProject(MqCenCore.VNProject.ProjTemplate.UserGroups);
+      ConfigurationSetupData configSetup = new ConfigurationSetupData(userGroupsProject);
       configSetup.Setup_Google_Integration();
     }
     /// <summary>Imports the users from the given filePath</summary>
@@ -121,23 +121,23 @@ namespace RecordImporter
           userImpRule.ImpRuleDefinition.Logger.LogInformation("Importing from " + filePath + " \r\n" + DateTime.Now.ToLongDateString() + " " + DateTime.Now.ToLongTimeString() + "\r\n");
           // Always 0, so the delta-file branch below never runs and idsOfUnchangedRecords stays
           // null.
-          int Replace_With_DeltaFile = 0;
+          int replaceWithDeltaFile = 0;
           List<string> idsOfUnchangedRecords = null;
-          if (Replace_With_DeltaFile != 0 && filePath.EndsWith(ExcelImporter.EXT_CSV))
+          if (replaceWithDeltaFile != 0 && filePath.EndsWith(ExcelImporter.EXT_CSV))
           {
             filePath = ReplaceWithDeltaFile(filePath, out idsOfUnchangedRecords);
           }
-          Profiler p = new Profiler();
-          p.Start("ImportUsersFromFile");
+          Profiler profiler = new Profiler();
+          profiler.Start("ImportUsersFromFile");
           DataTable srcData = GetSrcData(filePath, true);
           if (srcData != null)
           {
             VNProject usersProject = _session.Projects.GetUsersProject();
 
-            ExcelUsersDataConverter dc = new ExcelUsersDataConverter();
-            dc.LoadAdditionalMappings(srcData, usersProject, userImpRule.ImpRuleDefinition);
+            ExcelUsersDataConverter converter = new ExcelUsersDataConverter();
+            converter.LoadAdditionalMappings(srcData, usersProject, userImpRule.ImpRuleDefinition);
             userImpRule.ImpRuleDefinition.Logger.LogInformation("Rows to import:" + srcData.Rows.Count);
-            dc.ConvertAll(srcData, _session, userImpRule.ImpRuleDefinition);
+            converter.ConvertAll(srcData, _session, userImpRule.ImpRuleDefinition);
             userImpRule.ImpRuleDefinition.Logger.LogInformation("Starting to import now");
             // Imported users are placed in the built-in Users group.
             userImpRule.Import(srcData, new string[] {UserGroup.BuiltinGroups.Users.Name});
@@ -148,8 +148,8 @@ namespace RecordImporter
             MqFileUtils.Backup(filePath);
             success = true;
           }
-          p.Stop();
-          p.Finish();
+          profiler.Stop();
+          profiler.Finish();
         }
       }
       catch (System.Exception ex)
@@ -321,7 +321,7 @@ namespace RecordImporter
 
     private DataTable GetSrcData_xlsx(string filePath)
     {
-      System.Data.DataTable dt2 = null;
+      System.Data.DataTable sheet = null;
       try
       {
         // The reader is created over this stream and neither is disposed if an exception occurs
@@ -341,11 +341,11 @@ namespace RecordImporter
           // Reads the first row before AsDataSet is called.
           _ = reader.Read();
 
-          var dr = reader.AsDataSet(conf);
-          if (dr != null)
+          var dataSet = reader.AsDataSet(conf);
+          if (dataSet != null)
           {
             // Only the first worksheet is imported.
-            dt2 = dr.Tables[0];
+            sheet = dataSet.Tables[0];
           }
           stream.Close();
         }
@@ -354,12 +354,12 @@ namespace RecordImporter
       {
         MqEventLog.LogError(ex);
       }
-      return dt2;
+      return sheet;
     }
 
     private DataTable GetSrcData_xls(string filePath)
     {
-      System.Data.DataTable dt2;
+      System.Data.DataTable sheet;
       try
       {
         // Jet 4.0 requires a 32-bit process. HDR=Yes treats the first row as column names.
@@ -381,18 +381,18 @@ namespace RecordImporter
         // "]" is doubled so a sheet name containing a bracket stays a single quoted identifier.
         OleDbCommand cmd = new OleDbCommand("SELECT * FROM [" + tableName.Replace("]", "]]") + "]", conn);                               // query string
         OleDbDataAdapter da = new OleDbDataAdapter(cmd);
-        dt2 = new System.Data.DataTable();                                                                    // create a data table to hold the sheet
-        dt2.Locale = CultureInfo.CurrentCulture;
+        sheet = new System.Data.DataTable();                                                                  // create a data table to hold the sheet
+        sheet.Locale = CultureInfo.CurrentCulture;
 
-        da.Fill(dt2);                                                                                   // fill the excel data to data table
+        da.Fill(sheet);                                                                                 // fill the excel data to data table
         conn.Close();
       }
       catch (System.Exception ex)
       {
         MqEventLog.LogError(ex);
-        dt2 = null;
+        sheet = null;
       }
-      return dt2;
+      return sheet;
     }
 
     private DataTable GetSrcData_csv(string filePath, bool trimValues)
@@ -475,11 +475,11 @@ namespace RecordImporter
         if (Directory.Exists(importFolder))
         {
           MqEventLog.LogInformation("GetFolderFiles looking for files in " + importFolder);
-          foreach (string importFileT in importFilesTypes)
+          foreach (string extension in importFilesTypes)
           {
             // The "*.xls" pattern also matches ".xlsx" files because Windows extension matching
             // treats three-letter extensions specially, so only names ending in the extension are kept.
-            string[] filesInFolder = Directory.GetFiles(importFolder, "*" + importFileT).Where(f => f.EndsWith(importFileT, StringComparison.OrdinalIgnoreCase)).ToArray();
+            string[] filesInFolder = Directory.GetFiles(importFolder, "*" + extension).Where(f => f.EndsWith(extension, StringComparison.OrdinalIgnoreCase)).ToArray();
             foreach (string fileName in filesInFolder)
             {
               VNAttachment attachment = new VNAttachment(project);

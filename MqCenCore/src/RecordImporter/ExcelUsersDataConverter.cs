@@ -113,10 +113,10 @@ namespace RecordImporter
                             VNLocation loc = locationCollection.FirstWithAnyKey(locationValue);
                             if (loc == null)
                             {
-                                Field data = _session.Projects.GetUsersProject().Fields.GetField(UserAccount.DtsFields.Location);
+                                Field locationField = _session.Projects.GetUsersProject().Fields.GetField(UserAccount.DtsFields.Location);
                                 MqEventLog.LogInformation("Looking by alias for " + locationValue,MqEventLog.EventLogLevel.Detailed,
                                     "ConvertRecordField_Location");
-                                loc = locationCollection.FindMatchOrCreateInLevel(locationValue, null, data, false);
+                                loc = locationCollection.FindMatchOrCreateInLevel(locationValue, null, locationField, false);
                             }
 
                             if (loc != null)
@@ -164,22 +164,22 @@ namespace RecordImporter
                     // choices; otherwise the row keeps the source name.
                     if(mappedField.CreateChoiceValIfMissing == true)
                     {
-                        string contratorName = MqCenUtils.IfNull(record[mappedField.ExternalFieldName]);
+                        string organizationName = MqCenUtils.IfNull(record[mappedField.ExternalFieldName]);
                         // An existing organization is replaced by its ID; a new one is created and
                         // replaced by the value returned from Create.
-                        if (contratorName != "" && _session.Organizations.Exists(contratorName) == false)
+                        if (organizationName != "" && _session.Organizations.Exists(organizationName) == false)
                         {
-                            UserAccountBase contractor = new UserAccountBase();
+                            UserAccountBase organization = new UserAccountBase();
 
-                            contractor.Name = contratorName;
-                            contratorName = _session.Organizations.Create(contractor).ToString();
+                            organization.Name = organizationName;
+                            organizationName = _session.Organizations.Create(organization).ToString();
                         }
-                        else if (contratorName != "")
+                        else if (organizationName != "")
                         {
-                            contratorName = _session.Organizations.Get(contratorName).ID.ToString();
+                            organizationName = _session.Organizations.Get(organizationName).ID.ToString();
                         }
 
-                        record[mappedField.ExternalFieldName] = contratorName;
+                        record[mappedField.ExternalFieldName] = organizationName;
                     }
                 }
             }
