@@ -63,8 +63,8 @@ namespace RecordImporter
                                     continue;
                                 }
 
-                                var importers = new OneRosterImporter(userImportRuleDefinition, session, authToken);
-                                var importerTask = importers.Import();
+                                var importer = new OneRosterImporter(userImportRuleDefinition, session, authToken);
+                                var importerTask = importer.Import();
 
                                 if (importerTask.Wait(MAX_WAITING_IMPORT_USERS_FROM_OR))
                                 {

@@ -203,21 +203,21 @@ namespace RecordImporter
 
             try
             {
-                MultiChoiceValues otherValues = _session.Settings.GetRecord(ConfigurationItem.RecordIDs.Global).GetFieldValueMC(ConfigurationItem.DtsFields.TypesToImport_OneRoster);
+                MultiChoiceValues typesToImport = _session.Settings.GetRecord(ConfigurationItem.RecordIDs.Global).GetFieldValueMC(ConfigurationItem.DtsFields.TypesToImport_OneRoster);
 
-                if (otherValues != null)
+                if (typesToImport != null)
                 {
                     if (type == UserAccount.CategoryEnum.Student)
                     {
                         // Matching is on the exact strings "Students" and "Staff".
-                        if (otherValues.Values.Contains("Students"))
+                        if (typesToImport.Values.Contains("Students"))
                         {
                             doImport = true;
                         }
                     }
                     else if (type == UserAccount.CategoryEnum.Teacher_Staff || type == UserAccount.CategoryEnum.Administrator)
                     {
-                        if (otherValues.Values.Contains("Staff"))
+                        if (typesToImport.Values.Contains("Staff"))
                         {
                             doImport = true;
                         }
@@ -293,8 +293,8 @@ namespace RecordImporter
                                 _importRule.ImpRuleDefinition.AddDefaultValue(UserAccount.DtsFields.Category, ((int)UserAccount.CategoryEnum.Student).ToString());
 
                                 // converter will resolve location before passing mapped rows on to import conversion
-                                OneRosterDataConverter converter2 = new OneRosterDataConverter();
-                                converter2.ConvertAll(dtRecords, _session, _importRule.ImpRuleDefinition, schoolLocation);
+                                OneRosterDataConverter rowConverter = new OneRosterDataConverter();
+                                rowConverter.ConvertAll(dtRecords, _session, _importRule.ImpRuleDefinition, schoolLocation);
                                 _importRule.Import(dtRecords, new string[] { UserGroup.BuiltinGroups.Students.Name });
 
                                 intStudentCount += students.Count;
@@ -382,10 +382,10 @@ namespace RecordImporter
                                 _importRule.ImpRuleDefinition.AddDefaultValue(UserAccount.DtsFields.Category, ((int)UserAccount.CategoryEnum.Administrator).ToString());
 
                                 // converter will resolve location before passing mapped rows on to import conversion
-                                OneRosterDataConverter converter2 = new OneRosterDataConverter();
+                                OneRosterDataConverter rowConverter = new OneRosterDataConverter();
                                 // No location is passed, so the school location is not written
                                 // into staff rows.
-                                converter2.ConvertAll(dtRecords, _session, _importRule.ImpRuleDefinition, null);
+                                rowConverter.ConvertAll(dtRecords, _session, _importRule.ImpRuleDefinition, null);
                                 _importRule.Import(dtRecords, new string[] { UserGroup.BuiltinGroups.Teachers.Name });
 
                                 intStaffCount += staffs.Count;

@@ -38,17 +38,17 @@ namespace RecordImporter
             {
                 CategoryEnum category;
                 string categoryPrefix = "";
-                UserDataConverter ud = new UserDataConverter(session);
-                ud.ImportRule = rule;
+                UserDataConverter userDataConverter = new UserDataConverter(session);
+                userDataConverter.ImportRule = rule;
 
                 if (rule != null)
                 {
-                    var df = rule.DefaultValues.Find(x => x.FieldID == DtsFields.Category.ID);
-                    if (df != null)
+                    var categoryDefault = rule.DefaultValues.Find(x => x.FieldID == DtsFields.Category.ID);
+                    if (categoryDefault != null)
                     {
                         // Throws if the default value is not an integer; the catch below then
                         // stops the whole conversion.
-                        category = (CategoryEnum)int.Parse(df.DefaultValue);
+                        category = (CategoryEnum)int.Parse(categoryDefault.DefaultValue);
 
                         if (category == CategoryEnum.Student)
                         {
@@ -78,18 +78,18 @@ namespace RecordImporter
                     {
                         if (externalID != null)
                         {
-                            string s = MqCenUtils.IfNull(dr[externalID.ExternalFieldName]);
+                            string externalIDValue = MqCenUtils.IfNull(dr[externalID.ExternalFieldName]);
 
-                            if (s != "")
+                            if (externalIDValue != "")
                             {
-                                MqEventLog.LogInformation("PowerSchoolDataConverter.ConvertAll Before convert, external ID value = " + s);
+                                MqEventLog.LogInformation("PowerSchoolDataConverter.ConvertAll Before convert, external ID value = " + externalIDValue);
 
                                 // Student IDs become "s" plus the value and staff IDs "t" plus the
                                 // value, e.g. 1234 becomes "s1234", keeping the two sets from
                                 // colliding.
-                                dr[externalID.ExternalFieldName] = categoryPrefix + s;
+                                dr[externalID.ExternalFieldName] = categoryPrefix + externalIDValue;
 
-                                MqEventLog.LogInformation("PowerSchoolDataConverter.ConvertAll After convert, external ID value = " + categoryPrefix + s);
+                                MqEventLog.LogInformation("PowerSchoolDataConverter.ConvertAll After convert, external ID value = " + categoryPrefix + externalIDValue);
                             }
                         }
 
@@ -108,8 +108,8 @@ namespace RecordImporter
 
                                 // Every row gets the same full name resolved at school level,
                                 // whatever value the export held.
-                                var f = schoolLocation.ResolveFullName((int)LocationLevelType.School);
-                                dr[location.ExternalFieldName] = f;
+                                var locationFullName = schoolLocation.ResolveFullName((int)LocationLevelType.School);
+                                dr[location.ExternalFieldName] = locationFullName;
 
                                 MqEventLog.LogInformation("PowerSchoolDataConverter.ConvertAll, After convert, loc value = " + MqCenUtils.IfNull(dr[location.ExternalFieldName]));
                             }
@@ -120,24 +120,24 @@ namespace RecordImporter
 
                             if (homeroom != null)
                             {
-                                string tn = MqCenUtils.IfNull(dr[homeroom.ExternalFieldName]);
+                                string teacherLastName = MqCenUtils.IfNull(dr[homeroom.ExternalFieldName]);
 
-                                if (tn != "")
+                                if (teacherLastName != "")
                                 {
-                                    string nm = "";
+                                    string teacherName = "";
 
-                                    MqEventLog.LogInformation("PowerSchoolDataConverter.ConvertAll Before convert, teacher value = " + tn);
+                                    MqEventLog.LogInformation("PowerSchoolDataConverter.ConvertAll Before convert, teacher value = " + teacherLastName);
 
                                     // Always true at this point, since the enclosing block already
                                     // requires a school location.
                                     if (schoolLocation != null)
                                     {
-                                        nm = LookupTeacher(tn, session, schoolLocation.ID);
+                                        teacherName = LookupTeacher(teacherLastName, session, schoolLocation.ID);
                                     }
 
                                     // If no teacher account matches, the homeroom column is set to
                                     // empty rather than keeping the surname.
-                                    dr[homeroom.ExternalFieldName] = nm;
+                                    dr[homeroom.ExternalFieldName] = teacherName;
 
                                     MqEventLog.LogInformation("PowerSchoolDataConverter.ConvertAll, After convert, teacher value = " + MqCenUtils.IfNull(dr[homeroom.ExternalFieldName]));
                                 }
@@ -146,50 +146,50 @@ namespace RecordImporter
 
                         // Runs for every row even when rule was null, so a null rule throws here
                         // and is caught below.
-                        var sct = rule.MappedFields
+                        var categoryField = rule.MappedFields
                             .Where(f => f.FieldID == DtsFields.Category.ID)
                             .FirstOrDefault();
 
-                        if (sct != null)
+                        if (categoryField != null)
                         {
-                            if (VNDataRow.ColumnExists(dr, sct.ExternalFieldName))
+                            if (VNDataRow.ColumnExists(dr, categoryField.ExternalFieldName))
                             {
-                                string sctVal = VNDataRow.Get(dr, sct.ExternalFieldName);
+                                string staffType = VNDataRow.Get(dr, categoryField.ExternalFieldName);
 
                                 // Any non-empty staff type other than Teacher, including 0, 2, 3
                                 // and 4, is mapped to the Staff category.
-                                if (sctVal != "")
+                                if (staffType != "")
                                 {
-                                    string stf;
+                                    string categoryValue;
 
-                                    int stfType = (int)CategoryEnum.Staff;
-                                    stf = stfType.ToString();
+                                    int categoryID = (int)CategoryEnum.Staff;
+                                    categoryValue = categoryID.ToString();
 
-                                    MqEventLog.LogInformation("PowerSchoolDataConverter.ConvertAll Before convert, staff type value = " + sctVal);
+                                    MqEventLog.LogInformation("PowerSchoolDataConverter.ConvertAll Before convert, staff type value = " + staffType);
 
-                                    if (sctVal == ((int)PSStaffType.Teacher).ToString())
+                                    if (staffType == ((int)PSStaffType.Teacher).ToString())
                                     {
-                                        stfType = (int)CategoryEnum.Teacher;
-                                        stf = stfType.ToString();
+                                        categoryID = (int)CategoryEnum.Teacher;
+                                        categoryValue = categoryID.ToString();
                                     }
 
-                                    dr[sct.ExternalFieldName] = stf;
+                                    dr[categoryField.ExternalFieldName] = categoryValue;
 
-                                    MqEventLog.LogInformation("PowerSchoolDataConverter.ConvertAll, After convert, staff type value = " + MqCenUtils.IfNull(dr[sct.ExternalFieldName]));
+                                    MqEventLog.LogInformation("PowerSchoolDataConverter.ConvertAll, After convert, staff type value = " + MqCenUtils.IfNull(dr[categoryField.ExternalFieldName]));
                                 }
                             }
                         }
 
                         // Runs after the rewrites above, so the converters see prefixed IDs, the
                         // school location and mapped categories.
-                        var mdr = new MappedDataRow(rule.MappedFields, dr);
+                        var mappedRow = new MappedDataRow(rule.MappedFields, dr);
 
                         foreach (DataColumn col in records.Columns)
                         {
-                            // Matches columns to mapped fields by caption, ignoring case; mf may
+                            // Matches columns to mapped fields by caption, ignoring case; mappedField may
                             // be null for an unmapped column.
-                            var mf = rule.MappedFields.Where(f => f.ExternalFieldName.ToLower() == col.Caption.ToLower()).FirstOrDefault();
-                            ud.ConvertMappedDataRowColumn(col, mdr, mf);
+                            var mappedField = rule.MappedFields.Where(f => f.ExternalFieldName.ToLower() == col.Caption.ToLower()).FirstOrDefault();
+                            userDataConverter.ConvertMappedDataRowColumn(col, mappedRow, mappedField);
                         }
                     }
                 }

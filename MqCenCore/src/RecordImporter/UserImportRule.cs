@@ -175,19 +175,19 @@ namespace RecordImporter
 
                     if (sbWhere.Length > 0)
                     {
-                        var theid = MqUtilsNET.MqCenUtils.IfNullL(_projectUsers.DataStore(VNDataStore.DataStoreType.Users).ExecuteScalar(sbQry.ToString() + sbWhere.ToString()));
-                        if (theid > 0)
+                        var userID = MqUtilsNET.MqCenUtils.IfNullL(_projectUsers.DataStore(VNDataStore.DataStoreType.Users).ExecuteScalar(sbQry.ToString() + sbWhere.ToString()));
+                        if (userID > 0)
                         {
-                            ret = theid;
+                            ret = userID;
                             //We found an account.
                             break;
                         }
                         else if (emailMatch && !string.IsNullOrEmpty(emailVal) && ImpRuleDefinition.Organization != null && ImpRuleDefinition.Organization.ID > 0)
                         {
-                            theid = MatchEmailOtherDomains(emailVal, ImpRuleDefinition.Organization.ID);
-                            if (theid > 0)
+                            userID = MatchEmailOtherDomains(emailVal, ImpRuleDefinition.Organization.ID);
+                            if (userID > 0)
                             {
-                                ret = theid;
+                                ret = userID;
                                 //We found an account.
                                 break;
                             }
@@ -230,7 +230,7 @@ namespace RecordImporter
             {
                 if (usersProject != null && _fieldIDsTocompare.Count == 0)
                 {
-                    var mh = new MqFieldMacroHelper(usersProject, 0);
+                    var macroHelper = new MqFieldMacroHelper(usersProject, 0);
 
                     var config = new ConfigurationItemManager(usersProject.Session);
                     var actualValues = config.GetSettingValue(ConfigurationItemManager.Setting.CensusUserImportMatch);
@@ -244,7 +244,7 @@ namespace RecordImporter
                         {
                             foreach (string p in s.Split(','))
                             {
-                                theVal = mh.ResolveMacro(p);
+                                theVal = macroHelper.ResolveMacro(p);
                                 MqEventLog.LogInformation("GetFieldIDsTocompareUsers:Resolve Macro " + p + "=" + theVal);
                                 if (!string.IsNullOrEmpty(theVal))
                                 {
@@ -256,7 +256,7 @@ namespace RecordImporter
                         }
                         else
                         {
-                            theVal = mh.ResolveMacro(s);
+                            theVal = macroHelper.ResolveMacro(s);
                             MqEventLog.LogInformation("GetFieldIDsTocompareUsers:Resolve Macro " + s + "=" + theVal);
                             if (!string.IsNullOrEmpty(theVal))
                             {
