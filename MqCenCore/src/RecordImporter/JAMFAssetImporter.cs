@@ -30,9 +30,9 @@ namespace RecordImporter
 
         private void SetList()
         {
-            Field dts2FFieldEntitiesToSync = _session.Projects.Get(VNProject.ProjTemplate._28_Config_Import_Export).Fields.GetField(ConfigurationItem.DtsFields.EntitiesToSynchronize);
-            MultiChoiceValues multiEnts = _importRule.DtsRecord.GetFieldValueMC(ConfigurationItem.DtsFields.EntitiesToSynchronize);
-            Entities = multiEnts.ValueIDs(dts2FFieldEntitiesToSync);
+            Field entitiesToSyncField = _session.Projects.Get(VNProject.ProjTemplate._28_Config_Import_Export).Fields.GetField(ConfigurationItem.DtsFields.EntitiesToSynchronize);
+            MultiChoiceValues chosenEntities = _importRule.DtsRecord.GetFieldValueMC(ConfigurationItem.DtsFields.EntitiesToSynchronize);
+            Entities = chosenEntities.ValueIDs(entitiesToSyncField);
             _importRule.Logger.LogInformation("Entities:" + Entities.Count + " found", MqEventLog.EventLogLevel.LogIfErrorDebugOrDetailedDebug);
         }
 

@@ -53,7 +53,7 @@ namespace RecordImporter
         public override bool BeforeStartImport(ImportProcess<JAMFComputer, AssetBase, JAMFComputers> importProcess)
         {
             processed = 0;
-            MqEventLog.LogInformation("process:"+processed); ;
+            MqEventLog.LogInformation("process:"+processed);
             return true;
         }
 

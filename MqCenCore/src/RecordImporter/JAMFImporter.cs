@@ -75,23 +75,23 @@ namespace RecordImporter
             JAMFAssetImporter assetImporter = new JAMFAssetImporter(_assetProject,rule);
             if (assetImporter.Entities != null)
             {
-                foreach (int entitie in assetImporter.Entities)
+                foreach (int entity in assetImporter.Entities)
                 {
-                    RunEntity(assetImporter, entitie);
+                    RunEntity(assetImporter, entity);
                 }
             }
         }
         /// <summary>
-        /// it will run the entitie that is for the rule to import
+        /// it will run the entity that is for the rule to import
         /// </summary>
         /// <param name="assetImporter"></param>
-        /// <param name="entitie"></param>
-        private void RunEntity(JAMFAssetImporter assetImporter, int entitie)
+        /// <param name="entity"></param>
+        private void RunEntity(JAMFAssetImporter assetImporter, int entity)
         {
 
             // 1 runs the computer import and 10 runs the mobile device import. Any other entity
             // number is silently ignored.
-            switch (entitie)
+            switch (entity)
             {
                 case 1:
                     assetImporter.ImportComputers();

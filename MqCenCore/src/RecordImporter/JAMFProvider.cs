@@ -140,7 +140,7 @@ namespace RecordImporter
                 MqEventLog.LogInformation("Classic API combo requested");
                 if (response.IsSuccessStatusCode)
                 {
-                    string result = response.Content.ReadAsStringAsync().Result; ;
+                    string result = response.Content.ReadAsStringAsync().Result;
                     ProcessResponse(result);
                     success = true;
                 }
@@ -160,16 +160,16 @@ namespace RecordImporter
             try
             {
 
-             JObject o = JObject.Parse(responseBody);
-             Token = o.GetValue("token").ToString();
+             JObject tokenResponse = JObject.Parse(responseBody);
+             Token = tokenResponse.GetValue("token").ToString();
              MqEventLog.LogInformation("Response success");
              // The expiry string is parsed with a fixed culture so that it does not depend on the
              // server locale.
              CultureInfo provider = CultureInfo.InvariantCulture;
-             Expires = DateTime.Parse(o.GetValue("expires").ToString(), provider);
+             Expires = DateTime.Parse(tokenResponse.GetValue("expires").ToString(), provider);
              // The raw expiry string is saved, not the parsed value, and CheckandSetToken later
              // reads it back as a date.
-             SaveToken(Token, o.GetValue("expires").ToString());
+             SaveToken(Token, tokenResponse.GetValue("expires").ToString());
              MqEventLog.LogInformation("save success");
             }
             catch (Exception ex)
@@ -301,13 +301,13 @@ namespace RecordImporter
         /// Failures only show up in the log. It writes the response to a per-rule file under the
         /// import folder.
         /// </summary>
-        public async Task RequestFromJAMFSchoolV1Async(string entitie)
+        public async Task RequestFromJAMFSchoolV1Async(string endpoint)
         {
             try
             {
                 string cred = "Basic " + System.Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes(_rule.UserName + ":" + _password));
                 var client = new HttpClient();
-                var request = new HttpRequestMessage(HttpMethod.Get, _serviceURL + "/" + entitie);
+                var request = new HttpRequestMessage(HttpMethod.Get, _serviceURL + "/" + endpoint);
                   request.Headers.Add("Authorization", cred);
                  HttpResponseMessage response = await client.SendAsync(request);
                  response.EnsureSuccessStatusCode();
@@ -435,7 +435,7 @@ namespace RecordImporter
                          _rule.Logger.LogInformation("Acccess denied to JAMF \n" + 
                                     "used=" + task.Result.ResponseUri +
                                     " status code:" + task.Result.ResponseStatus);
-                     };
+                     }
                 } 
                  
             }
