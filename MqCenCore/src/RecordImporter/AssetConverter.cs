@@ -322,18 +322,18 @@ namespace RecordImporter
         private DtsRecord FindAsset(AssetBase assetToImport, ImportProcess<S, AssetBase, U> importProcess)
         {
             var externalID = this.GetExternalID(assetToImport);
-            int AssetType = assetToImport.AssetType;
+            int assetType = assetToImport.AssetType;
             DtsRecord foundAsset = null;
 
             try
             {
-                MqEventLog.LogInformation("Looking for an existing asset with SID:" + externalID + " and Asset Type:" + AssetType, MqEventLog.EventLogLevel.Errors);
+                MqEventLog.LogInformation("Looking for an existing asset with SID:" + externalID + " and Asset Type:" + assetType, MqEventLog.EventLogLevel.Errors);
 
                 // Filtering
                 SQLStatementBuilder statementBuilder = new SQLStatementBuilder();
                 // Matching is limited to assets of the same type, so the same serial number under
                 // another type is not found and a new asset is created.
-                statementBuilder.AddEqualCondition(MqCenCore.Asset.DtsFields.AssetType, AssetType);
+                statementBuilder.AddEqualCondition(MqCenCore.Asset.DtsFields.AssetType, assetType);
                 
                 importProcess._profiler.Start("FindExistingMatchingEntity");
                 foundAsset = importProcess.FindExistingMatchingEntity(externalID, assetToImport.AdditionalData, this._uniqueFieldIDs.ToArray<int>(), statementBuilder);

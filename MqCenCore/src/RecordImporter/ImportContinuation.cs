@@ -166,7 +166,7 @@ namespace RecordImporter
             {
                 _lastFullRun = _importRule.GetLastCompletedImportTS(_projectImportedTo, true);
             }
-            return _lastFullRun;;
+            return _lastFullRun;
         }
 
 

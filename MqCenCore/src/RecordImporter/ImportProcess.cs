@@ -240,7 +240,7 @@ estimatedTotal = this._importToProject.Records.GetCount(countSB);
                     {
                         if (itemToImport != null && BeforeImportOneEntity(itemToImport))
                         {
-                            var imp = "";
+                            var importedID = "";
                             try
                             {
                                 if (Converter.ValidateAdd(itemToImport, this))
@@ -251,7 +251,7 @@ estimatedTotal = this._importToProject.Records.GetCount(countSB);
 
                                     if (createdObject != null)
                                     {
-                                        imp = Converter.GetCommonID(createdObject);
+                                        importedID = Converter.GetCommonID(createdObject);
                                     }
                                 }
                             }
@@ -263,10 +263,10 @@ estimatedTotal = this._importToProject.Records.GetCount(countSB);
                             }
                             // Returning false means the item limit was reached, which ends this
                             // page.
-                            if (!AfterImportOneEntity(imp))
+                            if (!AfterImportOneEntity(importedID))
                             {
                                 break;
-                            };
+                            }
                         }
                     }
                 }

@@ -399,10 +399,10 @@ namespace RecordImporter
         {
             try
             {
-                string start = "Optional conversion of values in the data rows.";
+                string logMessage = "Optional conversion of values in the data rows.";
                 if (records != null && CustomConverter != null)
                 {
-                    start = start + "# Rows: " + records.Rows.Count;
+                    logMessage = logMessage + "# Rows: " + records.Rows.Count;
                     int rowCount = 1;
                     foreach (DataRow rw in records.Rows)
                     {
@@ -414,20 +414,20 @@ namespace RecordImporter
                             MappedField fld = impRule.MappedFields.FirstOrDefault(f => f.ExternalFieldName.ToLower() == col.Caption.ToLower());
                             if (fld == null)
                             {
-                                start = start + "\nNo mapped field found for data column " + col.Caption;
+                                logMessage = logMessage + "\nNo mapped field found for data column " + col.Caption;
                             }
                             CustomConverter.ConvertMappedDataRowColumn(col, convertedRow, fld);
                             // Column details are logged only for the first 10 rows to keep the log
                             // message bounded.
                             if (rowCount <= 10)
                             {
-                                start = start + "\nProcessed column [" + col.Caption + "] of record " + rowCount;
+                                logMessage = logMessage + "\nProcessed column [" + col.Caption + "] of record " + rowCount;
                             }
                         }
                         rowCount++;
                     }
                 }
-                MqEventLog.LogInformation(start,MqEventLog.EventLogLevel.Detailed,"ConvertDataRows");
+                MqEventLog.LogInformation(logMessage,MqEventLog.EventLogLevel.Detailed,"ConvertDataRows");
             }
             catch (Exception ex)
             {
