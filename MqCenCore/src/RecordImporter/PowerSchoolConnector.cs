@@ -51,7 +51,7 @@ namespace RecordImporter
                         {
                             MqEventLog.LogInformation("PowerSchoolConnector.GetStudentsCount. Executing # rule: " + r.ID);
 
-                            UserImportRule rule = new UserImportRule(session, r);
+                            UserImportRule userImportRule = new UserImportRule(session, r);
                             var requestGetTokenTask = GetAuthenticationToken(r);
                             // Wait blocks this thread for up to MAX_WAITING_IMPORT_USERS_FROM_PS
                             // even though the method is async; if the token does not arrive in
@@ -61,7 +61,7 @@ namespace RecordImporter
                                 string authToken = requestGetTokenTask.Result;
 
                                 MqEventLog.LogInformation("PowerSchoolConnector.GetStudentsCount authToken received=" + !string.IsNullOrEmpty(authToken));
-                                PowerSchoolImporter importer = new PowerSchoolImporter(rule, session, authToken);
+                                PowerSchoolImporter importer = new PowerSchoolImporter(userImportRule, session, authToken);
 
                                 await importer.GetStudentCount(conditionsQuery);
                             }
@@ -98,14 +98,14 @@ namespace RecordImporter
                         {
                             MqEventLog.LogInformation("PowerSchoolConnector.TestPowerSchoolExtensions. Executing # rule: " + r.ID);
 
-                            UserImportRule rule = new UserImportRule(session, r);
+                            UserImportRule userImportRule = new UserImportRule(session, r);
                             var requestGetTokenTask = GetAuthenticationToken(r);
                             if (requestGetTokenTask.Wait(MAX_WAITING_IMPORT_USERS_FROM_PS))
                             {
                                 string authToken = requestGetTokenTask.Result;
 
                                 MqEventLog.LogInformation("PowerSchoolConnector.TestPowerSchoolExtensions authToken received=" + !string.IsNullOrEmpty(authToken));
-                                PowerSchoolImporter importer = new PowerSchoolImporter(rule, session, authToken);
+                                PowerSchoolImporter importer = new PowerSchoolImporter(userImportRule, session, authToken);
 
                                 await importer.TestPowerSchoolExtensions();
                             }
@@ -148,7 +148,7 @@ namespace RecordImporter
                         foreach (ImportRule r in rules) {
                             MqEventLog.LogInformation("PowerSchoolConnector.ImportUsers. Executing # rule: " + r.ID);
 
-                            UserImportRule rule = new UserImportRule(session, r);
+                            UserImportRule userImportRule = new UserImportRule(session, r);
                             var requestGetTokenTask = GetAuthenticationToken(r);
                             if (requestGetTokenTask.Wait(MAX_WAITING_IMPORT_USERS_FROM_PS))
                             {
@@ -162,8 +162,8 @@ namespace RecordImporter
                                 }
                                 // Users without an email are skipped during import; the count and
                                 // test paths leave this flag unset.
-                                rule.SkipIfNoEmail = true;
-                                PowerSchoolImporter importer = new PowerSchoolImporter(rule, session, authToken);
+                                userImportRule.SkipIfNoEmail = true;
+                                PowerSchoolImporter importer = new PowerSchoolImporter(userImportRule, session, authToken);
 
                                 // Import is waited on synchronously rather than awaited, so rules
                                 // run strictly one after another and a slow rule delays all later

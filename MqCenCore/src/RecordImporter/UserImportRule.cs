@@ -526,57 +526,57 @@ namespace RecordImporter
 
         private void UpdateUser(MqCenCore.UserAccount userToUpdate, MqCenCore.UserAccountBase updateWithThisInfo)
         {
-            var atReturn = "";
+            var logMessage = "";
             if (ImpRuleDefinition.ImportNewItemsAndSync != Enumerations.ImportAddSyncFlags.ImportNewOnly)
             {
                 UpdatableDtsRecord.UpdateResults updateResult;
                 if (_session.UserAccounts.AccountManager.UpdateUser(userToUpdate, updateWithThisInfo.AdditionalData, out updateResult))
                 {
-                    atReturn = "User [" + GetUserNameToLog(updateWithThisInfo) + "] synchronized with external ID: " + GetExternalIDToLog(updateWithThisInfo);
+                    logMessage = "User [" + GetUserNameToLog(updateWithThisInfo) + "] synchronized with external ID: " + GetExternalIDToLog(updateWithThisInfo);
                     userToUpdate.AddToGroups(updateWithThisInfo.Groups);
                     ImpRuleDefinition.TotalSynchronized += 1;
                 }
                 else
                 {
                     ImpRuleDefinition.TotalErrors += 1;
-                    atReturn += " => Failed to update:" + GetUserNameToLog(updateWithThisInfo) + " (External ID: " + GetExternalIDToLog(updateWithThisInfo) + "). " + updateResult.Message;
-                    ImpRuleDefinition.Logger.LogInformation(atReturn, MqEventLog.EventLogLevel.Critical);
-                    atReturn = "";
+                    logMessage += " => Failed to update:" + GetUserNameToLog(updateWithThisInfo) + " (External ID: " + GetExternalIDToLog(updateWithThisInfo) + "). " + updateResult.Message;
+                    ImpRuleDefinition.Logger.LogInformation(logMessage, MqEventLog.EventLogLevel.Critical);
+                    logMessage = "";
                 }
             }
             else
             {
-                atReturn = "Skipping updating user:" + GetUserNameToLog(updateWithThisInfo) + " because the rule does not allow updating new items.";
+                logMessage = "Skipping updating user:" + GetUserNameToLog(updateWithThisInfo) + " because the rule does not allow updating new items.";
             }
 
-            ImpRuleDefinition.Logger.LogInformation(atReturn);
+            ImpRuleDefinition.Logger.LogInformation(logMessage);
         }
 
         private void CreateUser(MqCenCore.UserAccountBase userToImport)
         {
-            var atReturn = "";
+            var logMessage = "";
             if (ImpRuleDefinition.ImportNewItemsAndSync != Enumerations.ImportAddSyncFlags.SyncOnly)
             {
                 UpdatableDtsRecord.UpdateResults updateResult;
                 if (_session.UserAccounts.AccountManager.CreateUser(userToImport, out updateResult) != null)
                 {
                     ImpRuleDefinition.TotalAdded += 1;
-                    atReturn = "User [" + GetUserNameToLog(userToImport) + "] added with external ID: " + GetExternalIDToLog(userToImport);
+                    logMessage = "User [" + GetUserNameToLog(userToImport) + "] added with external ID: " + GetExternalIDToLog(userToImport);
                 }
                 else
                 {
                     ImpRuleDefinition.TotalErrors += 1;
-                    atReturn += " => Failed to add:" + GetUserNameToLog(userToImport) + " (External ID: " + GetExternalIDToLog(userToImport) + "). " + updateResult.Message;
-                    ImpRuleDefinition.Logger.LogInformation(atReturn, MqEventLog.EventLogLevel.Critical);
-                    atReturn = "";
+                    logMessage += " => Failed to add:" + GetUserNameToLog(userToImport) + " (External ID: " + GetExternalIDToLog(userToImport) + "). " + updateResult.Message;
+                    ImpRuleDefinition.Logger.LogInformation(logMessage, MqEventLog.EventLogLevel.Critical);
+                    logMessage = "";
                 }
             }
             else
             {
-                atReturn = "Skipping adding user:" + GetUserNameToLog(userToImport) + " because the rule does not allow adding new items.";
+                logMessage = "Skipping adding user:" + GetUserNameToLog(userToImport) + " because the rule does not allow adding new items.";
             }
 
-            ImpRuleDefinition.Logger.LogInformation(atReturn);
+            ImpRuleDefinition.Logger.LogInformation(logMessage);
 
         }
 
