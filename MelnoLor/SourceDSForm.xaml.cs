@@ -27,25 +27,25 @@ namespace MelnoLor
             try
             {
                 string baseFolder = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-                ExtConnectorConfiguration conig = new MqCenCore.ExtConnectorConfiguration(baseFolder);
-                conig.Settings.Source.Location = txtSQLServer.Text;
-                conig.Settings.Source.Name = txtDatabaseName.Text;
-                conig.Settings.Source.Username = txtLogon.Text;
-                conig.Settings.Source.Crypt = "<CRYPT_KEY>";
-                conig.Settings.Source.Password = txtPwd.Password;
-                conig.Settings.Source.Provider = VNDataStore.Providers.SQLServerNative;
-                conig.Settings.Source.DSType = VNDataStore.DataSoureTypes.Database;
+                ExtConnectorConfiguration config = new MqCenCore.ExtConnectorConfiguration(baseFolder);
+                config.Settings.Source.Location = txtSQLServer.Text;
+                config.Settings.Source.Name = txtDatabaseName.Text;
+                config.Settings.Source.Username = txtLogon.Text;
+                config.Settings.Source.Crypt = "<CRYPT_KEY>";
+                config.Settings.Source.Password = txtPwd.Password;
+                config.Settings.Source.Provider = VNDataStore.Providers.SQLServerNative;
+                config.Settings.Source.DSType = VNDataStore.DataSoureTypes.Database;
                 // An unset checkbox state is treated as unchecked.
-                conig.Settings.Source.WindowsAuthentication = chkWindowsAuthentication.IsChecked ?? false;
-                conig.Settings.VIZORURL = txtVZURL.Text;
-                conig.Settings.OrganizationID = txtOrganizationID.Text;
-                conig.Settings.LocationID = txtLocationID.Text;
+                config.Settings.Source.WindowsAuthentication = chkWindowsAuthentication.IsChecked ?? false;
+                config.Settings.VIZORURL = txtVZURL.Text;
+                config.Settings.OrganizationID = txtOrganizationID.Text;
+                config.Settings.LocationID = txtLocationID.Text;
                 
 
-                VNDataStore dataSrc = new VNDataStore(conig.Settings.Source);
+                VNDataStore dataSrc = new VNDataStore(config.Settings.Source);
                 if (dataSrc.TestConnection())
                 {
-                    conig.SaveToFile();
+                    config.SaveToFile();
                     // The window is hidden rather than closed, which ends ShowDialog for the
                     // caller.
                     Hide();
