@@ -56,11 +56,11 @@ namespace MelnoLor
                 //switch to Programs And Features export definitions.
                 string filePath = Path.Combine(rulesPath, FILE_EXPORT_RULES_ARP);
                 MqEventLog.LogInformation("SCCMConnector.SwitchRulesIfNeeded, Switching query rules to:" + filePath + "\nRecords in " + VW_INSTAL_SW +": " + productNameCount);
-                DataSet ds2 = new DataSet();
-                ds2.ReadXml(filePath);
+                DataSet arpRules = new DataSet();
+                arpRules.ReadXml(filePath);
                 // This replaces the rules passed to the constructor. The file must exist and have
                 // at least one table, or the constructor throws.
-                QueryRules = ds2.Tables[0];
+                QueryRules = arpRules.Tables[0];
             }
         }
     }
