@@ -62,8 +62,7 @@ namespace MelnoLor
                 log = "\t\tQueryAndTransfer query rule " + queryRule.OutputBaseFile + "\n\t\tTotal entities:" + qryCount  ;
 
                 string resultFilePath = Path.Combine(_outputPath, queryRule.OutputBaseFile);
-                SQLStatement qrySQL = queryRule.SQLQuery;
-                DoQueryAndTransfer(qrySQL, dsSource, resultFilePath, queryRule.UploadServerFolder, fileTx);
+                DoQueryAndTransfer(queryRule.SQLQuery, dsSource, resultFilePath, queryRule.UploadServerFolder, fileTx);
 
                 MqEventLog.LogInformation(log);
             }
@@ -88,7 +87,6 @@ namespace MelnoLor
                 // uploads nothing and leaves any earlier server copy untouched.
                 if (dsEntDetail != null && dsEntDetail.Tables.Count > 0 && dsEntDetail.Tables[0].Rows.Count > 0)
                 {
-                    int count = dsEntDetail.Tables[0].Rows.Count;
                     VNDataTable actDataTable = new VNDataTable(dsEntDetail.Tables[0]);
                     if (isCSVFile)
                     {
