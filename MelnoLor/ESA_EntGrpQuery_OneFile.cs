@@ -87,14 +87,14 @@ namespace MelnoLor
                 // uploads nothing and leaves any earlier server copy untouched.
                 if (dsEntDetail != null && dsEntDetail.Tables.Count > 0 && dsEntDetail.Tables[0].Rows.Count > 0)
                 {
-                    VNDataTable actDataTable = new VNDataTable(dsEntDetail.Tables[0]);
+                    VNDataTable exportTable = new VNDataTable(dsEntDetail.Tables[0]);
                     if (isCSVFile)
                     {
-                        CSV.DataTableToCSVFile(actDataTable.Table, baseExportFilePath);
+                        CSV.DataTableToCSVFile(exportTable.Table, baseExportFilePath);
                     }
                     else
                     {
-                        actDataTable.SaveToADOXML(baseExportFilePath, _mergeToSID, "tSID", "_");
+                        exportTable.SaveToADOXML(baseExportFilePath, _mergeToSID, "tSID", "_");
                     }
 
                     //Upload
