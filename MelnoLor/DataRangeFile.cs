@@ -10,14 +10,14 @@ namespace MelnoLor
     /// </summary>
     class DataRangeFile
     {
-        public static string FileSuffix(int firstInRange, int LastInRange)
+        public static string FileSuffix(int firstInRange, int lastInRange)
         {
-            return "_" + firstInRange + "-" + LastInRange + ".range.xml";
+            return "_" + firstInRange + "-" + lastInRange + ".range.xml";
         }
 
-        public static string FileDiffSuffix(int firstInRange, int LastInRange)
+        public static string FileDiffSuffix(int firstInRange, int lastInRange)
         {
-            return "_" + firstInRange + "-" + LastInRange + ".diff.xml";
+            return "_" + firstInRange + "-" + lastInRange + ".diff.xml";
         }
     }
 }
