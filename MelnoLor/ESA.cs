@@ -57,8 +57,8 @@ namespace MelnoLor
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         void ShowSettingsDialog()
         {
-            SourceDSForm form1 = new SourceDSForm();
-            form1.ShowDialog();
+            SourceDSForm form = new SourceDSForm();
+            form.ShowDialog();
         }
 
         void ExecuteQueryRules(ISQLQueryFilesExternalDataConnector connector, ExtSystemFileTx fileTx)
