@@ -108,8 +108,7 @@ namespace MqDashBoard
             int[] fieldIDs = new int[1];
             MqQueryEngine queryEngine = new MqQueryEngine(_session.OpenProject(ProjectName, false));
 
-            DataSet ds = new DataSet();
-            ds = queryEngine.GetQueryDataSet(QueryID, fieldIDs, QueryStyle.Count);
+            DataSet ds = queryEngine.GetQueryDataSet(QueryID, fieldIDs, QueryStyle.Count);
             return DashBoardQueryHelper.GetXMLFromDataSet(ds);
         }
 
@@ -128,7 +127,6 @@ namespace MqDashBoard
                 int[] fieldIDs = new int[1];
                 MqQueryEngine queryEngine = new MqQueryEngine(_session.OpenProject(ProjectName, false));
 
-                ds = new DataSet();
                 ds = queryEngine.GetQueryDataSet(QueryID, fieldIDs, QueryStyle.SelectedCount);
             }
             catch (Exception ex)
