@@ -150,9 +150,9 @@ namespace MqDashBoard
                 string strCondition = " " + Asset.DtsFields.LastActiveTime.Name + " >= {0}";
                 builder.AddCondition(strCondition, DateTime.Now.AddDays(-1));
 
-                var ints = _assetsProj.Records.GetIDs(builder);
+                var assetIds = _assetsProj.Records.GetIDs(builder);
 
-                foreach (var assetId in ints)
+                foreach (var assetId in assetIds)
                 {
 
                     FlagAssetWithActivityAfterLost(assetId);

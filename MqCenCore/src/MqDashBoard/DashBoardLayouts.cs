@@ -152,14 +152,14 @@ namespace MqDashBoard
                 retVal += "column" + i + "=";
 
 
-                var wset = InstalledWidgets.Where(w => w.Column == i).OrderBy(w => w.Position);
+                var columnWidgets = InstalledWidgets.Where(w => w.Column == i).OrderBy(w => w.Position);
 
                 int j = 0;
-                foreach (var widget in wset)
+                foreach (var widget in columnWidgets)
                 {
                     j++;
                     retVal += widget.WidgetID;
-                    if (j != wset.Count()) retVal += ",";
+                    if (j != columnWidgets.Count()) retVal += ",";
                 }
 
             }
@@ -177,25 +177,25 @@ namespace MqDashBoard
 
             foreach (string colPair in colPairs)
             {
-                int datalen = colPair.LastIndexOf("=");
-                if (datalen >= 0)
+                int equalsIndex = colPair.LastIndexOf("=");
+                if (equalsIndex >= 0)
                 {
-                    string data = colPair.Substring(datalen + 1);
-                    int column = int.Parse(colPair.Substring(datalen - 1, 1));
+                    string data = colPair.Substring(equalsIndex + 1);
+                    int column = int.Parse(colPair.Substring(equalsIndex - 1, 1));
 
 
                     string[] ids = data.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
 
                     int j = 1;
-                    foreach (string idd in ids)
+                    foreach (string id in ids)
                     {
-                        InstalledWidget iwdg = new InstalledWidget();
-                        iwdg.WidgetID = int.Parse(idd);
-                        iwdg.Column = column;
+                        InstalledWidget widget = new InstalledWidget();
+                        widget.WidgetID = int.Parse(id);
+                        widget.Column = column;
                         // Positions come from the order of the IDs, starting at 1; saved gaps are
                         // not kept.
-                        iwdg.Position = j;
-                        InstalledWidgets.Add(iwdg);
+                        widget.Position = j;
+                        InstalledWidgets.Add(widget);
                         j++;
                     }
                 }

@@ -95,9 +95,9 @@ namespace MqDashBoard
             {
                 // Column 0 is assumed to be the widget ID, the same value as nID.
                 int iWidgetID = int.Parse(row[0].ToString());
-                InstalledWidget IW = layout.InstalledWidgets.FirstOrDefault(n => n.WidgetID == iWidgetID);
+                InstalledWidget installed = layout.InstalledWidgets.FirstOrDefault(n => n.WidgetID == iWidgetID);
 
-                if (IW != null)
+                if (installed != null)
                 {
                     XElement Widget = new XElement("UserWidget",
                     new XElement("ID", row["nID"]),
@@ -105,8 +105,8 @@ namespace MqDashBoard
                     new XElement("Height", row["nHeight"]),
                     new XElement("Path", row["tPath"]),
                     new XElement("LibraryImage", row["tLibraryImage"]),
-                    new XElement("Column", IW.Column),
-                    new XElement("Position", IW.Position),
+                    new XElement("Column", installed.Column),
+                    new XElement("Position", installed.Position),
                     new XElement("TemplateWidget", row["bTemplateWidget"]),
 					new XElement("SubTitle", row["tSubTitle"]),
 					new XElement("QueryID", row["nQueryID"]),
