@@ -37,16 +37,16 @@ namespace DashEndpoint
         {
             try
             {
-                IDashBoardPreferences DP = DashBoardFactory.CreateDashBoardPreferences((DashBoardProvider)Enum.Parse(typeof(DashBoardProvider), Properties.Settings.Default.DashBoardPreferencesProvider), WebSessionProxy.Get(Context.Request));
+                IDashBoardPreferences preferences = DashBoardFactory.CreateDashBoardPreferences((DashBoardProvider)Enum.Parse(typeof(DashBoardProvider), Properties.Settings.Default.DashBoardPreferencesProvider), WebSessionProxy.Get(Context.Request));
                 // A user with no saved layout gets the default settings string, for example
                 // "column1=1&column2=15,17&column3=".
-                if (DP.GetSettingsString() == "")
-                    DP.SetSettingsString(Properties.Settings.Default.DashBoardDefaultSettingsString);
+                if (preferences.GetSettingsString() == "")
+                    preferences.SetSettingsString(Properties.Settings.Default.DashBoardDefaultSettingsString);
 
                
                 // Widgets are sorted by Position. Within each column they are then added in that
                 // order.
-                var installedWidgetsQuery = from widget in DP.GetInstalledWidgets().Descendants("UserWidget")
+                var installedWidgetsQuery = from widget in preferences.GetInstalledWidgets().Descendants("UserWidget")
 // ReSharper disable once PossibleNullReferenceException
                                             orderby (int)widget.Element("Position") ascending
                                             select widget;

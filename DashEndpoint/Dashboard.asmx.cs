@@ -39,10 +39,10 @@ namespace DashEndpoint
                 // Enum.Parse is case-sensitive and throws ArgumentException for a name outside
                 // DashBoardProvider. That exception is logged and rethrown below like any other
                 // failure.
-                IDashBoardDataProvider x = DashBoardFactory.CreateDashBoardDataProvider((DashBoardProvider)Enum.Parse(typeof(DashBoardProvider), Provider), WebSessionProxy.Get(Context.Request));
+                IDashBoardDataProvider provider = DashBoardFactory.CreateDashBoardDataProvider((DashBoardProvider)Enum.Parse(typeof(DashBoardProvider), Provider), WebSessionProxy.Get(Context.Request));
                 // Asks for the share of SubsetQueryID's results within TotalQueryID's results.
                 // Each query belongs to its own project.
-                return x.GetPercentage(TotalProjectName,
+                return provider.GetPercentage(TotalProjectName,
                                                  TotalQueryID,
                                                  SubsetProjectName,
                                                  SubsetQueryID);
@@ -68,8 +68,8 @@ namespace DashEndpoint
             try
             {
                 MqEventLog.LogInformation("Dashboard.asmx GetCountGroupBy called");
-                IDashBoardDataProvider x = DashBoardFactory.CreateDashBoardDataProvider((DashBoardProvider)Enum.Parse(typeof(DashBoardProvider), Provider), WebSessionProxy.Get(Context.Request));
-                return x.GetCountGroupBy(ProjectName,
+                IDashBoardDataProvider provider = DashBoardFactory.CreateDashBoardDataProvider((DashBoardProvider)Enum.Parse(typeof(DashBoardProvider), Provider), WebSessionProxy.Get(Context.Request));
+                return provider.GetCountGroupBy(ProjectName,
                                                 QueryID,
                                                 GroupByFieldID
                                                 );
@@ -97,10 +97,10 @@ namespace DashEndpoint
             try
             {
                 MqEventLog.LogInformation("Dashboard.asmx GetCountGroupByTop called");
-                IDashBoardDataProvider x = DashBoardFactory.CreateDashBoardDataProvider((DashBoardProvider)Enum.Parse(typeof(DashBoardProvider), Provider), WebSessionProxy.Get(Context.Request));
+                IDashBoardDataProvider provider = DashBoardFactory.CreateDashBoardDataProvider((DashBoardProvider)Enum.Parse(typeof(DashBoardProvider), Provider), WebSessionProxy.Get(Context.Request));
                 // TopRecordsLimit caps the number of groups returned. ShowOtherColumn is passed
                 // through to the provider unchanged.
-                return x.GetCountGroupByTop(ProjectName,
+                return provider.GetCountGroupByTop(ProjectName,
                                                 QueryID,
                                                 GroupByFieldID,
                                                 TopRecordsLimit,
@@ -125,12 +125,12 @@ namespace DashEndpoint
             try
             {
                 MqEventLog.LogInformation("Dashboard.asmx GetCount called");
-                IDashBoardDataProvider x = DashBoardFactory.CreateDashBoardDataProvider((DashBoardProvider)Enum.Parse(typeof(DashBoardProvider), Provider), WebSessionProxy.Get(Context.Request));
-                var g = x.GetCount(ProjectName, QueryID);
+                IDashBoardDataProvider provider = DashBoardFactory.CreateDashBoardDataProvider((DashBoardProvider)Enum.Parse(typeof(DashBoardProvider), Provider), WebSessionProxy.Get(Context.Request));
+                var count = provider.GetCount(ProjectName, QueryID);
                 // The whole XML result is written to the log on every call, so large results make
                 // large log entries.
-                MqEventLog.LogInformation(g.ToString());
-                return g;
+                MqEventLog.LogInformation(count.ToString());
+                return count;
             }
             catch (Exception ex)
             {
@@ -152,8 +152,8 @@ namespace DashEndpoint
             try
             {
                 MqEventLog.LogInformation("Dashboard.asmx GetData called");
-                IDashBoardDataProvider x = DashBoardFactory.CreateDashBoardDataProvider((DashBoardProvider)Enum.Parse(typeof(DashBoardProvider), Provider), WebSessionProxy.Get(Context.Request));
-                return x.GetData(ProjectName, QueryID);
+                IDashBoardDataProvider provider = DashBoardFactory.CreateDashBoardDataProvider((DashBoardProvider)Enum.Parse(typeof(DashBoardProvider), Provider), WebSessionProxy.Get(Context.Request));
+                return provider.GetData(ProjectName, QueryID);
             }
             catch (Exception ex)
             {
@@ -172,11 +172,11 @@ namespace DashEndpoint
             {
                 MqEventLog.LogInformation("Dashboard.asmx UpdateWidgets called");
                 // Preferences use the provider named in settings, not a caller-supplied one.
-                IDashBoardPreferences DP = DashBoardFactory.CreateDashBoardPreferences((DashBoardProvider)Enum.Parse(typeof(DashBoardProvider), Properties.Settings.Default.DashBoardPreferencesProvider), WebSessionProxy.Get(Context.Request));
-                DashBoardLayout layout = new DashBoardLayout(DP.GetSettingsString());
+                IDashBoardPreferences preferences = DashBoardFactory.CreateDashBoardPreferences((DashBoardProvider)Enum.Parse(typeof(DashBoardProvider), Properties.Settings.Default.DashBoardPreferencesProvider), WebSessionProxy.Get(Context.Request));
+                DashBoardLayout layout = new DashBoardLayout(preferences.GetSettingsString());
                 layout.RemoveWidgets(RemoveWidgetIDs);
-                layout.AddWidgets(AddWidgetIDs, DP.GetAvailableWidgets());
-                DP.SetSettingsString(layout.GetSettingsString());
+                layout.AddWidgets(AddWidgetIDs, preferences.GetAvailableWidgets());
+                preferences.SetSettingsString(layout.GetSettingsString());
             }
             catch (Exception ex)
             {
@@ -195,8 +195,8 @@ namespace DashEndpoint
                 // stored, so only what DashBoardLayout can represent is saved.
                 DashBoardLayout layout = new DashBoardLayout(SettingsString);
                 string Settings = layout.GetSettingsString();
-                IDashBoardPreferences DP = DashBoardFactory.CreateDashBoardPreferences((DashBoardProvider)Enum.Parse(typeof(DashBoardProvider), Properties.Settings.Default.DashBoardPreferencesProvider), WebSessionProxy.Get(Context.Request));
-                DP.SetSettingsString(Settings);
+                IDashBoardPreferences preferences = DashBoardFactory.CreateDashBoardPreferences((DashBoardProvider)Enum.Parse(typeof(DashBoardProvider), Properties.Settings.Default.DashBoardPreferencesProvider), WebSessionProxy.Get(Context.Request));
+                preferences.SetSettingsString(Settings);
             }
             catch (Exception ex)
             {

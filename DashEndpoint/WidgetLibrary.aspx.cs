@@ -21,16 +21,16 @@ namespace DashEndpoint
             if (!Page.IsPostBack)
             {
                 // Get the current layout and available widgets from the dashboard preferences 
-                IDashBoardPreferences DP = DashBoardFactory.CreateDashBoardPreferences((DashBoardProvider)Enum.Parse(typeof(DashBoardProvider), Properties.Settings.Default.DashBoardPreferencesProvider), WebSessionProxy.Get(Context.Request));
-                List<InstalledWidget> installedWidget = new DashBoardLayout(DP.GetSettingsString()).InstalledWidgets;
-                XElement xeWidgets = DP.GetAvailableWidgets();
+                IDashBoardPreferences preferences = DashBoardFactory.CreateDashBoardPreferences((DashBoardProvider)Enum.Parse(typeof(DashBoardProvider), Properties.Settings.Default.DashBoardPreferencesProvider), WebSessionProxy.Get(Context.Request));
+                List<InstalledWidget> installedWidgets = new DashBoardLayout(preferences.GetSettingsString()).InstalledWidgets;
+                XElement xeWidgets = preferences.GetAvailableWidgets();
                 //Add a "buttonClass" element to each widget with the class name based on whether the widget has been installed or is optional.
                 foreach (var UserWidget in xeWidgets.Descendants("UserWidget"))
                 {
                     // Throws FormatException if a widget ID is not an integer.
                     int iWidgetID = int.Parse(UserWidget.Element("ID").Value);
                     // Check if the widget is in the InstalledWidget collection and select it if so.
-                    InstalledWidget curWidget = installedWidget.FirstOrDefault(n => n.WidgetID == iWidgetID);
+                    InstalledWidget curWidget = installedWidgets.FirstOrDefault(n => n.WidgetID == iWidgetID);
 
                     // Non-optional widgets are always shown as Required, even when installed.
                     // Installed optional widgets get Remove, and the rest get Add.

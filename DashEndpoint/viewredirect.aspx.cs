@@ -33,7 +33,7 @@ namespace DashEndpoint
             string result = "";
             try
             {
-                MqCensusSessionCore CS = WebSessionProxy.Get(Request);
+                MqCensusSessionCore session = WebSessionProxy.Get(Request);
                 if (!String.IsNullOrWhiteSpace(ViewID))
                 {
                     // int.Parse throws on non-numeric text. The catch turns that into an empty
@@ -41,7 +41,7 @@ namespace DashEndpoint
                     int iViewID = int.Parse(ViewID);
                     if (iViewID != 0)
                     {
-                        result = new WebViewsManager(CS).GetViewURL(iViewID, queryID);
+                        result = new WebViewsManager(session).GetViewURL(iViewID, queryID);
                     }
                 }
             }
