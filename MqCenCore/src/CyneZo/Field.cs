@@ -84,7 +84,7 @@ namespace CyneZo
         /// </summary>
         public int ConvertToChoiceIDIfNeeded(string value)
         {
-            int id = -5555;
+            int id = CyneZo.ChoiceTable.ID_NotFound;
             try
             {
                 if (this.DataType == DataType.SingleChoice || this.DataType == DataType.MultiChoice)
@@ -98,7 +98,7 @@ namespace CyneZo
             catch (Exception ex)
             {
                 MqUtilsNET.MqEventLog.LogError(ex);
-                id = -5555;
+                id = CyneZo.ChoiceTable.ID_NotFound;
             }
             return id;
         }
