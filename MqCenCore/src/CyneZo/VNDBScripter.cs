@@ -92,20 +92,20 @@ namespace CyneZo
                             {
                                 MqUtilsNET.MqEventLog.LogInformation("Creating Database " + sDBName);
                                 sSql = "CREATE DATABASE [" + sBracketName + "]";
-                                int x1 = 0, x2 = 0;
+                                int nRecordsAffected = 0, nErr = 0;
                                 bFlag = false;
-                                if (oSQLSvr.RunStoredProcedureNoResults(ref sSql, ref bFlag, ref x1, ref x2))
+                                if (oSQLSvr.RunStoredProcedureNoResults(ref sSql, ref bFlag, ref nRecordsAffected, ref nErr))
                                 {
                                     //Set auto close for the new db to off to solve overhead issue
                                     try
                                     {
                                         sSql = "ALTER DATABASE [" + sBracketName + "] SET AUTO_CLOSE OFF";
                                         bFlag = false;
-                                        x1 = 0;
-                                        x2 = 0;
+                                        nRecordsAffected = 0;
+                                        nErr = 0;
                                         // A failure here only logs a warning; creation still
                                         // counts as done.
-                                        oSQLSvr.RunStoredProcedureNoResults(ref sSql, ref bFlag, ref x1, ref x2);
+                                        oSQLSvr.RunStoredProcedureNoResults(ref sSql, ref bFlag, ref nRecordsAffected, ref nErr);
                                     }
                                     catch (Exception ex)
                                     {
@@ -175,7 +175,7 @@ namespace CyneZo
                     string sSQL = File.ReadAllText(sFile);
                     int CurPos = 1;
                     int IncPos = 0;
-                    string sSQLNoCR = "";
+                    string sStatement = "";
                     if (sSQL != "")
                     {
                         if (bRunSingleLine == false)
@@ -197,13 +197,13 @@ namespace CyneZo
                                 IncPos = sSQL.IndexOf(InsertCommand, CurPos + 1);
                                 if (IncPos - CurPos > 0)
                                 {
-                                    sSQLNoCR = sSQL.Substring(CurPos - 1, IncPos - CurPos);
+                                    sStatement = sSQL.Substring(CurPos - 1, IncPos - CurPos);
                                 }
                                 else
                                 {
-                                    sSQLNoCR = sSQL.Substring(CurPos - 1);
+                                    sStatement = sSQL.Substring(CurPos - 1);
                                 }
-                                bRet = ExecuteSQL(sSQLNoCR, oSQLSvr) && bRet;
+                                bRet = ExecuteSQL(sStatement, oSQLSvr) && bRet;
                                 CurPos = IncPos;
                             }
                         }
@@ -240,9 +240,9 @@ namespace CyneZo
                     
                         bool OK = false;
 
-                        int i1 = 0;
-                        int i2 = 0;
-                        if (oSQLSvr.RunStoredProcedureNoResults(ref sSQL, ref OK, ref i1, ref i2) == false)
+                        int nRecordsAffected = 0;
+                        int nErr = 0;
+                        if (oSQLSvr.RunStoredProcedureNoResults(ref sSQL, ref OK, ref nRecordsAffected, ref nErr) == false)
                         {
                             MqUtilsNET.MqEventLog.LogWarning("VNDBScripter.ExecuteSQLFiles - failed with " + sSQL);
 
