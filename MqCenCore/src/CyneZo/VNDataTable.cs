@@ -131,13 +131,13 @@ namespace CyneZo
         /// Same rows are deleted, Different rows are counted, NotFound rows add their unique value
         /// to IDsNotFound; any other result is ignored.
         /// </summary>
-        private void CompareAndProcessRow(VNDataRow row, System.Data.DataTable data2, string uniqueField, string[] excludeColumns, ref TableComparisonResults comparisonResults)
+        private void CompareAndProcessRow(VNDataRow row, System.Data.DataTable compareToTable, string uniqueField, string[] excludeColumns, ref TableComparisonResults comparisonResults)
         {
             try
             {
                 if (row != null)
                 {
-                    ComparisonResults res = row.IsChangedInTable(data2, uniqueField, excludeColumns);
+                    ComparisonResults res = row.IsChangedInTable(compareToTable, uniqueField, excludeColumns);
                     switch (res)
                     {
                         case ComparisonResults.Same:
@@ -420,8 +420,8 @@ namespace CyneZo
 
             try
             {
-                List<Dictionary<string, object>> parentRow = new List<Dictionary<string, object>>();
-                Dictionary<string, object> childRow;
+                List<Dictionary<string, object>> rows = new List<Dictionary<string, object>>();
+                Dictionary<string, object> rowValues;
                 int rowCount = 0;
                 foreach (DataRow oRow in Table.Rows)
                 {
@@ -431,18 +431,18 @@ namespace CyneZo
 
                     }
 
-                    childRow = new Dictionary<string, object>();
+                    rowValues = new Dictionary<string, object>();
                     foreach (DataColumn oCol in Table.Columns)
                     {
-                        childRow.Add(oCol.ColumnName, oRow[oCol]);
+                        rowValues.Add(oCol.ColumnName, oRow[oCol]);
                     }
 
-                    parentRow.Add(childRow);
+                    rows.Add(rowValues);
                     rowCount++;
 
                 }
 
-                result = parentRow;
+                result = rows;
             }
             catch (Exception ex)
             {
