@@ -60,11 +60,11 @@ namespace CyneZo {
 			return sItem;
 		}
 		public object GetO(string columnName) {
-			object sItem = null;
+			object item = null;
 			if (ColumnExists(this.DataRow, columnName)) {
-				sItem = this.DataRow[columnName];
+				item = this.DataRow[columnName];
 			}
-			return sItem;
+			return item;
 		}
 		public int GetL(string columnName) {
 			return GetL(this.DataRow, columnName);
@@ -226,8 +226,7 @@ namespace CyneZo {
 		}
 		object IEnumerator.Current {
 			get {
-				var returnVal = new VNDataRow((DataRow)_enumerator.Current);
-				return returnVal;
+				return new VNDataRow((DataRow)_enumerator.Current);
 			}
 		}
 		bool IEnumerator.MoveNext() {
