@@ -303,10 +303,10 @@ namespace CyneZo
             // Null or empty input counts as valid.
             if(!MqCenUtils.IsNullOrEmpty(valIDorName))
             {
-                string teval = MqCenUtils.IfNull(valIDorName);
+                string valueText = MqCenUtils.IfNull(valIDorName);
                 int choiceID;
 
-                if (int.TryParse(teval, out choiceID))
+                if (int.TryParse(valueText, out choiceID))
                 {
                     if (!ValueExists(choiceID))
                         valid = false;
@@ -320,7 +320,7 @@ namespace CyneZo
                 // value with that name is accepted, with valueIsID left false.
                 if (!valid)
                 {
-                    if (!ValueExists(teval))
+                    if (!ValueExists(valueText))
                         valid = false;
                     else
                         valid = true;
@@ -429,15 +429,15 @@ namespace CyneZo
 
         public int AddChoiceToDB(string newChoiceName)
         {
-            ChoiceValue addl = new ChoiceValue();
-            addl.ID = Take_Next_ID;
-            addl.Name = newChoiceName;
+            ChoiceValue newChoice = new ChoiceValue();
+            newChoice.ID = Take_Next_ID;
+            newChoice.Name = newChoiceName;
 
-            AddChoiceToDB(addl);
+            AddChoiceToDB(newChoice);
             // The returned ID is the one assigned by AddChoiceToDB, not Take_Next_ID, because the
             // same ChoiceValue instance is updated in place. It is still Take_Next_ID if the data
             // store was null, and unchanged if the name already existed.
-            return addl.ID;
+            return newChoice.ID;
         }
 
         public bool AddChoiceToDB(ChoiceValue newChoice)
