@@ -34,16 +34,16 @@ namespace CyneZo {
 			return found;
 		}
 		public string Get(string columnName) {
-			bool ret;
-			return Get(this.DataRow, columnName, out ret);
+			bool columnExists;
+			return Get(this.DataRow, columnName, out columnExists);
 		}
 		public string Get(string columnName, out bool columnExists) {
 			columnExists = false;
 			return Get(this.DataRow, columnName, out columnExists);
 		}
 		public static string Get(DataRow row, string columnName) {
-			bool ret;
-			return Get(row, columnName, out ret);
+			bool columnExists;
+			return Get(row, columnName, out columnExists);
 		}
 		/// <summary>
 		/// A missing column yields an empty string and sets columnExists to false, so callers can
