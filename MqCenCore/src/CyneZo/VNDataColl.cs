@@ -34,16 +34,16 @@ namespace CyneZo {
 			return found;
 		}
 		public string Get(string columnName) {
-			bool ret;
-			return Get(this.DataRow, columnName, out ret);
+			bool columnExists;
+			return Get(this.DataRow, columnName, out columnExists);
 		}
 		public string Get(string columnName, out bool columnExists) {
 			columnExists = false;
 			return Get(this.DataRow, columnName, out columnExists);
 		}
 		public static string Get(DataRow row, string columnName) {
-			bool ret;
-			return Get(row, columnName, out ret);
+			bool columnExists;
+			return Get(row, columnName, out columnExists);
 		}
 		/// <summary>
 		/// A missing column yields an empty string and sets columnExists to false, so callers can
@@ -60,11 +60,11 @@ namespace CyneZo {
 			return sItem;
 		}
 		public object GetO(string columnName) {
-			object sItem = null;
+			object item = null;
 			if (ColumnExists(this.DataRow, columnName)) {
-				sItem = this.DataRow[columnName];
+				item = this.DataRow[columnName];
 			}
-			return sItem;
+			return item;
 		}
 		public int GetL(string columnName) {
 			return GetL(this.DataRow, columnName);
@@ -226,8 +226,7 @@ namespace CyneZo {
 		}
 		object IEnumerator.Current {
 			get {
-				var returnVal = new VNDataRow((DataRow)_enumerator.Current);
-				return returnVal;
+				return new VNDataRow((DataRow)_enumerator.Current);
 			}
 		}
 		bool IEnumerator.MoveNext() {
