@@ -2,6 +2,7 @@ using System;
 using MqDBTools404;
 using MqCenInt;
 using MqCenCore;
+using CyneZo;
 using MqUtilsNET;
 using MqSQL10;
 
