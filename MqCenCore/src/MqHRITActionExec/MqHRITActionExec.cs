@@ -246,9 +246,9 @@ namespace MqHRITActionExec
                 // Date and time are formatted separately for the provider so the WHERE clause can
                 // compare End_Date and, for the same day, End_Time. Example: an End_Date of today
                 // with an End_Time one minute ago matches; one minute ahead does not.
-                string sDate = sqlWhereHelper.FormatValue(DateTime.Now.ToString(), 8, usersDB.ProviderType);
+                string sDate = sqlWhereHelper.FormatValue(DateTime.Now.ToString(), CMqSQLWhereHelper.FIELD_TYPE_DATE, usersDB.ProviderType);
                 // #34793
-                string sTime = sqlWhereHelper.FormatValue(DateTime.Now.ToString(), 101, usersDB.ProviderType);
+                string sTime = sqlWhereHelper.FormatValue(DateTime.Now.ToString(), CMqSQLWhereHelper.FIELD_TYPE_TIME, usersDB.ProviderType);
 
                 string userJobTable = GetJobTable(session);
 
