@@ -524,8 +524,8 @@ namespace MqHRITActionExec
                 {
                     if (resourcesToProvision.Tables[0].Rows.Count > 0)
                     {
-                        // The resource project is fetched by casting its fixed ID to the template
-                        // enum, so it must exist before any Asset is built.
+                        // The resource project, fetched by its template below, must exist before
+                        // any Asset is built.
                         if (session.Projects.Exists(RESOURCE_PROJECT_ID))
                         {
                             foreach (DataRow res in resourcesToProvision.Tables[0].Rows)
@@ -540,7 +540,7 @@ namespace MqHRITActionExec
                                 // employee is complete.
                                 if (type != actionEventType.provisioning || appr.AllHiringApprovalActionsAreComplete(empId, actDatDB))
                                 {
-                                    Asset vna = new Asset(session.Projects.Get((VNProject.ProjTemplate)RESOURCE_PROJECT_ID), resID);
+                                    Asset vna = new Asset(session.Projects.Get(VNProject.ProjTemplate.Resources), resID);
 
                                     //set asset status based on associated assets
                                     if (res["nActID"] == null || Convert.IsDBNull(res["nActID"]))
@@ -584,7 +584,7 @@ namespace MqHRITActionExec
             try
             {
                 bool loseNoWin = false;
-                Asset ass = new Asset(session.Projects.Get((VNProject.ProjTemplate)RESOURCE_PROJECT_ID), resourceID);
+                Asset ass = new Asset(session.Projects.Get(VNProject.ProjTemplate.Resources), resourceID);
                 int[] actIDs = ass.GetDefinedActionIDs(resourceStatus);
                 if (actIDs != null)
                 {
