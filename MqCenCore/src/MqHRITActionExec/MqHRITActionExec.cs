@@ -583,9 +583,9 @@ namespace MqHRITActionExec
             string sql = "";//For debugging
             try
             {
-                bool loseNoWin = false;
-                Asset ass = new Asset(session.Projects.Get(VNProject.ProjTemplate.Resources), resourceID);
-                int[] actIDs = ass.GetDefinedActionIDs(resourceStatus);
+                bool allTerminated = false;
+                Asset asset = new Asset(session.Projects.Get(VNProject.ProjTemplate.Resources), resourceID);
+                int[] actIDs = asset.GetDefinedActionIDs(resourceStatus);
                 if (actIDs != null)
                 {
                     string sActIDs = string.Join<int>(",", actIDs);
@@ -597,14 +597,14 @@ namespace MqHRITActionExec
                         sql = "SELECT Count([nActionID]) FROM [tblActionExec] WHERE [nActionID] IN(" + sActIDs + ") AND [nStatus]<>" + VNAction.ExecutionStatus.Terminated.ToString("d");
                         // A count of 0 for non-terminated executions means true. Example: with IDs
                         // 4,7 where 7 is still Running, the count is 1 and the result is false.
-                        loseNoWin = (MqCenUtils.IfNullL(actionsDat.ExecuteScalar(sql)) == 0);
+                        allTerminated = (MqCenUtils.IfNullL(actionsDat.ExecuteScalar(sql)) == 0);
                     }
                     else
                     {
-                        loseNoWin = true;
+                        allTerminated = true;
                     }
                 }
-                return loseNoWin;
+                return allTerminated;
             }
             catch (Exception ex)
             {
