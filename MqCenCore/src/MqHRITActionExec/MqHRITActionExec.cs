@@ -220,8 +220,8 @@ namespace MqHRITActionExec
                                 AddActionsToBeExecuted(resourcesDat, actionsDat, empID, actionEventType.deprovisioning, session);
 
                                 //terminate the user account
-                                UserAccount users = new UserAccount(session, empID);
-                                users.Terminate();
+                                UserAccount account = new UserAccount(session, empID);
+                                account.Terminate();
                             }
 
                             SetResourceProvisionedStatus(session, resourcesDat, actionsDat, actionEventType.deprovisioning, empID);
@@ -531,14 +531,14 @@ namespace MqHRITActionExec
                             foreach (DataRow res in resourcesToProvision.Tables[0].Rows)
                             {
                                 int resID = VNDataRow.GetL(res, "nID");
-                                int empId = VNDataRow.GetL(res, "nEmpID");
+                                int resEmpID = VNDataRow.GetL(res, "nEmpID");
 
                                 //make sure job hiring approval actions are complete, if asset is associated with job
                                 MqApproval appr = new MqApproval();
                                 // For de-provisioning the hiring approval check is skipped; for
                                 // provisioning an asset waits until every hiring approval for its
                                 // employee is complete.
-                                if (type != actionEventType.provisioning || appr.AllHiringApprovalActionsAreComplete(empId, actDatDB))
+                                if (type != actionEventType.provisioning || appr.AllHiringApprovalActionsAreComplete(resEmpID, actDatDB))
                                 {
                                     Asset vna = new Asset(session.Projects.Get(VNProject.ProjTemplate.Resources), resID);
 
