@@ -425,50 +425,50 @@ namespace MqHRITActionExec
             }
         }
 
-        private bool StartAction(MqCenX20.IMqCenApp cenApp, VNAction actTemp, CMqDataStore actionsDB, VNProject project, ExecutableActions.ExecuteMode execMode)
+        private bool StartAction(MqCenX20.IMqCenApp cenApp, VNAction action, CMqDataStore actionsDB, VNProject project, ExecutableActions.ExecuteMode execMode)
         {
             try
             {
                 bool success = false;
-                MqEventLog.LogInformation("Action #" + actTemp.ID + " (Type " + actTemp.ActionType + ")");
-                switch(actTemp.ActionType)
+                MqEventLog.LogInformation("Action #" + action.ID + " (Type " + action.ActionType + ")");
+                switch(action.ActionType)
                 {
                     case VNAction.ActionTypeEnum.HelpDesk:
                         // A ticket ID above 0 means a ticket already exists; success stays false
                         // and no second ticket is created.
-                        if (actTemp.TicketID <= 0)
+                        if (action.TicketID <= 0)
                             {
                                 MqHDTicket hdTicket = new MqHDTicket();
-                                success = hdTicket.HandleCreateHelpDeskTicket(actTemp, project, execMode);
+                                success = hdTicket.HandleCreateHelpDeskTicket(action, project, execMode);
                             }
                         break;
                     case VNAction.ActionTypeEnum.ChangeMgmt:
                            
-                            if (actTemp.TicketID <= 0)
+                            if (action.TicketID <= 0)
                             {
                                  MqCMTicket cmTicket = new MqCMTicket();
-                                 success = cmTicket.HandleCreateChangeMgmtTicket(actTemp, project, execMode);
+                                 success = cmTicket.HandleCreateChangeMgmtTicket(action, project, execMode);
                             }
                         break;
                     case VNAction.ActionTypeEnum.Command:
                             MqCommand cmd = new MqCommand();
-                            success = cmd.HandleRunCommand(cenApp, project.MqProject, actTemp, actionsDB, execMode);
+                            success = cmd.HandleRunCommand(cenApp, project.MqProject, action, actionsDB, execMode);
                         break;
                     case VNAction.ActionTypeEnum.Email:
                             MqEmail email = new MqEmail();
-                            success = email.HandleSendEmail(cenApp, project.MqProject, actTemp, actionsDB, execMode);
+                            success = email.HandleSendEmail(cenApp, project.MqProject, action, actionsDB, execMode);
                         break;
                     case VNAction.ActionTypeEnum.Manual:
                             MqManual manAction = new MqManual();
-                            success = manAction.HandleStartManualAction(cenApp, actTemp, actionsDB, project.MqProject, execMode);
+                            success = manAction.HandleStartManualAction(cenApp, action, actionsDB, project.MqProject, execMode);
                         break;
                     case VNAction.ActionTypeEnum.Approval:
                             MqApproval appAction = new MqApproval();
-                            success = appAction.HandleStartApprovalAction(cenApp, actTemp, actionsDB, project.MqProject, execMode);
+                            success = appAction.HandleStartApprovalAction(cenApp, action, actionsDB, project.MqProject, execMode);
                         break;
                     case VNAction.ActionTypeEnum.AD:
                             MqActiveDirectory AD = new MqActiveDirectory();
-                            success = AD.HandleADTask(cenApp, project.MqProject, actTemp, actionsDB, execMode);
+                            success = AD.HandleADTask(cenApp, project.MqProject, action, actionsDB, execMode);
                         break;
 
                 }
