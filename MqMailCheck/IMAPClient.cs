@@ -354,8 +354,8 @@ namespace MqMailCheck
 
                 // IMAP SINCE matches by date only and ignores time, so each header is then checked
                 // against the exact timestamp.
-                string dateMinusOne = emailTimestamp.ToLocalTime().ToString("dd-MMM-yyyy");
-                messageSet = imap.Search("SINCE \"" + dateMinusOne + "\"", true);
+                string sinceDate = emailTimestamp.ToLocalTime().ToString("dd-MMM-yyyy");
+                messageSet = imap.Search("SINCE \"" + sinceDate + "\"", true);
 
                 if (imap.LastMethodSuccess)
                 {

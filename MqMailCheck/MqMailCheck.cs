@@ -64,14 +64,14 @@ namespace MqMailCheck
                 if (session.OpenTrustedSession(logonInfo.User, logonInfo.CenSessionFile, "TRUSTED_SESSION_KEY_PLACEHOLDER"))
                 {
                     _session = session;
-                    int secondsTimer = 2;
+                    int pollMinutes = 2;
 
                     try
                     {
                         // The setting is read as minutes (see the conversion below). If the read
                         // fails, the default of 2 stays; a value of 0 or less turns incoming
                         // polling off.
-                        secondsTimer = MqCenUtils.IfNullL(session.Settings.GetSettingValue(ConfigurationItemManager.Setting.MailServicePollInterval));
+                        pollMinutes = MqCenUtils.IfNullL(session.Settings.GetSettingValue(ConfigurationItemManager.Setting.MailServicePollInterval));
                     }
                     catch
                     {}
@@ -88,10 +88,10 @@ namespace MqMailCheck
                         MqEventLog.LogError(ex);
                     }               
 
-                    if (secondsTimer > 0)
+                    if (pollMinutes > 0)
                     {
                         // Convert minutes to milliseconds
-                        _timer = new System.Timers.Timer(secondsTimer * 60 * 1000);
+                        _timer = new System.Timers.Timer(pollMinutes * 60 * 1000);
                         _timer.Elapsed += new System.Timers.ElapsedEventHandler(ExecuteTimer);
                         _timer.Start();
                     }
