@@ -99,9 +99,9 @@ namespace MqMailCheck
                 {
                     // A configuration-item record for this integration selects OAuth2; with no
                     // record, password login is used.
-                    DtsRecord Email = _session.Projects.Get(PROJECT.ConfigurationItem).Records.GetRecord(ciID, true);
+                    DtsRecord oauthRecord = _session.Projects.Get(PROJECT.ConfigurationItem).Records.GetRecord(ciID, true);
 
-                    if (Email == null)
+                    if (oauthRecord == null)
                     {
                         // do password auth
                         MqEventLog.LogInformation("NO OAUTH For this Account:" + _integration.Name);
@@ -115,7 +115,7 @@ namespace MqMailCheck
                         // XOAUTH2 has to be set before Login so the token is sent as a bearer
                         // token instead of a password.
                         _imap.AuthMethod = AUTH_METHOD;
-                        blnLoggedIn = _imap.Login(_integration.Mailbox, Email.GetFieldValueS(ConfigurationItem.DtsFields.AccessToken));
+                        blnLoggedIn = _imap.Login(_integration.Mailbox, oauthRecord.GetFieldValueS(ConfigurationItem.DtsFields.AccessToken));
                     }
                     
                     MqEventLog.LogInformation("Trying to log in to :" + _imap.ConnectedToHost);
@@ -243,9 +243,9 @@ namespace MqMailCheck
                     _imap.PeekMode = false;
                 }
                 int ciID = integration.ConfigurationItemID;
-                DtsRecord Email = session.Projects.Get(PROJECT.ConfigurationItem).Records.GetRecord(ciID, false);
+                DtsRecord oauthRecord = session.Projects.Get(PROJECT.ConfigurationItem).Records.GetRecord(ciID, false);
 
-                if (Email != null)
+                if (oauthRecord != null)
                 {
                     // Creating this object is its only use here; it is not referenced afterwards.
                     Oauth2 oAuth2Obj = new Oauth2(ciID, session);
@@ -412,7 +412,7 @@ namespace MqMailCheck
         /// <returns>List of UID of messages</returns>
         public List<string> QueryEmails(string fromUID, string toUID)
         {
-            List<string> chilkatMessageList = new List<string>();
+            List<string> messageUIDList = new List<string>();
             try
             {
                 bool blnLoggedIn = Initialize(_integration, _integration.Project,
@@ -480,7 +480,7 @@ namespace MqMailCheck
                                             // The loaded message is not kept; only its UID is
                                             // returned.
                                             mqEMail.Load(email, _integration.Project, _imap != null, _integrParams.UseTidyDLL);
-                                            chilkatMessageList.Add(messageSet.GetId(i).ToString());
+                                            messageUIDList.Add(messageSet.GetId(i).ToString());
                                         }
                                     }
                                 }
@@ -502,7 +502,7 @@ namespace MqMailCheck
                 MqEventLog.LogError(ex);
             }
 
-            return chilkatMessageList;
+            return messageUIDList;
         } // end QueryEmails() -------------------------------------------------
         #endregion
     }
