@@ -412,19 +412,19 @@ namespace MqMailCheck
             }
         }
 
-         private void SetCC(Email NewEmail, MqBaseMail cc)
+        private void SetCC(Email newEmail, MqBaseMail mail)
         {
             try
             {
-                if (!string.IsNullOrEmpty(cc.CC))
+                if (!string.IsNullOrEmpty(mail.CC))
                 {
-                    foreach (string ccRecipient in cc.CC.Split(';'))
+                    foreach (string ccRecipient in mail.CC.Split(';'))
                     {
                         string email = string.Empty;
                         string name = string.Empty;
                         MqUtilsNET.Email.Parse(ccRecipient, ref name, ref email);
 
-                        NewEmail.AddCC(name, email);
+                        newEmail.AddCC(name, email);
                     }
                 }
             }
