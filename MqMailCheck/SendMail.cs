@@ -226,21 +226,21 @@ namespace MqMailCheck
                 _keepSending = true;
             }
 
-            MailMan newMail = new MailMan();
+            MailMan mailman = new MailMan();
             try
             {
                 if (!string.IsNullOrEmpty(settings.Host))
                 {
-                    newMail.ConnectTimeout = SECONDSTOTIMEOUT;
-                    newMail.SmtpHost = settings.Host;
-                    newMail.SmtpUsername = settings.Username;
-                    newMail.SmtpPort = settings.Port;
-                    newMail.StartTLS = settings.EnableTLS;
-                    newMail.SmtpSsl = settings.EnableSsl;
+                    mailman.ConnectTimeout = SECONDSTOTIMEOUT;
+                    mailman.SmtpHost = settings.Host;
+                    mailman.SmtpUsername = settings.Username;
+                    mailman.SmtpPort = settings.Port;
+                    mailman.StartTLS = settings.EnableTLS;
+                    mailman.SmtpSsl = settings.EnableSsl;
                     if (!string.IsNullOrEmpty(settings.Oauth2))
                     {
-                        newMail.OAuth2AccessToken = settings.Oauth2;
-                        MqEventLog.LogInformation("Using Oauth2 for mail, for " + newMail.SmtpUsername);
+                        mailman.OAuth2AccessToken = settings.Oauth2;
+                        MqEventLog.LogInformation("Using Oauth2 for mail, for " + mailman.SmtpUsername);
                         MqEventLog.LogInformation("Settings oauth2:" + "***");
                     }
                     
@@ -252,12 +252,12 @@ namespace MqMailCheck
                         // Returning null switches the whole object off, because SendMails and
                         // SendAllProjects do nothing when _mailman is null. This branch is reached
                         // when the host is Google or Microsoft and no OAuth2 token is set.
-                        newMail = null;
+                        mailman = null;
                     }
                     else
                     {
-                        newMail.SmtpPassword = settings.Password;
-                        MqEventLog.LogInformation("Using basic auth for mail, for " + newMail.SmtpUsername);
+                        mailman.SmtpPassword = settings.Password;
+                        MqEventLog.LogInformation("Using basic auth for mail, for " + mailman.SmtpUsername);
                     }
                 }
                 else
@@ -265,7 +265,7 @@ namespace MqMailCheck
                     _keepSending = false;
                     // With no host there is nothing to connect to, so the object is switched off
                     // the same way.
-                    newMail = null;
+                    mailman = null;
                 }
             }
             catch (Exception ex)
@@ -275,7 +275,7 @@ namespace MqMailCheck
                 // stopped through _keepSending.
                 _keepSending = false;
             }
-            return newMail;
+            return mailman;
         }
 
         /// <summary>
