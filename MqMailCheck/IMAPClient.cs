@@ -228,7 +228,7 @@ namespace MqMailCheck
                
                 // The port comes from the integration. DEFAULT_PORT and UNSECURE_PORT are not used
                 // here.
-                _imap.Port = (int)integration.Port;
+                _imap.Port = integration.Port;
 
                 _imap.AutoFix = false;
                 _imap.UnlockComponent(MqChilkat.UNLOCK_CODE);

@@ -145,9 +145,9 @@ namespace MqMailCheck
                 mailIntegrationCollection = (MqMailIntegrationCollection) emailMgmt.GetMailIntegrations();
                 MqMailIntegration mailIntegration;
                 //  Iterate the integrations of this project (one for each project mailbox)
-                Array Keys = (Array)mailIntegrationCollection.Keys;
-                MqEventLog.LogInformation("now at:integration starting:" + Keys);
-                for (int i = 0; i < Keys.Length; i++)
+                Array keys = mailIntegrationCollection.Keys;
+                MqEventLog.LogInformation("now at:integration starting:" + keys);
+                for (int i = 0; i < keys.Length; i++)
                 {
                     if (ParentThread != null && !ParentThread.Running) { break; }
 
@@ -155,7 +155,7 @@ namespace MqMailCheck
                     // not stop the rest.
                     try
                     {
-                        mailIntegration = (MqMailIntegration)mailIntegrationCollection.GetItem(Convert.ToInt32(Keys.GetValue(i)));
+                        mailIntegration = (MqMailIntegration)mailIntegrationCollection.GetItem(Convert.ToInt32(keys.GetValue(i)));
 
                         if (mailIntegration.Enabled)
                         {
