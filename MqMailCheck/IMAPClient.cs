@@ -255,7 +255,7 @@ namespace MqMailCheck
                 // timeouts.
                 if (timeOutInt == 0)
                 {
-                    timeOutInt = 15;
+                    timeOutInt = MailboxProcessor.CONNECTION_TIMEOUT_DEFAULT;
                 }
                 //Added For SetTimeOut values on Connect
                 _imap.ConnectTimeout = timeOutInt;
@@ -263,7 +263,7 @@ namespace MqMailCheck
                 int readTimeOutInt = MqCenUtils.IfNullL(session.Settings.GetPropertyValue(ConfigurationItemManager.Property.MailIntegrationRead, project));
                 if (readTimeOutInt == 0)
                 {
-                    readTimeOutInt = 15;
+                    readTimeOutInt = MailboxProcessor.READ_TIMEOUT_DEFAULT;
                 }
                 //Added For SetTimeOut values on Read
                 _imap.ReadTimeout = readTimeOutInt;

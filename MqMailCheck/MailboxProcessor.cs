@@ -48,7 +48,7 @@ namespace MqMailCheck
                 // other port gives POP. The MAPI check runs last, so it wins over the POP
                 // fallback.
                 EmailProtocol usageProtocol = EmailProtocol.IMAP; // Uses IMAP by default
-                if (_mailIntegration.Port != 993 && _mailIntegration.Port != 143)
+                if (_mailIntegration.Port != IMAPClient.DEFAULT_PORT && _mailIntegration.Port != IMAPClient.UNSECURE_PORT)
                     usageProtocol = EmailProtocol.POP;
                 
                 // 7830 is a port used to relay email via Outlook MAPI
@@ -306,7 +306,7 @@ namespace MqMailCheck
                                           false);
                     int tixId = _project.Records.GetFirstID(sql);
                     // -5555 is the value GetFirstID gives when nothing matched.
-                    if (tixId != -5555) // Found another email with the same Message-ID attribute so we have a duplicate - which we shouldn't process but that we shouldn't account as a failure.
+                    if (tixId != CyneZo.ChoiceTable.ID_NotFound) // Found another email with the same Message-ID attribute so we have a duplicate - which we shouldn't process but that we shouldn't account as a failure.
                     {
                         blnShouldProcess = false;
                         MqEventLog.LogWarning("Email is unique but it is a duplicate on the email server of another email already processed, which created the record:" +
