@@ -50,21 +50,21 @@ namespace RecordImporter
 
             try
             {
-                IDeviceManagementManagedDevicesCollectionPage getIntuneDevices = connector.GetIntuneRequest();
-                if (getIntuneDevices != null)
+                IDeviceManagementManagedDevicesCollectionPage intuneDevices = connector.GetIntuneRequest();
+                if (intuneDevices != null)
                 {
-                    AzureIntuneDevice _Device = new AzureIntuneDevice(_assetProject, _importRule, connector);
+                    AzureIntuneDevice intuneDevice = new AzureIntuneDevice(_assetProject, _importRule, connector);
                     ImportProcessParameters importProcessParameters = new ImportProcessParameters
                     {
                         LogNumber = 2,
                         FirstLogHeader = " Intune devices"
                     };
-                    ImportProcess<ManagedDevice, AssetBase, IDeviceManagementManagedDevicesCollectionPage> importProcessATS
+                    ImportProcess<ManagedDevice, AssetBase, IDeviceManagementManagedDevicesCollectionPage> importProcess
                         = new ImportProcess<ManagedDevice, AssetBase, IDeviceManagementManagedDevicesCollectionPage>(this._assetProject, this._importRule,
                         importProcessParameters);
                     // The page is passed by reference so the import process can advance it across
                     // pages.
-                    importProcessATS.Import(getIntuneDevices, ref getIntuneDevices, _Device, null);
+                    importProcess.Import(intuneDevices, ref intuneDevices, intuneDevice, null);
                 }
                 if (connector.Exception != null)
                 {
@@ -99,14 +99,14 @@ namespace RecordImporter
 
                     ImportProcess<Microsoft.Graph.Device,
                         AssetBase,
-                        IGraphServiceDevicesCollectionPage> importProcessATS
+                        IGraphServiceDevicesCollectionPage> importProcess
                         = new ImportProcess<Microsoft.Graph.Device,
                         AssetBase,
                         IGraphServiceDevicesCollectionPage>(this._assetProject, this._importRule,
                         importProcessParameters);
                     // Entra devices use the same rule and project as Intune devices, so matching
                     // by serial number applies to both sources.
-                    importProcessATS.Import(entraDevicesCollection, ref entraDevicesCollection, azureDevice, null);
+                    importProcess.Import(entraDevicesCollection, ref entraDevicesCollection, azureDevice, null);
                 }
             }
             catch (Exception ex)
