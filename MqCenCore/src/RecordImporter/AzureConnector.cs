@@ -36,7 +36,7 @@ namespace RecordImporter
     /// </summary>
     public static readonly int Max_Waiting = 7200000; // = 2 hours.
 
-    private ClientSecretCredential _csc;
+    private ClientSecretCredential _credential;
 
     private GraphServiceClient _graphSvcClient;
 
@@ -99,7 +99,7 @@ namespace RecordImporter
       {
         try
         {
-          if (_csc == null)
+          if (_credential == null)
           {
             // Connect to Azure with the Client Secret Credentials
             MqEventLog.LogInformation("Starting with the Tennant:" + _rule.TenantID + " clientID:" + _rule.ClientID);
@@ -115,7 +115,7 @@ namespace RecordImporter
               // ".default" asks for the application permissions already granted to the app
               // registration rather than naming individual scopes.
               string[] scopes = new[] { "https://graph.microsoft.com/.default" };
-              _csc = clientSecretCredential;
+              _credential = clientSecretCredential;
               MqEventLog.LogInformation("client Secret Created");
               _graphSvcClient = new GraphServiceClient(clientSecretCredential, scopes);
               // Only a diagnostic probe; a fault here is caught below and leaves the client field
@@ -124,7 +124,6 @@ namespace RecordImporter
               {
                 Task<IUserOauth2PermissionGrantsCollectionWithReferencesPage> task = _graphSvcClient.Me.Oauth2PermissionGrants.Request().GetAsync();
                 Connector.WaitForTask(task);
-                var r1 = task.Result;
                 MqEventLog.LogWarning(task.Result.ToString());
               }
               _rule.Logger.LogInformation("GraphServiceClient was created. Interval in minutes: " + _rule.ScheduledTask.IntervalInMinutes + "\nLastRun: " + _rule.ScheduledTask.LastRun + "\nGroups to synchronize: " + _rule.MappedGroups.List.Count + "\nImport Rule: " + _rule.ID + "\nNow checking if we have access to Azure...");
@@ -139,7 +138,7 @@ namespace RecordImporter
           {
             // Reached only when a credential exists without a client; this rebuilds the client
             // without the explicit scope list.
-            _graphSvcClient = new GraphServiceClient(_csc);
+            _graphSvcClient = new GraphServiceClient(_credential);
           }
         }
         catch (Exception ex)
@@ -158,24 +157,24 @@ namespace RecordImporter
     /// </summary>
     internal IGraphServiceGroupsCollectionPage GetGroupRequest(UserImportRule userImportRule, MappedEntity mappedUserGroup)
     {
-      IGraphServiceGroupsCollectionPage devicesRequest = null;
+      IGraphServiceGroupsCollectionPage groupsRequest = null;
       try
       {
         // Single quotes are doubled because the OData filter string literal is delimited by single
         // quotes, so a name like O'Neil stays one literal.
-        Task<IGraphServiceGroupsCollectionPage> devicesTask = _graphSvcClient.Groups
+        Task<IGraphServiceGroupsCollectionPage> groupsTask = _graphSvcClient.Groups
     .Request()
     .Filter("displayName eq '" + (mappedUserGroup.ExternalName ?? "").Replace("'", "''") + "'")
     .GetAsync();
 
-        Connector.WaitForTask(devicesTask);
-        if (devicesTask.Status == (TaskStatus.RanToCompletion))
+        Connector.WaitForTask(groupsTask);
+        if (groupsTask.Status == (TaskStatus.RanToCompletion))
         {
-          userImportRule.ImpRuleDefinition.Logger.LogInformation("Azure/Entra devices #:" + devicesTask.Result.Count);
-          IGraphServiceGroupsCollectionPage result = devicesTask.Result;
+          userImportRule.ImpRuleDefinition.Logger.LogInformation("Azure/Entra devices #:" + groupsTask.Result.Count);
+          IGraphServiceGroupsCollectionPage result = groupsTask.Result;
           if (result != null)
           {
-            devicesRequest = result;
+            groupsRequest = result;
           }
         }
       }
@@ -184,7 +183,7 @@ namespace RecordImporter
         _rule.Logger.LogInformation(ex.ToString());
         MqEventLog.LogError(ex, EventLogLevel.Debug);
       }
-      return devicesRequest;
+      return groupsRequest;
     }
 
     // Logs all groups and their member count
@@ -193,25 +192,25 @@ namespace RecordImporter
     {
       try
       {
-        int UserCount = 0;
+        int userCount = 0;
         Microsoft.Graph.GraphServiceClient graphClient = null;
         // Passing true runs the debug permission probe, but only when no client has been built
         // yet.
         graphClient = GetGraphClient(true);
         try
         {
-          Task<IGraphServiceGroupsCollectionPage> tick = graphClient.Groups.Request().GetAsync();
-          Connector.WaitForTask(tick);
-          if (tick.Status == TaskStatus.RanToCompletion)
+          Task<IGraphServiceGroupsCollectionPage> groupsTask = graphClient.Groups.Request().GetAsync();
+          Connector.WaitForTask(groupsTask);
+          if (groupsTask.Status == TaskStatus.RanToCompletion)
           {
-            IGraphServiceGroupsCollectionPage f = tick.Result;
+            IGraphServiceGroupsCollectionPage groupsPage = groupsTask.Result;
             // The loop ends when a page has no next-page link or fetching the next page does not
             // complete.
-            while (f != null)
+            while (groupsPage != null)
             {
-              if (f.Count > 0)
+              if (groupsPage.Count > 0)
               {
-                foreach (var group in f)
+                foreach (var group in groupsPage)
                 {
                   rule.Logger.LogInformation("Starting getting Users from group " + group.DisplayName + " at: " + DateTime.Now);
                   Task<IGroupMembersCollectionWithReferencesPage> taskMembers = null;
@@ -223,7 +222,7 @@ namespace RecordImporter
 
                     // The count is reset for each group, so the closing summary reports only the
                     // last group's total, not the total across all groups.
-                    UserCount = groupMembersPage.Count;
+                    userCount = groupMembersPage.Count;
 
                     // Further pages are followed only when the first page held exactly 100
                     // members, the default page size. A group of 250 gives 100 + 100 + 50.
@@ -237,7 +236,7 @@ namespace RecordImporter
                         if (taskPageRequest.Status == TaskStatus.RanToCompletion)
                         {
                           groupMembersPage = taskPageRequest.Result;
-                          UserCount += groupMembersPage.Count;
+                          userCount += groupMembersPage.Count;
                         }
                         else
                         {
@@ -245,7 +244,7 @@ namespace RecordImporter
                         }
                       }
                     }
-                    rule.Logger.LogInformation("'" + group.DisplayName + "' has: " + UserCount + " users to import from group: '", EventLogLevel.Debug);
+                    rule.Logger.LogInformation("'" + group.DisplayName + "' has: " + userCount + " users to import from group: '", EventLogLevel.Debug);
                   }
                   else
                   {
@@ -253,21 +252,21 @@ namespace RecordImporter
                   }
                 }
               }
-              if (f.NextPageRequest == null)
+              if (groupsPage.NextPageRequest == null)
               {
-                f = null;
+                groupsPage = null;
               }
               else
               {
-                Task<IGraphServiceGroupsCollectionPage> taskNext = f.NextPageRequest.GetAsync();
+                Task<IGraphServiceGroupsCollectionPage> taskNext = groupsPage.NextPageRequest.GetAsync();
                 Connector.WaitForTask(taskNext);
                 if (taskNext.Status == TaskStatus.RanToCompletion)
                 {
-                  f = taskNext.Result;
+                  groupsPage = taskNext.Result;
                 }
                 else
                 {
-                  f = null;
+                  groupsPage = null;
                 }
               }
             }
@@ -278,7 +277,7 @@ namespace RecordImporter
           _rule.Logger.LogInformation(ex.ToString());
           MqEventLog.LogError(ex, EventLogLevel.Low);
         }
-        rule.Logger.LogInformation("All groups found (" + UserCount + "):\n", EventLogLevel.Debug);
+        rule.Logger.LogInformation("All groups found (" + userCount + "):\n", EventLogLevel.Debug);
       }
       catch (Exception exx)
       {
