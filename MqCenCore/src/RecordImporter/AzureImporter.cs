@@ -20,7 +20,7 @@ namespace RecordImporter
 
     public partial class AzureImporter
     {
-        private readonly List<ImportRule> _mIntegr;
+        private readonly List<ImportRule> _importRules;
         private readonly MqCensusSessionCore _session;
         public AzureConnector connector;
         public AzureAssetImporter assetImporter;
@@ -34,7 +34,7 @@ namespace RecordImporter
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
             // Rules are loaded once here. Sync iterates this snapshot, while SyncAll reloads the
             // enabled rules on every call.
-            _mIntegr = ImportRuleCollection.Load(ImportRule.ImportEntityType.Asset, ImportRule.SourceSystemType.MicrosoftAzure, session);
+            _importRules = ImportRuleCollection.Load(ImportRule.ImportEntityType.Asset, ImportRule.SourceSystemType.MicrosoftAzure, session);
             _assetProject = session.Projects.Get(VNProject.ProjTemplate.HITAsset);
         }
 
@@ -46,7 +46,7 @@ namespace RecordImporter
 
         public List<ImportRule> GetImportList()
         {
-            return _mIntegr;
+            return _importRules;
         }
 
         /// <summary>
@@ -58,14 +58,13 @@ namespace RecordImporter
         {
             try
             {
-                Dictionary<string, string> v = JsonConvert.DeserializeObject<Dictionary<string,string>>(extensions.Value.ToString());
+                Dictionary<string, string> attributes = JsonConvert.DeserializeObject<Dictionary<string,string>>(extensions.Value.ToString());
                 
-                foreach (KeyValuePair<string, string> pair in v)
+                foreach (KeyValuePair<string, string> pair in attributes)
                 {
                     if (pair.Value != null)
                     {
-                        string value = pair.Value;
-                        assetToImport.AdditionalData.Add(Asset.DtsFields.Notes, value);
+                        assetToImport.AdditionalData.Add(Asset.DtsFields.Notes, pair.Value);
                     }
                 }
             }
@@ -210,7 +209,7 @@ namespace RecordImporter
         /// </summary>
         public void Sync()
         {
-            foreach (ImportRule r in _mIntegr)
+            foreach (ImportRule r in _importRules)
             {
                 if (r.Enabled)
                 {
