@@ -466,13 +466,13 @@ namespace RecordImporter
                             DataRow group_row = tbl_group.Rows[0];
                             if (group_row != null)
                             {
-                                int n_OU_ID = DBUtils.VNDataRow.GetL(group_row, "nOrganization");
+                                int orgID = DBUtils.VNDataRow.GetL(group_row, "nOrganization");
                                 // The unit is the group row's own ID, set only when the row links
                                 // to an organization.
-                                if (n_OU_ID > 0)
+                                if (orgID > 0)
                                 {
                                     ou = DBUtils.VNDataRow.GetL(group_row, "nID").ToString();
-                                    orgName = _session.Organizations.Get(n_OU_ID).Name;
+                                    orgName = _session.Organizations.Get(orgID).Name;
                                 }
                             }
                         }
@@ -499,7 +499,7 @@ namespace RecordImporter
                         // it is empty.
                         if (record.VNDataRow.DataRow[mappedField.ExternalFieldName].IfNull() == "")
                         {
-                            string manageName = "";
+                            string managerName = "";
                             string userID = record.VNDataRow.DataRow[mappedFieldUserID.ExternalFieldName].IfNull();
                             Microsoft.Graph.User manager = null;
                             if (userID != "")
@@ -523,7 +523,7 @@ namespace RecordImporter
                                     }
                                     if (manager != null)
                                     {
-                                        manageName = manager.DisplayName;
+                                        managerName = manager.DisplayName;
                                     }
                                 }
                                 catch
@@ -532,9 +532,9 @@ namespace RecordImporter
                                 }
 
                             }
-                            if (manageName != "")
+                            if (managerName != "")
                             {
-                                record.VNDataRow.DataRow[mappedField.ExternalFieldName] = manageName;
+                                record.VNDataRow.DataRow[mappedField.ExternalFieldName] = managerName;
                             }
                         }
                     }
