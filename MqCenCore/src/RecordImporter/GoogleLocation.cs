@@ -11,10 +11,10 @@ namespace RecordImporter
         /// Country comes from the organization, not from the Google location. An area of "desk" in
         /// any letter case is treated as no city.
         /// </summary>
-        public static MqUtilsNET.LocationBase ComvertTo(GoogleData.UserLocation glocation, MqCenCore.OrganizationAccount Organization)
+        public static MqUtilsNET.LocationBase ConvertTo(GoogleData.UserLocation glocation, MqCenCore.OrganizationAccount organization)
         {
             var result = new MqUtilsNET.LocationBase();
-            result.Country = Organization.ResolveCountry();
+            result.Country = organization.ResolveCountry();
             result.City = glocation.Area;
             if(result.City != null && result.City.ToLower() == "desk")
             {

@@ -97,7 +97,7 @@ namespace RecordImporter
                     return true;
                 case nameof(User.Locations):
                     if (user.Locations != null && user.Locations.Count > 0 && ImportRule.Organization != null)
-                        convertedRow["City"] = GoogleLocation.ComvertTo(user.Locations[0], ImportRule.Organization).City ?? "";
+                        convertedRow["City"] = GoogleLocation.ConvertTo(user.Locations[0], ImportRule.Organization).City ?? "";
                     return true;
                 case nameof(User.Suspended):
                     return true;
