@@ -319,14 +319,14 @@ namespace RecordImporter
                 {
                     // Source_Filter_1 holds the OUs to count as a multi-choice value, and each OU
                     // is counted separately.
-                    MultiChoiceValues mOUs = new MultiChoiceValues(_importRule.Source_Filter_1);
+                    MultiChoiceValues ous = new MultiChoiceValues(_importRule.Source_Filter_1);
 
-                    _importRule.Logger.LogInformation("Counting the number of devices per Org Unit for tenant:" + _importRule.TenantID + ". Number of OUs: " + mOUs.Values.Count, MqEventLog.EventLogLevel.Information);
+                    _importRule.Logger.LogInformation("Counting the number of devices per Org Unit for tenant:" + _importRule.TenantID + ". Number of OUs: " + ous.Values.Count, MqEventLog.EventLogLevel.Information);
                     _importRule.CommitLog();
                     
-                    foreach (string ot in mOUs.Values)
+                    foreach (string ou in ous.Values)
                     {
-                        iCountDevices += CountDevicesInOU(_importRule, ot, _directoryService);
+                        iCountDevices += CountDevicesInOU(_importRule, ou, _directoryService);
                     }
 
                     _importRule.Logger.LogInformation("Finished counting devices per Org Unit", MqEventLog.EventLogLevel.Information);
@@ -557,7 +557,7 @@ namespace RecordImporter
                         // TimeSpan.Days counts whole days only, so a last run 5 days and 23 hours
                         // ago still passes. Only 6 or more full days is reported as NOT OK, and
                         // the rest of the checks for that integration are skipped.
-                        if ((DateTime.Now - gIntegration.ScheduledTask.LastRun).Days > 5)
+                        if ((DateTime.Now - gIntegration.ScheduledTask.LastRun).Days > MAX_INACTIVITY_DAYS)
                         {
                             notSynced = true;
                             log += "... NOT OK";
@@ -578,12 +578,12 @@ namespace RecordImporter
 
                         // The window starts at midnight five days before today (DateTime.Today),
                         // while the last-run check above uses DateTime.Now.
-                        DateTime olderThanDate = DateTime.Today.AddDays(-5);
+                        DateTime olderThanDate = DateTime.Today.AddDays(-MAX_INACTIVITY_DAYS);
 
                         int iTotalImported = gIntegration.CountImportedSince_Assets(mainProj, olderThanDate);
                         log += "\nTotal imported in the assets project since " + 
                                         MAX_INACTIVITY_DAYS +
-                                        " days ago (" + DateTime.Today.AddDays(-5) + "): " + iTotalImported;
+                                        " days ago (" + DateTime.Today.AddDays(-MAX_INACTIVITY_DAYS) + "): " + iTotalImported;
 
 
                         ConditionExpressionCollection cec = new ConditionExpressionCollection();
@@ -1001,8 +1001,6 @@ namespace RecordImporter
 
                 foreach (ChromeOsDevice device in chromeDevicesPage)
                 {
-                    string ou = device.OrgUnitPath;
-
                     DtsRecord assetRec = mainProj.Records.GetRecordWithExternalID(device.DeviceId);
                     UpdateOUDeviceInGoogle(device, assetRec);
 
@@ -1116,19 +1114,19 @@ namespace RecordImporter
             try
             {
                 VNProject mainProj = _session.Projects.Get(VNProject.ProjTemplate.Computers);
-                ConditionExpressionCollection cessC = new ConditionExpressionCollection();
+                ConditionExpressionCollection cec = new ConditionExpressionCollection();
 
-                cessC.AndEquals(mainProj.Fields.GetField(Asset.DtsFields.IntegrationSource), _importRule.ID);
-                cessC.AndGTE(mainProj.Fields.GetField(Asset.DtsFields.UpdatedDate), modifiedSinceTS);
+                cec.AndEquals(mainProj.Fields.GetField(Asset.DtsFields.IntegrationSource), _importRule.ID);
+                cec.AndGTE(mainProj.Fields.GetField(Asset.DtsFields.UpdatedDate), modifiedSinceTS);
 
                 VNQuery cNeedingUpdateOU = mainProj.Queries.Get(95);
                 // The conditions are cloned before being appended, so the stored query 95 is not
                 // changed by the extra filters.
                 ConditionExpressionCollection cesOU = cNeedingUpdateOU.ConditionExpressions.Clone();
-                cessC.AppendWithParentheses(cesOU);
+                cec.AppendWithParentheses(cesOU);
 
                 int totalAssets = 0;
-                List<DtsRecord> assets = mainProj.Records.GetRecords(cessC);
+                List<DtsRecord> assets = mainProj.Records.GetRecords(cec);
 
                 if (assets != null && assets.Count > 0)
                 {
@@ -1298,7 +1296,7 @@ namespace RecordImporter
 
                 // Only assets whose Status is 4, that were changed since the given time and that
                 // also match query 95 (appended in parentheses) are passed to OnLostDevices.
-                cecLost.AndEquals(computersProject.Fields.GetField(Asset.DtsFields.Status), 4);
+                cecLost.AndEquals(computersProject.Fields.GetField(Asset.DtsFields.Status), (int)Asset.StatusLifeCycle.Lost);
                 cecLost.AndGTE(computersProject.Fields.GetField(Asset.DtsFields.UpdatedDate), onlyIfModifiedSince);
 
                 VNQuery cNeedingUpdateOU = computersProject.Queries.Get(95);
@@ -1721,7 +1719,7 @@ namespace RecordImporter
                         // Users are reconciled with the Basic projection, and the log is saved
                         // after each OU so that a failure later keeps what was already done.
                         GetUsersInOUandChildOUs(OU, true, false);
-                        _importRule.CommitLog(1);
+                        _importRule.CommitLog(GoogleUserImporter.LOG_NUMBER);
                     }
                 }
             }
