@@ -161,29 +161,29 @@ namespace RecordImporter
             // single-item import, then local time. The local hour must be 5 to 19 inclusive; for
             // example 04:59 gives hour 4, which is not greater than 4, so that OU gets crawled per
             // child.
-            bool cont = false;
+            bool oneQuery = false;
             if (!string.IsNullOrEmpty(_importRule.Source_Filter_2)) {
-                cont = _importRule.Source_Filter_2.Contains(QRY_SN);
+                oneQuery = _importRule.Source_Filter_2.Contains(QRY_SN);
             }
-            if (!cont && !string.IsNullOrEmpty(parameters.ImportItemOnly))
+            if (!oneQuery && !string.IsNullOrEmpty(parameters.ImportItemOnly))
             {
-                cont = true;
+                oneQuery = true;
             }
-            if (!cont)
+            if (!oneQuery)
             {
                 // Uses server local time, so the same run can switch strategy between OUs if it
                 // crosses 05:00 or 20:00.
                 var now = DateTime.Now.TimeOfDay;
                 if (now.Hours > 4 && now.Hours < 20)
                 {
-                    cont = true;
+                    oneQuery = true;
                 }
             }
-            if (cont)
+            if (oneQuery)
             {
                 _importRule.Logger.LogInformation("- Doing the scan in one query including the OU children - ", MqEventLog.EventLogLevel.ALL);
             }
-            return cont;
+            return oneQuery;
         }
         private void Import_ChromebooksFromOUs(ImportProcessParameters parameters, GoogleConnector gCon
             , ImportProcess<GoogleData.ChromeOsDevice, AssetBase, GoogleData.ChromeOsDevices> importProcess)
@@ -300,14 +300,14 @@ namespace RecordImporter
             doNotTryAgain = false;
             try
             {
-                GoogleConstants.ChromeosdevicesResource.ListRequest.ProjectionEnum basicInfoLevel = GoogleConstants.ChromeosdevicesResource.ListRequest.ProjectionEnum.FULL;
+                GoogleConstants.ChromeosdevicesResource.ListRequest.ProjectionEnum projection = GoogleConstants.ChromeosdevicesResource.ListRequest.ProjectionEnum.FULL;
                 // BASIC projection trims the payload when only minimal source info is needed; FULL
                 // is the default.
                 if (parameters.ImportMinimumSourceInfo)
                 {
-                    basicInfoLevel = GoogleConstants.ChromeosdevicesResource.ListRequest.ProjectionEnum.BASIC;
+                    projection = GoogleConstants.ChromeosdevicesResource.ListRequest.ProjectionEnum.BASIC;
                 }
-                GoogleConstants.ChromeosdevicesResource.ListRequest devicesRequest = gCon.GetDevicesRequest(ou, basicInfoLevel, parameters, includeChildrenOUs);
+                GoogleConstants.ChromeosdevicesResource.ListRequest devicesRequest = gCon.GetDevicesRequest(ou, projection, parameters, includeChildrenOUs);
                 GoogleData.ChromeOsDevices firstPage = GoogleConnector.ExecuteRequest(devicesRequest, _importRule, out doNotTryAgain);
                 int count = 0;
                 if (firstPage != null && firstPage.Chromeosdevices != null)
@@ -390,14 +390,14 @@ namespace RecordImporter
             try
             {
                 //------------------------------
-                GoogleConstants.ChromeosdevicesResource.ListRequest.ProjectionEnum basicInfoLevel = GoogleConstants.ChromeosdevicesResource.ListRequest.ProjectionEnum.BASIC;
+                GoogleConstants.ChromeosdevicesResource.ListRequest.ProjectionEnum projection = GoogleConstants.ChromeosdevicesResource.ListRequest.ProjectionEnum.BASIC;
                 // FULL projection is needed only to compare existing records; finding missing
                 // serials needs BASIC only.
                 if (reconParams.ReconcileExistingAssets)
                 {
-                    basicInfoLevel = GoogleConstants.ChromeosdevicesResource.ListRequest.ProjectionEnum.FULL;
+                    projection = GoogleConstants.ChromeosdevicesResource.ListRequest.ProjectionEnum.FULL;
                 }
-                GoogleConstants.ChromeosdevicesResource.ListRequest devicesRequest = gCon.GetAllDevicesRequest(ou, basicInfoLevel, includeChildrenOUs, onlyActive);
+                GoogleConstants.ChromeosdevicesResource.ListRequest devicesRequest = gCon.GetAllDevicesRequest(ou, projection, includeChildrenOUs, onlyActive);
                 GoogleData.ChromeOsDevices devicesPage = GoogleConnector.ExecuteRequest(devicesRequest, _importRule, out bool doNotTryAgain);
                 int total = 0;
                 string childrenTitle = includeChildrenOUs ? " (and inside OUs)" : " (but not inside OUs)";
@@ -442,7 +442,7 @@ namespace RecordImporter
                 var devicesVerified = new List<string>();
                 // Raises the log level for the per-device checks, and PopLevel afterwards restores
                 // it. If an exception is thrown in the loop, the pop is skipped.
-                MqEventLog.PushLevel(5);
+                MqEventLog.PushLevel(MqEventLog.EventLogLevel.ExtraLog);
                 foreach (GoogleData.ChromeOsDevice chromeosdevice in chromeosdevices)
                 {
                     // Serial number is the matching key between Google devices and asset records.
@@ -469,7 +469,7 @@ namespace RecordImporter
                 var legacyIds = string.Join(",", devicesVerified);
                 // Detail list is logged when asked for, or when the logger level is already 5 or
                 // higher.
-                if(reconParams.ReportDetails || _importRule.Logger.CurrentLogLevel >= 5)
+                if(reconParams.ReportDetails || _importRule.Logger.CurrentLogLevel >= MqEventLog.EventLogLevel.ExtraLog)
 
                 {
                     _importRule.Logger.LogInformation($"{DateTime.Now}: These assets were verified and reconciled with VZ:\n{legacyIds}");
