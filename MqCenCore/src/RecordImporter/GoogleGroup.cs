@@ -50,8 +50,8 @@ namespace RecordImporter
             try
             {
                 _importRule.Logger.LogInformation(msg, MqEventLog.EventLogLevel.Minimal);
-                bool isInnerError = false;
-                Members members = GoogleConnector.ExecuteRequest<Members>(request, _importRule, out isInnerError);
+                bool doNotTryAgain = false;
+                Members members = GoogleConnector.ExecuteRequest<Members>(request, _importRule, out doNotTryAgain);
                 if (members != null)
                 {
                     var membersList = members.MembersValue;
@@ -104,9 +104,9 @@ namespace RecordImporter
                     // The name is quoted so that names containing spaces stay one search term.
                     // When several groups match, the first result is used.
                     request.Query = "name=" + VNString.SurroundSingleQuote(_groupName);
-                    bool isInnerError = false;
-                    Groups groups = GoogleConnector.ExecuteRequest<Groups>(request, _importRule, out isInnerError);
-                    if (!isInnerError)
+                    bool doNotTryAgain = false;
+                    Groups groups = GoogleConnector.ExecuteRequest<Groups>(request, _importRule, out doNotTryAgain);
+                    if (!doNotTryAgain)
                     {
                         if (groups != null && groups.GroupsValue != null && groups.GroupsValue.Count > 0)
                         {
@@ -185,8 +185,8 @@ namespace RecordImporter
             {
                 GroupsResource.ListRequest request = gdirectorySvc.Groups.List();
                 request.Customer = importRule.TenantID;
-                bool isInnerError = false;
-                var groups = GoogleConnector.ExecuteRequest<Groups>(request, importRule, out isInnerError);
+                bool doNotTryAgain = false;
+                var groups = GoogleConnector.ExecuteRequest<Groups>(request, importRule, out doNotTryAgain);
                 while (groups != null && groups.GroupsValue != null && groups.GroupsValue.Count > 0)
                 {
                     foreach (var group in groups.GroupsValue)
@@ -196,7 +196,7 @@ namespace RecordImporter
                     }
                     request.PageToken = groups.NextPageToken;
                     if (!string.IsNullOrEmpty(request.PageToken))
-                        groups = GoogleConnector.ExecuteRequest<Groups>(request, importRule, out isInnerError);
+                        groups = GoogleConnector.ExecuteRequest<Groups>(request, importRule, out doNotTryAgain);
                     else
                         groups = null;
                 }

@@ -130,17 +130,17 @@ namespace RecordImporter
             try
             {
                 GoogleGroup gGroup = new GoogleGroup(group, _directoryService, _importRule);
-                List<string> ExternalIDs = new List<string>();
+                List<string> syncedEmails = new List<string>();
                 var allUsers = gGroup.GetAllMemberUsers();
                 if(allUsers != null)
                 {
                     // Each user costs a separate Users.List request filtered by email, because the
                     // member list holds only addresses.
                     foreach(var gUser in allUsers) {
-                        if (!ExternalIDs.Contains(gUser))
+                        if (!syncedEmails.Contains(gUser))
                         {
                             SyncOneUser(userImpRule, gUser, progress, parameters);
-                            ExternalIDs.Add(gUser);
+                            syncedEmails.Add(gUser);
                         }
                     }
                 }
@@ -194,8 +194,8 @@ namespace RecordImporter
         /// </summary>
         private void SyncUsersFromListRequest(UserImportRule userImpRule, UsersResource.ListRequest request, int maxToProcess, ProgressOfItemsProcessed progress) {
             try { 
-                bool isInnerError = false;
-                Users users = GoogleConnector.ExecuteRequest<Users>(request, _importRule, out isInnerError);
+                bool doNotTryAgain = false;
+                Users users = GoogleConnector.ExecuteRequest<Users>(request, _importRule, out doNotTryAgain);
                 while (users != null)
                 {
                     IList<User> listGUser = users.UsersValue;
@@ -209,7 +209,7 @@ namespace RecordImporter
                     {
                         this._importRule.Logger.LogInformation(DateTime.Now + ": Finish synchronizing page " + progress.CurrentPage + ". There are more users to sync.", MqEventLog.EventLogLevel.Minimal);
                         request.PageToken = users.NextPageToken;
-                        users = GoogleConnector.ExecuteRequest<Users>(request, _importRule, out isInnerError);
+                        users = GoogleConnector.ExecuteRequest<Users>(request, _importRule, out doNotTryAgain);
                     }
                     else
                     {
@@ -289,8 +289,8 @@ namespace RecordImporter
         {
             if (_importRule.Organization != null)
             {
-                _importRule.AddDefaultValue(UserAccount.DtsFields.Organization, ((UserAccount)_importRule.Organization).ID.ToString());
-                MqEventLog.LogInformation("The default Organization for the import " + _importRule.ID + " is:" + ((UserAccount)_importRule.Organization).ID, MqEventLog.EventLogLevel.DebugDetail);
+                _importRule.AddDefaultValue(UserAccount.DtsFields.Organization, _importRule.Organization.ID.ToString());
+                MqEventLog.LogInformation("The default Organization for the import " + _importRule.ID + " is:" + _importRule.Organization.ID, MqEventLog.EventLogLevel.DebugDetail);
             }
         }
 
