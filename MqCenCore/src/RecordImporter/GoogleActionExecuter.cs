@@ -148,7 +148,7 @@ namespace RecordImporter
         if (ex.Message.IndexOf("quota exceeded", StringComparison.CurrentCultureIgnoreCase) > 0)
         {
           //don't log an error in this case since we don't want to produce a lot of log entries.
-          string msg = "QUOTA EXCEEDED: Failed to execute the action [" + action + "] on device with VZ ID: " + asset.ID + ", SN:" + asset.SerialNumber + ", Google ID:" + asset.ExternalID; ;
+          string msg = "QUOTA EXCEEDED: Failed to execute the action [" + action + "] on device with VZ ID: " + asset.ID + ", SN:" + asset.SerialNumber + ", Google ID:" + asset.ExternalID;
           // Only the first 100 characters of the service message are kept, so repeated quota
           // failures do not bloat the activity log.
           message = msg + "\n" + ex.Message.Substring(0, Math.Min(100, ex.Message.Length));
@@ -156,7 +156,7 @@ namespace RecordImporter
         }
         else
         {
-          string msg = "Failed to execute the action [" + action + "] on device with VZ ID: " + asset.ID + ", SN:" + asset.SerialNumber + ", Google ID:" + asset.ExternalID; ;
+          string msg = "Failed to execute the action [" + action + "] on device with VZ ID: " + asset.ID + ", SN:" + asset.SerialNumber + ", Google ID:" + asset.ExternalID;
           MqEventLog.LogError(ex, msg);
           message = msg + "\n" + ex.Message;
         }

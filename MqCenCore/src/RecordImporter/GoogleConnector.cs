@@ -653,7 +653,7 @@ namespace RecordImporter
                 {                
                     User user2Update = new User();
                     user2Update.Suspended = true;
-                    User result = _directoryService.Users.Update(user2Update, user.ExternalID).Execute();
+                    _directoryService.Users.Update(user2Update, user.ExternalID).Execute();
 
                     MqEventLog.LogInformation("Google user with ID=" + user.ExternalID + " was suspended, VZ user: " + user.ID);
                     success = true;
