@@ -133,18 +133,18 @@ namespace RecordImporter
         /// Keys are tried from the most specific to the least: external id, then email, then logon
         /// name, then any key. The first hit wins.
         /// </summary>
-        private static UserAccount GetAccount(string User, UserAccountCollection uac)
+        private static UserAccount GetAccount(string user, UserAccountCollection uac)
         {
             UserAccount account = null;
             try
             {
-                account = uac.FirstWithExternalID(User);
+                account = uac.FirstWithExternalID(user);
                 if (account == null)
-                    account = uac.FirstWithEmail(User);
+                    account = uac.FirstWithEmail(user);
                 if (account == null)
-                    account = uac.FirstWithLogonName(User);
+                    account = uac.FirstWithLogonName(user);
                 if (account == null)
-                    account = uac.FirstWithAnyKey(User);                
+                    account = uac.FirstWithAnyKey(user);                
             }
             catch (Exception ex)
             {
