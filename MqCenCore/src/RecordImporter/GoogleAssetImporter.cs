@@ -421,9 +421,9 @@ namespace RecordImporter
                         break;
                     }
                 }
-                var legacyIdsNotFound = string.Join(",", assetsNotFound);
+                var serialNumbersNotFound = string.Join(",", assetsNotFound);
                 _importRule.Logger.LogInformation($"\n{DateTime.Now}: {total} assets verified in OU {ou}{childrenTitle}.\n" +
-                    $"Missing assets:{assetsNotFound.Count}\n{legacyIdsNotFound}");
+                    $"Missing assets:{assetsNotFound.Count}\n{serialNumbersNotFound}");
                 //-------------------------
                 _importRule.CommitLog(2); //log number 2
                 //importing the assets that were in google but not in vizor
@@ -466,13 +466,13 @@ namespace RecordImporter
                     devicesVerified.Add(serialNumber);
                 }
                 MqEventLog.PopLevel();
-                var legacyIds = string.Join(",", devicesVerified);
+                var serialNumbersVerified = string.Join(",", devicesVerified);
                 // Detail list is logged when asked for, or when the logger level is already 5 or
                 // higher.
                 if(reconParams.ReportDetails || _importRule.Logger.CurrentLogLevel >= MqEventLog.EventLogLevel.ExtraLog)
 
                 {
-                    _importRule.Logger.LogInformation($"{DateTime.Now}: These assets were verified and reconciled with VZ:\n{legacyIds}");
+                    _importRule.Logger.LogInformation($"{DateTime.Now}: These assets were verified and reconciled with VZ:\n{serialNumbersVerified}");
                 }
             }
             catch (Exception ex)
@@ -640,8 +640,8 @@ namespace RecordImporter
                 // write.
                 if (missingInVZDetected)
                 {
-                    var gdevice = new MqCenCore.GoogleDevice(gDevice, _importRule, _session);
-                    gdevice.LinkToVZAsset(dtsValues);
+                    var googleDevice = new MqCenCore.GoogleDevice(gDevice, _importRule, _session);
+                    googleDevice.LinkToVZAsset(dtsValues);
                 }
                 if (saveInVZ || missingInVZDetected)
                 {
