@@ -820,22 +820,22 @@ namespace RecordImporter
 
         public string GetOUID(string ouName)
         {
-            string orgID = null;
+            string ouID = null;
             try
             {
                 // The path is passed without leading or trailing slashes.
                 ouName = ouName.Trim('/');
 
-                OrgUnit org = _directoryService.Orgunits.Get(_importRule.TenantID, ouName).Execute();
-                _importRule.Logger.LogInformation("OrgUnit details:" + VNString.JSON_Serialize(org), MqEventLog.EventLogLevel.Information);
-                orgID = org.OrgUnitId;
+                OrgUnit orgUnit = _directoryService.Orgunits.Get(_importRule.TenantID, ouName).Execute();
+                _importRule.Logger.LogInformation("OrgUnit details:" + VNString.JSON_Serialize(orgUnit), MqEventLog.EventLogLevel.Information);
+                ouID = orgUnit.OrgUnitId;
             }
             catch (Exception ex)
             {
                 MqEventLog.LogError(ex);
             }
 
-            return orgID;
+            return ouID;
         }
 
         
@@ -855,16 +855,16 @@ namespace RecordImporter
                 listReq.OrgUnitPath = ouName;
                 
                 OrgUnits orgsCollection = listReq.Execute();
-                IList<OrgUnit> org = orgsCollection.OrganizationUnits;
+                IList<OrgUnit> orgUnits = orgsCollection.OrganizationUnits;
 
                 int iTotalChildren = 0;
 
-                if (org != null)
+                if (orgUnits != null)
                 {                    
                     // This is a deferred LINQ query over the returned list. It is counted here and
                     // may be enumerated again by the caller. It is null when the API returned no
                     // units.
-                    ouFullNames = org.Select(x => x.OrgUnitPath);
+                    ouFullNames = orgUnits.Select(x => x.OrgUnitPath);
                     iTotalChildren = ouFullNames.Count();
                 }
 
@@ -1325,12 +1325,12 @@ namespace RecordImporter
                 OrgunitsResource.ListRequest listReq = _directoryService.Orgunits.List(_importRule.TenantID);
                 listReq.Type = OrgunitsResource.ListRequest.TypeEnum.All;
                 OrgUnits orgsCollection = listReq.Execute();
-                IList<OrgUnit> org = orgsCollection.OrganizationUnits;
+                IList<OrgUnit> orgUnits = orgsCollection.OrganizationUnits;
 
                 ChoiceTable cTAssetOUs = _session.Projects.Get(VNProject.ProjTemplate.Computers).Fields.GetField(Asset.DtsFields.Organizational_Unit).ChoiceValues;
 
                 // Only the first page of OUs is read, because no PageToken is followed here.
-                foreach (OrgUnit ou in org)
+                foreach (OrgUnit ou in orgUnits)
                 {
                     string path = ou.OrgUnitPath;
                     // OU paths from Google are added as new choices. Existing ones only get their
