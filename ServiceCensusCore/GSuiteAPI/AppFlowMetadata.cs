@@ -6,6 +6,7 @@ namespace GSuiteAPI
     using System.Web.Mvc;
     using Google.Apis.Auth.OAuth2;
     using Google.Apis.Auth.OAuth2.Flows;
+    using Google.Apis.Auth.OAuth2.Mvc;
     using Google.Apis.Auth.OAuth2.Requests;
 
     /// <summary>
@@ -13,7 +14,7 @@ namespace GSuiteAPI
     /// authorization and token servers (those of the integration's service URL, or Google's) and
     /// the scopes of the Directory and Drive calls, with its tokens kept by a GSuiteDataStore.
     /// </summary>
-    public class AppFlowMetadata : Google2.Apis.Auth.OAuth2.Mvc.FlowMetadata
+    public class AppFlowMetadata : FlowMetadata
     {
         /// <summary>
         /// The name of the parameter that carries the integration ID in the state's return URL.

@@ -236,7 +236,7 @@ namespace GSuiteAPI
         /// <summary>
         /// Clears the data store entirely by deleting the token. This was needed since there is no UI way (no option,
         /// ironically see here
-        /// https://plus.google.com/+Google2Developers/posts/JDGKXFC3ZNp) to request approval,
+        /// https://plus.google.com/+GoogleDevelopers/posts/JDGKXFC3ZNp) to request approval,
         /// resulting in a code 400 if calling this method twice.
         /// </summary>
         private void ClearCachedSecurity(int integrationRecID)

@@ -1,4 +1,7 @@
-namespace Google2.Apis.Auth.OAuth2.Mvc
+// Stands in for Google.Apis.Auth.Mvc (the ASP.NET MVC part of Google's OAuth library, not served
+// here): the flow metadata that an application's OAuth flow extends, over the served
+// Google.Apis.Auth.
+namespace Google.Apis.Auth.OAuth2.Mvc
 {
     using Google.Apis.Auth.OAuth2.Flows;
     using System;
