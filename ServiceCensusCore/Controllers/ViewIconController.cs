@@ -190,18 +190,18 @@ namespace ServiceCensusCore.Controllers
 				{
 					if (_uploadedIcons.Count > 0)
 					{
-						var list = _uploadedIcons.FindAll((ViewDisplayPic x) => x.ProjectID == project);
-						if (list != null)
+						var projectIcons = _uploadedIcons.FindAll((ViewDisplayPic x) => x.ProjectID == project);
+						if (projectIcons != null)
 						{
-							List<int> list2 = new List<int>();
-							foreach (ViewDisplayPic icon in list)
+							List<int> recordIDs = new List<int>();
+							foreach (ViewDisplayPic icon in projectIcons)
 							{
-								if (!list2.Exists((int x) => x == icon.RecordID))
+								if (!recordIDs.Exists((int x) => x == icon.RecordID))
 								{
-									list2.Add(icon.RecordID);
+									recordIDs.Add(icon.RecordID);
 								}
 							}
-							result = string.Join(";", list2);
+							result = string.Join(";", recordIDs);
 						}
 					}
 				}
