@@ -20,45 +20,45 @@ namespace ServiceCensusCore.Controllers
 		private string GetRedirectURL()
 		{
 			string result = "";
-			string text = "";
+			string queryString = "";
 			try
 			{
-				text = this.Request.QueryString.ToString();
+				queryString = this.Request.QueryString.ToString();
 				WebViewURL webViewURL = new WebViewURL(this.Request);
 				MqEventLog.LogInformation("wvURL.ViewName=" + webViewURL.ViewName, MqEventLog.EventLogLevel.Detail_02, "GetRedirectURL");
 				if (webViewURL.ViewName != "")
 				{
-					MqCensusSessionCore mqCensusSessionCore = new MqCensusSessionCore();
-					VNLogonInfoFile vNLogonInfoFile = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
-					if (mqCensusSessionCore.OpenTrustedSession(vNLogonInfoFile.User, vNLogonInfoFile.CenSessionFile, "<trusted-session-key>"))
+					MqCensusSessionCore session = new MqCensusSessionCore();
+					VNLogonInfoFile logonInfoFile = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
+					if (session.OpenTrustedSession(logonInfoFile.User, logonInfoFile.CenSessionFile, "<trusted-session-key>"))
 					{
-						WebView redirToView = webViewURL.GetView(mqCensusSessionCore);
-						text = webViewURL.BuildQSLinkToView(Request.QueryString.ToString(), redirToView);
-						ViewSessionMgr viewSessionMgr = new ViewSessionMgr(mqCensusSessionCore);
+						WebView redirToView = webViewURL.GetView(session);
+						queryString = webViewURL.BuildQSLinkToView(Request.QueryString.ToString(), redirToView);
+						ViewSessionMgr viewSessionMgr = new ViewSessionMgr(session);
 						if (!string.IsNullOrEmpty(webViewURL.Token))
 						{
-							List<ViewSession> list = viewSessionMgr.Find(webViewURL.Token);
-							if (list != null && list.Count > 0)
+							List<ViewSession> viewSessions = viewSessionMgr.Find(webViewURL.Token);
+							if (viewSessions != null && viewSessions.Count > 0)
 							{
 								ViewSession viewSession = null;
 								if (redirToView != null)
 								{
-									viewSession = list.Find((ViewSession x) => x.ProjectName.ToLower() == redirToView.Project.Name.ToLower() && x.ViewID == redirToView.ID);
+									viewSession = viewSessions.Find((ViewSession x) => x.ProjectName.ToLower() == redirToView.Project.Name.ToLower() && x.ViewID == redirToView.ID);
 								}
-								ViewSessionDispatcher viewSessionDispatcher = new ViewSessionDispatcher(mqCensusSessionCore, System.Web.HttpContext.Current.Request);
+								ViewSessionDispatcher viewSessionDispatcher = new ViewSessionDispatcher(session, System.Web.HttpContext.Current.Request);
 								if (viewSession != null)
 								{
 									MqEventLog.LogInformation("Redirecting to existing session view:" + viewSession.VDName, MqEventLog.EventLogLevel.Detail_02, "GetRedirectURL");
-									result = viewSessionDispatcher.URL(redirToView, viewSession, text);
+									result = viewSessionDispatcher.URL(redirToView, viewSession, queryString);
 									MqEventLog.LogInformation("redirURL=" + result, MqEventLog.EventLogLevel.Detail_02, "GetRedirectURL");
 								}
 								else
 								{
-									ViewSession viewSession2 = viewSessionMgr.Create(list[0], redirToView, Request);
-									if (viewSession2 != null)
+									ViewSession newViewSession = viewSessionMgr.Create(viewSessions[0], redirToView, Request);
+									if (newViewSession != null)
 									{
-										MqEventLog.LogInformation("Redirecting to a new session view:" + viewSession2.VDName, MqEventLog.EventLogLevel.Detail_02, "GetRedirectURL");
-										result = viewSessionDispatcher.URL(viewSession2, text);
+										MqEventLog.LogInformation("Redirecting to a new session view:" + newViewSession.VDName, MqEventLog.EventLogLevel.Detail_02, "GetRedirectURL");
+										result = viewSessionDispatcher.URL(newViewSession, queryString);
 									}
 									else
 									{
@@ -76,7 +76,7 @@ namespace ServiceCensusCore.Controllers
 						{
 							MqEventLog.LogWarning("No token was found", MqEventLog.EventLogLevel.Detail_02);
 						}
-						mqCensusSessionCore.CloseSession();
+						session.CloseSession();
 					}
 					else
 					{
@@ -95,9 +95,9 @@ namespace ServiceCensusCore.Controllers
 			if (result == "")
 			{
 				result = baseRedirURL;
-				if (text != "")
+				if (queryString != "")
 				{
-					result = result + "&" + text;
+					result = result + "&" + queryString;
 				}
 			}
 			MqEventLog.LogInformation("URLDispatcher.GetRedirectURL redirecting to:" + result, MqEventLog.EventLogLevel.Detail_02, "GetRedirectURL");
@@ -111,11 +111,11 @@ namespace ServiceCensusCore.Controllers
 			try
 			{
 				MqEventLog.LogInformation("URLDispatcher.GetVD, User:" + username, MqEventLog.EventLogLevel.Detail_02, "GetNextVD");
-				var mqCensusSessionCore = new MqCensusSessionCore();
-				VNLogonInfoFile vNLogonInfoFile = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
-				if (mqCensusSessionCore.OpenTrustedSession(vNLogonInfoFile.User, vNLogonInfoFile.CenSessionFile, "<trusted-session-key>"))
+				var session = new MqCensusSessionCore();
+				VNLogonInfoFile logonInfoFile = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
+				if (session.OpenTrustedSession(logonInfoFile.User, logonInfoFile.CenSessionFile, "<trusted-session-key>"))
 				{
-					VirtualDir virtualDir = new VirtualDir(mqCensusSessionCore);
+					VirtualDir virtualDir = new VirtualDir(session);
 					if (virtualDir != null)
 					{
 						ViewSession viewSession = new ViewSession();
@@ -123,7 +123,7 @@ namespace ServiceCensusCore.Controllers
 						viewSession.Logon.Token = SecurityToken.Get(Request);
 						result = virtualDir.GetNextAvailable(viewSession, null);
 					}
-					mqCensusSessionCore.CloseSession();
+					session.CloseSession();
 				}
 			}
 			catch (Exception ex)
