@@ -13,8 +13,8 @@ namespace ServiceCensusCore.Controllers
 		{
 			try
 			{
-				decimal result = 0;
-				decimal result2 = 0;
+				decimal value1 = 0;
+				decimal value2 = 0;
 				var sVal = MqCenUtils.IfNull(Request.QueryString.Get("V1"));
 				var sVal2 = MqCenUtils.IfNull(Request.QueryString.Get("V2"));
 				var thisCultureStr = MqCenUtils.IfNull(Request.QueryString.Get("L"));
@@ -23,15 +23,15 @@ namespace ServiceCensusCore.Controllers
 				MqEventLog.LogInformation("APlusB_Curr: cultureLoc=" + cultureLoc.DisplayName,MqEventLog.EventLogLevel.Detail_02,"APlusB_Curr");
 				if (sVal != "")
 				{
-					result = decimal.Parse(sVal, NumberStyles.Currency, cultureLoc);
+					value1 = decimal.Parse(sVal, NumberStyles.Currency, cultureLoc);
 				}
 				if (sVal2 != "")
 				{
-					result2 = decimal.Parse(sVal2, NumberStyles.Currency, cultureLoc);
+					value2 = decimal.Parse(sVal2, NumberStyles.Currency, cultureLoc);
 				}
-				decimal result3 = result + result2;
-				MqEventLog.LogInformation("APlusB_Curr returning " + result3.ToString(cultureLoc),MqEventLog.EventLogLevel.Detail_02,"APlusB_Curr");
-				return result3.ToString(cultureLoc);
+				decimal sum = value1 + value2;
+				MqEventLog.LogInformation("APlusB_Curr returning " + sum.ToString(cultureLoc),MqEventLog.EventLogLevel.Detail_02,"APlusB_Curr");
+				return sum.ToString(cultureLoc);
 			}
 			catch (Exception ex)
 			{
@@ -45,7 +45,7 @@ namespace ServiceCensusCore.Controllers
 		{
 			try
 			{
-				decimal result = 0;
+				decimal value = 0;
 				int intVal = MqCenUtils.IfNullL(Request.QueryString.Get("Q"));
 				var sVal = MqCenUtils.IfNull(Request.QueryString.Get("V"));
 				var thisCultureStr = MqCenUtils.IfNull(Request.QueryString.Get("L"));
@@ -54,11 +54,11 @@ namespace ServiceCensusCore.Controllers
 				MqEventLog.LogInformation("ATimesB_Curr: cultureLoc=" + cultureLoc.DisplayName,MqEventLog.EventLogLevel.Detail_02,"ATimesB_Curr");
 				if (sVal != "")
 				{
-					result = decimal.Parse(sVal, NumberStyles.Currency, cultureLoc);
+					value = decimal.Parse(sVal, NumberStyles.Currency, cultureLoc);
 				}
-				decimal result2 = intVal * result;
-				MqEventLog.LogInformation("ATimesB_Curr returning " + result2.ToString(cultureLoc),MqEventLog.EventLogLevel.Detail_02,"ATimesB_Curr");
-				return result2.ToString(cultureLoc);
+				decimal product = intVal * value;
+				MqEventLog.LogInformation("ATimesB_Curr returning " + product.ToString(cultureLoc),MqEventLog.EventLogLevel.Detail_02,"ATimesB_Curr");
+				return product.ToString(cultureLoc);
 			}
 			catch (Exception ex)
 			{
