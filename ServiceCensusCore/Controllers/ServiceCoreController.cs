@@ -129,7 +129,7 @@ namespace ServiceCensusCore.Controllers
                 var sess = WebSessionProxy.Get(Request);
                 var proj = sess.OpenProject(request.ProjectID);
                 var fieldValueCol = proj.FieldValuesToSave();
-                if (MqEventLog.CurrentLogLevel == 128)
+                if (MqEventLog.CurrentLogLevel == MqEventLog.EventLogLevel.All)
                 {
                     MqEventLog.LogInformation("Request:" + VNString.JSON_Serialize(request), MqEventLog.EventLogLevel.logEventLogLevelHigh);
                 }
@@ -333,7 +333,7 @@ namespace ServiceCensusCore.Controllers
                 MqEventLog.LogInformation("assetType=" + assetType, MqEventLog.EventLogLevel.logEventLogLevelHigh);
                 int iAssetType = assetsProject.Fields.ConvertToChoiceID(Asset.DtsFields.AssetTypeFull, assetType);
                 MqEventLog.LogInformation("iAssetType=" + iAssetType, MqEventLog.EventLogLevel.logEventLogLevelHigh);
-                if (iAssetType == -5555 && MqCenUtils.IsNumeric(assetType))
+                if (iAssetType == ChoiceTable.ID_NotFound && MqCenUtils.IsNumeric(assetType))
                 {
                     iAssetType = MqCenUtils.IfNullL(assetType);
                 }
@@ -856,7 +856,7 @@ namespace ServiceCensusCore.Controllers
                         if (asset != null)
                         {
                             var sts = (Asset.StatusLifeCycle)asset.GetFieldValue(Asset.DtsFields.Status);
-                            if (request.CheckOption == 1 && sts == Asset.StatusLifeCycle.In_Stock)
+                            if (request.CheckOption == Asset.CHECK_IN && sts == Asset.StatusLifeCycle.In_Stock)
                             {
                                 MqEventLog.LogInformation("Attempting to check in " + asset.ID + " but it is already in stock, so skipping it.", MqEventLog.EventLogLevel.logEventLogLevelHigh);
                             }
@@ -869,11 +869,11 @@ namespace ServiceCensusCore.Controllers
                                     {
                                         fldValues.Add(Asset.DtsFields.ActionOnAssignmentLimit, 1);
                                     }
-                                    fldValues.Add(Asset.DtsFields.Send_For_Repair, (request.CheckOption == 3 ? 1 : 0));
+                                    fldValues.Add(Asset.DtsFields.Send_For_Repair, (request.CheckOption == Asset.CHECK_REPAIR ? 1 : 0));
 
                                     fldValues.Add(Asset.DtsFields.Allocated_To_Person,
-                                        (request.CheckOption == 1
-                                        || request.CheckOption == 3 ? 0 : request.AllocatedTo));
+                                        (request.CheckOption == Asset.CHECK_IN
+                                        || request.CheckOption == Asset.CHECK_REPAIR ? 0 : request.AllocatedTo));
                                     var updateParams = new UpdatableDtsRecord.UpdateParams();
                                     UpdatableDtsRecord.UpdateResults updateResults;
                                     asset.Update(fldValues, updateParams, out updateResults);
@@ -968,7 +968,7 @@ namespace ServiceCensusCore.Controllers
                                 }
                             }
                             //Update the revision count to ensure guarenteed update of record
-                            container.UpdateField(33, tries + 1);
+                            container.UpdateField(DtsRecord.FIELD_REVISION, tries + 1);
                         }
                     }
                     else
