@@ -232,13 +232,13 @@ namespace ServiceCensusCore.Controllers
                     if (session.OpenTrustedSession(infoFile.User, infoFile.CenSessionFile, ServicePassword))
                     {
                         MqCenCore.VNProject proj = session.Projects.Get(MqCenCore.VNProject.ProjTemplate.Devices);
-                        MqCenCore.DtsRecord rec = proj.Records.GetRecord((Int32)assetId, false);
+                        MqCenCore.DtsRecord rec = proj.Records.GetRecord(assetId, false);
                         if (rec != null)
                         {
                             Int32 integrationSourceRecId = rec.GetFieldValueL(MqCenCore.Asset.DtsFields.IntegrationSource);
                             GSuiteClient gClient = new GSuiteClient(session);
                             RecordImporter.GoogleConnector google = gClient.GetGoogleConnector_OpenSession(integrationSourceRecId);
-                            if (google.OnLostDevices(new Int32[] { (Int32)assetId }))
+                            if (google.OnLostDevices(new Int32[] { assetId }))
                             {
                                 ret.Result = true;
                                 ret.Redirect = "";
