@@ -148,10 +148,10 @@ namespace ServiceCensusCore.Controllers
           MqEventLog.LogInformation("MSAuthController.GetIdentity, User Name found in identity claim:" + ViewBag.Name + ", :" + ViewBag.UserName, MqEventLog.EventLogLevel.LOW);
           ViewBag.Subject = identity?.FindFirst("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/nameidentifier")?.Value;
           ExternalLogon logon = new ExternalLogon(Request);
-          String ex;
-          if(logon.SignIn(logonInfo,out ex))
+          String logonRedirect;
+          if(logon.SignIn(logonInfo,out logonRedirect))
           {
-            url += ex;
+            url += logonRedirect;
           }
         }
         catch (Exception e)
@@ -432,9 +432,9 @@ namespace ServiceCensusCore.Controllers
     /// <param name="project">project that holds the definition of the configuration parameters</param>
     /// <param name="contentResult">content of the stardard response</param>
     /// <returns></returns>
-    private ActionResult SaveToken(int id, Azure.Core.AccessToken mToken, VNProject project, StandardResponse contentResult)
+    private ActionResult SaveToken(int id, Azure.Core.AccessToken token, VNProject project, StandardResponse contentResult)
     {
-      return SaveToken(id, mToken, project, contentResult, ConfigurationItem.DtsFields.AccessToken);
+      return SaveToken(id, token, project, contentResult, ConfigurationItem.DtsFields.AccessToken);
     }
     private ActionResult SaveToken(int id, Chilkat.JsonObject token, VNProject project, StandardResponse contentResult)
     {
