@@ -32,10 +32,10 @@ namespace ServiceCensusCore.Controllers
         {
             if (authorized)
             {
-                VNLogonInfoFile jsonLogonInfoFile = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
-                MqCensusSessionCore saml = new MqCensusSessionCore();
-                saml.OpenTrustedSession("apisvc", jsonLogonInfoFile.CenSessionFile, "<TRUSTED_SESSION_SECRET>");
-                return saml;
+                VNLogonInfoFile logonInfoFile = new VNLogonInfoFile(VNLogonInfoFile.GetServiceLogonInfoFile());
+                MqCensusSessionCore session = new MqCensusSessionCore();
+                session.OpenTrustedSession("apisvc", logonInfoFile.CenSessionFile, "<TRUSTED_SESSION_SECRET>");
+                return session;
             }
             else 
             {
@@ -148,13 +148,13 @@ namespace ServiceCensusCore.Controllers
             try
             {
 
-                VNProject accountProj = session.Projects.Get(VNProject.ProjTemplate.UserAccounts);
+                VNProject usersProj = session.Projects.Get(VNProject.ProjTemplate.UserAccounts);
 
-                List<CyneZo.ChoiceValue> fineTypes = accountProj.Fields.GetField(UserAccount.DtsFields.Location).ChoiceValues.GetChoices(0);
+                List<CyneZo.ChoiceValue> locations = usersProj.Fields.GetField(UserAccount.DtsFields.Location).ChoiceValues.GetChoices(0);
 
                ChoiceListConverter converter = new ChoiceListConverter();
 
-               response = converter.Convert<List<InTouchRequestResponseEntities.LocationResponse>>(fineTypes);
+               response = converter.Convert<List<InTouchRequestResponseEntities.LocationResponse>>(locations);
 
             }
             catch (Exception Ex)
