@@ -908,8 +908,7 @@ namespace ServiceCensusCore.Controllers
                 {
                     errCodes.Add(new ErrorCode() { ErrorId = ErrorId.GENERIC, ErrorMessage = errMsg });
                 }
-                var response = errCodes.Take(20);//Cap errors returned.
-                rst.ErrorCodes = response;
+                rst.ErrorCodes = errCodes.Take(20);//Cap errors returned.
 
                 WebSessionProxy.OnEndRequest(Request);
             }
@@ -985,8 +984,7 @@ namespace ServiceCensusCore.Controllers
                 {
                     errCodes.Add(new ErrorCode() { ErrorId = ErrorId.GENERIC, ErrorMessage = errMsg });
                 }
-                var response = errCodes.Take(20);//Cap errors returned.
-                rst.ErrorCodes = response;
+                rst.ErrorCodes = errCodes.Take(20);//Cap errors returned.
 
                 WebSessionProxy.OnEndRequest(Request);
             }

@@ -65,8 +65,7 @@ namespace GSuiteAPI
         /// <returns></returns>
         private async Task<IList<MobileDevice>> GetMobileDevices()
         {
-            IList<MobileDevice> mobiles = null;
-            return mobiles;
+            return null;
         }
 
 
