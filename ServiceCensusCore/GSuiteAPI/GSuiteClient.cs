@@ -14,7 +14,6 @@ namespace GSuiteAPI
     using Newtonsoft.Json;
     using RecordImporter;
     using ServiceCensusCore;
-    using ServiceCensusCore.ConfigurationService;
     using ServiceCensusCore.RequestResponseEntities;
     using System;
     using System.Collections;

@@ -47,7 +47,3 @@ namespace ServiceCensusCore.RequestResponseEntities.ResponseEntities
         }
     }
 }
-
-namespace ServiceCensusCore.ConfigurationService
-{
-}
