@@ -1008,10 +1008,10 @@ namespace ServiceCensusCore.Controllers
 				MqEventLog.LogInformation($"Device monitor details| Device:{request.Device}, User:{request.User}, Longitude: {request.LocationLongitude}, Latitude: {request.LocationLatitude}", MqEventLog.EventLogLevel.logEventLogLevelMedium);
                 var logonInfoFile = VNLogonInfoFile.GetServiceLogonInfoFile();
                 var li = new VNLogonInfoFile(logonInfoFile);
-                var sess2 = new MqCensusSessionCore();
-                if (sess2.OpenTrustedSession(li.User, li.CenSessionFile, "TRUSTED_SESSION_KEY_PLACEHOLDER"))
+                var sess = new MqCensusSessionCore();
+                if (sess.OpenTrustedSession(li.User, li.CenSessionFile, "TRUSTED_SESSION_KEY_PLACEHOLDER"))
                 {
-                    var proj = sess2.OpenProject(VNProject.ProjTemplate.Resources);
+                    var proj = sess.OpenProject(VNProject.ProjTemplate.Resources);
                     var searchFields = new[] { Asset.DtsFields.SerialNumber.ID, Asset.DtsFields.AssetTag.ID };
                     var asset = proj.Records.GetRecordWithAnyKey(request.Device, searchFields);
                     if (asset != null)
@@ -1032,7 +1032,7 @@ namespace ServiceCensusCore.Controllers
                         rst.ErrorCodes = HelpersTools.GetErrorCode(ErrorId.GENERIC, $"Device with ID: {request.Device} does not exist.");
                     }
                 }
-                sess2.CloseSession();
+                sess.CloseSession();
             }
             catch (Exception ex)
             {
