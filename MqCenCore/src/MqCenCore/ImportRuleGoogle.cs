@@ -173,14 +173,6 @@ namespace MqCenCore
     public partial class OrganizationAccount
     {
         /// <summary>
-        /// The organization's user record.
-        /// </summary>
-        public static explicit operator UserAccount(OrganizationAccount org)
-        {
-            return new UserAccount(org.DtsRec.Project.Session, org.ID);
-        }
-
-        /// <summary>
         /// The organization's country: its Country field, or the country of its location.
         /// </summary>
         public string ResolveCountry()
