@@ -129,7 +129,7 @@ namespace ServiceCensusCore.Controllers
                 var sess = WebSessionProxy.Get(Request);
                 var proj = sess.OpenProject(request.ProjectID);
                 var fieldValueCol = proj.FieldValuesToSave();
-                if (MqEventLog.CurrentLogLevel == 128)
+                if (MqEventLog.CurrentLogLevel == MqEventLog.EventLogLevel.All)
                 {
                     MqEventLog.LogInformation("Request:" + VNString.JSON_Serialize(request), MqEventLog.EventLogLevel.logEventLogLevelHigh);
                 }
@@ -333,7 +333,7 @@ namespace ServiceCensusCore.Controllers
                 MqEventLog.LogInformation("assetType=" + assetType, MqEventLog.EventLogLevel.logEventLogLevelHigh);
                 int iAssetType = assetsProject.Fields.ConvertToChoiceID(Asset.DtsFields.AssetTypeFull, assetType);
                 MqEventLog.LogInformation("iAssetType=" + iAssetType, MqEventLog.EventLogLevel.logEventLogLevelHigh);
-                if (iAssetType == -5555 && MqCenUtils.IsNumeric(assetType))
+                if (iAssetType == ChoiceTable.ID_NotFound && MqCenUtils.IsNumeric(assetType))
                 {
                     iAssetType = MqCenUtils.IfNullL(assetType);
                 }
@@ -856,7 +856,7 @@ namespace ServiceCensusCore.Controllers
                         if (asset != null)
                         {
                             var sts = (Asset.StatusLifeCycle)asset.GetFieldValue(Asset.DtsFields.Status);
-                            if (request.CheckOption == 1 && sts == Asset.StatusLifeCycle.In_Stock)
+                            if (request.CheckOption == Asset.CHECK_IN && sts == Asset.StatusLifeCycle.In_Stock)
                             {
                                 MqEventLog.LogInformation("Attempting to check in " + asset.ID + " but it is already in stock, so skipping it.", MqEventLog.EventLogLevel.logEventLogLevelHigh);
                             }
@@ -869,11 +869,11 @@ namespace ServiceCensusCore.Controllers
                                     {
                                         fldValues.Add(Asset.DtsFields.ActionOnAssignmentLimit, 1);
                                     }
-                                    fldValues.Add(Asset.DtsFields.Send_For_Repair, (request.CheckOption == 3 ? 1 : 0));
+                                    fldValues.Add(Asset.DtsFields.Send_For_Repair, (request.CheckOption == Asset.CHECK_REPAIR ? 1 : 0));
 
                                     fldValues.Add(Asset.DtsFields.Allocated_To_Person,
-                                        (request.CheckOption == 1
-                                        || request.CheckOption == 3 ? 0 : request.AllocatedTo));
+                                        (request.CheckOption == Asset.CHECK_IN
+                                        || request.CheckOption == Asset.CHECK_REPAIR ? 0 : request.AllocatedTo));
                                     var updateParams = new UpdatableDtsRecord.UpdateParams();
                                     UpdatableDtsRecord.UpdateResults updateResults;
                                     asset.Update(fldValues, updateParams, out updateResults);
@@ -908,8 +908,7 @@ namespace ServiceCensusCore.Controllers
                 {
                     errCodes.Add(new ErrorCode() { ErrorId = ErrorId.GENERIC, ErrorMessage = errMsg });
                 }
-                var response = errCodes.Take(20);//Cap errors returned.
-                rst.ErrorCodes = response;
+                rst.ErrorCodes = errCodes.Take(20);//Cap errors returned.
 
                 WebSessionProxy.OnEndRequest(Request);
             }
@@ -968,7 +967,7 @@ namespace ServiceCensusCore.Controllers
                                 }
                             }
                             //Update the revision count to ensure guarenteed update of record
-                            container.UpdateField(33, tries + 1);
+                            container.UpdateField(DtsRecord.FIELD_REVISION, tries + 1);
                         }
                     }
                     else
@@ -985,8 +984,7 @@ namespace ServiceCensusCore.Controllers
                 {
                     errCodes.Add(new ErrorCode() { ErrorId = ErrorId.GENERIC, ErrorMessage = errMsg });
                 }
-                var response = errCodes.Take(20);//Cap errors returned.
-                rst.ErrorCodes = response;
+                rst.ErrorCodes = errCodes.Take(20);//Cap errors returned.
 
                 WebSessionProxy.OnEndRequest(Request);
             }
@@ -1010,10 +1008,10 @@ namespace ServiceCensusCore.Controllers
 				MqEventLog.LogInformation($"Device monitor details| Device:{request.Device}, User:{request.User}, Longitude: {request.LocationLongitude}, Latitude: {request.LocationLatitude}", MqEventLog.EventLogLevel.logEventLogLevelMedium);
                 var logonInfoFile = VNLogonInfoFile.GetServiceLogonInfoFile();
                 var li = new VNLogonInfoFile(logonInfoFile);
-                var sess2 = new MqCensusSessionCore();
-                if (sess2.OpenTrustedSession(li.User, li.CenSessionFile, "TRUSTED_SESSION_KEY_PLACEHOLDER"))
+                var sess = new MqCensusSessionCore();
+                if (sess.OpenTrustedSession(li.User, li.CenSessionFile, "TRUSTED_SESSION_KEY_PLACEHOLDER"))
                 {
-                    var proj = sess2.OpenProject(VNProject.ProjTemplate.Resources);
+                    var proj = sess.OpenProject(VNProject.ProjTemplate.Resources);
                     var searchFields = new[] { Asset.DtsFields.SerialNumber.ID, Asset.DtsFields.AssetTag.ID };
                     var asset = proj.Records.GetRecordWithAnyKey(request.Device, searchFields);
                     if (asset != null)
@@ -1034,7 +1032,7 @@ namespace ServiceCensusCore.Controllers
                         rst.ErrorCodes = HelpersTools.GetErrorCode(ErrorId.GENERIC, $"Device with ID: {request.Device} does not exist.");
                     }
                 }
-                sess2.CloseSession();
+                sess.CloseSession();
             }
             catch (Exception ex)
             {

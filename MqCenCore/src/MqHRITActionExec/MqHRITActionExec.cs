@@ -2,6 +2,7 @@ using System;
 using MqDBTools404;
 using MqCenInt;
 using MqCenCore;
+using CyneZo;
 using MqUtilsNET;
 using MqSQL10;
 
@@ -219,8 +220,8 @@ namespace MqHRITActionExec
                                 AddActionsToBeExecuted(resourcesDat, actionsDat, empID, actionEventType.deprovisioning, session);
 
                                 //terminate the user account
-                                UserAccount users = new UserAccount(session, empID);
-                                users.Terminate();
+                                UserAccount account = new UserAccount(session, empID);
+                                account.Terminate();
                             }
 
                             SetResourceProvisionedStatus(session, resourcesDat, actionsDat, actionEventType.deprovisioning, empID);
@@ -245,9 +246,9 @@ namespace MqHRITActionExec
                 // Date and time are formatted separately for the provider so the WHERE clause can
                 // compare End_Date and, for the same day, End_Time. Example: an End_Date of today
                 // with an End_Time one minute ago matches; one minute ahead does not.
-                string sDate = sqlWhereHelper.FormatValue(DateTime.Now.ToString(), 8, usersDB.ProviderType);
+                string sDate = sqlWhereHelper.FormatValue(DateTime.Now.ToString(), CMqSQLWhereHelper.FIELD_TYPE_DATE, usersDB.ProviderType);
                 // #34793
-                string sTime = sqlWhereHelper.FormatValue(DateTime.Now.ToString(), 101, usersDB.ProviderType);
+                string sTime = sqlWhereHelper.FormatValue(DateTime.Now.ToString(), CMqSQLWhereHelper.FIELD_TYPE_TIME, usersDB.ProviderType);
 
                 string userJobTable = GetJobTable(session);
 
@@ -424,50 +425,50 @@ namespace MqHRITActionExec
             }
         }
 
-        private bool StartAction(MqCenX20.IMqCenApp cenApp, VNAction actTemp, CMqDataStore actionsDB, VNProject project, ExecutableActions.ExecuteMode execMode)
+        private bool StartAction(MqCenX20.IMqCenApp cenApp, VNAction action, CMqDataStore actionsDB, VNProject project, ExecutableActions.ExecuteMode execMode)
         {
             try
             {
                 bool success = false;
-                MqEventLog.LogInformation("Action #" + actTemp.ID + " (Type " + actTemp.ActionType + ")");
-                switch(actTemp.ActionType)
+                MqEventLog.LogInformation("Action #" + action.ID + " (Type " + action.ActionType + ")");
+                switch(action.ActionType)
                 {
                     case VNAction.ActionTypeEnum.HelpDesk:
                         // A ticket ID above 0 means a ticket already exists; success stays false
                         // and no second ticket is created.
-                        if (actTemp.TicketID <= 0)
+                        if (action.TicketID <= 0)
                             {
                                 MqHDTicket hdTicket = new MqHDTicket();
-                                success = hdTicket.HandleCreateHelpDeskTicket(actTemp, project, execMode);
+                                success = hdTicket.HandleCreateHelpDeskTicket(action, project, execMode);
                             }
                         break;
                     case VNAction.ActionTypeEnum.ChangeMgmt:
                            
-                            if (actTemp.TicketID <= 0)
+                            if (action.TicketID <= 0)
                             {
                                  MqCMTicket cmTicket = new MqCMTicket();
-                                 success = cmTicket.HandleCreateChangeMgmtTicket(actTemp, project, execMode);
+                                 success = cmTicket.HandleCreateChangeMgmtTicket(action, project, execMode);
                             }
                         break;
                     case VNAction.ActionTypeEnum.Command:
                             MqCommand cmd = new MqCommand();
-                            success = cmd.HandleRunCommand(cenApp, project.MqProject, actTemp, actionsDB, execMode);
+                            success = cmd.HandleRunCommand(cenApp, project.MqProject, action, actionsDB, execMode);
                         break;
                     case VNAction.ActionTypeEnum.Email:
                             MqEmail email = new MqEmail();
-                            success = email.HandleSendEmail(cenApp, project.MqProject, actTemp, actionsDB, execMode);
+                            success = email.HandleSendEmail(cenApp, project.MqProject, action, actionsDB, execMode);
                         break;
                     case VNAction.ActionTypeEnum.Manual:
                             MqManual manAction = new MqManual();
-                            success = manAction.HandleStartManualAction(cenApp, actTemp, actionsDB, project.MqProject, execMode);
+                            success = manAction.HandleStartManualAction(cenApp, action, actionsDB, project.MqProject, execMode);
                         break;
                     case VNAction.ActionTypeEnum.Approval:
                             MqApproval appAction = new MqApproval();
-                            success = appAction.HandleStartApprovalAction(cenApp, actTemp, actionsDB, project.MqProject, execMode);
+                            success = appAction.HandleStartApprovalAction(cenApp, action, actionsDB, project.MqProject, execMode);
                         break;
                     case VNAction.ActionTypeEnum.AD:
                             MqActiveDirectory AD = new MqActiveDirectory();
-                            success = AD.HandleADTask(cenApp, project.MqProject, actTemp, actionsDB, execMode);
+                            success = AD.HandleADTask(cenApp, project.MqProject, action, actionsDB, execMode);
                         break;
 
                 }
@@ -523,23 +524,23 @@ namespace MqHRITActionExec
                 {
                     if (resourcesToProvision.Tables[0].Rows.Count > 0)
                     {
-                        // The resource project is fetched by casting its fixed ID to the template
-                        // enum, so it must exist before any Asset is built.
+                        // The resource project, fetched by its template below, must exist before
+                        // any Asset is built.
                         if (session.Projects.Exists(RESOURCE_PROJECT_ID))
                         {
                             foreach (DataRow res in resourcesToProvision.Tables[0].Rows)
                             {
                                 int resID = VNDataRow.GetL(res, "nID");
-                                int empId = VNDataRow.GetL(res, "nEmpID");
+                                int resEmpID = VNDataRow.GetL(res, "nEmpID");
 
                                 //make sure job hiring approval actions are complete, if asset is associated with job
                                 MqApproval appr = new MqApproval();
                                 // For de-provisioning the hiring approval check is skipped; for
                                 // provisioning an asset waits until every hiring approval for its
                                 // employee is complete.
-                                if (type != actionEventType.provisioning || appr.AllHiringApprovalActionsAreComplete(empId, actDatDB))
+                                if (type != actionEventType.provisioning || appr.AllHiringApprovalActionsAreComplete(resEmpID, actDatDB))
                                 {
-                                    Asset vna = new Asset(session.Projects.Get((VNProject.ProjTemplate)RESOURCE_PROJECT_ID), resID);
+                                    Asset vna = new Asset(session.Projects.Get(VNProject.ProjTemplate.Resources), resID);
 
                                     //set asset status based on associated assets
                                     if (res["nActID"] == null || Convert.IsDBNull(res["nActID"]))
@@ -582,9 +583,9 @@ namespace MqHRITActionExec
             string sql = "";//For debugging
             try
             {
-                bool loseNoWin = false;
-                Asset ass = new Asset(session.Projects.Get((VNProject.ProjTemplate)RESOURCE_PROJECT_ID), resourceID);
-                int[] actIDs = ass.GetDefinedActionIDs(resourceStatus);
+                bool allTerminated = false;
+                Asset asset = new Asset(session.Projects.Get(VNProject.ProjTemplate.Resources), resourceID);
+                int[] actIDs = asset.GetDefinedActionIDs(resourceStatus);
                 if (actIDs != null)
                 {
                     string sActIDs = string.Join<int>(",", actIDs);
@@ -596,14 +597,14 @@ namespace MqHRITActionExec
                         sql = "SELECT Count([nActionID]) FROM [tblActionExec] WHERE [nActionID] IN(" + sActIDs + ") AND [nStatus]<>" + VNAction.ExecutionStatus.Terminated.ToString("d");
                         // A count of 0 for non-terminated executions means true. Example: with IDs
                         // 4,7 where 7 is still Running, the count is 1 and the result is false.
-                        loseNoWin = (MqCenUtils.IfNullL(actionsDat.ExecuteScalar(sql)) == 0);
+                        allTerminated = (MqCenUtils.IfNullL(actionsDat.ExecuteScalar(sql)) == 0);
                     }
                     else
                     {
-                        loseNoWin = true;
+                        allTerminated = true;
                     }
                 }
-                return loseNoWin;
+                return allTerminated;
             }
             catch (Exception ex)
             {
