@@ -166,9 +166,9 @@ namespace RecordImporter
                     int deviceTypeID = 0;
                     // Source fields are added only on creation, so updates never set them from
                     // here.
-                    assetToImport.AdditionalData.Add(MqCenCore.Asset.DtsFields.Source_Type, (object)this.ImpRuleDefinition.ImportSource);
-                    assetToImport.AdditionalData.Add(MqCenCore.Asset.DtsFields.Source_Name, (object)this.ImpRuleDefinition.Name);
-                    assetToImport.AdditionalData.Add(MqCenCore.Asset.DtsFields.IntegrationSource, (object)this.ImpRuleDefinition.ID);
+                    assetToImport.AdditionalData.Add(MqCenCore.Asset.DtsFields.Source_Type, this.ImpRuleDefinition.ImportSource);
+                    assetToImport.AdditionalData.Add(MqCenCore.Asset.DtsFields.Source_Name, this.ImpRuleDefinition.Name);
+                    assetToImport.AdditionalData.Add(MqCenCore.Asset.DtsFields.IntegrationSource, this.ImpRuleDefinition.ID);
 
                     deviceTypeID = assetToImport.AssetType;
                     // Duplicates the asset-type check in ImportAsset; a type of zero or less
@@ -223,12 +223,12 @@ namespace RecordImporter
             {
                 
                 // Date and time fields both take the same DateTime.Now so they stay consistent.
-                assetToImport.AdditionalData.Add(MqCenCore.Asset.DtsFields.Last_Imported_Date, (object)DateTime.Now);
-                assetToImport.AdditionalData.Add(MqCenCore.Asset.DtsFields.Last_Imported_Time, (object)DateTime.Now);
+                assetToImport.AdditionalData.Add(MqCenCore.Asset.DtsFields.Last_Imported_Date, DateTime.Now);
+                assetToImport.AdditionalData.Add(MqCenCore.Asset.DtsFields.Last_Imported_Time, DateTime.Now);
 
                 if (rule.Organization != null)
                 {
-                    assetToImport.AdditionalData.Add(MqCenCore.Asset.DtsFields.Organization, (object)rule.Organization.ID);
+                    assetToImport.AdditionalData.Add(MqCenCore.Asset.DtsFields.Organization, rule.Organization.ID);
                 }
 
                 if (converter.AdditionalFieldValues != null && converter.AdditionalFieldValues.List != null)
@@ -322,18 +322,18 @@ namespace RecordImporter
         private DtsRecord FindAsset(AssetBase assetToImport, ImportProcess<S, AssetBase, U> importProcess)
         {
             var externalID = this.GetExternalID(assetToImport);
-            int AssetType = assetToImport.AssetType;
+            int assetType = assetToImport.AssetType;
             DtsRecord foundAsset = null;
 
             try
             {
-                MqEventLog.LogInformation("Looking for an existing asset with SID:" + externalID + " and Asset Type:" + AssetType, MqEventLog.EventLogLevel.Errors);
+                MqEventLog.LogInformation("Looking for an existing asset with SID:" + externalID + " and Asset Type:" + assetType, MqEventLog.EventLogLevel.Errors);
 
                 // Filtering
                 SQLStatementBuilder statementBuilder = new SQLStatementBuilder();
                 // Matching is limited to assets of the same type, so the same serial number under
                 // another type is not found and a new asset is created.
-                statementBuilder.AddEqualCondition(MqCenCore.Asset.DtsFields.AssetType, AssetType);
+                statementBuilder.AddEqualCondition(MqCenCore.Asset.DtsFields.AssetType, assetType);
                 
                 importProcess._profiler.Start("FindExistingMatchingEntity");
                 foundAsset = importProcess.FindExistingMatchingEntity(externalID, assetToImport.AdditionalData, this._uniqueFieldIDs.ToArray<int>(), statementBuilder);
@@ -542,7 +542,7 @@ namespace RecordImporter
             return MqCenCore.Asset.DtsFields.ExternalID.ID;
         }
 
-        public virtual bool AfterPageImport(object param1, ref U param2)
+        public virtual bool AfterPageImport(object source, ref U page)
         {
             return true;
         }
@@ -561,7 +561,7 @@ namespace RecordImporter
             return targetEntity.SerialNumber;
         }
 
-        public virtual bool GetPageToImport(object param1, ref U param2, ref IList<S> nextPageToImport)
+        public virtual bool GetPageToImport(object source, ref U page, ref IList<S> nextPageToImport)
         {
             throw new NotImplementedException();
         }

@@ -33,7 +33,7 @@ namespace RecordImporter
         /// Allocated_To_Person is not re-enabled here. A mapping that is absent from the rule is
         /// skipped.
         /// </summary>
-        public override bool AfterPageImport(object param1, ref List<DataRow> param2)
+        public override bool AfterPageImport(object source, ref List<DataRow> page)
         {
             foreach (DeclaredDtsField assetMPField in new[] { Asset.DtsFields.AssetType, Asset.DtsFields.Name })
             {
@@ -114,22 +114,22 @@ namespace RecordImporter
         /// </summary>
         public override string GetCommonID(DataRow sourceEntity)
         {
-            string cDfn = "";
-            Field cField = _project.Fields.GetField(Asset.DtsFields.SerialNumber);
-            cDfn = VNDataRow.Get(sourceEntity, cField.GID);
+            string serialNumber = "";
+            Field serialNumberField = _project.Fields.GetField(Asset.DtsFields.SerialNumber);
+            serialNumber = VNDataRow.Get(sourceEntity, serialNumberField.GID);
 
-            if (string.IsNullOrEmpty(cDfn))
+            if (string.IsNullOrEmpty(serialNumber))
             {
-                cDfn = VNDataRow.Get(sourceEntity, cField.Caption);
+                serialNumber = VNDataRow.Get(sourceEntity, serialNumberField.Caption);
             }
-            if (string.IsNullOrEmpty(cDfn))
+            if (string.IsNullOrEmpty(serialNumber))
             {
-                cDfn = VNDataRow.Get(sourceEntity, cField.Name);
+                serialNumber = VNDataRow.Get(sourceEntity, serialNumberField.Name);
             }
 
-            MqEventLog.LogInformationDebug("GetCommonID returned:" + cDfn);
+            MqEventLog.LogInformationDebug("GetCommonID returned:" + serialNumber);
 
-            return cDfn;
+            return serialNumber;
         }
         public override int GetExternalIDField()
         {
@@ -138,12 +138,12 @@ namespace RecordImporter
         /// <summary>
         /// The whole page passed in is imported as-is. False only when it is null.
         /// </summary>
-        public override bool GetPageToImport(object param1, ref List<DataRow> param2, ref IList<DataRow> nextPageToImport)
+        public override bool GetPageToImport(object source, ref List<DataRow> page, ref IList<DataRow> nextPageToImport)
         {
             bool bResult = false;
             try
             {
-                nextPageToImport = param2;
+                nextPageToImport = page;
                 if (nextPageToImport != null)
                 {
                     bResult = true;
@@ -273,7 +273,7 @@ namespace RecordImporter
                     }
                     // Zero or -5555 here means no usable type was resolved. The failure is only
                     // logged, and the asset is not rejected at this point.
-                    if (targetObject.AssetType == 0 || targetObject.AssetType == -5555)
+                    if (targetObject.AssetType == 0 || targetObject.AssetType == ChoiceTable.ID_NotFound)
                     {
                         string message = " => Failed to add asset [" + targetObject.AdditionalData.GetValueS(Asset.DtsFields.Name) + "] with external ID: " + targetObject.AdditionalData.GetValueS(GetExternalIDField()) + " because there was no valid Asset Type specified: " + destTypeID;
                         ImpRuleDefinition.Logger.LogInformation(message, MqEventLog.EventLogLevel.Detailed);

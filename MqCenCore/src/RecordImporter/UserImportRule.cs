@@ -175,19 +175,19 @@ namespace RecordImporter
 
                     if (sbWhere.Length > 0)
                     {
-                        var theid = MqUtilsNET.MqCenUtils.IfNullL(_projectUsers.DataStore(VNDataStore.DataStoreType.Users).ExecuteScalar(sbQry.ToString() + sbWhere.ToString()));
-                        if (theid > 0)
+                        var userID = MqUtilsNET.MqCenUtils.IfNullL(_projectUsers.DataStore(VNDataStore.DataStoreType.Users).ExecuteScalar(sbQry.ToString() + sbWhere.ToString()));
+                        if (userID > 0)
                         {
-                            ret = theid;
+                            ret = userID;
                             //We found an account.
                             break;
                         }
                         else if (emailMatch && !string.IsNullOrEmpty(emailVal) && ImpRuleDefinition.Organization != null && ImpRuleDefinition.Organization.ID > 0)
                         {
-                            theid = MatchEmailOtherDomains(emailVal, ImpRuleDefinition.Organization.ID);
-                            if (theid > 0)
+                            userID = MatchEmailOtherDomains(emailVal, ImpRuleDefinition.Organization.ID);
+                            if (userID > 0)
                             {
-                                ret = theid;
+                                ret = userID;
                                 //We found an account.
                                 break;
                             }
@@ -230,7 +230,7 @@ namespace RecordImporter
             {
                 if (usersProject != null && _fieldIDsTocompare.Count == 0)
                 {
-                    var mh = new MqFieldMacroHelper(usersProject, 0);
+                    var macroHelper = new MqFieldMacroHelper(usersProject, 0);
 
                     var config = new ConfigurationItemManager(usersProject.Session);
                     var actualValues = config.GetSettingValue(ConfigurationItemManager.Setting.CensusUserImportMatch);
@@ -244,7 +244,7 @@ namespace RecordImporter
                         {
                             foreach (string p in s.Split(','))
                             {
-                                theVal = mh.ResolveMacro(p);
+                                theVal = macroHelper.ResolveMacro(p);
                                 MqEventLog.LogInformation("GetFieldIDsTocompareUsers:Resolve Macro " + p + "=" + theVal);
                                 if (!string.IsNullOrEmpty(theVal))
                                 {
@@ -256,7 +256,7 @@ namespace RecordImporter
                         }
                         else
                         {
-                            theVal = mh.ResolveMacro(s);
+                            theVal = macroHelper.ResolveMacro(s);
                             MqEventLog.LogInformation("GetFieldIDsTocompareUsers:Resolve Macro " + s + "=" + theVal);
                             if (!string.IsNullOrEmpty(theVal))
                             {
@@ -337,9 +337,9 @@ namespace RecordImporter
 
                     if (doUpdateAuth && ImpRuleDefinition.ImportAuthType > 0)
                     {
-                        userToImport.Authentication = (int)ImpRuleDefinition.ImportAuthType;
+                        userToImport.Authentication = ImpRuleDefinition.ImportAuthType;
 
-                        userToImport.AdditionalData.Add(UserAccount.DtsFields.Authentication, (int)ImpRuleDefinition.ImportAuthType);
+                        userToImport.AdditionalData.Add(UserAccount.DtsFields.Authentication, ImpRuleDefinition.ImportAuthType);
                         userToImport.AdditionalData.Add(UserAccount.DtsFields.Can_Log_In, 1);
                     }
 
@@ -495,7 +495,7 @@ namespace RecordImporter
 
         private void SetExternalIDForImport(MqCenCore.UserAccountBase userToImport, MqCenCore.MappedDataRow userRecord)
         {
-            var uniqueFieldsValue = (string) userRecord.VNDataRow.Get(ImpRuleDefinition.UniqueFields);
+            var uniqueFieldsValue = userRecord.VNDataRow.Get(ImpRuleDefinition.UniqueFields);
 
                 switch (ImpRuleDefinition.ImportSource)
                 {
@@ -526,57 +526,57 @@ namespace RecordImporter
 
         private void UpdateUser(MqCenCore.UserAccount userToUpdate, MqCenCore.UserAccountBase updateWithThisInfo)
         {
-            var atReturn = "";
+            var logMessage = "";
             if (ImpRuleDefinition.ImportNewItemsAndSync != Enumerations.ImportAddSyncFlags.ImportNewOnly)
             {
                 UpdatableDtsRecord.UpdateResults updateResult;
                 if (_session.UserAccounts.AccountManager.UpdateUser(userToUpdate, updateWithThisInfo.AdditionalData, out updateResult))
                 {
-                    atReturn = "User [" + GetUserNameToLog(updateWithThisInfo) + "] synchronized with external ID: " + GetExternalIDToLog(updateWithThisInfo);
+                    logMessage = "User [" + GetUserNameToLog(updateWithThisInfo) + "] synchronized with external ID: " + GetExternalIDToLog(updateWithThisInfo);
                     userToUpdate.AddToGroups(updateWithThisInfo.Groups);
                     ImpRuleDefinition.TotalSynchronized += 1;
                 }
                 else
                 {
                     ImpRuleDefinition.TotalErrors += 1;
-                    atReturn += " => Failed to update:" + GetUserNameToLog(updateWithThisInfo) + " (External ID: " + GetExternalIDToLog(updateWithThisInfo) + "). " + updateResult.Message;
-                    ImpRuleDefinition.Logger.LogInformation(atReturn, MqEventLog.EventLogLevel.Critical);
-                    atReturn = "";
+                    logMessage += " => Failed to update:" + GetUserNameToLog(updateWithThisInfo) + " (External ID: " + GetExternalIDToLog(updateWithThisInfo) + "). " + updateResult.Message;
+                    ImpRuleDefinition.Logger.LogInformation(logMessage, MqEventLog.EventLogLevel.Critical);
+                    logMessage = "";
                 }
             }
             else
             {
-                atReturn = "Skipping updating user:" + GetUserNameToLog(updateWithThisInfo) + " because the rule does not allow updating new items.";
+                logMessage = "Skipping updating user:" + GetUserNameToLog(updateWithThisInfo) + " because the rule does not allow updating new items.";
             }
 
-            ImpRuleDefinition.Logger.LogInformation(atReturn);
+            ImpRuleDefinition.Logger.LogInformation(logMessage);
         }
 
         private void CreateUser(MqCenCore.UserAccountBase userToImport)
         {
-            var atReturn = "";
+            var logMessage = "";
             if (ImpRuleDefinition.ImportNewItemsAndSync != Enumerations.ImportAddSyncFlags.SyncOnly)
             {
                 UpdatableDtsRecord.UpdateResults updateResult;
                 if (_session.UserAccounts.AccountManager.CreateUser(userToImport, out updateResult) != null)
                 {
                     ImpRuleDefinition.TotalAdded += 1;
-                    atReturn = "User [" + GetUserNameToLog(userToImport) + "] added with external ID: " + GetExternalIDToLog(userToImport);
+                    logMessage = "User [" + GetUserNameToLog(userToImport) + "] added with external ID: " + GetExternalIDToLog(userToImport);
                 }
                 else
                 {
                     ImpRuleDefinition.TotalErrors += 1;
-                    atReturn += " => Failed to add:" + GetUserNameToLog(userToImport) + " (External ID: " + GetExternalIDToLog(userToImport) + "). " + updateResult.Message;
-                    ImpRuleDefinition.Logger.LogInformation(atReturn, MqEventLog.EventLogLevel.Critical);
-                    atReturn = "";
+                    logMessage += " => Failed to add:" + GetUserNameToLog(userToImport) + " (External ID: " + GetExternalIDToLog(userToImport) + "). " + updateResult.Message;
+                    ImpRuleDefinition.Logger.LogInformation(logMessage, MqEventLog.EventLogLevel.Critical);
+                    logMessage = "";
                 }
             }
             else
             {
-                atReturn = "Skipping adding user:" + GetUserNameToLog(userToImport) + " because the rule does not allow adding new items.";
+                logMessage = "Skipping adding user:" + GetUserNameToLog(userToImport) + " because the rule does not allow adding new items.";
             }
 
-            ImpRuleDefinition.Logger.LogInformation(atReturn);
+            ImpRuleDefinition.Logger.LogInformation(logMessage);
 
         }
 
