@@ -72,22 +72,22 @@ namespace RecordImporter
         /// <summary>
         /// The current page is the page to import; false when it is empty.
         /// </summary>
-        public override bool GetPageToImport(object param1, ref IDeviceManagementManagedDevicesCollectionPage param2, ref IList<ManagedDevice> nextPageToImport)
+        public override bool GetPageToImport(object source, ref IDeviceManagementManagedDevicesCollectionPage page, ref IList<ManagedDevice> nextPageToImport)
         {
-            nextPageToImport = param2;
-            return param2 != null && param2.Count > 0;
+            nextPageToImport = page;
+            return page != null && page.Count > 0;
         }
 
         /// <summary>
         /// Moves to the next page; false when there is none or it could not be read.
         /// </summary>
-        public override bool AfterPageImport(object param1, ref IDeviceManagementManagedDevicesCollectionPage param2)
+        public override bool AfterPageImport(object source, ref IDeviceManagementManagedDevicesCollectionPage page)
         {
             try
             {
-                if (param2?.NextPageRequest != null)
+                if (page?.NextPageRequest != null)
                 {
-                    param2 = param2.NextPageRequest.GetAsync().GetAwaiter().GetResult();
+                    page = page.NextPageRequest.GetAsync().GetAwaiter().GetResult();
                     return true;
                 }
             }

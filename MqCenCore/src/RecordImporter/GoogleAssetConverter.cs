@@ -135,9 +135,9 @@ namespace RecordImporter
         /// <summary>
         /// Imports from the first page on, with no fields to save in the rule.
         /// </summary>
-        public void Import(object param1, ref U param2, IExternalEntityConverter<S, T, U> converter)
+        public void Import(object source, ref U page, IExternalEntityConverter<S, T, U> converter)
         {
-            Import(param1, ref param2, converter, null);
+            Import(source, ref page, converter, null);
         }
     }
 }
